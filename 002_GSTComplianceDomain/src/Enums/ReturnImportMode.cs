@@ -1,0 +1,12 @@
+namespace GSTCompliance.Domain.Enums;
+
+public enum ReturnImportMode
+{
+    /// <summary>
+    /// NotApplicable is 0, so the default means no return import.
+    /// </summary>
+    NotApplicable = 0,
+    CompleteWorkbook = 1,
+    SectionSchedule = 2,
+    FiledReturn = 3
+}

@@ -1,0 +1,14 @@
+namespace GSTCompliance.Domain.Enums;
+
+public enum ReturnPostingStatus
+{
+    /// <summary>
+    /// Starts at 1. Superseded and Rejected are end states alongside Posted.
+    /// </summary>
+    Staged = 1,
+    Validated = 2,
+    Posted = 3,
+    PartiallyPosted = 4,
+    Superseded = 5,
+    Rejected = 6
+}
