@@ -4,23 +4,6 @@ using GSTCompliance.Domain.Enums;
 namespace GSTCompliance.Domain.Entities;
 
 /// <summary>
-/// Error attached to an import, optionally tied to a staged row and to a source column name.
-/// </summary>
-public class ImportError : AuditableEntity
-{
-    public Guid ImportHistoryId { get; set; }
-    public virtual ImportHistory ImportHistory { get; set; } = null!;
-
-    public Guid? ImportStagingRowId { get; set; }
-    public virtual ImportStagingRow? ImportStagingRow { get; set; }
-
-    public int RowNumber { get; set; }
-    public string? RawColumnName { get; set; }
-    public string ErrorMessage { get; set; } = string.Empty;
-    public ImportErrorSeverity Severity { get; set; } = ImportErrorSeverity.Error;
-}
-
-/// <summary>
 /// Lifecycle events only record changes and carry no audit fields; FromStatus is null for an
 /// invoice's first event.
 /// </summary>

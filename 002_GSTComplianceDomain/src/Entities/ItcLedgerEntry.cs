@@ -39,7 +39,31 @@ public class ItcLedgerEntry : AuditableEntity
     public decimal TotalItc { get; set; }
     
     public ItcStatus Status { get; set; } = ItcStatus.Available;
+    /// <summary>
+    /// Why the entry has its Status, as one of the ItcStatusCode constants; null when not recorded.
+    /// </summary>
+    public string? StatusCode { get; set; }
+    /// <summary>
+    /// When and by whom Status last changed, and when the entry was last reconciled; null until
+    /// the first time.
+    /// </summary>
+    public DateTime? LastStatusChangedAt { get; set; }
+    public Guid? LastStatusChangedBy { get; set; }
+    public DateTime? LastReconciledAt { get; set; }
     public ItcEligibility Eligibility { get; set; } = ItcEligibility.Eligible;
+    /// <summary>
+    /// Flags and reason carried over from the GSTR-2B match; they default to false/null and are
+    /// stored as given.
+    /// </summary>
+    public bool IsIneligibleUnderSection17_5 { get; set; }
+    public bool Is17_5Compliant { get; set; }
+    public string? Itc2bReason { get; set; }
+    public bool IsRecon { get; set; }
+    public bool IsReconciled2b { get; set; }
+    /// <summary>
+    /// Import that supplied the GSTR-2A data for this entry; null when none did.
+    /// </summary>
+    public Guid? Gstr2AImportId { get; set; }
     
     public decimal ClaimedAmount { get; set; }
     public decimal ReversedAmount { get; set; }

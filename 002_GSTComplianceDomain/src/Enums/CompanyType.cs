@@ -11,5 +11,7 @@ public enum CompanyType
     Manufacturing = 0,
     Trading = 1,
     Service = 2,
-    Mixed = 3
+    Mixed = 3,
+    Other = 4,
+    PublicLimited = 5
 }

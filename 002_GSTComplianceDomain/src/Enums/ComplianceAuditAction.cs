@@ -16,6 +16,8 @@ namespace GSTCompliance.Domain.Enums
         ReportGeneration = 9,
         Login = 10,
         Synchronization = 11,
-        StatusTransition = 12
+        StatusTransition = 12,
+        Create = 13,
+        Rejected = 14
     }
 }

@@ -13,5 +13,7 @@ public enum ConstitutionType
     HUF = 5,
     Trust = 6,
     Society = 7,
-    Government = 8
+    Government = 8,
+    Company = 9,
+    Other = 10
 }

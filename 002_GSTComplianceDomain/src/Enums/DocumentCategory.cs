@@ -19,5 +19,10 @@ public enum DocumentCategory
     SEZ = 9,
     NilRated = 10,
     ExemptSupply = 11,
-    NonGstSupply = 12
+    NonGstSupply = 12,
+    B2B = 13,
+    Export = 14,
+    ImportCreditNote = 15,
+    InvoiceForSupply = 16,
+    TaxTable3_1l_OtherOutwardNilExempt = 17
 }

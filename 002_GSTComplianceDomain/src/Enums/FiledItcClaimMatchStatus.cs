@@ -11,5 +11,6 @@ public enum FiledItcClaimMatchStatus
     MissingInBooks = 4,
     DuplicateClaim = 5,
     AmountExceeded = 6,
-    ManualReview = 7
+    ManualReview = 7,
+    ExcessInBooks = 8
 }

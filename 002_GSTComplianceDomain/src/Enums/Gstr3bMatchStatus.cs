@@ -13,5 +13,6 @@ public enum Gstr3bMatchStatus
     ReversalPending = 6,
     Reclaimed = 7,
     ExpiredRisk = 8,
-    ManualReview = 9
+    ManualReview = 9,
+    ReclaimRecommended = 10
 }

@@ -9,5 +9,6 @@ public enum Gstr3bWorkingStatus
     Reviewed = 2,
     ReadyToFile = 3,
     Filed = 4,
-    Revised = 5
+    Revised = 5,
+    BooksOnly = 6
 }

@@ -12,5 +12,7 @@ public enum ImportRowStatus
     Valid = 2,
     Invalid = 3,
     Imported = 4,
-    Skipped = 5
+    Skipped = 5,
+    Corrected = 6,
+    Warning = 7
 }

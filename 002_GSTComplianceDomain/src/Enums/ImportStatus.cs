@@ -16,5 +16,9 @@ public enum ImportStatus
     Failed = 5,
     Cancelled = 6,
     Success = 7,
-    PartialSuccess = 8
+    PartialSuccess = 8,
+    Duplicate = 9,
+    Imported = 10,
+    Posted = 11,
+    Processing = 12
 }

@@ -21,5 +21,15 @@ public enum ImportType
     ImportOfServices = 10,
     ExportRegister = 11,
     RcmRegister = 12,
-    Gstr3BItcClaimRegister = 13
+    Gstr3BItcClaimRegister = 13,
+    AdvancesAdjusted = 14,
+    AdvancesReceived = 15,
+    B2BInvoices = 16,
+    B2CLarge = 17,
+    B2CSmall = 18,
+    Gstr2aInvoices = 19,
+    HsnSummary = 20,
+    ManualReturnData = 21,
+    NilRatedExempt = 22,
+    OutwardSupplies = 23
 }

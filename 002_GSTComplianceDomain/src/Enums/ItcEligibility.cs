@@ -13,5 +13,12 @@ public enum ItcEligibility
     Blocked = 3,
     RCM = 4,
     CapitalGoods = 5,
-    PendingGstr2B = 6
+    PendingGstr2B = 6,
+    MissingIn2B = 7,
+    NotAvailable = 8,
+    Partial = 9,
+    PendingReview = 10,
+    Rejected = 11,
+    Restricted = 12,
+    Rule38 = 13
 }

@@ -13,5 +13,9 @@ public enum ItcStatus
     PartiallyClaimed = 3,
     Reversed = 4,
     Reclaimed = 5,
-    Expired = 6
+    Expired = 6,
+    PotentialRisk = 7,
+    Rejected = 8,
+    ReversalRevoked = 9,
+    Stale = 10
 }

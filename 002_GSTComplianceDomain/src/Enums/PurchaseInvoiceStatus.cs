@@ -12,5 +12,11 @@ public enum PurchaseInvoiceStatus
     Cancelled = 5,
     OutOfPeriod = 6,
     PriorPeriodBooked = 7,
-    FuturePeriodBooked = 8
+    FuturePeriodBooked = 8,
+    DuplicateAcrossFiledPeriods = 9,
+    DuplicateWithinCurrentPeriod = 10,
+    Filed = 11,
+    Posted = 12,
+    TransactionDateOutsideAnyFiling = 13,
+    Validated = 14
 }

@@ -22,5 +22,9 @@ public enum ReconciliationExceptionType
     BlockedCredit = 10,
     IneligibleITC = 11,
     RCMTransaction = 12,
-    ManualReviewRequired = 13
+    ManualReviewRequired = 13,
+    EntityGstinMismatch = 14,
+    FuzzyMatch = 15,
+    ManuallyRejected = 16,
+    SupplyTypeMismatch = 17
 }

@@ -8,5 +8,9 @@ public enum ReturnImportMode
     NotApplicable = 0,
     CompleteWorkbook = 1,
     SectionSchedule = 2,
-    FiledReturn = 3
+    FiledReturn = 3,
+    Authoritative = 4,
+    NetOnly = 5,
+    Review = 6,
+    Unknown = 7
 }

@@ -13,5 +13,12 @@ public enum ReturnMovementType
     Ineligible = 5,
     Blocked = 6,
     Liability = 7,
-    Adjustment = 8
+    Adjustment = 8,
+    Amendment = 9,
+    CreditNote = 10,
+    Gstr3b = 11,
+    Original = 12,
+    Outward = 13,
+    PriorPeriod = 14,
+    Unknown = 15
 }

@@ -10,5 +10,10 @@ public enum ReturnPostingStatus
     Posted = 3,
     PartiallyPosted = 4,
     Superseded = 5,
-    Rejected = 6
+    Rejected = 6,
+    CorrigendumPending = 7,
+    Failed = 8,
+    Imported = 9,
+    Invalid = 10,
+    Reversed = 11
 }

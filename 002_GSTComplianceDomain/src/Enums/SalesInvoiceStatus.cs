@@ -10,5 +10,7 @@ public enum SalesInvoiceStatus
     Duplicate = 3,
     Invalid = 4,
     Cancelled = 5,
-    OutOfPeriod = 6
+    OutOfPeriod = 6,
+    Posted = 7,
+    Ready = 8
 }

@@ -12,5 +12,9 @@ public enum SalesSupplyType
     DebitNote = 5,
     NilRated = 6,
     ExemptSupply = 7,
-    NonGstSupply = 8
+    NonGstSupply = 8,
+    Domestic = 9,
+    ExportWithIgst = 10,
+    ExportWithoutPayment = 11,
+    Sez = 12
 }

@@ -10,5 +10,13 @@ public enum ScopeType
     /// </summary>
     InvoiceDate = 1,
     ReturnPeriod = 2,
-    ClaimPeriod = 3
+    ClaimPeriod = 3,
+    Accounting = 4,
+    Book = 5,
+    FY = 6,
+    FilterGstr1 = 7,
+    Gstr2b = 8,
+    InvoiceDateWithinFinancialYear = 9,
+    Month = 10,
+    Portal = 11
 }

@@ -13,5 +13,10 @@ public enum SupplyCategory
     ImportGoods = 3,
     ImportServices = 4,
     SEZ = 5,
-    ISD = 6
+    ISD = 6,
+    B2BUnregistered = 7,
+    CapitalGoods = 8,
+    Goods = 9,
+    Service = 10,
+    Unregistered = 11
 }

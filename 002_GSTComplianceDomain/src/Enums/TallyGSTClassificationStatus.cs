@@ -8,5 +8,9 @@ public enum TallyGSTClassificationStatus
     Confirmed = 0,
     PartiallyKnown = 1,
     Unknown = 2,
-    RequiresReview = 3
+    RequiresReview = 3,
+    AdjustmentOrNonGst = 4,
+    Classified = 5,
+    NotApplicable = 6,
+    PartiallyClassified = 7
 }

@@ -10,5 +10,6 @@ public enum TallyGSTDocumentType
     DebitNote = 2,
     JournalAdjustment = 3,
     Advance = 4,
-    Other = 5
+    Other = 5,
+    Unknown = 6
 }

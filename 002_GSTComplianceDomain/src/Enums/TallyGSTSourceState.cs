@@ -9,5 +9,7 @@ public enum TallyGSTSourceState
     Modified = 1,
     Cancelled = 2,
     NoLongerReturned = 3,
-    RequiresReview = 4
+    RequiresReview = 4,
+    AdjustmentOnly = 5,
+    Normal = 6
 }

@@ -8,5 +8,7 @@ public enum TallyLedgerMappingStatus
     PendingReview = 0,
     AutoSuggested = 1,
     UserConfirmed = 2,
-    Rejected = 3
+    Rejected = 3,
+    Unmapped = 4,
+    UserMapped = 5
 }

@@ -23,5 +23,7 @@ public enum TallyTaxClassification
     RcmOutputIGST = 14,
     TdsGST = 15,
     OtherGST = 16,
-    Excluded = 17
+    Excluded = 17,
+    NotTax = 18,
+    Unmapped = 19
 }

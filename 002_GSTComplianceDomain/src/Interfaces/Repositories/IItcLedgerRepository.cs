@@ -12,7 +12,7 @@ public interface IItcLedgerRepository : IRepository<ItcLedgerEntry>
     /// </summary>
     Task<IReadOnlyList<ItcLedgerEntry>> GetByCompanyAsync(
         Guid companyId,
-        Guid? financialYearId,
+        Guid? financialYearId = null,
         CancellationToken cancellationToken = default);
 
     /// <summary>

@@ -17,7 +17,7 @@ public interface IPurchaseRepository
     /// <summary>
     /// A null financial year, search text or status means that filter is not applied.
     /// </summary>
-    Task<IReadOnlyList<PurchaseInvoice>> SearchInvoicesAsync(Guid companyId, Guid? financialYearId, string? searchText, PurchaseInvoiceStatus? status, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<PurchaseInvoice>> SearchInvoicesAsync(Guid companyId, Guid? financialYearId = null, string? searchText = null, PurchaseInvoiceStatus? status = null, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<Vendor>> SearchVendorsAsync(Guid companyId, string? searchText, CancellationToken cancellationToken = default);
     /// <summary>
     /// The duplicate key is supplier GSTIN, invoice number and date within one company. The same

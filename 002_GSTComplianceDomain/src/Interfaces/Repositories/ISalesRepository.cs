@@ -19,9 +19,9 @@ public interface ISalesRepository
     /// </summary>
     Task<IReadOnlyList<SalesInvoice>> SearchInvoicesAsync(
         Guid companyId,
-        Guid? financialYearId,
-        string? searchText,
-        SalesInvoiceStatus? status,
+        Guid? financialYearId = null,
+        string? searchText = null,
+        SalesInvoiceStatus? status = null,
         CancellationToken cancellationToken = default);
     /// <summary>
     /// Duplicate check is keyed on company, customer GSTIN, invoice number and invoice date
