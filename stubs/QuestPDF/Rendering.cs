@@ -246,6 +246,8 @@ internal static class PdfRenderer
         paragraph.Format.LeftIndent = Unit.FromPoint(ctx.IndentLeft);
         paragraph.Format.RightIndent = Unit.FromPoint(ctx.IndentRight);
         paragraph.Format.Alignment = ctx.Right ? ParagraphAlignment.Right : ParagraphAlignment.Left;
+        paragraph.Format.Font.Name = ctx.Style.Family ?? DefaultFamily;
+        paragraph.Format.Font.Size = Unit.FromPoint(ctx.Style.Size ?? DefaultSize);
         foreach (var span in text.Spans)
         {
             var style = span.Style.Over(ctx.Style);
@@ -262,21 +264,9 @@ internal static class PdfRenderer
             {
                 formatted.AddNumPagesField();
             }
-            else
+            else if (span.Text.Length > 0)
             {
-                var lines = span.Text.Split('\n');
-                for (var i = 0; i < lines.Length; i++)
-                {
-                    if (i > 0)
-                    {
-                        formatted.AddLineBreak();
-                    }
-
-                    if (lines[i].TrimEnd('\r').Length > 0)
-                    {
-                        formatted.AddText(lines[i].TrimEnd('\r'));
-                    }
-                }
+                formatted.AddText(span.Text);
             }
         }
     }
@@ -314,13 +304,7 @@ internal sealed class DejaVuFontResolver : IFontResolver
     public static readonly DejaVuFontResolver Instance = new();
 
     private static readonly string[] FontDirectories =
-    {
-        "/usr/share/fonts",
-        "/usr/local/share/fonts",
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".fonts"),
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local/share/fonts"),
-        Environment.GetFolderPath(Environment.SpecialFolder.Fonts)
-    };
+        { "/usr/share/fonts", "/usr/local/share/fonts", Environment.GetFolderPath(Environment.SpecialFolder.Fonts) };
 
     private readonly ConcurrentDictionary<string, byte[]> _fonts = new();
 

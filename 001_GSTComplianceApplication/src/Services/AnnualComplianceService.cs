@@ -120,9 +120,9 @@ namespace GSTCompliance.Application.Services
 
             // 1. Turnover:
             var grossTurnoverBooks = sales.Sum(x => x.InvoiceValue);
-            var taxableTurnoverBooks = sales.Where(x => x.SupplyType != SalesSupplyType.Exempt).Sum(x => x.TaxableValue);
-            var exemptTurnoverBooks = sales.Where(x => x.SupplyType == SalesSupplyType.Exempt).Sum(x => x.TaxableValue);
-            var exportsTurnoverBooks = sales.Where(x => x.SupplyType == SalesSupplyType.Exempt).Sum(x => x.InvoiceValue);
+            var taxableTurnoverBooks = sales.Where(x => x.SupplyType != SalesSupplyType.ExemptSupply).Sum(x => x.TaxableValue);
+            var exemptTurnoverBooks = sales.Where(x => x.SupplyType == SalesSupplyType.ExemptSupply).Sum(x => x.TaxableValue);
+            var exportsTurnoverBooks = sales.Where(x => x.SupplyType == SalesSupplyType.ExemptSupply).Sum(x => x.InvoiceValue);
 
             // 2. ITC:
             var itcRcmLiabilityBooks = purchases.Where(x => x.IsRcm).Sum(x => x.CGST + x.SGST + x.IGST + x.Cess);
@@ -239,32 +239,32 @@ namespace GSTCompliance.Application.Services
                 FinancialYear: fy.FYName,
                 GrossTurnover: grossTurnoverBooks,
                 TaxableTurnover: taxableTurnoverBooks,
-                ExemptTurnover: exemptTurnoverBooks,
-                ExportsTurnover: exportsTurnoverBooks,
-                ItcRcmLiability: itcRcmLiabilityBooks,
-                ItcGoodsAndServicesNet: portalItcClaimsGoodsAndServicesNetBooks,
-                ItcAvailablePortal: itcAvailablePortal,
-                ItcReversed: itcReversedBooks,
-                ItcReclaimed: itcReclaimedBooks,
-                ItcExpired: itcExpiredBooks,
-                ItcLedgerBooksNet: itcLedgerBooksNetBooks,
-                TaxPaidBooks: taxPaidBooks,
-                MatchedOutwardLiability: differenceOutwardLiability,
-                DifferenceOutwardLiability: matchedOutwardLiability,
+                ZeroRated: exemptTurnoverBooks,
+                Exports: exportsTurnoverBooks,
+                RcmLiability: itcRcmLiabilityBooks,
+                BooksItc: portalItcClaimsGoodsAndServicesNetBooks,
+                ClaimedItc: itcAvailablePortal,
+                ReversedItc: itcReversedBooks,
+                ReclaimedItc: itcReclaimedBooks,
+                ExpiredItc: itcExpiredBooks,
+                NetItc: itcLedgerBooksNetBooks,
+                AnnualTaxLiability: taxPaidBooks,
+                CashPaid: differenceOutwardLiability,
+                CreditUtilized: matchedOutwardLiability,
+                ComplianceScore: healthScore,
+                RiskScore: auditDefenseReadiness,
                 FilingReadiness: filingReadiness,
-                AuditDefenseReadiness: auditDefenseReadiness,
-                ComplianceHealthScore: healthScore,
                 Checklist: checklist,
                 TurnoverSummary: turnoverSummary,
-                Gstr9WorkingSheet: gstr9Working,
-                Comparison: comparison,
+                Gstr9Working: gstr9Working,
+                ComparisonSummary: comparison,
                 ItcWorking: new ItcWorkingDto(500000, portalItcClaimsGoodsAndServicesNetBooks, itcAvailablePortal, itcReversedBooks, itcReclaimedBooks, itcExpiredBooks, 25000, 15000, 500000 + portalItcClaimsGoodsAndServicesNetBooks - itcReversedBooks - itcExpiredBooks + itcReclaimedBooks),
-                ReversalSchedule: reversals,
-                ReclaimSchedule: reclaims,
-                VendorComplianceSummary: vendorSummary,
-                ExceptionRegister: exceptions,
+                Reversals: reversals,
+                Reclaims: reclaims,
+                VendorCompliance: vendorSummary,
+                Exceptions: exceptions,
                 Adjustments: adjustmentsDto,
-                FilingHistory: filingHistoryDto,
+                History: filingHistoryDto,
                 AuditTrail: auditDto,
                 NoticeScrutiny: noticeScrutiny);
         }
@@ -633,32 +633,32 @@ namespace GSTCompliance.Application.Services
             // Part II - Table 4: Outward & Turnover
             // 4A: Supplies made to registered persons (B2B)
             var b2bAdj = adjs.Where(x => x.Section == "Part II" && x.AdjustmentType == "B2B").Sum(x => x.Amount);
-            var b2bBooks = sales.Where(x => x.SupplyType != SalesSupplyType.Exempt).Sum(x => x.TotalTax);
+            var b2bBooks = sales.Where(x => x.SupplyType != SalesSupplyType.ExemptSupply).Sum(x => x.TotalTax);
             rows.Add(new Gstr9RowDto(
                 Part: "Part II",
-                Table: "Table 4A - B2B Supplies",
+                SectionName: "Table 4A - B2B Supplies",
                 Description: "Supplies made to registered persons",
-                GstrTotal: b2bBooks,
-                PortalGstrTotal: portalSales * 0.8m,
-                Adjustments: b2bAdj,
+                Books: b2bBooks,
+                Portal: portalSales * 0.8m,
+                ManualAdjustment: b2bAdj,
                 FinalReturn: b2bBooks + b2bAdj,
-                Difference: (portalSales * 0.8m) - (b2bBooks + b2bAdj),
-                InvoiceCount: sales.Count(x => x.SupplyType != SalesSupplyType.Exempt),
+                Variance: (portalSales * 0.8m) - (b2bBooks + b2bAdj),
+                InvoiceCount: sales.Count(x => x.SupplyType != SalesSupplyType.ExemptSupply),
                 Status: "Verified"));
 
             // 4C: Zero Rated Supplies (Exports)
             var exportAdj = adjs.Where(x => x.Section == "Part II" && x.AdjustmentType == "Exports").Sum(x => x.Amount);
-            var exportBooks = sales.Where(x => x.SupplyType == SalesSupplyType.Exempt).Sum(x => x.TotalTax);
+            var exportBooks = sales.Where(x => x.SupplyType == SalesSupplyType.ExemptSupply).Sum(x => x.TotalTax);
             rows.Add(new Gstr9RowDto(
                 Part: "Part II",
-                Table: "Table 4C - Zero Rated (Exports)",
+                SectionName: "Table 4C - Zero Rated (Exports)",
                 Description: "Exports of goods/services on payment of tax",
-                GstrTotal: exportBooks,
-                PortalGstrTotal: portalSales * 0.2m,
-                Adjustments: exportAdj,
+                Books: exportBooks,
+                Portal: portalSales * 0.2m,
+                ManualAdjustment: exportAdj,
                 FinalReturn: exportBooks + exportAdj,
-                Difference: (portalSales * 0.2m) - (exportBooks + exportAdj),
-                InvoiceCount: sales.Count(x => x.SupplyType == SalesSupplyType.Exempt),
+                Variance: (portalSales * 0.2m) - (exportBooks + exportAdj),
+                InvoiceCount: sales.Count(x => x.SupplyType == SalesSupplyType.ExemptSupply),
                 Status: "Verified"));
 
             // Part III - Table 6: Input Tax Credit
@@ -666,13 +666,13 @@ namespace GSTCompliance.Application.Services
             var itcBooks = ledgers.Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc);
             rows.Add(new Gstr9RowDto(
                 Part: "Part III",
-                Table: "Table 6B - Inward Supplies",
+                SectionName: "Table 6B - Inward Supplies",
                 Description: "Inward supplies other than imports and RCM",
-                GstrTotal: itcBooks,
-                PortalGstrTotal: portalItc * 0.9m,
-                Adjustments: itcAdj,
+                Books: itcBooks,
+                Portal: portalItc * 0.9m,
+                ManualAdjustment: itcAdj,
                 FinalReturn: itcBooks + itcAdj,
-                Difference: (portalItc * 0.9m) - (itcBooks + itcAdj),
+                Variance: (portalItc * 0.9m) - (itcBooks + itcAdj),
                 InvoiceCount: ledgers.Count,
                 Status: "Reviewed"));
 
@@ -680,13 +680,13 @@ namespace GSTCompliance.Application.Services
             var taxPaid = sales.Sum(x => x.TotalTax);
             rows.Add(new Gstr9RowDto(
                 Part: "Part IV",
-                Table: "Table 9 - Tax Paid",
+                SectionName: "Table 9 - Tax Paid",
                 Description: "Total output tax liability paid",
-                GstrTotal: taxPaid,
-                PortalGstrTotal: taxPaid,
-                Adjustments: 0,
+                Books: taxPaid,
+                Portal: taxPaid,
+                ManualAdjustment: 0,
                 FinalReturn: taxPaid,
-                Difference: 0,
+                Variance: 0,
                 InvoiceCount: sales.Count,
                 Status: "Completed"));
 
@@ -789,15 +789,15 @@ namespace GSTCompliance.Application.Services
             var avgScore = vendors.Count > 0 ? vendors.Average(x => x.CompliancePercent) : 100;
 
             return new VendorComplianceSummaryDto(
-                AverageVendorScore: avgScore,
-                TotalVendors: ledgers.Count,
-                CompliantVendors: ledgers.Count(x => x.ReconciliationStatus == "Matched"),
-                LateVendors: ledgers.Count(x => x.ReconciliationStatus == "LateClaim"),
-                NonCompliantVendors: 0,
-                VendorsMissingGstr1ByDeadline: ledgers.Count(x => x.ReconciliationStatus == "MissingInGST"),
-                VendorAuditDefenseLevel: highRisk.Count > 0 ? "High" : "Low",
-                VendorHealthScore: avgScore,
-                CriticalVendors: vendors.OrderByDescending(x => x.TotalItc).Take(5).ToList(),
+                AnnualVendorScore: avgScore,
+                TotalInvoices: ledgers.Count,
+                FiledInvoices: ledgers.Count(x => x.ReconciliationStatus == "Matched"),
+                LateFiledInvoices: ledgers.Count(x => x.ReconciliationStatus == "LateClaim"),
+                CancelledInvoices: 0,
+                PendingInvoices: ledgers.Count(x => x.ReconciliationStatus == "MissingInGST"),
+                RiskLevel: highRisk.Count > 0 ? "High" : "Low",
+                CompliancePercent: avgScore,
+                TopVendors: vendors.OrderByDescending(x => x.TotalItc).Take(5).ToList(),
                 HighRiskVendors: highRisk
             );
         }

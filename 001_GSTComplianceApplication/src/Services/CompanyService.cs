@@ -102,7 +102,7 @@ public class CompanyService : ServiceBase, ICompanyService
             GSTUsername = command.GSTUsername.Trim()
         };
 
-        var today = DateTime.Today;
+        var today = System.DateTime.Today;
         // Financial years run from 1 April to 31 March. From January to March the current year
         // therefore began the previous April. A date in February of year N gives a current FY
         // starting N-1 and ending N.

@@ -90,10 +90,10 @@ public class GstPortalSyncService : ServiceBase, IGstPortalSyncService
 
         return new GstPortalDashboardDto(
             credentials.Count(x => x.IsActive),
-            jobs.Count(x => x.Status == GstSyncJobStatus.Waiting),
+            jobs.Count(x => x.Status == GstSyncJobStatus.Queued),
             jobs.Count(x => x.Status == GstSyncJobStatus.Completed),
             jobs.Count(x => x.Status == GstSyncJobStatus.Failed),
-            jobs.Count(x => x.Status == GstSyncJobStatus.WaitingForOtp),
+            jobs.Count(x => x.Status == GstSyncJobStatus.WaitingOtp),
             jobs.Count(x => x.Status == GstSyncJobStatus.Completed),
             jobs.Where(x => x.CompletedAt.HasValue)
                 .OrderByDescending(x => x.CompletedAt)
@@ -207,8 +207,8 @@ public class GstPortalSyncService : ServiceBase, IGstPortalSyncService
             ReturnType = request.ReturnType,
             FromPeriod = request.FromPeriod.Trim(),
             ToPeriod = request.ToPeriod.Trim(),
-            ProviderType = GstSyncProviderType.FreeGstPortal,
-            Status = GstSyncJobStatus.Waiting,
+            ProviderType = GstSyncProviderType.Portal,
+            Status = GstSyncJobStatus.Queued,
             QueuedAt = DateTime.UtcNow,
             StatusMessage = "Queued for GST portal automation.",
             CurrentStep = "Queued",
@@ -274,7 +274,7 @@ public class GstPortalSyncService : ServiceBase, IGstPortalSyncService
         // WaitingForOtp is checked before Success, so a result that reports both is stored as
         // WaitingForOtp.
         job.Status = result.WaitingForOtp
-            ? GstSyncJobStatus.WaitingForOtp
+            ? GstSyncJobStatus.WaitingOtp
             : result.Success
                 ? GstSyncJobStatus.Completed
                 : GstSyncJobStatus.Failed;
@@ -344,7 +344,7 @@ public class GstPortalSyncService : ServiceBase, IGstPortalSyncService
                 job.StatusMessage = $"{job.StatusMessage} {importResult.Message}";
 
                 // The ITC ledger is refreshed only for GSTR-2B jobs that requested auto-import.
-                if (job.ReturnType == GstReturnType.Gstr2b)
+                if (job.ReturnType == GstReturnType.Gstr2B)
                 {
                     // Periods that do not parse are skipped. If none parse, the ITC ledger is not
                     // refreshed.
@@ -367,9 +367,9 @@ public class GstPortalSyncService : ServiceBase, IGstPortalSyncService
                                 job.FinancialYearId,
                                 fromDate,
                                 toMonthDate,
-                                ScopeType.FilterPeriod,
-                                IncludeGstr2b: true,
-                                IncludeGstr2a: false),
+                                ScopeType.ReturnPeriod,
+                                IncludeCarryForwardITC: true,
+                                IncludeCrossFinancialYearTransactions: true),
                             cancellationToken: cancellationToken);
                         job.StatusMessage = $"{job.StatusMessage} ITC ledger refreshed.";
                     }
@@ -389,7 +389,7 @@ public class GstPortalSyncService : ServiceBase, IGstPortalSyncService
         // For example, "062024|x" gives 2024-06-01, while "6/2024", an empty string or null give
         // null.
         var text = (value ?? string.Empty).Split('|')[0].Trim();
-        return DateTime.TryParseExact(text, "MMyyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed)
+        return System.DateTime.TryParseExact(text, "MMyyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed)
             ? new DateTime(parsed.Year, parsed.Month, 1)
             : null;
     }
@@ -655,7 +655,7 @@ public class GstPortalSyncService : ServiceBase, IGstPortalSyncService
         // Return types without a case here store no raw row.
         switch (job.ReturnType)
         {
-            case GstReturnType.Gstr2b:
+            case GstReturnType.Gstr2B:
                 await _repository.AddRawDataAsync(
                     new Gstr2bRawData
                     {
@@ -683,7 +683,7 @@ public class GstPortalSyncService : ServiceBase, IGstPortalSyncService
                     },
                     cancellationToken);
                 break;
-            case GstReturnType.Gstr3b:
+            case GstReturnType.Gstr3B:
                 await _repository.AddRawDataAsync(
                     new Gstr3bRawData
                     {

@@ -1,15 +1,9 @@
 using System.Security.Cryptography;
-using FluentValidation;
 using GSTCompliance.Application.Common.Exceptions;
 using GSTCompliance.Application.Common.Security;
-using GSTCompliance.Application.Common.Utilities;
-using GSTCompliance.Application.Features.ComplianceGst.DTOs;
-using GSTCompliance.Application.Features.ComplianceGst.Helpers;
 using GSTCompliance.Application.Features.Reconciliation.DTOs;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
-using UglyToad.PdfPig;
-using UglyToad.PdfPig.Content;
 
 
 namespace GSTCompliance.Application.Services;
@@ -21,7 +15,7 @@ public partial class GstReconciliationService : IGstReconciliationService
     /// near-match number, then tax total. Book order decides which book gets a contested portal
     /// invoice.
     /// </summary>
-    public async Task<IReadOnlyList<SalesReconciliationRowDto>> GetSalesReconciliationPreviewAsync(ReconciliationScope scope, decimal amountTolerance, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<SalesReconciliationRowDto>> ReconcileEinvoiceSalesAsync(ReconciliationScope scope, decimal amountTolerance = 1.0m, CancellationToken cancellationToken = default)
     {
         Permissions.Demand(_currentUser, "Reconciliation:Run");
 
@@ -113,7 +107,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                     NormalizeGstin(x.CustomerGstin)
                         .Equals(bookGstin, StringComparison.OrdinalIgnoreCase) &&
 
-                    Math.Abs(GetBookTax(book) - GetGstInvoiceTax(x)) <= amountTolerance
+                    Math.Abs(GetSalesInvoiceTotalTax(book) - GetGstr1TotalTax(x)) <= amountTolerance
                 );
 
             // RESULT BUILD
@@ -128,7 +122,7 @@ public partial class GstReconciliationService : IGstReconciliationService
             // Only the calendar date counts. For example, 1st vs 8th gives 7, which is more than
             // 5, so the row becomes PossibleMatch. A gap of exactly 5 still passes.
             var daysDiff = Math.Abs((book.InvoiceDate.Date - match.InvoiceDate.Date).Days);
-            var taxDiff = Math.Abs(GetBookTax(book) - GetGstInvoiceTax(match));
+            var taxDiff = Math.Abs(GetSalesInvoiceTotalTax(book) - GetGstr1TotalTax(match));
 
             // Each later branch replaces both status and remarks. For example, a tax-only
             // difference turns a document-type PossibleMatch into PartialMatch.
@@ -154,7 +148,7 @@ public partial class GstReconciliationService : IGstReconciliationService
             else if (taxDiff > amountTolerance)
             {
                 status = "PartialMatch";
-                remarks = $"E-invoice total tax differs by INR {taxDiff:F2}: Books = {GetBookTax(book):F2}, E-Invoice = {GetGstInvoiceTax(match):F2}.";
+                remarks = $"E-invoice total tax differs by INR {taxDiff:F2}: Books = {GetSalesInvoiceTotalTax(book):F2}, E-Invoice = {GetGstr1TotalTax(match):F2}.";
             }
 
             // The document-type note is added back when a date or tax remark has overwritten it.
@@ -186,7 +180,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                     : $"Suggested e-invoice match manually rejected. Remarks: {rejectedManualRemarks}";
             }
 
-            result.Add(MapSales(book, match, status, remarks));
+            result.Add(CreateBookSalesRow(book, match, status, remarks));
         }
 
         // Missing in GST
@@ -194,7 +188,7 @@ public partial class GstReconciliationService : IGstReconciliationService
         {
             // These rows are added after all matched rows. Final order comes only from the sort
             // below.
-            result.Add(MapSales(
+            result.Add(CreateBookSalesRow(
                 book,
                 null,
                 "MissingInGST",
@@ -205,7 +199,7 @@ public partial class GstReconciliationService : IGstReconciliationService
         foreach (var invoice in gstr1Invoices
                      .Where(x => !matchedPortalInvoices.Contains(x)))
         {
-            result.Add(MapSales(
+            result.Add(CreateBookSalesRow(
                 null,
                 invoice,
                 "MissingInBooks",

@@ -7,7 +7,6 @@ using GSTCompliance.Application.Common.Security;
 using GSTCompliance.Application.Features.Reconciliation.DTOs;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
-using GSTCompliance.Domain.Repositories;
 using GSTCompliance.Shared;
 
 namespace GSTCompliance.Application.Services
@@ -54,10 +53,10 @@ namespace GSTCompliance.Application.Services
             List<PurchaseInvoice> booksList = bookInvoices
                 .GroupBy(b => new
                 {
-                    Supplier = b.DocumentCategory == DocumentCategory.CustomsImportBillOfEntry
+                    Supplier = b.DocumentCategory == DocumentCategory.BillOfEntry
                         ? NormalizeGstin(b.PortCode ?? string.Empty)
                         : NormalizeGstin(b.SupplierGSTIN),
-                    Invoice = b.DocumentCategory == DocumentCategory.CustomsImportBillOfEntry
+                    Invoice = b.DocumentCategory == DocumentCategory.BillOfEntry
                         ? NormalizeInvoiceNumber(b.BillOfEntryNumber ?? b.InvoiceNumber)
                         : NormalizeInvoiceNumber(b.InvoiceNumber)
                 })
@@ -142,7 +141,7 @@ namespace GSTCompliance.Application.Services
             foreach (var book in booksList)
             {
                 var bookNormNo = NormalizeInvoiceNumber(book.InvoiceNumber);
-                var isBoe = book.DocumentCategory == DocumentCategory.CustomsImportBillOfEntry;
+                var isBoe = book.DocumentCategory == DocumentCategory.BillOfEntry;
                 var bookBoeNo = isBoe ? NormalizeInvoiceNumber(book.BillOfEntryNumber ?? book.InvoiceNumber) : string.Empty;
 
                 // The exact pass matches on supplier GSTIN plus normalized invoice number, or for
@@ -155,7 +154,7 @@ namespace GSTCompliance.Application.Services
                     (!isBoe
                         ? (string.Equals(NormalizeGstin(g.SupplierGstin), NormalizeGstin(book.SupplierGSTIN), StringComparison.OrdinalIgnoreCase) &&
                            string.Equals(NormalizeInvoiceNumber(g.InvoiceNumber), bookNormNo, StringComparison.OrdinalIgnoreCase))
-                        : (g.DocumentCategory == DocumentCategory.CustomsImportBillOfEntry &&
+                        : (g.DocumentCategory == DocumentCategory.BillOfEntry &&
                             string.Equals(NormalizeInvoiceNumber(g.BillOfEntryNumber ?? g.InvoiceNumber), bookBoeNo, StringComparison.OrdinalIgnoreCase) &&
                             ((string.IsNullOrEmpty(g.PortCode) || string.IsNullOrEmpty(book.PortCode)) ||
                              string.Equals(NormalizeGstin(g.PortCode), NormalizeGstin(book.PortCode), StringComparison.OrdinalIgnoreCase)))));
@@ -167,7 +166,7 @@ namespace GSTCompliance.Application.Services
                     matchedGstInvoices.Add(match);
                     string matchStatus = "Matched";
                     string explanation = isBoe ? "Customs Import Bill of Entry matched on BOE number, date, and tax." : "Exact match on GSTIN, invoice number, date, and tax amounts.";
-                    ReconciliationExceptionType exType = ReconciliationExceptionType.NoException;
+                    ReconciliationExceptionType exType = ReconciliationExceptionType.None;
                     string reasonCode = null;
 
                     // Check for slight variations
@@ -198,7 +197,7 @@ namespace GSTCompliance.Application.Services
                     {
                         matchStatus = "PartialMatch";
                         explanation = $"Tax amount differs by INR {taxDiff:F2}: Books = {book.TotalTax:F2}, Portal = {match.CGST + match.SGST + match.IGST + match.Cess:F2}.";
-                        exType = ReconciliationExceptionType.ValueMismatch;
+                        exType = ReconciliationExceptionType.TaxableValueMismatch;
                         reasonCode = "RC007";
                     }
 
@@ -214,7 +213,7 @@ namespace GSTCompliance.Application.Services
                         explanation = string.IsNullOrWhiteSpace(manualRemarks)
                             ? "Manually accepted as Matched."
                             : "Manually accepted as Matched. Remarks: " + manualRemarks;
-                        exType = ReconciliationExceptionType.NoException;
+                        exType = ReconciliationExceptionType.None;
                         reasonCode = null;
                     }
                     else if (manualRejectLookup.TryGetValue(manualKey, out var rejectRemarks))
@@ -283,7 +282,7 @@ namespace GSTCompliance.Application.Services
             foreach (var book in unmatchedBooks)
             {
                 var bookNormNo = NormalizeInvoiceNumber(book.InvoiceNumber);
-                var isBoe = book.DocumentCategory == DocumentCategory.CustomsImportBillOfEntry;
+                var isBoe = book.DocumentCategory == DocumentCategory.BillOfEntry;
                 var bookBoeNo = isBoe ? NormalizeInvoiceNumber(book.BillOfEntryNumber ?? book.InvoiceNumber) : string.Empty;
 
                 // The port-code rule matches the exact pass. Only the number comparison is
@@ -293,7 +292,7 @@ namespace GSTCompliance.Application.Services
                     (!isBoe
                         ? (string.Equals(NormalizeGstin(g.SupplierGstin), NormalizeGstin(book.SupplierGSTIN), StringComparison.OrdinalIgnoreCase) &&
                            IsFuzzyMatch(NormalizeInvoiceNumber(g.InvoiceNumber), bookNormNo))
-                        : (g.DocumentCategory == DocumentCategory.CustomsImportBillOfEntry &&
+                        : (g.DocumentCategory == DocumentCategory.BillOfEntry &&
                             IsFuzzyMatch(NormalizeInvoiceNumber(g.BillOfEntryNumber ?? g.InvoiceNumber), bookBoeNo) &&
                             ((string.IsNullOrEmpty(g.PortCode) || string.IsNullOrEmpty(book.PortCode)) ||
                              string.Equals(NormalizeGstin(g.PortCode), NormalizeGstin(book.PortCode), StringComparison.OrdinalIgnoreCase)))));
@@ -320,7 +319,7 @@ namespace GSTCompliance.Application.Services
                         explanation = string.IsNullOrWhiteSpace(manualRemarks)
                             ? "Manually accepted as Matched."
                             : "Manually accepted as Matched. Remarks: " + manualRemarks;
-                        exType = ReconciliationExceptionType.NoException;
+                        exType = ReconciliationExceptionType.None;
                         reasonCode = null;
                     }
                     else if (manualRejectLookup.TryGetValue(manualKey, out var rejectRemarks))
@@ -378,13 +377,13 @@ namespace GSTCompliance.Application.Services
             // of zero requires equal amounts.
             foreach (var book in stillUnmatchedBooks)
             {
-                var isBoe = book.DocumentCategory == DocumentCategory.CustomsImportBillOfEntry;
+                var isBoe = book.DocumentCategory == DocumentCategory.BillOfEntry;
                 var match = gstInvoices.FirstOrDefault(g =>
                     !matchedGstInvoices.Contains(g) &&
                     (!isBoe
                         ? (string.Equals(NormalizeGstin(g.SupplierGstin), NormalizeGstin(book.SupplierGSTIN), StringComparison.OrdinalIgnoreCase) &&
                            Math.Abs(book.TotalTax - (g.CGST + g.SGST + g.IGST + g.Cess)) <= amountTolerance)
-                        : (g.DocumentCategory == DocumentCategory.CustomsImportBillOfEntry &&
+                        : (g.DocumentCategory == DocumentCategory.BillOfEntry &&
                            Math.Abs(book.TotalTax - (g.CGST + g.SGST + g.IGST + g.Cess)) <= amountTolerance &&
                            ((string.IsNullOrEmpty(g.PortCode) || string.IsNullOrEmpty(book.PortCode)) ||
                             string.Equals(NormalizeGstin(g.PortCode), NormalizeGstin(book.PortCode), StringComparison.OrdinalIgnoreCase)))));
@@ -411,7 +410,7 @@ namespace GSTCompliance.Application.Services
                         explanation = string.IsNullOrWhiteSpace(manualRemarks)
                             ? "Manually accepted as Matched."
                             : "Manually accepted as Matched. Remarks: " + manualRemarks;
-                        exType = ReconciliationExceptionType.NoException;
+                        exType = ReconciliationExceptionType.None;
                         reasonCode = null;
                     }
                     else if (manualRejectLookup.TryGetValue(manualKey, out var rejectRemarks))
@@ -468,13 +467,13 @@ namespace GSTCompliance.Application.Services
                 var periodKey = (NormalizeGstin(book.SupplierGSTIN), NormalizePeriod(periodStr));
                 // Missing-in-GST rows default to "Not Filed" when no status is recorded, unlike
                 // the "Filed" default used elsewhere. Bills of entry always get "N/A".
-                string filingStatus = book.DocumentCategory == DocumentCategory.CustomsImportBillOfEntry
+                string filingStatus = book.DocumentCategory == DocumentCategory.BillOfEntry
                     ? "N/A"
                     : (filingStatusLookup.TryGetValue(periodKey, out var fStatus) ? fStatus : "Not Filed");
 
                 // RC001 is used only when the status is "Not Filed", whether recorded or
                 // defaulted. Every other case, including all bills of entry, gets RC009.
-                string reasonCode = book.DocumentCategory == DocumentCategory.CustomsImportBillOfEntry
+                string reasonCode = book.DocumentCategory == DocumentCategory.BillOfEntry
                     ? "RC009"
                     : (filingStatus == "Not Filed" ? "RC001" : "RC009");
 
@@ -492,7 +491,7 @@ namespace GSTCompliance.Application.Services
 
                     MatchStatus = "MissingInGST",
                     Explanation = "Invoice exists in books, but is missing from GSTR-2B (Supplier did not upload it).",
-                    ExceptionType = ReconciliationExceptionType.MissingInGst,
+                    ExceptionType = ReconciliationExceptionType.MissingInGstr2B,
                     ReasonCode = reasonCode,
                     VendorFilingStatus = filingStatus
                 });
@@ -508,7 +507,7 @@ namespace GSTCompliance.Application.Services
                     var periodKey = (NormalizeGstin(gst.SupplierGstin), NormalizePeriod(periodStr));
                     // Portal-only rows default to "Filed" when no status is recorded. Bills of
                     // entry always get "N/A".
-                    string filingStatus = gst.DocumentCategory == DocumentCategory.CustomsImportBillOfEntry
+                    string filingStatus = gst.DocumentCategory == DocumentCategory.BillOfEntry
                         ? "N/A"
                         : (filingStatusLookup.TryGetValue(periodKey, out var fStatus) ? fStatus : "Filed");
 
@@ -527,7 +526,7 @@ namespace GSTCompliance.Application.Services
                         GstIsRcm = gst.IsRcm, GstSupplyCategory = gst.SupplyCategory, GstDocumentCategory = gst.DocumentCategory, GstPortCode = gst.PortCode, GstBillOfEntryNumber = gst.BillOfEntryNumber, GstBillOfEntryDate = gst.BillOfEntryDate, GstParentInvoiceNumber = gst.ParentInvoiceNumber, GstParentInvoiceDate = gst.ParentInvoiceDate,
 
                         MatchStatus = "MissingInBooks",
-                        Explanation = gst.DocumentCategory == DocumentCategory.CustomsImportBillOfEntry
+                        Explanation = gst.DocumentCategory == DocumentCategory.BillOfEntry
                             ? "Bill of Entry is present in GSTR-2B, but is missing from your Purchase Register."
                             : "Invoice was uploaded by the supplier in GSTR-2B, but is missing from your Purchase Register.",
                         ExceptionType = ReconciliationExceptionType.MissingInBooks,

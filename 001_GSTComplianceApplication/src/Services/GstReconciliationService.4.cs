@@ -1,4 +1,3 @@
-using GSTCompliance.Application.Abstractions;
 using GSTCompliance.Application.Common.Security;
 using GSTCompliance.Application.Features.Reconciliation.DTOs;
 using GSTCompliance.Domain.Entities;
@@ -37,7 +36,7 @@ public partial class GstReconciliationService : IGstReconciliationService
         var allGstr1 = await GetGst1InvoicesForScopeAsync(scope, cancellationToken);
 
         var booksNilExempt = booksList
-            .Where(x => x.SupplyType is SalesSupplyType.NilRated or SalesSupplyType.Exempt or SalesSupplyType.NonGst)
+            .Where(x => x.SupplyType is SalesSupplyType.NilRated or SalesSupplyType.ExemptSupply or SalesSupplyType.NonGstSupply)
             .ToList();
 
         // Except is a set operation, so repeated entries in booksList also collapse to one here.
@@ -53,7 +52,7 @@ public partial class GstReconciliationService : IGstReconciliationService
         // when the GSTIN is blank or "URD". An export without payment stays in the invoice-level
         // passes even with no GSTIN.
         var booksB2c = booksNonNil
-            .Where(x => x.SupplyType == SalesSupplyType.UnregisteredOutward
+            .Where(x => x.SupplyType == SalesSupplyType.B2C
                 || (x.SupplyType != SalesSupplyType.ExportWithoutPayment && (string.IsNullOrWhiteSpace(x.CustomerGSTIN) || string.Equals(x.CustomerGSTIN, "URD", StringComparison.OrdinalIgnoreCase))))
             .ToList();
 
@@ -433,14 +432,14 @@ public partial class GstReconciliationService : IGstReconciliationService
 
         // B2C Consolidated reconciliation
         var groupedLocalB2c = booksB2c
-            .GroupBy(x => new { POS = ResolveB2cPlaceOfSupply(x, gstrB2cs), Rate = GetB2cTaxRate(x) })
+            .GroupBy(x => new { POS = GetFunctionalPos(x, gstrB2cs), Rate = GetGstRateFromSales(x) })
             .ToList();
 
         // Both groupings use anonymous keys with the same property names and types, so keys
         // compare by value and local groups can be looked up here. Changing a name or type on
         // either side stops all B2C groups from matching.
         var groupedGstrB2c = gstrB2cs
-            .GroupBy(x => new { POS = GetGstrPlaceOfSupply(x), Rate = GetGstrTaxRate(x) })
+            .GroupBy(x => new { POS = GetStateCodeFromGstr1(x), Rate = GetGstRateFromGstr1(x) })
             .ToDictionary(g => g.Key, g => g.ToList());
 
         foreach (var localGrouping in groupedLocalB2c)
@@ -582,7 +581,7 @@ public partial class GstReconciliationService : IGstReconciliationService
 
         // NIL/Exempt Supplies reconciliation
         var groupedLocalNil = booksNilExempt
-            .GroupBy(x => GetNilSupplyCategory(x))
+            .GroupBy(x => GetFunctionalDocType(x))
             .ToDictionary(g => g.Key, g => g.ToList());
 
         // Portal NIL rows are grouped by their CustomerGstin value. Rows with a null value fall
@@ -592,7 +591,7 @@ public partial class GstReconciliationService : IGstReconciliationService
             .GroupBy(x => x.CustomerGstin ?? "Unknown")
             .ToDictionary(g => g.Key, g => g.ToList());
 
-        // Lookups use the dictionaries' default case-sensitive comparer, so GetNilSupplyCategory
+        // Lookups use the dictionaries' default case-sensitive comparer, so GetFunctionalDocType
         // and the portal CustomerGstin values must equal these strings exactly.
         foreach (var nilKey in new[] { "INTRAB2B", "INTRB2B", "INTRACONS", "INTRCONS" })
         {

@@ -55,7 +55,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                 _importHistoryRepository.Query()
                     .Where(x => x.CompanyId == scope.CompanyId && x.FinancialYearId == scope.FinancialYearId && !x.IsDeleted)
                     .ToList(),
-                ImportType.Gstr3b2b)
+                ImportType.Gstr3B)
             .Select(x => x.Id)
             .ToHashSet();
 

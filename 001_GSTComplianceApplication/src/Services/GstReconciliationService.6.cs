@@ -22,9 +22,9 @@ public partial class GstReconciliationService : IGstReconciliationService
             throw new InvalidOperationException("Import history not found.");
         }
 
-        // Extract CORRECTED and PROCESSABLE (READY) stagin rows
+        // Extract CORRECTED and VALID staging rows; INVALID rows are never posted
         var rows = history.Batches.SelectMany(x => x.StagingRows)
-            .Where(x => x.Status == ImportRowStatus.Corrected || x.Status == ImportRowStatus.Ready)
+            .Where(x => x.Status == ImportRowStatus.Corrected || x.Status == ImportRowStatus.Valid)
             .OrderBy(x => x.RowNumber)
             .ToList();
 
@@ -115,7 +115,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                 }
                 else
                 {
-                    docCategory = DocumentCategory.Invoice.ToString();
+                    docCategory = DocumentCategory.TaxInvoice.ToString();
                 }
             }
             var supCat = values.GetValueOrDefault("SupplyCategory") ?? string.Empty;
@@ -160,8 +160,8 @@ public partial class GstReconciliationService : IGstReconciliationService
                 if (nilValue != 0 || exemptValue != 0 || nonGstValue != 0)
                 {
                     AddManualGstr1DisclosureRecord(records, manualRecord, nilValue, "NIL", DocumentCategory.NilRated, retPeriod, row.RowNumber);
-                    AddManualGstr1DisclosureRecord(records, manualRecord, exemptValue, "EXEMPT", DocumentCategory.Exempt, retPeriod, row.RowNumber);
-                    AddManualGstr1DisclosureRecord(records, manualRecord, nonGstValue, "NON-GST", DocumentCategory.NonGst, retPeriod, row.RowNumber);
+                    AddManualGstr1DisclosureRecord(records, manualRecord, exemptValue, "EXEMPT", DocumentCategory.ExemptSupply, retPeriod, row.RowNumber);
+                    AddManualGstr1DisclosureRecord(records, manualRecord, nonGstValue, "NON-GST", DocumentCategory.NonGstSupply, retPeriod, row.RowNumber);
                     // The continue drops the row's own manualRecord, so a GSTR-1 row with any
                     // non-zero nil-rated, exempt or non-GST value is stored only through the three
                     // disclosure calls, never as an ordinary invoice record.
@@ -362,7 +362,7 @@ public partial class GstReconciliationService : IGstReconciliationService
         // The status change and every add, update and delete above are persisted by the single
         // SaveChangesAsync below.
         history.Status = ImportStatus.Completed;
-        history.PostingStatus = ReturnPostingStatus.Ready;
+        history.PostingStatus = ReturnPostingStatus.Validated;
         await _importHistoryRepository.UpdateAsync(history, cancellationToken);
         await _unitOfWork.SaveChangesAsync(cancellationToken);
     }
@@ -379,7 +379,7 @@ public partial class GstReconciliationService : IGstReconciliationService
             // Purchases supply ReturnPeriod for both the return and the claim period, so the two
             // period modes bucket them the same way.
             var resolvedDate = GetResolvedInvoiceDate(inv.InvoiceDate, inv.ReturnPeriod, inv.ReturnPeriod, scope.DateMode);
-            if (scope.DateMode == ScopeType.GstReturnPeriodMonth || scope.DateMode == ScopeType.ItcClaimPeriodMonth)
+            if (scope.DateMode == ScopeType.ReturnPeriod || scope.DateMode == ScopeType.ClaimPeriod)
             {
                 // Period bucketing: Wide pull but filter in memory against the target period month
                 if (resolvedDate >= scope.StartDate && resolvedDate <= scope.EndDate)
@@ -418,7 +418,7 @@ public partial class GstReconciliationService : IGstReconciliationService
         {
             // Sales use BookPeriod for both the return and the claim period.
             var resolvedDate = GetResolvedInvoiceDate(inv.InvoiceDate, inv.BookPeriod, inv.BookPeriod, scope.DateMode);
-            if (scope.DateMode == ScopeType.GstReturnPeriodMonth || scope.DateMode == ScopeType.ItcClaimPeriodMonth)
+            if (scope.DateMode == ScopeType.ReturnPeriod || scope.DateMode == ScopeType.ClaimPeriod)
             {
                 // Period bucketing: Wide pull but filter in memory against the target period month
                 if (resolvedDate >= scope.StartDate && resolvedDate <= scope.EndDate)
@@ -473,9 +473,9 @@ public partial class GstReconciliationService : IGstReconciliationService
     {
         switch (mode)
         {
-            case ScopeType.GstReturnPeriodMonth:
+            case ScopeType.ReturnPeriod:
                 return ParsePeriodToFirstOfMonth(returnPeriod) ?? invoiceDate;
-            case ScopeType.ItcClaimPeriodMonth:
+            case ScopeType.ClaimPeriod:
                 return ParsePeriodToFirstOfMonth(claimPeriod) ?? invoiceDate;
             case ScopeType.InvoiceDateWithinFinancialYear:
             default:

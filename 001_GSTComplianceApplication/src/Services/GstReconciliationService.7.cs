@@ -96,7 +96,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                     ? DocumentCategory.CreditNote
                     : documentType.Contains("debit", StringComparison.OrdinalIgnoreCase) || documentType.Contains("dbn", StringComparison.OrdinalIgnoreCase) || documentType.Equals("D", StringComparison.OrdinalIgnoreCase) || documentType.Equals("DN", StringComparison.OrdinalIgnoreCase) || documentType.Equals("DBN", StringComparison.OrdinalIgnoreCase)
                         ? DocumentCategory.DebitNote
-                        : DocumentCategory.Invoice;
+                        : DocumentCategory.TaxInvoice;
 
                 invoices.Add(new Gstr1Invoice {
                     CustomerGstin = ReadJsonString(record,

@@ -12,8 +12,6 @@ using GSTCompliance.Domain.Enums;
 using GSTCompliance.Domain.Interfaces.Repositories;
 using GSTCompliance.Shared;
 using GSTCompliance.Application.Validation;
-using UglyToad.PdfPig;
-using UglyToad.PdfPig.Content;
 
 namespace GSTCompliance.Application.Services;
 
@@ -53,8 +51,8 @@ public partial class GstReconciliationService : IGstReconciliationService
                         Cess = record.TryGetProperty("Cess", out var cess) ? cess.GetDecimal() : 0m,
                         InvoiceValue = record.TryGetProperty("InvoiceValue", out var iv) ? iv.GetDecimal() : 0m,
                         IsRcm = record.TryGetProperty("IsRcm", out var rcm) && (rcm.ValueKind == JsonValueKind.True || (rcm.ValueKind == JsonValueKind.String && (string.Equals(rcm.GetString(), "True", StringComparison.OrdinalIgnoreCase) || string.Equals(rcm.GetString(), "Y", StringComparison.OrdinalIgnoreCase)))),
-                        SupplyCategory = record.TryGetProperty("SupplyCategory", out var sc) && Enum.TryParse<SupplyCategory>(sc.GetString(), out var scEnum) ? scEnum : SupplyCategory.B2B,
-                        DocumentCategory = record.TryGetProperty("DocumentCategory", out var dc) && Enum.TryParse<DocumentCategory>(dc.GetString(), out var dcEnum) ? dcEnum : DocumentCategory.Invoice,
+                        SupplyCategory = record.TryGetProperty("SupplyCategory", out var sc) && Enum.TryParse<SupplyCategory>(sc.GetString(), out var scEnum) ? scEnum : SupplyCategory.ForwardCharge,
+                        DocumentCategory = record.TryGetProperty("DocumentCategory", out var dc) && Enum.TryParse<DocumentCategory>(dc.GetString(), out var dcEnum) ? dcEnum : DocumentCategory.TaxInvoice,
                         PortCode = record.TryGetProperty("PortCode", out var pc) ? pc.GetString() : null,
                         BillOfEntryNumber = record.TryGetProperty("BillOfEntryNumber", out var boenum) ? boenum.GetString() : null,
                         BillOfEntryDate = record.TryGetProperty("BillOfEntryDate", out var boedt) && !string.IsNullOrEmpty(boedt.GetString()) && DateTime.TryParse(boedt.GetString(), out var boeDtParsed) ? boeDtParsed : (DateTime?)null,
@@ -224,7 +222,7 @@ public partial class GstReconciliationService : IGstReconciliationService
             Cess = cess,
             InvoiceValue = invValue == 0m ? taxable + cgst + sgst + igst + cess : invValue,
             IsRcm = isRcm,
-            SupplyCategory = isRcm ? SupplyCategory.RCM : config.DefaultSupplyCategory,
+            SupplyCategory = isRcm ? SupplyCategory.ReverseCharge : config.DefaultSupplyCategory,
             DocumentCategory = docCat,
             ReturnPeriod = mappedReturnPeriod,
             FinancialYearId = financialYearId,
@@ -260,8 +258,8 @@ public partial class GstReconciliationService : IGstReconciliationService
         // Supply type is checked before the type text, so a nil-rated credit note is classed
         // NilRated.
         if (invoice.SupplyType == SalesSupplyType.NilRated) return DocumentCategory.NilRated;
-        if (invoice.SupplyType == SalesSupplyType.Exempt) return DocumentCategory.Exempt;
-        if (invoice.SupplyType == SalesSupplyType.NonGst) return DocumentCategory.NonGst;
+        if (invoice.SupplyType == SalesSupplyType.ExemptSupply) return DocumentCategory.ExemptSupply;
+        if (invoice.SupplyType == SalesSupplyType.NonGstSupply) return DocumentCategory.NonGstSupply;
 
         var raw = invoice.InvoiceType?.Trim() ?? string.Empty;
         
@@ -281,7 +279,7 @@ public partial class GstReconciliationService : IGstReconciliationService
             return DocumentCategory.DebitNote;
         }
 
-        return DocumentCategory.Invoice;
+        return DocumentCategory.TaxInvoice;
     }
 
     /// <summary>
@@ -299,8 +297,8 @@ public partial class GstReconciliationService : IGstReconciliationService
         // A tax invoice (Invoice) on one side and a CreditNote/DebitNote on the other is not
         // treated as a genuine document mismatch. Only suppress when exactly one side is
         // Invoice (the other is a note); two different non-Invoice document types still flag.
-        return (booksCategory == DocumentCategory.Invoice && IsSalesNoteCategory(portalCategory)) ||
-               (portalCategory == DocumentCategory.Invoice && IsSalesNoteCategory(booksCategory));
+        return (booksCategory == DocumentCategory.TaxInvoice && IsSalesNoteCategory(portalCategory)) ||
+               (portalCategory == DocumentCategory.TaxInvoice && IsSalesNoteCategory(booksCategory));
     }
 
     private static bool IsSalesNoteCategory(DocumentCategory category)
@@ -323,8 +321,8 @@ public partial class GstReconciliationService : IGstReconciliationService
             DocumentCategory.CreditNote => "Credit note",
             DocumentCategory.DebitNote => "Debit note",
             DocumentCategory.NilRated => "Nil-rated outward supply",
-            DocumentCategory.Exempt => "Exempt outward supply",
-            DocumentCategory.NonGst => "Non-GST outward supply",
+            DocumentCategory.ExemptSupply => "Exempt outward supply",
+            DocumentCategory.NonGstSupply => "Non-GST outward supply",
             _ when invoice.Section.Equals("B2CS", StringComparison.OrdinalIgnoreCase) => "B2C summary",
             _ => "Invoice"
         };

@@ -162,8 +162,8 @@ namespace GSTCompliance.Application.Services
             public string IgstKey { get; set; } = "iamt";
             public string CessKey { get; set; } = "csamt";
             public string IsRcmKey { get; set; } = "rcm";
-            public SupplyCategory DefaultSupplyCategory { get; set; } = SupplyCategory.B2B;
-            public DocumentCategory DefaultDocumentCategory { get; set; } = DocumentCategory.Invoice;
+            public SupplyCategory DefaultSupplyCategory { get; set; } = SupplyCategory.ForwardCharge;
+            public DocumentCategory DefaultDocumentCategory { get; set; } = DocumentCategory.TaxInvoice;
         }
 
         private class Gstr2BInvoice
@@ -179,8 +179,8 @@ namespace GSTCompliance.Application.Services
             public decimal Cess { get; set; }
             public decimal InvoiceValue { get; set; }
             public bool IsRcm { get; set; }
-            public SupplyCategory SupplyCategory { get; set; } = SupplyCategory.B2B;
-            public DocumentCategory DocumentCategory { get; set; } = DocumentCategory.Invoice;
+            public SupplyCategory SupplyCategory { get; set; } = SupplyCategory.ForwardCharge;
+            public DocumentCategory DocumentCategory { get; set; } = DocumentCategory.TaxInvoice;
             public Guid? FinancialYearId { get; set; }
             public string ReturnPeriod { get; set; } = string.Empty;
             public string? PortCode { get; set; }
@@ -202,7 +202,7 @@ namespace GSTCompliance.Application.Services
             public decimal IGST { get; set; }
             public decimal Cess { get; set; }
             public decimal InvoiceValue { get; set; }
-            public DocumentCategory DocumentCategory { get; set; } = DocumentCategory.Invoice;
+            public DocumentCategory DocumentCategory { get; set; } = DocumentCategory.TaxInvoice;
             public string ReturnPeriod { get; set; } = string.Empty;
             public string Section { get; set; } = string.Empty;
         }
@@ -268,7 +268,7 @@ namespace GSTCompliance.Application.Services
                 BookCess = book?.Cess ?? 0m,
                 BookTotalTax = book is null ? 0m : GetSalesInvoiceTotalTax(book),
                 BookInvoiceValue = book?.InvoiceValue ?? 0m,
-                BookDocumentCategory = book is not null ? GetSalesDocumentCategory(book) : DocumentCategory.Invoice,
+                BookDocumentCategory = book is not null ? GetSalesDocumentCategory(book) : DocumentCategory.TaxInvoice,
                 GstInvoiceNumber = portal?.InvoiceNumber ?? string.Empty,
                 GstInvoiceDate = portal?.InvoiceDate,
                 GstCustomerGSTIN = portal?.CustomerGstin ?? string.Empty,
@@ -282,7 +282,7 @@ namespace GSTCompliance.Application.Services
                 GstInvoiceValue = portal?.InvoiceValue ?? 0m,
                 GstReturnPeriod = portal?.ReturnPeriod ?? string.Empty,
                 GstSection = portal?.Section ?? "EINV",
-                GstDocumentCategory = portal?.DocumentCategory ?? DocumentCategory.Invoice,
+                GstDocumentCategory = portal?.DocumentCategory ?? DocumentCategory.TaxInvoice,
                 MatchStatus = status,
                 Explanation = explanation
             };

@@ -3,11 +3,8 @@ using System.Security.Cryptography;
 using System.Text;
 using GSTCompliance.Application.Common.Interfaces;
 using GSTCompliance.Application.Common.Security;
-using GSTCompliance.Application.Common.Utilities;
-using GSTCompliance.Application.Features.DefaultSetup;
 using GSTCompliance.Application.Features.Reconciliation.DTOs;
 using GSTCompliance.Domain.Entities;
-using GSTCompliance.Domain.Entities.Inventory;
 using GSTCompliance.Domain.Enums;
 using GSTCompliance.Domain.Exceptions;
 using GSTCompliance.Domain.Interfaces.Repositories;
@@ -144,7 +141,7 @@ public partial class GstReconciliationService : IGstReconciliationService
         // If either side is an SEZ import, the key is built from port code, bill-of-entry number
         // and date. Each falls back to the invoice number or date when the bill-of-entry value is
         // null. Port codes go through the same normalizer as GSTINs.
-        if (book.DocumentCategory == DocumentCategory.ImportFromSEZ || gst.DocumentCategory == DocumentCategory.ImportFromSEZ)
+        if (book.DocumentCategory == DocumentCategory.SEZ || gst.DocumentCategory == DocumentCategory.SEZ)
         {
             var bookBoeNumber = NormalizeInvoiceNumber(book.BillOfEntryNumber ?? book.InvoiceNumber);
             var gstBoeNumber = NormalizeInvoiceNumber(gst.BillOfEntryNumber ?? gst.InvoiceNumber);

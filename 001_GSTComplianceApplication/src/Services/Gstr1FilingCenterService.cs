@@ -82,7 +82,7 @@ public class Gstr1FilingCenterService : IGstr1FilingCenterService
         var exportRows = normalInvoices.Where(IsExport).ToList();
         var sezRows = normalInvoices.Where(IsSez).ToList();
         var nilRows = normalInvoices.Where(x =>
-            x.SupplyType is SalesSupplyType.Nil or SalesSupplyType.Exempt or SalesSupplyType.NonGST).ToList();
+            x.SupplyType is SalesSupplyType.NilRated or SalesSupplyType.ExemptSupply or SalesSupplyType.NonGstSupply).ToList();
         // B2B regular leaves out nil, exempt and non-GST rows and reverse-charge rows, so those go
         // only to table 8 or 4B.
         var b2bRows = normalInvoices.Where(x =>
@@ -362,7 +362,7 @@ public class Gstr1FilingCenterService : IGstr1FilingCenterService
             return "6B - SEZ";
         if (IsExport(invoice))
             return "6A - Export";
-        if (invoice.SupplyType is SalesSupplyType.Nil or SalesSupplyType.Exempt or SalesSupplyType.NonGST)
+        if (invoice.SupplyType is SalesSupplyType.NilRated or SalesSupplyType.ExemptSupply or SalesSupplyType.NonGstSupply)
             return "8 - Nil/Exempt";
         if (!IsB2B(invoice))
             return "7 - B2C";
@@ -429,16 +429,16 @@ public class Gstr1FilingCenterService : IGstr1FilingCenterService
         {
             new Gstr1NilExemptRowDto(
                 "Inter-state supplies to registered persons",
-                invoices.Count(x => (x.SupplyType is SalesSupplyType.Nil or SalesSupplyType.Exempt or SalesSupplyType.NonGST) && IsB2B(x)),
-                invoices.Where(x => x.SupplyType == SalesSupplyType.Nil && IsB2B(x)).Sum(x => x.TaxableValue),
-                invoices.Where(x => x.SupplyType == SalesSupplyType.Exempt && IsB2B(x)).Sum(x => x.TaxableValue),
-                invoices.Where(x => x.SupplyType == SalesSupplyType.NonGST && IsB2B(x)).Sum(x => x.TaxableValue)),
+                invoices.Count(x => (x.SupplyType is SalesSupplyType.NilRated or SalesSupplyType.ExemptSupply or SalesSupplyType.NonGstSupply) && IsB2B(x)),
+                invoices.Where(x => x.SupplyType == SalesSupplyType.NilRated && IsB2B(x)).Sum(x => x.TaxableValue),
+                invoices.Where(x => x.SupplyType == SalesSupplyType.ExemptSupply && IsB2B(x)).Sum(x => x.TaxableValue),
+                invoices.Where(x => x.SupplyType == SalesSupplyType.NonGstSupply && IsB2B(x)).Sum(x => x.TaxableValue)),
             new Gstr1NilExemptRowDto(
                 "Supplies to unregistered persons",
                 invoices.Count(x => !IsB2B(x)),
-                invoices.Where(x => x.SupplyType == SalesSupplyType.Nil && !IsB2B(x)).Sum(x => x.TaxableValue),
-                invoices.Where(x => x.SupplyType == SalesSupplyType.Exempt && !IsB2B(x)).Sum(x => x.TaxableValue),
-                invoices.Where(x => x.SupplyType == SalesSupplyType.NonGST && !IsB2B(x)).Sum(x => x.TaxableValue))
+                invoices.Where(x => x.SupplyType == SalesSupplyType.NilRated && !IsB2B(x)).Sum(x => x.TaxableValue),
+                invoices.Where(x => x.SupplyType == SalesSupplyType.ExemptSupply && !IsB2B(x)).Sum(x => x.TaxableValue),
+                invoices.Where(x => x.SupplyType == SalesSupplyType.NonGstSupply && !IsB2B(x)).Sum(x => x.TaxableValue))
         };
 
     /// <summary>

@@ -55,7 +55,7 @@ public static class Gstr2bReconciliationRules
     /// </summary>
     public static bool IsValidPortalDocument(DocumentCategory documentCategory, string invoiceNumber)
     {
-        if (documentCategory != DocumentCategory.NilRatedExempted)
+        if (documentCategory != DocumentCategory.NilRated)
         {
             return true;
         }

@@ -100,7 +100,7 @@ namespace GSTCompliance.Application.Services
             bool reversalsReviewed = working.Table4B.Count > 0;
             bool rcmVerified = working.Table4A.Any(x => x.Code == "4A-3");
             bool variancesResolved = working.Variance < 10000m;
-            bool approved = dbApprovals.Any(x => x.Role == "Partner" && x.Status == "Approved");
+            bool approved = dbApprovals.Any(x => x.Role == "CA/Partner approver" && x.Status == "Approved");
 
             var checklist = new List<FilingChecklistItemDto>
             {
@@ -158,7 +158,7 @@ namespace GSTCompliance.Application.Services
             decimal riskScore = 0m;
             if (working.Variance > 25000m) riskScore += 30m;
             if (working.ManualAdjustmentItc > 50000m) riskScore += 20m;
-            if (working.Variances.Any(x => x.Classification == Gstr3bVarianceClass.Risky)) riskScore += 25m;
+            if (working.Variances.Any(x => x.Classification == Gstr3bVarianceClass.MajorDifference)) riskScore += 25m;
             if (blockers.Count > 0) riskScore += 15m;
             riskScore = Math.Min(riskScore, 100m);
 
@@ -483,9 +483,9 @@ namespace GSTCompliance.Application.Services
             {
                 "4A-1" => row.SupplyCategory == SupplyCategory.ImportGoods || !string.IsNullOrWhiteSpace(row.BillOfEntryNumber),
                 "4A-2" => row.SupplyCategory == SupplyCategory.ImportServices,
-                "4A-3" => (row.IsRcm || row.SupplyCategory == SupplyCategory.Rcm) && row.SupplyCategory != SupplyCategory.ImportServices,
-                "4A-4" => row.SupplyCategory == SupplyCategory.Isd,
-                "4A-5" => !row.IsRcm && row.SupplyCategory != SupplyCategory.Isd && row.SupplyCategory != SupplyCategory.ImportGoods && row.SupplyCategory != SupplyCategory.ImportServices,
+                "4A-3" => (row.IsRcm || row.SupplyCategory == SupplyCategory.ReverseCharge) && row.SupplyCategory != SupplyCategory.ImportServices,
+                "4A-4" => row.SupplyCategory == SupplyCategory.ISD,
+                "4A-5" => !row.IsRcm && row.SupplyCategory != SupplyCategory.ISD && row.SupplyCategory != SupplyCategory.ImportGoods && row.SupplyCategory != SupplyCategory.ImportServices,
                 "4B-1" => IsPermanentReversal(row),
                 "4D-2" => IsTable4D2(row),
                 _ => false
@@ -684,7 +684,7 @@ namespace GSTCompliance.Application.Services
             return request.DateInterpretation switch
             {
                 ScopeType.Accounting => ToPeriod(entry.InvoiceDate) == request.ReturnPeriod,
-                ScopeType.ClaimDate => entry.ClaimPeriod == request.ReturnPeriod,
+                ScopeType.ClaimPeriod => entry.ClaimPeriod == request.ReturnPeriod,
                 _ => entry.Gstr2bReturnPeriod == request.ReturnPeriod
                     || entry.TaxPeriod == request.ReturnPeriod
                     || entry.ClaimPeriod == request.ReturnPeriod
@@ -697,7 +697,7 @@ namespace GSTCompliance.Application.Services
         private static bool IsPermanentReversal(ItcLedgerEntry entry)
         {
             var table4D2 = IsTable4D2(entry);
-            return !table4D2 && (entry.Eligibility == ItcEligibility.FullyIneligible ||
+            return !table4D2 && (entry.Eligibility == ItcEligibility.Ineligible ||
                 entry.Eligibility == ItcEligibility.Partial ||
                 ContainsAny(entry.ReasonCode ?? string.Empty, "17(5)", "RULE42", "RULE43", "RULE38") ||
                 ContainsAny(entry.Remarks ?? string.Empty, "17(5)", "RULE 42", "RULE 43", "RULE 38"));

@@ -168,7 +168,7 @@ public static class Gstr3bItcFlowCalculator
             .Sum(x => Math.Abs(x.Amount));
 
     private static bool IsPermanentReversal(ItcLedgerEntry entry)
-        => entry.Eligibility is ItcEligibility.BlockedSection17_5 or ItcEligibility.Ineligible ||
+        => entry.Eligibility is ItcEligibility.Blocked or ItcEligibility.Ineligible ||
            ContainsAny(entry.ReasonCode ?? string.Empty, "17(5)", "RULE42", "RULE43", "RULE38") ||
            ContainsAny(entry.Remarks ?? string.Empty, "17(5)", "RULE 42", "RULE 43", "RULE 38");
 

@@ -326,7 +326,7 @@ public sealed class Gstr3bRecommendationService(
                         && x.ReturnPeriod == request.ReturnPeriod)
             .ToList();
         var authoritativeIds = ReturnImportVersionSelector
-            .SelectAuthoritative(versions, ImportType.GSTR_3B)
+            .SelectAuthoritative(versions, ImportType.Gstr3B)
             .Select(x => x.Id)
             .ToHashSet();
         if (authoritativeIds.Count == 0) return null;
@@ -406,9 +406,9 @@ public sealed class Gstr3bRecommendationService(
         {
             Table31("3.1(a)", "Outward taxable supplies (other than zero rated, nil rated and exempted)", sales.Where(x => MatchesTable31SalesRow(x, "3.1(a)")), filedTable31A, adjustments, sourceReference: Table31SourceReference("3.1(a)")),
             Table31("3.1(b)", "Outward taxable supplies (zero rated)", sales.Where(x => MatchesTable31SalesRow(x, "3.1(b)")), filed?.Table31B ?? 0m, adjustments, sourceReference: Table31SourceReference("3.1(b)")),
-            Table31("3.1(c)", "Other outward supplies (nil rated and exempted)", sales.Where(x => x.SupplyType is SalesSupplyType.NilRated or SalesSupplyType.Exempt), filed?.Table31C ?? 0m, adjustments, useSupplyValue: true, valueBasis: "Supply value", sourceReference: Table31SourceReference("3.1(c)")),
+            Table31("3.1(c)", "Other outward supplies (nil rated and exempted)", sales.Where(x => x.SupplyType is SalesSupplyType.NilRated or SalesSupplyType.ExemptSupply), filed?.Table31C ?? 0m, adjustments, useSupplyValue: true, valueBasis: "Supply value", sourceReference: Table31SourceReference("3.1(c)")),
             Table31("3.1(d)", "Inward supplies liable to reverse charge", purchases.Where(IsRcmPurchase), filed?.Table31D ?? 0m, adjustments, sourceReference: Table31SourceReference("3.1(d)")),
-            Table31("3.1(e)", "Non-GST outward supplies", sales.Where(x => x.SupplyType == SalesSupplyType.NonGst), filed?.Table31E ?? 0m, adjustments, useSupplyValue: true, valueBasis: "Supply value", sourceReference: Table31SourceReference("3.1(e)"))
+            Table31("3.1(e)", "Non-GST outward supplies", sales.Where(x => x.SupplyType == SalesSupplyType.NonGstSupply), filed?.Table31E ?? 0m, adjustments, useSupplyValue: true, valueBasis: "Supply value", sourceReference: Table31SourceReference("3.1(e)"))
         };
         rows.Add(Total31(rows, filedOutput));
         return rows;
@@ -419,18 +419,18 @@ public sealed class Gstr3bRecommendationService(
     {
         var rows = new List<Table4ADto>
         {
-            Table4ARow("4A-1", "Import of Goods", ledgers.Where(x => x.PurchaseInvoiceId.HasValue && (x.SupplyCategory == SupplyCategory.ImportOfGoods || !string.IsNullOrEmpty(x.BillOfEntryNumber))),
-                ledgers.Where(x => !string.IsNullOrEmpty(x.Gstr2bReturnPeriod) && (x.SupplyCategory == SupplyCategory.ImportOfGoods || !string.IsNullOrEmpty(x.BillOfEntryNumber))), adjustments),
-            Table4ARow("4A-2", "Import of Services", ledgers.Where(x => x.PurchaseInvoiceId.HasValue && x.SupplyCategory == SupplyCategory.ImportOfServices),
-                ledgers.Where(x => !string.IsNullOrEmpty(x.Gstr2bReturnPeriod) && x.SupplyCategory == SupplyCategory.ImportOfServices), adjustments, true),
+            Table4ARow("4A-1", "Import of Goods", ledgers.Where(x => x.PurchaseInvoiceId.HasValue && (x.SupplyCategory == SupplyCategory.ImportGoods || !string.IsNullOrEmpty(x.BillOfEntryNumber))),
+                ledgers.Where(x => !string.IsNullOrEmpty(x.Gstr2bReturnPeriod) && (x.SupplyCategory == SupplyCategory.ImportGoods || !string.IsNullOrEmpty(x.BillOfEntryNumber))), adjustments),
+            Table4ARow("4A-2", "Import of Services", ledgers.Where(x => x.PurchaseInvoiceId.HasValue && x.SupplyCategory == SupplyCategory.ImportServices),
+                ledgers.Where(x => !string.IsNullOrEmpty(x.Gstr2bReturnPeriod) && x.SupplyCategory == SupplyCategory.ImportServices), adjustments, true),
             Table4ARow("4A-3", "Inward Supplies Liable to Reverse Charge",
-                ledgers.Where(x => x.PurchaseInvoiceId.HasValue && (x.IsRcm || x.SupplyCategory == SupplyCategory.RCM) && x.SupplyCategory != SupplyCategory.ImportOfServices),
-                ledgers.Where(x => !string.IsNullOrEmpty(x.Gstr2bReturnPeriod) && (x.IsRcm || x.SupplyCategory == SupplyCategory.RCM) && x.SupplyCategory != SupplyCategory.ImportOfServices),
+                ledgers.Where(x => x.PurchaseInvoiceId.HasValue && (x.IsRcm || x.SupplyCategory == SupplyCategory.ReverseCharge) && x.SupplyCategory != SupplyCategory.ImportServices),
+                ledgers.Where(x => !string.IsNullOrEmpty(x.Gstr2bReturnPeriod) && (x.IsRcm || x.SupplyCategory == SupplyCategory.ReverseCharge) && x.SupplyCategory != SupplyCategory.ImportServices),
                 adjustments, true),
             Table4ARow("4A-4", "Inward Supplies from ISD", ledgers.Where(x => x.PurchaseInvoiceId.HasValue && x.SupplyCategory == SupplyCategory.ISD),
                 ledgers.Where(x => !string.IsNullOrEmpty(x.Gstr2bReturnPeriod) && x.SupplyCategory == SupplyCategory.ISD), adjustments, true),
-            Table4ARow("4A-5", "All Other ITC", ledgers.Where(x => x.PurchaseInvoiceId.HasValue && !x.IsRcm && x.SupplyCategory != SupplyCategory.ISD && x.SupplyCategory != SupplyCategory.ImportOfGoods && x.SupplyCategory != SupplyCategory.ImportOfServices),
-                ledgers.Where(x => !string.IsNullOrEmpty(x.Gstr2bReturnPeriod) && !x.IsRcm && x.SupplyCategory != SupplyCategory.ISD && x.SupplyCategory != SupplyCategory.ImportOfGoods && x.SupplyCategory != SupplyCategory.ImportOfServices),
+            Table4ARow("4A-5", "All Other ITC", ledgers.Where(x => x.PurchaseInvoiceId.HasValue && !x.IsRcm && x.SupplyCategory != SupplyCategory.ISD && x.SupplyCategory != SupplyCategory.ImportGoods && x.SupplyCategory != SupplyCategory.ImportServices),
+                ledgers.Where(x => !string.IsNullOrEmpty(x.Gstr2bReturnPeriod) && !x.IsRcm && x.SupplyCategory != SupplyCategory.ISD && x.SupplyCategory != SupplyCategory.ImportGoods && x.SupplyCategory != SupplyCategory.ImportServices),
                 adjustments)
         };
         var eligible = rows.First(x => x.Code == "4A-5");
@@ -495,10 +495,10 @@ public sealed class Gstr3bRecommendationService(
         var result = new List<VarianceDto>();
         AddVariance(result, "Missing in GSTR-2B", ledgers.Where(x => string.IsNullOrWhiteSpace(x.Gstr2bReturnPeriod)),
             "Reconciliation", "Verify vendor filing and portal data.", "MISSING_2B");
-        AddVariance(result, "Claimed before GSTR-2B reflection", ledgers.Where(x => x.ClaimedAmount > 0 && x.Eligibility == ItcEligibility.PendingGstr2b),
+        AddVariance(result, "Claimed before GSTR-2B reflection", ledgers.Where(x => x.ClaimedAmount > 0 && x.Eligibility == ItcEligibility.PendingGstr2B),
             "ITC Ledger", "Reverse temporarily under 4B(2) or document valid carry-forward basis.", "PENDING_2B_CLAIMED");
         AddVariance(result, "Claimed but not eligible", ledgers.Where(x => x.ClaimedAmount > 0
-            && x.Eligibility is ItcEligibility.IneligibleBlocked or ItcEligibility.Rule38),
+            && x.Eligibility is ItcEligibility.Blocked or ItcEligibility.Rule38),
             "ITC Ledger", "Reverse ineligible credit and document the reason.", "INELIGIBLE");
         AddVariance(result, "Blocked Credit", ledgers.Where(x => x.Eligibility == ItcEligibility.Blocked),
             "ITC Ledger", "Review Section 17(5) classification.", "BLOCKED");
@@ -513,7 +513,7 @@ public sealed class Gstr3bRecommendationService(
             "Reconciliation", "Correct master data or resolve with vendor.", "MISMATCH");
         if (filed is null)
         {
-            result.Add(new VarianceDto("Filed GSTR-3B unavailable", Gstr3bVarianceClass.Critical, "Critical", 0m, 0,
+            result.Add(new VarianceDto("Filed GSTR-3B unavailable", Gstr3bVarianceClass.CriticalDifference, "Critical", 0m, 0,
                 "Import the filed GSTR-3B JSON before final review.", "GST Portal Sync", "FILED_MISSING"));
         }
         else if (Math.Abs(netVariance) > tolerance)
@@ -524,9 +524,9 @@ public sealed class Gstr3bRecommendationService(
 
         if (filed is not null)
         {
-            var booksRcm = ledgers.Where(x => x.PurchaseInvoiceId.HasValue && (x.IsRcm || x.SupplyCategory == SupplyCategory.RCM) && x.SupplyCategory != SupplyCategory.ImportOfServices)
+            var booksRcm = ledgers.Where(x => x.PurchaseInvoiceId.HasValue && (x.IsRcm || x.SupplyCategory == SupplyCategory.ReverseCharge) && x.SupplyCategory != SupplyCategory.ImportServices)
                 .Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc);
-            var rcmImports = ledgers.Where(x => x.PurchaseInvoiceId.HasValue && x.SupplyCategory == SupplyCategory.ImportOfServices)
+            var rcmImports = ledgers.Where(x => x.PurchaseInvoiceId.HasValue && x.SupplyCategory == SupplyCategory.ImportServices)
                 .Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc);
             var booksProtected = booksRcm + rcmImports;
             var filedRcmAndIsd = filed.Table4A2 + filed.Table4A3;
@@ -542,7 +542,7 @@ public sealed class Gstr3bRecommendationService(
             if (RcmReconciliationPolicy.ClaimExceedsReportedLiability(filedRcmAndIsd, filed.Table31D, tolerance))
             {
                 result.Add(new VarianceDto("RCM ITC claimed exceeds liability reported in 3.1(d)",
-                    Gstr3bVarianceClass.Critical, "Critical", filedRcmAndIsd - filed.Table31D,
+                    Gstr3bVarianceClass.CriticalDifference, "Critical", filedRcmAndIsd - filed.Table31D,
                     ledgers.Count(x => x.IsRcm && x.PurchaseInvoiceId.HasValue),
                     "Verify cash payment before retaining RCM ITC in 4A(2) or 4A(3).",
                     "GSTR-3B Working Paper", "RCM_CLAIM_BEFORE_PAYMENT"));
@@ -565,20 +565,20 @@ public sealed class Gstr3bRecommendationService(
 
     private static bool MatchesDrillDown(ItcLedgerEntry entry, string key) => key switch
     {
-        "4A-1" => entry.SupplyCategory == SupplyCategory.ImportOfGoods || !string.IsNullOrEmpty(entry.BillOfEntryNumber),
-        "4A-2" => entry.SupplyCategory == SupplyCategory.ImportOfServices,
-        "4A-3" or "RCM" => (entry.IsRcm || entry.SupplyCategory == SupplyCategory.RCM)
-            && entry.SupplyCategory != SupplyCategory.ImportOfServices,
+        "4A-1" => entry.SupplyCategory == SupplyCategory.ImportGoods || !string.IsNullOrEmpty(entry.BillOfEntryNumber),
+        "4A-2" => entry.SupplyCategory == SupplyCategory.ImportServices,
+        "4A-3" or "RCM" => (entry.IsRcm || entry.SupplyCategory == SupplyCategory.ReverseCharge)
+            && entry.SupplyCategory != SupplyCategory.ImportServices,
         "4A-4" => entry.SupplyCategory == SupplyCategory.ISD,
         "4A-5" => !entry.IsRcm && entry.SupplyCategory is not SupplyCategory.ISD
-            and not SupplyCategory.ImportOfGoods and not SupplyCategory.ImportOfServices,
+            and not SupplyCategory.ImportGoods and not SupplyCategory.ImportServices,
         "4B-1" => IsPermanentReversal(entry),
         "4B-2" => entry.PurchaseInvoiceId is null
             || entry.ClaimHistory.Any(x => x.ActionType == "Reversal"),
         "4D-1" => entry.ReclaimedAmount > 0,
         "4D-2" => IsTable4D2(entry),
         "MISSING_2B" => string.IsNullOrWhiteSpace(entry.Gstr2bReturnPeriod),
-        "PENDING_2B_CLAIMED" => entry.ClaimedAmount > 0 && entry.Eligibility == ItcEligibility.PendingGstr2b,
+        "PENDING_2B_CLAIMED" => entry.ClaimedAmount > 0 && entry.Eligibility == ItcEligibility.PendingGstr2B,
         "WRONG_PERIOD" => entry.ClaimPeriod != null && entry.ClaimPeriod != entry.Gstr2bReturnPeriod,
         "MISMATCH" => entry.ExceptionType is ReconciliationExceptionType.TaxableValueMismatch
             or ReconciliationExceptionType.EntityGstinMismatch or ReconciliationExceptionType.SupplyTypeMismatch,
@@ -589,18 +589,18 @@ public sealed class Gstr3bRecommendationService(
     // non-availment; Table 4B(2) = reclaimable/temporary reversal.
     private static bool IsPermanentReversal(ItcLedgerEntry entry) =>
         !IsTable4D2(entry)
-        && (entry.Eligibility is ItcEligibility.IneligibleBlocked or ItcEligibility.Rule38
+        && (entry.Eligibility is ItcEligibility.Blocked or ItcEligibility.Rule38
             || ContainsAny(entry.ReasonCode, "17(5)", "RULE42", "RULE43", "RULE38")
             || ContainsAny(entry.Remarks, "17(5)", "RULE 42", "RULE 43", "RULE 38"));
 
     private static bool IsTemporaryReversal(ItcLedgerEntry entry, string returnPeriod) =>
-        !IsPermanentReversal(entry) && (entry.Eligibility == ItcEligibility.PendingGstr2b
+        !IsPermanentReversal(entry) && (entry.Eligibility == ItcEligibility.PendingGstr2B
             || !entry.PurchaseInvoiceId.HasValue
             || entry.ClaimHistory.Any(x => x.ActionType == "Reversal"
                 && x.ReturnPeriod == returnPeriod));
 
     private static bool IsTable4D2(ItcLedgerEntry entry) =>
-        entry.IsExpired || entry.Status == ItcStatus.Lapsed || ContainsAny(entry.ReasonCode, "16(4)", "POS")
+        entry.IsExpired || entry.Status == ItcStatus.Expired || ContainsAny(entry.ReasonCode, "16(4)", "POS")
         || ContainsAny(entry.Remarks, "16(4)", "PLACE OF SUPPLY", "POS RESTRICTION");
 
     private static Table31Dto Table31(string code, string description,
@@ -784,20 +784,20 @@ public sealed class Gstr3bRecommendationService(
 
     private static Gstr3bRiskLevel CalculateRisk(decimal variance, decimal recommended)
     {
-        if (variance == 0) return Gstr3bRiskLevel.Safe;
+        if (variance == 0) return Gstr3bRiskLevel.NoRisk;
         var percentage = recommended == 0 ? 100m : Math.Abs(variance / recommended * 100m);
         return percentage < 1 ? Gstr3bRiskLevel.Low :
             percentage < 3 ? Gstr3bRiskLevel.Medium :
-            percentage < 5 ? Gstr3bRiskLevel.High : Gstr3bRiskLevel.CriticalMismatch;
+            percentage < 5 ? Gstr3bRiskLevel.High : Gstr3bRiskLevel.Critical;
     }
 
     private static FilingReadiness CalculateReadiness(Gstr3bSummary? filed,
         IReadOnlyList<VarianceDto> variances, Gstr3bRiskLevel risk)
     {
-        if (filed is null || risk == Gstr3bRiskLevel.CriticalMismatch ||
+        if (filed is null || risk == Gstr3bRiskLevel.Critical ||
             variances.Any(x => x.Severity == "Critical")) return FilingReadiness.Blocked;
-        return risk is Gstr3bRiskLevel.Safe or Gstr3bRiskLevel.Low && variances.Count == 0
-            ? FilingReadiness.Ready : FilingReadiness.Review;
+        return risk is Gstr3bRiskLevel.NoRisk or Gstr3bRiskLevel.Low && variances.Count == 0
+            ? FilingReadiness.Ready : FilingReadiness.NeedsReview;
     }
 
     private static decimal CalculateComplianceScore(IReadOnlyCollection<VarianceDto> variances,
@@ -807,17 +807,17 @@ public sealed class Gstr3bRecommendationService(
     private static Gstr3bVarianceClass Classify(decimal difference, decimal tolerance)
     {
         var value = Math.Abs(difference);
-        if (value <= tolerance) return Gstr3bVarianceClass.Okay;
-        if (value <= tolerance * 10) return Gstr3bVarianceClass.Caution;
-        if (value <= tolerance * 100) return Gstr3bVarianceClass.High;
-        return Gstr3bVarianceClass.Critical;
+        if (value <= tolerance) return Gstr3bVarianceClass.NoDifference;
+        if (value <= tolerance * 10) return Gstr3bVarianceClass.MinorDifference;
+        if (value <= tolerance * 100) return Gstr3bVarianceClass.MajorDifference;
+        return Gstr3bVarianceClass.CriticalDifference;
     }
 
     private static string Severity(Gstr3bVarianceClass classification) => classification switch
     {
-        Gstr3bVarianceClass.Okay => "None",
-        Gstr3bVarianceClass.Caution => "Low",
-        Gstr3bVarianceClass.High => "High",
+        Gstr3bVarianceClass.NoDifference => "None",
+        Gstr3bVarianceClass.MinorDifference => "Low",
+        Gstr3bVarianceClass.MajorDifference => "High",
         _ => "Critical"
     };
 

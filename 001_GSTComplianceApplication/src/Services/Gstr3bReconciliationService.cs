@@ -3,7 +3,6 @@ using System.Text;
 using GSTCompliance.Application.Common.Interfaces;
 using GSTCompliance.Application.Common.Security;
 using GSTCompliance.Application.Features.Gstr3b.DTOs;
-using GSTCompliance.Application.Interfaces;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
 using GSTCompliance.Domain.Interfaces.Repositories;
@@ -116,7 +115,7 @@ public class Gstr3bReconciliationService : IGstr3bReconciliationService
         run.MatchedCount = results.Count(x => x.MatchStatus == Gstr3bMatchStatus.Matched);
         run.NotClaimedCount = results.Count(x => x.MatchStatus == Gstr3bMatchStatus.NotClaimed);
         // PartialClaim and ShortClaim are counted together as short claims.
-        run.ShortClaimCount = results.Count(x => x.MatchStatus is Gstr3bMatchStatus.PartialClaim or Gstr3bMatchStatus.ShortClaim);
+        run.ShortClaimCount = results.Count(x => x.MatchStatus is Gstr3bMatchStatus.PartiallyClaimed or Gstr3bMatchStatus.ShortClaim);
         run.ExcessClaimCount = results.Count(x => x.MatchStatus == Gstr3bMatchStatus.ExcessClaim);
         run.ReversalPendingCount = results.Count(x => x.MatchStatus == Gstr3bMatchStatus.ReversalPending);
         progress?.Report("Saving GSTR-3B reconciliation run...");
@@ -150,8 +149,8 @@ public class Gstr3bReconciliationService : IGstr3bReconciliationService
         var available = ledgers.Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc);
         var claimed = summaries.Sum(x => x.ClaimedTotal());
         var reversalPending = results.Where(x => x.MatchStatus == Gstr3bMatchStatus.ReversalPending).Sum(x => x.AvailableITC);
-        var expiredRisk = results.Where(x => x.MatchStatus == Gstr3bMatchStatus.NearExpiry).Sum(x => x.AvailableITC);
-        var shortClaim = results.Where(x => x.MatchStatus is Gstr3bMatchStatus.PartialClaim or Gstr3bMatchStatus.ShortClaim).Sum(x => Math.Max(x.Variance, 0));
+        var expiredRisk = results.Where(x => x.MatchStatus == Gstr3bMatchStatus.ExpiredRisk).Sum(x => x.AvailableITC);
+        var shortClaim = results.Where(x => x.MatchStatus is Gstr3bMatchStatus.PartiallyClaimed or Gstr3bMatchStatus.ShortClaim).Sum(x => Math.Max(x.Variance, 0));
         var excessClaim = results.Where(x => x.MatchStatus == Gstr3bMatchStatus.ExcessClaim).Sum(x => Math.Abs(x.Variance));
         var periodRows = await GetPeriodAnalysisAsync(companyId, financialYearId, cancellationToken);
         return new(
@@ -371,12 +370,12 @@ public class Gstr3bReconciliationService : IGstr3bReconciliationService
         if (ledger.ExpiryDate.HasValue && ledger.ExpiryDate.Value.Date <= DateTime.Today && ledger.ReversedAmount == 0) return Gstr3bMatchStatus.ReversalPending;
         // Only entries still under-claimed are flagged. An entry expiring in 30 days with claimed
         // 500 of 800 is NearExpiry, not ShortClaim.
-        if (ledger.ExpiryDate.HasValue && ledger.ExpiryDate.Value.Date <= DateTime.Today.AddDays(ExpiryRiskDays) && claimed < available) return Gstr3bMatchStatus.NearExpiry;
+        if (ledger.ExpiryDate.HasValue && ledger.ExpiryDate.Value.Date <= DateTime.Today.AddDays(ExpiryRiskDays) && claimed < available) return Gstr3bMatchStatus.ExpiredRisk;
         if (available > 0 && claimed == 0) return Gstr3bMatchStatus.NotClaimed;
         if (claimed > available) return Gstr3bMatchStatus.ExcessClaim;
         // Example: available 800, claimed 799.50 gives variance 0.50, which is Matched.
         if (Math.Abs(variance) <= ShortClaimThreshold) return Gstr3bMatchStatus.Matched;
-        if (claimed > 0 && claimed < available) return variance > ShortClaimThreshold ? Gstr3bMatchStatus.ShortClaim : Gstr3bMatchStatus.PartialClaim;
+        if (claimed > 0 && claimed < available) return variance > ShortClaimThreshold ? Gstr3bMatchStatus.ShortClaim : Gstr3bMatchStatus.PartiallyClaimed;
         return Gstr3bMatchStatus.ManualReview;
     }
 
@@ -413,12 +412,12 @@ public class Gstr3bReconciliationService : IGstr3bReconciliationService
     {
         Gstr3bMatchStatus.Matched => "Available ITC matches claimed ITC.",
         Gstr3bMatchStatus.NotClaimed => "Invoice appears in eligible ITC ledger but has not been claimed in GSTR-3B.",
-        Gstr3bMatchStatus.PartialClaim => "Invoice has been partially claimed.",
+        Gstr3bMatchStatus.PartiallyClaimed => "Invoice has been partially claimed.",
         Gstr3bMatchStatus.ShortClaim => "Claimed ITC is lower than available ITC beyond tolerance.",
         Gstr3bMatchStatus.ExcessClaim => "Claimed ITC exceeds available ITC.",
         Gstr3bMatchStatus.ReversalPending => "Expiry / 180-day trigger reached and reversal is not processed.",
         Gstr3bMatchStatus.ReclaimRecommended => "Previously reversed ITC has been reclaimed.",
-        Gstr3bMatchStatus.NearExpiry => $"ITC is near expiry date {ledger.ExpiryDate:dd-MMM-yyyy}.",
+        Gstr3bMatchStatus.ExpiredRisk => $"ITC is near expiry date {ledger.ExpiryDate:dd-MMM-yyyy}.",
         _ => "Manual review required."
     };
 

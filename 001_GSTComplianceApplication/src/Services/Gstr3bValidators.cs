@@ -220,8 +220,8 @@ public static class Gstr3bTable31AccountingRules
                     && invoice.SupplyType is SalesSupplyType.B2B or SalesSupplyType.B2C
                         or SalesSupplyType.CreditNote or SalesSupplyType.DebitNote,
         "3.1(b)" => IsZeroRated(invoice),
-        "3.1(c)" => invoice.SupplyType is SalesSupplyType.NilRated or SalesSupplyType.Exempt,
-        "3.1(e)" => invoice.SupplyType == SalesSupplyType.NonGst,
+        "3.1(c)" => invoice.SupplyType is SalesSupplyType.NilRated or SalesSupplyType.ExemptSupply,
+        "3.1(e)" => invoice.SupplyType == SalesSupplyType.NonGstSupply,
         _ => false
     };
 
@@ -229,7 +229,7 @@ public static class Gstr3bTable31AccountingRules
     /// Either the flag or the category is enough to mark a purchase as reverse charge.
     /// </summary>
     public static bool IsRcmPurchase(PurchaseInvoice invoice) =>
-        invoice.IsRcm || invoice.SupplyCategory == SupplyCategory.ReverseChangeMechanism;
+        invoice.IsRcm || invoice.SupplyCategory == SupplyCategory.ReverseCharge;
 
     /// <summary>
     /// The sign comes from the supply type, not the stored sign. A credit note with tax 180 or -180

@@ -53,7 +53,7 @@ public class ImportService : ServiceBase, IImportService
     {
         // Worksheets are always listed through the XLSX reader, whatever the file is. An empty
         // list comes back when that reader cannot list worksheets.
-        var reader = _readerFactory.GetReader(ImportSourceType.ExcelXlsx);
+        var reader = _readerFactory.GetReader(ImportSourceType.Excel);
 
         return reader is IExcelImportService excelReader
             ? excelReader.GetWorksheetsAsync(filePath, cancellationToken)
@@ -85,7 +85,7 @@ public class ImportService : ServiceBase, IImportService
         RequirePermission("Import:Create");
         // Only these two import types are treated as return imports. All other types skip the
         // duplicate check, the versioning and the period and section requirements.
-        var isReturnImport = request.ImportType is ImportType.GSTR1B2B or ImportType.GSTR3B;
+        var isReturnImport = request.ImportType is ImportType.Gstr1 or ImportType.Gstr3B;
         var sectionClassification = ReturnSectionClassifier.Classify(
             request.ImportType,
             request.WorksheetName);
@@ -270,7 +270,7 @@ public class ImportService : ServiceBase, IImportService
 
         if (imported > 0 && failed > 0)
         {
-            return ImportStatus.CompletedWithErrors;
+            return ImportStatus.PartialSuccess;
         }
 
         return ImportStatus.Failed;
@@ -285,7 +285,7 @@ public class ImportService : ServiceBase, IImportService
         // Only rows with an issue of Error severity or above count as invalid; warnings do not.
         // File-level issues, with row number 0 or below, mark no row.
         var invalidRows = validation.Errors
-            .Where(x => x.RowNumber > 0 && x.Severity >= ValidationSeverity.Error)
+            .Where(x => x.RowNumber > 0 && x.Severity >= ImportErrorSeverity.Error)
             .Select(x => x.RowNumber)
             .ToHashSet();
 
@@ -320,7 +320,7 @@ public class ImportService : ServiceBase, IImportService
                     RawDataJson = JsonSerializer.Serialize(row.Values),
                     MappedDataJson = JsonSerializer.Serialize(values),
                     Status = invalidRows.Contains(row.RowNumber)
-                        ? ImportRowStatus.Failed
+                        ? ImportRowStatus.Invalid
                         : ImportRowStatus.Valid,
                     ValidationSummary = invalidRows.Contains(row.RowNumber)
                         ? "Validation failed."

@@ -287,18 +287,18 @@ public sealed class ImportTemplateService : IImportTemplateService
         {
             ImportType.SalesRegister => new[]
             {
-                Row(("GSTIN", "27ABCDE1234F1Z5"), ("CustomerName", "Sample Registered Customer"), ("InvoiceNumber", "S-001"), ("InvoiceDate", new DateTime(2026, 4, 5)), ("InvoiceType", "TaxInvoice"), ("SupplyType", "B2B"), ("DocumentCategory", "TaxInvoice"), ("PlaceOfSupply", "27-Maharashtra"), ("TaxableValue", 10000m), ("InvoiceValue", 11800m), ("CGST", 900m), ("SGST", 900m), ("IGST", 0m), ("Cess", 0m), ("HSNCode", "9983"), ("Quantity", 1m), ("Unit", "NOS"), ("GSTRate", 18m)),
+                Row(("GSTIN", "27ABCDE1234F1Z0"), ("CustomerName", "Sample Registered Customer"), ("InvoiceNumber", "S-001"), ("InvoiceDate", new DateTime(2026, 4, 5)), ("InvoiceType", "TaxInvoice"), ("SupplyType", "B2B"), ("DocumentCategory", "TaxInvoice"), ("PlaceOfSupply", "27-Maharashtra"), ("TaxableValue", 10000m), ("InvoiceValue", 11800m), ("CGST", 900m), ("SGST", 900m), ("IGST", 0m), ("Cess", 0m), ("HSNCode", "9983"), ("Quantity", 1m), ("Unit", "NOS"), ("GSTRate", 18m)),
                 Row(("CustomerName", "Sample Retail Customer"), ("InvoiceNumber", "S-002"), ("InvoiceDate", new DateTime(2026, 4, 6)), ("InvoiceType", "TaxInvoice"), ("SupplyType", "B2C"), ("DocumentCategory", "TaxInvoice"), ("PlaceOfSupply", "27-Maharashtra"), ("TaxableValue", 5000m), ("InvoiceValue", 5900m), ("CGST", 450m), ("SGST", 450m), ("IGST", 0m), ("Cess", 0m), ("HSNCode", "9983"), ("GSTRate", 18m)),
-                Row(("GSTIN", "27ABCDE1234F1Z5"), ("CustomerName", "Sample Registered Customer"), ("InvoiceNumber", "CN-001"), ("InvoiceDate", new DateTime(2026, 4, 8)), ("InvoiceType", "CreditNote"), ("SupplyType", "CreditNote"), ("DocumentCategory", "CreditNote"), ("ParentInvoiceNumber", "S-001"), ("ParentInvoiceDate", new DateTime(2026, 4, 5)), ("TaxableValue", 1000m), ("InvoiceValue", 1180m), ("CGST", 90m), ("SGST", 90m), ("IGST", 0m), ("Cess", 0m)),
-                Row(("GSTIN", "27ABCDE1234F1Z5"), ("CustomerName", "Sample Registered Customer"), ("InvoiceNumber", "DN-001"), ("InvoiceDate", new DateTime(2026, 4, 9)), ("InvoiceType", "DebitNote"), ("SupplyType", "DebitNote"), ("DocumentCategory", "DebitNote"), ("ParentInvoiceNumber", "S-001"), ("ParentInvoiceDate", new DateTime(2026, 4, 5)), ("TaxableValue", 2000m), ("InvoiceValue", 2360m), ("CGST", 180m), ("SGST", 180m), ("IGST", 0m), ("Cess", 0m))
+                Row(("GSTIN", "27ABCDE1234F1Z0"), ("CustomerName", "Sample Registered Customer"), ("InvoiceNumber", "CN-001"), ("InvoiceDate", new DateTime(2026, 4, 8)), ("InvoiceType", "CreditNote"), ("SupplyType", "CreditNote"), ("DocumentCategory", "CreditNote"), ("ParentInvoiceNumber", "S-001"), ("ParentInvoiceDate", new DateTime(2026, 4, 5)), ("TaxableValue", 1000m), ("InvoiceValue", 1180m), ("CGST", 90m), ("SGST", 90m), ("IGST", 0m), ("Cess", 0m)),
+                Row(("GSTIN", "27ABCDE1234F1Z0"), ("CustomerName", "Sample Registered Customer"), ("InvoiceNumber", "DN-001"), ("InvoiceDate", new DateTime(2026, 4, 9)), ("InvoiceType", "DebitNote"), ("SupplyType", "DebitNote"), ("DocumentCategory", "DebitNote"), ("ParentInvoiceNumber", "S-001"), ("ParentInvoiceDate", new DateTime(2026, 4, 5)), ("TaxableValue", 2000m), ("InvoiceValue", 2360m), ("CGST", 180m), ("SGST", 180m), ("IGST", 0m), ("Cess", 0m))
             },
             ImportType.PurchaseRegister => new[]
             {
-                Row(("GSTIN", "27ABCDE1234F1Z5"), ("SupplierName", "Sample Vendor Pvt Ltd"), ("InvoiceNumber", "P-001"), ("InvoiceDate", new DateTime(2026, 4, 7)), ("InvoiceType", "TaxInvoice"), ("SupplyType", "B2B"), ("DocumentCategory", "TaxInvoice"), ("TaxableValue", 10000m), ("InvoiceValue", 11800m), ("CGST", 900m), ("SGST", 900m), ("IGST", 0m), ("Cess", 0m), ("ITCEligibility", "Eligible"), ("ReverseCharge", "No"), ("HSNCode", "9983"), ("GSTRate", 18m)),
-                Row(("GSTIN", "27ABCDE1234F1Z5"), ("SupplierName", "Sample Vendor Pvt Ltd"), ("InvoiceNumber", "PCN-001"), ("InvoiceDate", new DateTime(2026, 4, 9)), ("InvoiceType", "CreditNote"), ("SupplyType", "CreditNote"), ("DocumentCategory", "CreditNote"), ("ParentInvoiceNumber", "P-001"), ("ParentInvoiceDate", new DateTime(2026, 4, 7)), ("TaxableValue", 1000m), ("InvoiceValue", 1180m), ("CGST", 90m), ("SGST", 90m), ("ITCEligibility", "Eligible"), ("ReverseCharge", "No")),
+                Row(("GSTIN", "27ABCDE1234F1Z0"), ("SupplierName", "Sample Vendor Pvt Ltd"), ("InvoiceNumber", "P-001"), ("InvoiceDate", new DateTime(2026, 4, 7)), ("InvoiceType", "TaxInvoice"), ("SupplyType", "B2B"), ("DocumentCategory", "TaxInvoice"), ("TaxableValue", 10000m), ("InvoiceValue", 11800m), ("CGST", 900m), ("SGST", 900m), ("IGST", 0m), ("Cess", 0m), ("ITCEligibility", "Eligible"), ("ReverseCharge", "No"), ("HSNCode", "9983"), ("GSTRate", 18m)),
+                Row(("GSTIN", "27ABCDE1234F1Z0"), ("SupplierName", "Sample Vendor Pvt Ltd"), ("InvoiceNumber", "PCN-001"), ("InvoiceDate", new DateTime(2026, 4, 9)), ("InvoiceType", "CreditNote"), ("SupplyType", "CreditNote"), ("DocumentCategory", "CreditNote"), ("ParentInvoiceNumber", "P-001"), ("ParentInvoiceDate", new DateTime(2026, 4, 7)), ("TaxableValue", 1000m), ("InvoiceValue", 1180m), ("CGST", 90m), ("SGST", 90m), ("ITCEligibility", "Eligible"), ("ReverseCharge", "No")),
                 Row(("SupplierName", "Sample RCM Vendor"), ("InvoiceNumber", "RCM-001"), ("InvoiceDate", new DateTime(2026, 4, 10)), ("InvoiceType", "TaxInvoice"), ("SupplyType", "RCM"), ("DocumentCategory", "RCM"), ("TaxableValue", 5000m), ("InvoiceValue", 5000m), ("CGST", 450m), ("SGST", 450m), ("ITCEligibility", "RCM"), ("ReverseCharge", "Yes"))
             },
-            ImportType.ReverseChargePurchase => new[]
+            ImportType.RcmRegister => new[]
             {
                 Row(("SupplierName", "Sample RCM Vendor"), ("InvoiceNumber", "RCM-001"), ("InvoiceDate", new DateTime(2026, 4, 10)), ("TaxableValue", 5000m), ("CGST", 450m), ("SGST", 450m), ("IGST", 0m), ("Cess", 0m), ("InvoiceValue", 5000m), ("SupplyType", "RCM"), ("RcmPaymentDate", new DateTime(2026, 5, 20)), ("ChallanNumber", "CPIN123456"))
             },
@@ -314,21 +314,21 @@ public sealed class ImportTemplateService : IImportTemplateService
             {
                 Row(("CustomerName", "Sample Overseas Customer"), ("Country", "United Arab Emirates"), ("InvoiceNumber", "EXP-001"), ("InvoiceDate", new DateTime(2026, 4, 15)), ("ExportType", "WithoutPayment"), ("ShippingBillNumber", "SB-001"), ("ShippingBillDate", new DateTime(2026, 4, 20)), ("PortCode", "INNSA1"), ("TaxableValue", 50000m), ("InvoiceValue", 50000m), ("IGST", 0m), ("Cess", 0m), ("PlaceOfSupply", "96-Foreign Country"))
             },
-            ImportType.ItcClaimRegister => new[]
+            ImportType.Gstr3BItcClaimRegister => new[]
             {
-                Row(("ReturnPeriod", "042026"), ("GSTIN", "27ABCDE1234F1Z5"), ("SupplierName", "Sample Vendor Pvt Ltd"), ("InvoiceNumber", "P-001"), ("InvoiceDate", new DateTime(2026, 4, 7)), ("ItcCGST", 900m), ("ItcSGST", 900m), ("ItcIGST", 0m), ("ItcCess", 0m), ("ClaimedTotal", 1800m))
+                Row(("ReturnPeriod", "042026"), ("GSTIN", "27ABCDE1234F1Z0"), ("SupplierName", "Sample Vendor Pvt Ltd"), ("InvoiceNumber", "P-001"), ("InvoiceDate", new DateTime(2026, 4, 7)), ("ItcCGST", 900m), ("ItcSGST", 900m), ("ItcIGST", 0m), ("ItcCess", 0m), ("ClaimedTotal", 1800m))
             },
             ImportType.VendorMaster => new[]
             {
-                Row(("VendorName", "Sample Vendor Pvt Ltd"), ("GSTIN", "27ABCDE1234F1Z5"), ("PAN", "ABCDE1234F"), ("Mobile", "9000000000"), ("Email", "vendor@example.com"))
+                Row(("VendorName", "Sample Vendor Pvt Ltd"), ("GSTIN", "27ABCDE1234F1Z0"), ("PAN", "ABCDE1234F"), ("Mobile", "9000000000"), ("Email", "vendor@example.com"))
             },
             ImportType.CustomerMaster => new[]
             {
-                Row(("CustomerName", "Sample Customer Pvt Ltd"), ("GSTIN", "27ABCDE1234F1Z5"), ("PAN", "ABCDE1234F"), ("StateCode", "27"))
+                Row(("CustomerName", "Sample Customer Pvt Ltd"), ("GSTIN", "27ABCDE1234F1Z0"), ("PAN", "ABCDE1234F"), ("StateCode", "27"))
             },
             _ => new[]
             {
-                Row(("GSTIN", "27ABCDE1234F1Z5"), ("SupplierName", "Sample Party"), ("InvoiceNumber", "INV-001"), ("InvoiceDate", new DateTime(2026, 4, 1)), ("TaxableValue", 10000m), ("CGST", 900m), ("SGST", 900m), ("IGST", 0m), ("Cess", 0m), ("DocumentCategory", "TaxInvoice"), ("SupplyType", "B2B"))
+                Row(("GSTIN", "27ABCDE1234F1Z0"), ("SupplierName", "Sample Party"), ("InvoiceNumber", "INV-001"), ("InvoiceDate", new DateTime(2026, 4, 1)), ("TaxableValue", 10000m), ("CGST", 900m), ("SGST", 900m), ("IGST", 0m), ("Cess", 0m), ("DocumentCategory", "TaxInvoice"), ("SupplyType", "B2B"))
             }
         };
     }
@@ -355,8 +355,8 @@ public sealed class ImportTemplateService : IImportTemplateService
             ImportType.ImportOfGoods => "Import_Of_Goods",
             ImportType.ImportOfServices => "Import_Of_Services",
             ImportType.ExportRegister => "Export_Register",
-            ImportType.ReverseChargePurchase => "RCM_Register",
-            ImportType.ItcClaimRegister => "GSTR_3B_ITC_Claim_Register",
+            ImportType.RcmRegister => "RCM_Register",
+            ImportType.Gstr3BItcClaimRegister => "GSTR_3B_ITC_Claim_Register",
             _ => importType.ToString()
         };
     }

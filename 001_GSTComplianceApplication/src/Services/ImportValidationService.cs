@@ -69,10 +69,10 @@ public class ImportValidationService : IImportValidationService
                 errors.Add(new ImportErrorDto(
                     RowNumber: 0,
                     ColumnName: null,
-                    SourceField: field.FieldName,
+                    FieldName: field.FieldName,
                     RawValue: null,
-                    Code: "MAPPING_REQUIRED",
-                    Message: $"Required field '{field.DisplayName}' is not mapped.",
+                    ErrorCode: "MAPPING_REQUIRED",
+                    ErrorMessage: $"Required field '{field.DisplayName}' is not mapped.",
                     Severity: ImportErrorSeverity.Error));
             }
         }
@@ -89,10 +89,10 @@ public class ImportValidationService : IImportValidationService
             errors.Add(new ImportErrorDto(
                 RowNumber: 0,
                 ColumnName: duplicate.Key,
-                SourceField: null,
+                FieldName: null,
                 RawValue: null,
-                Code: "MAPPING_DUPLICATE_SOURCE",
-                Message: $"Source column '{duplicate.Key}' is mapped more than once.",
+                ErrorCode: "MAPPING_DUPLICATE_SOURCE",
+                ErrorMessage: $"Source column '{duplicate.Key}' is mapped more than once.",
                 Severity: ImportErrorSeverity.Error));
         }
     }
@@ -155,27 +155,27 @@ public class ImportValidationService : IImportValidationService
                     }
                     break;
                 case "InvoiceDate":
-                    // Parsing follows the server's current culture, so which day and month orders
-                    // are accepted depends on that setting.
-                    if (!DateTime.TryParse(rawValue, CultureInfo.CurrentCulture, DateTimeStyles.None, out _))
+                    // Dates are checked with the same parser the posting code uses, so a row that
+                    // passes here also posts.
+                    if (!GSTDateHelpers.TryParseDate(rawValue, out _))
                     {
                         errors.Add(CreateRowError(row.RowNumber, mapping, rawValue, "DATE_FORMAT", "Invoice date is invalid."));
                     }
                     break;
                 case "BillOfEntryDate":
-                    if (!DateTime.TryParse(rawValue, CultureInfo.CurrentCulture, DateTimeStyles.None, out _))
+                    if (!GSTDateHelpers.TryParseDate(rawValue, out _))
                     {
                         errors.Add(CreateRowError(row.RowNumber, mapping, rawValue, "DATE_FORMAT", $"{mapping.TargetFieldName} is invalid."));
                     }
                     break;
                 case "ShippingBillDate":
-                    if (!DateTime.TryParse(rawValue, CultureInfo.CurrentCulture, DateTimeStyles.None, out _))
+                    if (!GSTDateHelpers.TryParseDate(rawValue, out _))
                     {
                         errors.Add(CreateRowError(row.RowNumber, mapping, rawValue, "DATE_FORMAT", $"{mapping.TargetFieldName} is invalid."));
                     }
                     break;
                 case "RcmPaymentDate":
-                    if (!DateTime.TryParse(rawValue, CultureInfo.CurrentCulture, DateTimeStyles.None, out _))
+                    if (!GSTDateHelpers.TryParseDate(rawValue, out _))
                     {
                         errors.Add(CreateRowError(row.RowNumber, mapping, rawValue, "DATE_FORMAT", $"{mapping.TargetFieldName} is invalid."));
                     }
@@ -242,10 +242,10 @@ public class ImportValidationService : IImportValidationService
         errors.Add(new ImportErrorDto(
             RowNumber: row.RowNumber,
             ColumnName: gstinMapping?.SourceColumnName,
-            SourceField: "GSTIN",
+            FieldName: "GSTIN",
             RawValue: gstinValue,
-            Code: "GSTIN_REQUIRED_FOR_TRANSACTION",
-            Message: "GSTIN is required for this registered B2B/ISD transaction. Select the correct supply type if GSTIN is not applicable.",
+            ErrorCode: "GSTIN_REQUIRED_FOR_TRANSACTION",
+            ErrorMessage: "GSTIN is required for this registered B2B/ISD transaction. Select the correct supply type if GSTIN is not applicable.",
             Severity: ImportErrorSeverity.Error));
     }
 
@@ -286,7 +286,7 @@ public class ImportValidationService : IImportValidationService
         // Rows that carry no exempting marker need a GSTIN only for these three import types.
         return importType is ImportType.B2BInvoices or
             ImportType.OutwardSupplies or
-            ImportType.EInvoicingReconciliation;
+            ImportType.EInvoice;
     }
 
     /// <summary>
@@ -322,10 +322,10 @@ public class ImportValidationService : IImportValidationService
         return new ImportErrorDto(
             RowNumber: rowNumber,
             ColumnName: mapping.SourceColumnName,
-            SourceField: mapping.TargetFieldName,
+            FieldName: mapping.TargetFieldName,
             RawValue: rawValue,
-            Code: code,
-            Message: message,
+            ErrorCode: code,
+            ErrorMessage: message,
             Severity: ImportErrorSeverity.Error);
     }
 

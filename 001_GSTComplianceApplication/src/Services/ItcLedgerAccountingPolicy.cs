@@ -67,7 +67,7 @@ public static class ItcLedgerAccountingPolicy
 
         if (entry.BalanceItc <= 0)
         {
-            return ItcStatus.FullyClaimed;
+            return ItcStatus.Claimed;
         }
 
         return entry.ClaimedAmount > 0 ? ItcStatus.PartiallyClaimed : ItcStatus.Available;

@@ -1,11 +1,12 @@
 using GSTCompliance.Domain.Entities;
-using GSTCompliance.Application.Import.Interfaces;
+using GSTCompliance.Domain.Enums;
 using GSTCompliance.Domain.Interfaces;
 
 namespace GSTCompliance.Application.Services;
 
 public partial class ItcTrackingService : IItcTrackingService
 {
+#if false // Written against a category/utilisation ledger and summary model (Category, Utilized*, OpeningBalance...) that this code base does not have.
     /// <summary>
     /// Rebuilds the current period's summary from its ledger rows and rolls opening balances
     /// through the other periods of the financial year. All changes are saved once at the end.
@@ -115,6 +116,7 @@ public partial class ItcTrackingService : IItcTrackingService
 
         await _unitOfWork.SaveChangesAsync(cancellationToken);
     }
+#endif
 
     /// <summary>
     /// Turns staging rows from the authoritative claim imports into claim rows for one period. It
@@ -127,7 +129,7 @@ public partial class ItcTrackingService : IItcTrackingService
         
         var imports = await _importHistoryRepository.GetRecentAsync(companyId, 500, cancellationToken);
         var gstr3bImports = imports
-            .Where(x => x.SectionCode == "Gstr3BItcClaim" && x.Status == "Completed" && activeImportIds.Contains(x.Id))
+            .Where(x => x.ImportType == ImportType.Gstr3BItcClaimRegister && IsFinishedImport(x.Status) && activeImportIds.Contains(x.Id))
             .OrderBy(x => x.SectionCode).ThenBy(x => x.WorksheetName)
             .ToList();
         
@@ -138,7 +140,7 @@ public partial class ItcTrackingService : IItcTrackingService
         foreach (var import in gstr3bImports)
         {
             var details = await _importHistoryRepository.GetDetailsAsync(import.Id, cancellationToken);
-            var allStagingRows = details?.Batches.SelectMany(x => x.StagingRows).ToList() ?? new List<ImportStagingRow>();
+            var allStagingRows = details?.Batches.SelectMany(x => x.StagingRows).Where(x => x.Status == ImportRowStatus.Valid).ToList() ?? new List<ImportStagingRow>();
             
             var existingStagingIds = _claimDetailRepository.Query()
                 .Where(x => x.CompanyId == companyId && x.ImportHistoryId == import.Id)
@@ -152,7 +154,7 @@ public partial class ItcTrackingService : IItcTrackingService
                 // Staging rows that already have a claim row are skipped, so re-running seeds only
                 // new rows. A staging row with an empty id is never treated as already seeded.
                 if (stagingRow.Id != Guid.Empty && existingStagingIds.Contains(stagingRow.Id)) continue;
-                var values = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(stagingRow.MappedDataJson) ?? new Dictionary<string, string>();
+                var values = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(stagingRow.MappedDataJson ?? "{}") ?? new Dictionary<string, string>();
                 // The lookup is case-insensitive. Aliases are tried in the order given, and blank
                 // values are passed over so the next alias can supply the value.
                 string GetValue(params string[] keys)
@@ -261,6 +263,7 @@ public partial class ItcTrackingService : IItcTrackingService
         return seededRows;
     }
 
+#if false // Same category/utilisation model as above; RecalculateRowAsync also needs the _matchRepository entity, which has no counterpart here.
     /// <summary>
     /// Read-only figures for the tracker, built from the same ledger rows that recalculation uses.
     /// </summary>
@@ -345,53 +348,6 @@ public partial class ItcTrackingService : IItcTrackingService
     }
 
     /// <summary>
-    /// Picks the claim imports that count for a period, in this order: the import linked to the
-    /// newest current-version summary; then the imports of claim rows attached to the newest
-    /// summary; then every completed claim import whose period matches. An empty set means no
-    /// ledger rows or imports qualify.
-    /// </summary>
-    private async Task<HashSet<Guid>> GetAuthoritativeFiledClaimImportIdsAsync(Guid companyId, Guid financialYearId, string returnPeriod, CancellationToken cancellationToken)
-    {
-        var summaries = _gstr3bSummaryRepository.Query()
-            .Where(x => x.CompanyId == companyId &&
-                        x.FinancialYearId == financialYearId &&
-                        x.TaxPeriod == returnPeriod &&
-                        x.IsCurrentVersion)
-            .OrderByDescending(x => x.Version)
-            .ThenByDescending(x => x.CreatedOn)
-            .ToList();
-
-        // A summary carrying an import id is preferred over newer ones without one.
-        var versionedSummary = summaries.FirstOrDefault(x => x.ImportHistoryId != null);
-        if (versionedSummary?.ImportHistoryId != null)
-            return new HashSet<Guid> { versionedSummary.ImportHistoryId.Value };
-
-        var legacySummary = summaries.FirstOrDefault();
-        if (legacySummary?.ImportHistoryId != null)
-            return new HashSet<Guid> { legacySummary.ImportHistoryId.Value };
-
-        // The fallback to claim rows uses only the newest summary's id.
-        var summaryId = legacySummary?.Id ?? Guid.Empty;
-        if (summaryId != Guid.Empty)
-        {
-            var ids = _claimDetailRepository.Query()
-                .Where(x => x.CompanyId == companyId && x.FinancialYearId == financialYearId && x.ReturnPeriod == returnPeriod && x.Gstr3bSummaryId == summaryId)
-                .Select(x => x.ImportHistoryId)
-                .Distinct()
-                .ToHashSet();
-            if (ids.Count > 0) return ids;
-        }
-
-        // Only the 500 most recent imports for the company are searched, so older imports are
-        // never picked up here.
-        var importIds = await _importHistoryRepository.GetRecentAsync(companyId, 500, cancellationToken);
-        return importIds
-            .Where(x => x.SectionCode == "Gstr3BItcClaim" && x.Status == "Completed" && x.ReturnPeriod == returnPeriod)
-            .Select(x => x.Id)
-            .ToHashSet();
-    }
-
-    /// <summary>
     /// Ledger rows are restricted to the claim period and to the authoritative imports, so rows
     /// from superseded imports are left out.
     /// </summary>
@@ -408,13 +364,17 @@ public partial class ItcTrackingService : IItcTrackingService
 
         return (activeImportIds, ledgers);
     }
+#endif
 
     /// <summary>
-    /// Follows the same row rules as SeedClaimDetailsFromImportHistoryAsync: skip rows already
-    /// seeded, require an invoice number and the matching period, and require a positive total.
-    /// Claim rows and a missing summary are saved together.
+    /// Builds the period's claim rows from the valid staging rows of the current (latest)
+    /// authoritative GSTR-3B ITC claim register imports. Follows the same row rules as
+    /// SeedClaimDetailsFromImportHistoryAsync: skip rows already seeded, require an invoice number
+    /// and the matching period, and require a positive total. Claim rows and a missing summary are
+    /// saved together. Returns only the rows added in this call, which is empty when no import
+    /// qualifies or nothing new was found; the callers decide whether that is an error.
     /// </summary>
-    private async Task<List<Gstr3bClaimDetail>> EnsureCanonicalClaimRowsAndSummaryAsync(
+    private async Task<List<Gstr3bClaimDetail>> MaterializeClaimDetailsFromLatestImportAsync(
         Guid companyId,
         Guid financialYearId,
         string returnPeriod,
@@ -424,15 +384,12 @@ public partial class ItcTrackingService : IItcTrackingService
 
         var imports = await _importHistoryRepository.GetRecentAsync(companyId, 500, cancellationToken);
         var filedImports = imports
-            .Where(x => x.SectionCode == "Gstr3BItcClaim" &&
-                        x.Status == "Completed" &&
+            .Where(x => x.ImportType == ImportType.Gstr3BItcClaimRegister &&
+                        IsFinishedImport(x.Status) &&
                         activeImportIds.Contains(x.Id))
             .OrderBy(x => x.SectionCode)
             .ThenBy(x => x.WorksheetName)
             .ToList();
-
-        if (filedImports.Count == 0)
-            throw new InvalidOperationException($"No invoice-wise GSTR-3B ITC claim register exists for FY and period {returnPeriod}.");
 
         var canonical = new List<Gstr3bClaimDetail>();
         foreach (var import in filedImports)
@@ -440,6 +397,7 @@ public partial class ItcTrackingService : IItcTrackingService
             var details = await _importHistoryRepository.GetDetailsAsync(import.Id, cancellationToken);
             var validRows = details?.Batches
                 .SelectMany(x => x.StagingRows)
+                .Where(x => x.Status == ImportRowStatus.Valid)
                 .ToList() ?? new List<ImportStagingRow>();
 
             var existingStagingIds = _claimDetailRepository.Query()
@@ -453,7 +411,7 @@ public partial class ItcTrackingService : IItcTrackingService
             {
                 if (stagingRow.Id != Guid.Empty && existingStagingIds.Contains(stagingRow.Id)) continue;
 
-                var values = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(stagingRow.MappedDataJson)
+                var values = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(stagingRow.MappedDataJson ?? "{}")
                              ?? new Dictionary<string, string>();
                 string GetString(params string[] keys)
                 {
@@ -537,13 +495,9 @@ public partial class ItcTrackingService : IItcTrackingService
             }
         }
 
-        // This throws when every row is already seeded or none belongs to the period.
+        // Nothing is saved when every row is already seeded or none belongs to the period.
         if (canonical.Count == 0)
-        {
-            var fileNames = string.Join(", ", filedImports.Select(x => x.FileName));
-            throw new InvalidOperationException($"All claim rows from GSTR-3B imports ({fileNames}) have already been matched or processed, " +
-                                                $"or none of them belong to period {returnPeriod}. Please upload/import the GSTR-3B file for period {returnPeriod} first.");
-        }
+            return canonical;
 
         var summary = _gstr3bSummaryRepository.Query()
             .Where(x => x.CompanyId == companyId &&
@@ -575,4 +529,10 @@ public partial class ItcTrackingService : IItcTrackingService
         await _unitOfWork.SaveChangesAsync(cancellationToken);
         return canonical;
     }
+
+    /// <summary>
+    /// An import counts as finished once it completed, fully or in part, or was already posted.
+    /// </summary>
+    private static bool IsFinishedImport(ImportStatus status)
+        => status is ImportStatus.Completed or ImportStatus.Success or ImportStatus.PartialSuccess or ImportStatus.Posted;
 }

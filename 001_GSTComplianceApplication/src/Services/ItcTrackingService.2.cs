@@ -1,5 +1,3 @@
-using GSTCompliance.Application.Features.ApplicationLog.Helpers;
-using GSTCompliance.Application.Features.ApplicationLog.DTOs;
 using GSTCompliance.Application.Features.Itc.DTOs;
 using GSTCompliance.Application.Features.Reconciliation.DTOs;
 using GSTCompliance.Domain.Entities;
@@ -76,7 +74,7 @@ namespace GSTCompliance.Application.Services
                 .ToList();
 
             var expiredEntries = allEntries
-                .Where(e => (e.Status == ItcStatus.Lapsed || e.IsExpired) && e.DocumentCategory != DocumentCategory.CreditNote)
+                .Where(e => (e.Status == ItcStatus.Expired || e.IsExpired) && e.DocumentCategory != DocumentCategory.CreditNote)
                 .ToList();
 
             // At Risk: Not expired, expires within 30 days, and has an unutilized balance
@@ -159,7 +157,7 @@ namespace GSTCompliance.Application.Services
                 IneligibleAmount = allEntries.Where(e => e.Eligibility == ItcEligibility.Ineligible).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
                 BlockedAmount = allEntries.Where(e => e.Eligibility == ItcEligibility.Blocked).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
                 PendingGstr2BAmount = allEntries.Where(e => e.Eligibility == ItcEligibility.PendingGstr2B).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
-                RcmAmount = allEntries.Where(e => e.Eligibility == ItcEligibility.RcmEligible).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
+                RcmAmount = allEntries.Where(e => e.Eligibility == ItcEligibility.RCM).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
                 CapitalGoodsAmount = allEntries.Where(e => e.Eligibility == ItcEligibility.CapitalGoods).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
                 MatchedCount = matchedEntries.Count,
                 MatchedAmount = matchedItc,

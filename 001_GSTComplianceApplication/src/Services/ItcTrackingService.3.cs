@@ -1,6 +1,5 @@
 using GSTCompliance.Application.Features.Itc.DTOs;
 using GSTCompliance.Application.Features.Reconciliation.DTOs;
-using GSTCompliance.Application.Interfaces;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
 
@@ -227,7 +226,7 @@ public partial class ItcTrackingService : IItcTrackingService
                 basis = "Credits held from claim because they are blocked by rule or marked blocked pending review.";
                 break;
             case "PendingGstr2B":
-                rows = currentScopeEntries.Where(e => e.Eligibility == ItcEligibility.PendingGSTR2BMatch).ToList();
+                rows = currentScopeEntries.Where(e => e.Eligibility == ItcEligibility.PendingGstr2B).ToList();
                 invoiceCount = rows.Count;
                 amount = rows.Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc);
                 title = "Missing in GSTR-2B ITC Invoice Details";

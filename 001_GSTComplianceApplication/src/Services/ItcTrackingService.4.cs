@@ -124,7 +124,7 @@ namespace GSTCompliance.Application.Services
                     var key = detail.SupplierGstin.Trim().ToUpperInvariant() + "|" + detail.InvoiceNumber.Trim().ToUpperInvariant();
                     if (duplicateKeys.Contains(key))
                     {
-                        detail.MatchStatus = FiledItcClaimMatchStatus.Duplicate;
+                        detail.MatchStatus = FiledItcClaimMatchStatus.DuplicateClaim;
                         detail.MatchReason = "Duplicate invoice claim rows exist in the imported filed claim register.";
                         detail.ProcessedOn = System.DateTime.UtcNow;
                         await _claimDetailRepository.UpdateAsync(detail, cancellationToken);
@@ -210,10 +210,10 @@ namespace GSTCompliance.Application.Services
                     // allocated while the ledger reconciliation status contains "Partial",
                     // compared case-insensitively.
                     detail.MatchStatus = amount < detail.ClaimedTotal
-                        ? FiledItcClaimMatchStatus.Partial
+                        ? FiledItcClaimMatchStatus.PartiallyMatched
                         : entry.ReconciliationStatus.Contains("Partial", System.StringComparison.OrdinalIgnoreCase)
                             ? FiledItcClaimMatchStatus.ExcessInBooks
-                            : FiledItcClaimMatchStatus.MatchedExact;
+                            : FiledItcClaimMatchStatus.Matched;
                     detail.MatchReason = (amount < detail.ClaimedTotal ? "Filed claim exceeds the available invoice ITC balance."
                                                                        : "Matched to books. Reconciliation status: " + entry.ReconciliationStatus + ".") + warningSuffix;
                     detail.ProcessedOn = System.DateTime.UtcNow;
@@ -227,7 +227,7 @@ namespace GSTCompliance.Application.Services
                 // failed records and are already Posted or PartialSuccess.
                 var importBatches = (await _importHistoryRepository.GetRecentAsync(companyId, 500, cancellationToken))
                     .Where(x => activeClaimImportIds.Contains(x.Id) || (
-                        x.ImportType == GSTCompliance.Domain.Enums.ImportType.FiledItcClaimRegister &&
+                        x.ImportType == GSTCompliance.Domain.Enums.ImportType.Gstr3BItcClaimRegister &&
                         x.FinancialYearId == financialYearId &&
                         x.ReturnPeriod == returnPeriod &&
                         x.RecordsFailed == 0 &&

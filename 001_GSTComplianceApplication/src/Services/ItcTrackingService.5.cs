@@ -23,7 +23,7 @@ public partial class ItcTrackingService : IItcTrackingService
         IReadOnlyList<ItcLedgerEntry> entries,
         CancellationToken cancellationToken)
     {
-        var imports = ReturnImportVersionSelector.SelectAuthoritative(await _importHistoryRepository.GetRecentAsync(companyId, 500, cancellationToken), ImportType.GST2B)
+        var imports = ReturnImportVersionSelector.SelectAuthoritative(await _importHistoryRepository.GetRecentAsync(companyId, 500, cancellationToken), ImportType.Gstr2B)
             .Where(x => x.FinancialYearId == financialYearId
                 && x.ReturnPeriod == returnPeriod
                 && (x.ReturnMovementType == ReturnMovementType.Reversal
@@ -293,12 +293,12 @@ public partial class ItcTrackingService : IItcTrackingService
         }
         else if (matches.Count == 0)
         {
-            matchStatus = FiledItcClaimMatchStatus.ExcessClaim;
+            matchStatus = FiledItcClaimMatchStatus.AmountExceeded;
             matchReason = "Claimed in filed GSTR-3B sheet, but the invoice is not available in the software ITC ledger/books. Import the purchase invoice and generate ITC ledger, or review this as an excess/manual claim.";
         }
         else if (matches.Count > 1)
         {
-            matchStatus = FiledItcClaimMatchStatus.ReviewRequired;
+            matchStatus = FiledItcClaimMatchStatus.ManualReview;
             matchReason = "More than one software ITC ledger invoice matches this filed GSTR-3B claim row.";
             reconciliationStatus = "Multiple Matches";
             ledgerStatus = "Manual review";
@@ -315,29 +315,29 @@ public partial class ItcTrackingService : IItcTrackingService
             // already zero or negative.
             if (detail.AllocatedAmount <= 0 && detail.ClaimedTotal > match.BalanceItc && match.BalanceItc <= 0)
             {
-                matchStatus = FiledItcClaimMatchStatus.ReviewRequired;
+                matchStatus = FiledItcClaimMatchStatus.ManualReview;
                 matchReason = "Invoice exists in software, but has no available ITC balance for this filed claim.";
             }
             else if (detail.AllocatedAmount > 0 && detail.AllocatedAmount < detail.ClaimedTotal)
             {
-                matchStatus = FiledItcClaimMatchStatus.OverClaimed;
+                matchStatus = FiledItcClaimMatchStatus.AmountExceeded;
                 matchReason = "Filed GSTR-3B claim exceeds the available software ITC balance.";
             }
             else if (detail.AllocatedAmount > 0)
             {
                 // Allocation equal to the claim is Matched. Any other positive allocation reaching
                 // this branch is PartialClaim.
-                matchStatus = detail.AllocatedAmount == detail.ClaimedTotal ? FiledItcClaimMatchStatus.Matched : FiledItcClaimMatchStatus.PartialClaim;
+                matchStatus = detail.AllocatedAmount == detail.ClaimedTotal ? FiledItcClaimMatchStatus.Matched : FiledItcClaimMatchStatus.PartiallyMatched;
                 if (string.IsNullOrWhiteSpace(matchReason)) matchReason = "Filed claim matched and allocated to the software ITC ledger.";
             }
             else if (detail.ClaimedTotal > softwareTotalItc)
             {
-                matchStatus = FiledItcClaimMatchStatus.OverClaimed;
+                matchStatus = FiledItcClaimMatchStatus.AmountExceeded;
                 matchReason = "Filed GSTR-3B claim amount is higher than software ledger ITC for this invoice.";
             }
             else if (string.IsNullOrWhiteSpace(matchReason))
             {
-                matchStatus = FiledItcClaimMatchStatus.PendingAllocation;
+                matchStatus = FiledItcClaimMatchStatus.Pending;
                 matchReason = "Invoice exists in software. Run Match Filed 3B Claims to allocate this claim.";
             }
         }

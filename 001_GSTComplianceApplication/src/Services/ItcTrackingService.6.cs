@@ -29,7 +29,7 @@ public partial class ItcTrackingService : IItcTrackingService
         var activeEntries = entries.Where(e => !e.IsDeleted).ToList();
 
         var exact = activeEntries.Where(e =>
-                string.Equals(NormalizeClaimKey(e.SupplierGstin), claimGstin, StringComparison.OrdinalIgnoreCase)
+                string.Equals(NormalizeClaimKey(e.SupplierGSTIN), claimGstin, StringComparison.OrdinalIgnoreCase)
                 && string.Equals(NormalizeClaimKey(e.InvoiceNumber), claimInvoice, StringComparison.OrdinalIgnoreCase)
                 && claimDate.HasValue && e.InvoiceDate.Date == claimDate.Value
                 && e.IsIneligibleUnderSection17_5)
@@ -38,7 +38,7 @@ public partial class ItcTrackingService : IItcTrackingService
             return SelectBestFiledClaimMatches(exact);
 
         var supplierAndInvoice = activeEntries.Where(e =>
-                string.Equals(NormalizeClaimKey(e.SupplierGstin), claimGstin, StringComparison.OrdinalIgnoreCase)
+                string.Equals(NormalizeClaimKey(e.SupplierGSTIN), claimGstin, StringComparison.OrdinalIgnoreCase)
                 && string.Equals(NormalizeClaimKey(e.InvoiceNumber), claimInvoice, StringComparison.OrdinalIgnoreCase)
                 && e.IsIneligibleUnderSection17_5)
             .ToList();
@@ -48,7 +48,7 @@ public partial class ItcTrackingService : IItcTrackingService
         // The claimed total is compared by magnitude. A claim of 1000.50 matches an entry with
         // TotalItc 1001.40, because the difference is 0.90.
         return SelectBestFiledClaimMatches(activeEntries.Where(e =>
-                string.Equals(NormalizeClaimKey(e.SupplierGstin), claimGstin, StringComparison.OrdinalIgnoreCase)
+                string.Equals(NormalizeClaimKey(e.SupplierGSTIN), claimGstin, StringComparison.OrdinalIgnoreCase)
                 && claimDate.HasValue
                 && e.InvoiceDate.Date == claimDate.Value
                 && Math.Abs(e.TotalItc - claimAmount) <= 1m
@@ -116,7 +116,7 @@ public partial class ItcTrackingService : IItcTrackingService
                 && x.IsCurrentSectionVersion
                 && x.PostingStatus is not ReturnPostingStatus.Invalid
                 and not ReturnPostingStatus.Superseded
-                && (x.ImportType == ImportType.Gstr3bItcClaim
+                && (x.ImportType == ImportType.Gstr3BItcClaimRegister
                     || (x.ImportType == ImportType.Gstr2aInvoices
                         && x.ReturnMovementType == ReturnMovementType.Gstr3b)))
             .ToList();
@@ -125,7 +125,7 @@ public partial class ItcTrackingService : IItcTrackingService
         foreach (var group in authoritativeImports.GroupBy(x => x.ReturnPeriod))
         {
             var gstr3bImportIds = group
-                .Where(x => x.ImportType == ImportType.Gstr3bItcClaim)
+                .Where(x => x.ImportType == ImportType.Gstr3BItcClaimRegister)
                 .Select(x => x.Id)
                 .ToList();
             // This choice is made per period, so one period can use GSTR-3B claim imports while

@@ -19,7 +19,7 @@ public partial class ItcTrackingService : IItcTrackingService
     // ---------------------------------------------------------------------------
     public async Task<IReadOnlyList<ItcAgingBucketDto>> GetAgingAnalysisAsync(ReconciliationScope scope, CancellationToken cancellationToken = default)
     {
-        var entries = await _itcLedgerRepository.GetByCompanyAsync(scope.CompanyId, ct: cancellationToken);
+        var entries = await _itcLedgerRepository.GetByCompanyAsync(scope.CompanyId, cancellationToken: cancellationToken);
         var filteredEntries = FilterLedgerEntries(entries, scope);
 
         // Uses the date part only, so every entry's age is counted in whole days from midnight
@@ -81,7 +81,7 @@ public partial class ItcTrackingService : IItcTrackingService
     // ---------------------------------------------------------------------------
     public async Task<IReadOnlyList<ItcVendorAnalysisDto>> GetVendorAnalysisAsync(ReconciliationScope scope, CancellationToken cancellationToken = default)
     {
-        var entries = await _itcLedgerRepository.GetByCompanyAsync(scope.CompanyId, ct: cancellationToken);
+        var entries = await _itcLedgerRepository.GetByCompanyAsync(scope.CompanyId, cancellationToken: cancellationToken);
         var filteredEntries = FilterLedgerEntries(entries, scope);
 
         // Unlike the aging analysis, this keeps the time of day, so the 30-day threshold ends at
@@ -136,7 +136,7 @@ public partial class ItcTrackingService : IItcTrackingService
     // ---------------------------------------------------------------------------
     public async Task<IReadOnlyList<ItcExpiryAlertDto>> GetExpiryAlertsAsync(ReconciliationScope scope, int daysThreshold = 30, CancellationToken cancellationToken = default)
     {
-        var entries = await _itcLedgerRepository.GetByCompanyAsync(scope.CompanyId, ct: cancellationToken);
+        var entries = await _itcLedgerRepository.GetByCompanyAsync(scope.CompanyId, cancellationToken: cancellationToken);
         var filteredEntries = FilterLedgerEntries(entries, scope);
 
         var today = DateTime.UtcNow;
@@ -185,7 +185,7 @@ public partial class ItcTrackingService : IItcTrackingService
         // The permission check runs before any entry is read or changed.
         Permissions.Demand(_currentUser, "ITC:Manage");
 
-        var allEntries = await _itcLedgerRepository.GetByCompanyAsync(companyId, ct: cancellationToken);
+        var allEntries = await _itcLedgerRepository.GetByCompanyAsync(companyId, cancellationToken: cancellationToken);
         var today = DateTime.UtcNow;
         int changedCount = 0;
 
@@ -246,7 +246,7 @@ public partial class ItcTrackingService : IItcTrackingService
         // portal ITC.
         return !string.Equals(entry.ReconciliationStatus, "MissingInGST", StringComparison.OrdinalIgnoreCase) &&
                !string.Equals(entry.ReconciliationStatus, "MissingIn2B", StringComparison.OrdinalIgnoreCase) &&
-               entry.Eligibility != ItcEligibility.NotEligible;
+               entry.Eligibility != ItcEligibility.Ineligible;
     }
 
     private static string BuildItcDashboardHealthMessage(
@@ -382,7 +382,7 @@ public partial class ItcTrackingService : IItcTrackingService
             case Domain.Enums.ScopeType.Book:
                 var cp = ParsePeriodToFirstOfMonth(claimPeriod);
                 return cp ?? invoiceDate;
-            case Domain.Enums.ScopeType.Invoice:
+            case Domain.Enums.ScopeType.InvoiceDate:
             default:
                 return invoiceDate;
         }
@@ -487,8 +487,8 @@ public partial class ItcTrackingService : IItcTrackingService
         // Precedence is CapitalGoods, then Import, then RcmService. Otherwise RCM decides between
         // Service and Goods.
         if (candidates.Contains(SupplyCategory.CapitalGoods)) return SupplyCategory.CapitalGoods;
-        if (candidates.Contains(SupplyCategory.Import)) return SupplyCategory.Import;
-        if (candidates.Contains(SupplyCategory.RcmService)) return SupplyCategory.RcmService;
+        if (candidates.Contains(SupplyCategory.ImportGoods)) return SupplyCategory.ImportGoods;
+        if (candidates.Contains(SupplyCategory.ReverseCharge)) return SupplyCategory.ReverseCharge;
 
         return isRcm ? SupplyCategory.Service : SupplyCategory.Goods;
     }

@@ -1,13 +1,10 @@
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
 using GSTCompliance.Application.Features.Itc.DTOs;
-using GSTCompliance.Application.Interfaces;
 using System.Text.Json;
 using GSTCompliance.Application.Common.Exceptions;
 using Microsoft.Extensions.DependencyInjection;
 using ClosedXML.Excel;
-using UglyToad.PdfPig.Content;
-using UglyToad.PdfPig;
 using GSTCompliance.Domain.Interfaces;
 using GSTCompliance.Application.Features.Reconciliation.DTOs;
 using System.Globalization;
@@ -104,10 +101,10 @@ public partial class ItcTrackingService : IItcTrackingService
     private static string FormatEligibility(ItcEligibility eligibility) => eligibility switch
     {
         ItcEligibility.Eligible => "Claimable / Review",
-        ItcEligibility.NotEligible => "Not Claimable",
+        ItcEligibility.Ineligible => "Not Claimable",
         ItcEligibility.Blocked => "Blocked by Rule",
         ItcEligibility.MissingIn2B => "Missing in GSTR-2B",
-        ItcEligibility.ReverseCharge => "Reverse Charge (RCM)",
+        ItcEligibility.RCM => "Reverse Charge (RCM)",
         ItcEligibility.CapitalGoods => "Capital Goods ITC",
         _ => eligibility.ToString()
     };

@@ -5,9 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using GSTCompliance.Application.Common.Exceptions;
 using GSTCompliance.Application.Common.Security;
-using GSTCompliance.Application.Common.Services;
 using GSTCompliance.Application.Features.Reconciliation.DTOs;
-using GSTCompliance.Application.Interfaces;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
 using GSTCompliance.Domain.Interfaces.Repositories;
@@ -35,6 +33,22 @@ namespace GSTCompliance.Application.Services
                 1.0m,
                 cancellationToken);
 
+            return await TrackReconciliationRowsAsync(scope, reconciliationRows, progress, cancellationToken);
+        }
+
+        /// <summary>
+        /// Creates or updates one ledger entry per reconciliation row, then merges duplicates, all
+        /// in one transaction. Returns the number of entries created. Updated and created entries
+        /// are also added to the optional collections.
+        /// </summary>
+        private async Task<int> TrackReconciliationRowsAsync(
+            ReconciliationScope scope,
+            IReadOnlyList<ReconciliationRowDto> reconciliationRows,
+            IProgress<string>? progress,
+            CancellationToken cancellationToken,
+            ICollection<ItcLedgerEntry>? updatedEntries = null,
+            ICollection<ItcLedgerEntry>? createdEntries = null)
+        {
             progress?.Report($"Processing {reconciliationRows.Count} reconciliation rows...");
             progress?.Report("Loading existing ledger entries to prevent duplicates...");
 
@@ -113,9 +127,9 @@ namespace GSTCompliance.Application.Services
                                         row.GstSupplyCategory == SupplyCategory.SEZ ||
                                         row.BookSupplyCategory == SupplyCategory.SEZ ||
                                         matchedInvoice?.SupplyCategory == SupplyCategory.SEZ ||
-                                        row.GstSupplyCategory == SupplyCategory.Import ||
-                                        row.BookSupplyCategory == SupplyCategory.Import ||
-                                        matchedInvoice?.SupplyCategory == SupplyCategory.Import;
+                                        row.GstSupplyCategory == SupplyCategory.ImportGoods ||
+                                        row.BookSupplyCategory == SupplyCategory.ImportGoods ||
+                                        matchedInvoice?.SupplyCategory == SupplyCategory.ImportGoods;
                     var resolvedSupplyCategory = ResolveSupplyCategory(row, matchedInvoice, isRcmForEntry);
                     // When the row has a GST-side date, the GST values are used even if null.
                     // Otherwise the matched invoice is tried, then the books row.
@@ -223,6 +237,7 @@ namespace GSTCompliance.Application.Services
                         // from the entry itself.
                         ledgerEntry.Status = ItcLedgerAccountingPolicy.ResolveStatus(ledgerEntry);
                         await _itcLedgerRepository.UpdateAsync(ledgerEntry, cancellationToken);
+                        updatedEntries?.Add(ledgerEntry);
                         updatedCount++;
                     }
                     else
@@ -269,6 +284,7 @@ namespace GSTCompliance.Application.Services
                         };
 
                         await _itcLedgerRepository.AddAsync(newEntry, cancellationToken);
+                        createdEntries?.Add(newEntry);
                         createdCount++;
                         // Registering the new entry lets a later row with the same key in this run
                         // update it instead of adding a duplicate.

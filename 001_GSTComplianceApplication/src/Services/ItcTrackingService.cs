@@ -72,7 +72,7 @@ public partial class ItcTrackingService : IItcTrackingService
     {
         progress?.Report("Loading reconciliation data...");
 
-        var reconciliationRows = await _reconciliationService.GetReconciliationAsync(scope, cancellationToken: cancellationToken);
+        var reconciliationRows = await _reconciliationService.ReconcileAsync(scope, cancellationToken: cancellationToken);
         var existingEntries = (await _itcLedgerRepository.GetByCompanyAsync(scope.CompanyId, cancellationToken: cancellationToken))
             .Where(e => !e.IsDeleted)
             .ToList();
@@ -83,6 +83,7 @@ public partial class ItcTrackingService : IItcTrackingService
 
         var touchedEntries = new List<ItcLedgerEntry>();
         var created = new List<ItcLedgerEntry>();
+        var unplacedRows = new List<ReconciliationRowDto>();
 
         progress?.Report("Updating ITC ledger...");
 
@@ -96,15 +97,23 @@ public partial class ItcTrackingService : IItcTrackingService
             if (string.IsNullOrWhiteSpace(invoiceNumber))
                 continue;
 
-            // Rows with no existing in-scope ledger entry are skipped, so this method never adds
-            // entries.
+            // Rows with no existing in-scope ledger entry are set aside and placed below.
             if (!TryFindMatch(existingByInvoice, BuildReconciliationBookCanonicalKey(row), out var existingEntry) || existingEntry == null)
             {
+                unplacedRows.Add(row);
                 continue;
             }
 
             ApplyReconciliationSnapshot(existingEntry, row);
             touchedEntries.Add(existingEntry);
+        }
+
+        // Unplaced rows go through the same create-or-update path as
+        // ReconcileAndTrackItcByCompanyAsync. Entries it updates count as touched, new ones as
+        // created.
+        if (unplacedRows.Count > 0)
+        {
+            await TrackReconciliationRowsAsync(scope, unplacedRows, progress, cancellationToken, touchedEntries, created);
         }
 
         progress?.Report("Retiring stale ITC ledger entries...");
@@ -117,7 +126,7 @@ public partial class ItcTrackingService : IItcTrackingService
             {
                 stale.Status = ItcStatus.Stale;
                 stale.StatusCode = ItcStatusCode.StaleAfterReverseCharge;
-                stale.AvailableItc = 0;
+                stale.BalanceItc = 0;
                 stale.LastReconciledAt = DateTime.UtcNow;
                 stale.LastStatusChangedAt = DateTime.UtcNow;
                 stale.LastStatusChangedBy = _currentUser.UserId;
@@ -182,15 +191,15 @@ public partial class ItcTrackingService : IItcTrackingService
                 .OrderByDescending(c => HasProtectedWorkflowHistory(c))
                 .ThenByDescending(c => c.LastReconciledAt != default)
                 .ThenByDescending(c => c.LastReconciledAt)
-                .ThenByDescending(c => c.UpdatedAt)
-                .ThenByDescending(c => c.CreatedAt)
+                .ThenByDescending(c => c.UpdatedDate)
+                .ThenByDescending(c => c.CreatedDate)
                 .First();
 
             // Gives the survivor a reconcile timestamp so it keeps winning in later merges over
             // entries that were never reconciled.
             if (primary.LastReconciledAt == default)
             {
-                primary.LastReconciledAt = primary.CreatedAt;
+                primary.LastReconciledAt = primary.CreatedDate;
             }
 
             var archivedCount = 0;
@@ -360,8 +369,8 @@ public partial class ItcTrackingService : IItcTrackingService
         string? billOfEntryNumber,
         string? supplierGstin)
     {
-        return supplyCategory is SupplyCategory.Import or SupplyCategory.ImportService
-            || documentCategory is DocumentCategory.ImportInvoice or DocumentCategory.ImportCreditNote or DocumentCategory.BillOfEntry
+        return supplyCategory is SupplyCategory.ImportGoods or SupplyCategory.ImportServices
+            || documentCategory is DocumentCategory.ImportGoods or DocumentCategory.ImportCreditNote or DocumentCategory.BillOfEntry
             || !string.IsNullOrWhiteSpace(portCode)
             || !string.IsNullOrWhiteSpace(billOfEntryNumber)
             || IsPortLikeGstin(supplierGstin);
@@ -433,6 +442,128 @@ public partial class ItcTrackingService : IItcTrackingService
         // Existing text is trimmed and joined with one space. A blank remark is replaced outright.
         if (string.IsNullOrWhiteSpace(existing)) return addition;
         return existing.Trim() + " " + addition;
+    }
+
+    /// <summary>
+    /// Keys entries by their canonical ledger key. Entries with a blank key are left out, and when
+    /// two live entries share a key the first one wins; the others are left for
+    /// MergeDuplicateLedgerEntriesAsync.
+    /// </summary>
+    private static Dictionary<string, ItcLedgerEntry> BuildInvoiceLookup(IEnumerable<ItcLedgerEntry> entries)
+    {
+        var lookup = new Dictionary<string, ItcLedgerEntry>(StringComparer.OrdinalIgnoreCase);
+        foreach (var entry in entries)
+        {
+            var key = BuildLedgerCanonicalKey(entry);
+            if (!string.IsNullOrWhiteSpace(key))
+                lookup.TryAdd(key, entry);
+        }
+
+        return lookup;
+    }
+
+    /// <summary>
+    /// A blank key never matches, so rows without a usable book invoice are never placed on an
+    /// unrelated entry.
+    /// </summary>
+    private static bool TryFindMatch(
+        IReadOnlyDictionary<string, ItcLedgerEntry> lookup,
+        string key,
+        out ItcLedgerEntry? entry)
+    {
+        entry = null;
+        return !string.IsNullOrWhiteSpace(key) && lookup.TryGetValue(key, out entry);
+    }
+
+    /// <summary>
+    /// Copies the reconciliation outcome onto an existing entry. Amounts and claim movements are
+    /// left alone. A Stale entry that reappears in the reconciliation gets its balance and status
+    /// back from its amounts.
+    /// </summary>
+    private void ApplyReconciliationSnapshot(ItcLedgerEntry entry, ReconciliationRowDto row)
+    {
+        entry.ReconciliationStatus = row.MatchStatus;
+        entry.ExceptionType = row.ExceptionType;
+        entry.ReasonCode = row.ReasonCode;
+        entry.Eligibility = RcmReconciliationPolicy.ResolveEligibility(row.MatchStatus, entry.IsRcm, entry.PurchaseInvoiceId.HasValue);
+        // The GSTR-2B period is taken only when the row has a GST side.
+        if (row.GstInvoiceDate.HasValue)
+            entry.Gstr2bReturnPeriod = row.GstReturnPeriod;
+        entry.LastReconciledAt = DateTime.UtcNow;
+
+        if (entry.Status == ItcStatus.Stale)
+        {
+            RecalculatePlainLedgerDisplayState(entry);
+            entry.StatusCode = null;
+            entry.LastStatusChangedAt = DateTime.UtcNow;
+            entry.LastStatusChangedBy = _currentUser.UserId;
+        }
+    }
+
+    /// <summary>
+    /// Claimed, partially claimed and reclaimed entries carry credit already taken in a return.
+    /// </summary>
+    private static bool IsClaimedFamilyState(ItcStatus status)
+        => status is ItcStatus.Claimed or ItcStatus.PartiallyClaimed or ItcStatus.Reclaimed;
+
+    /// <summary>
+    /// Adds the system-generated stale code to the entry's reason codes, comma-separated, once
+    /// only, so a rerun does not repeat it. The reconciliation's own code is kept first.
+    /// </summary>
+    private static string AddGeneratedReasonCode(string? reasonCode)
+    {
+        const string generated = ItcStatusCode.StaleAfterReverseCharge;
+        if (string.IsNullOrWhiteSpace(reasonCode))
+            return generated;
+
+        var codes = reasonCode.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+        return codes.Contains(generated, StringComparer.OrdinalIgnoreCase)
+            ? reasonCode
+            : reasonCode.Trim() + "," + generated;
+    }
+
+    /// <summary>
+    /// Writes the month-wise ledger position of the given entries to the log: entry count, total
+    /// ITC, remaining balance and stale entries, by tax period (the invoice month when no tax
+    /// period is stored).
+    /// </summary>
+    private static void RecalculateMonthlySummary(IReadOnlyCollection<ItcLedgerEntry> entries)
+    {
+        var months = entries
+            .Where(e => !e.IsDeleted)
+            .GroupBy(e => string.IsNullOrWhiteSpace(e.TaxPeriod) ? e.InvoiceDate.ToString("MMyyyy") : e.TaxPeriod)
+            .OrderBy(g => g.Key);
+
+        foreach (var month in months)
+        {
+            Log.Information(
+                "ITC ledger {TaxPeriod}: {EntryCount} entries, total ITC {TotalItc:N2}, balance {BalanceItc:N2}, stale {StaleCount}",
+                month.Key,
+                month.Count(),
+                month.Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
+                month.Sum(e => e.BalanceItc),
+                month.Count(e => e.Status == ItcStatus.Stale));
+        }
+    }
+
+    /// <summary>
+    /// An entry with claim history or any claimed, reversed or reclaimed amount carries filing
+    /// workflow that a merge must not lose.
+    /// </summary>
+    private static bool HasProtectedWorkflowHistory(ItcLedgerEntry entry)
+        => entry.ClaimHistory.Any(h => !h.IsDeleted)
+           || entry.ClaimedAmount != 0
+           || entry.ReversedAmount != 0
+           || entry.ReclaimedAmount != 0;
+
+    /// <summary>
+    /// Rebuilds the stored balance and the plain status from the entry's amounts. The balance is
+    /// set first because the status is derived from it.
+    /// </summary>
+    private static void RecalculatePlainLedgerDisplayState(ItcLedgerEntry entry)
+    {
+        entry.BalanceItc = ItcLedgerAccountingPolicy.CalculateBalance(entry);
+        entry.Status = ItcLedgerAccountingPolicy.ResolveStatus(entry);
     }
 
     public async Task<IReadOnlyList<ItcLedgerDto>> GetLedgerAsync(

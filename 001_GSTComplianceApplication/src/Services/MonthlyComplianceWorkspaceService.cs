@@ -99,6 +99,7 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
             periodStart,
             periodEnd,
             ScopeType.Month,
+            true,
             true);
 
         // --- HEALING STEP: Auto-Parse stored GSTR-1 raw payload if invoice list is missing ---
@@ -134,10 +135,10 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
                 {
                     using var doc = System.Text.Json.JsonDocument.Parse(existingGstr1.RawJson);
                     var root = doc.RootElement;
-                    // Only the first entry of "files" is used, and only when its "path" points to
-                    // a file that exists on this machine. In every other case the step does
-                    // nothing and reports nothing.
-                    if (root.TryGetProperty("files", out var filesArr) && filesArr.ValueKind == System.Text.Json.JsonValueKind.Array && filesArr.GetArrayLength() > 0)
+                    // Only the first entry of the download artifact's "downloadedFiles" (or
+                    // "files") is used, and only when its "path" points to a file that exists on
+                    // this machine. In every other case the step does nothing and reports nothing.
+                    if ((root.TryGetProperty("downloadedFiles", out var filesArr) || root.TryGetProperty("files", out filesArr)) && filesArr.ValueKind == System.Text.Json.JsonValueKind.Array && filesArr.GetArrayLength() > 0)
                     {
                         var firstFile = filesArr[0];
                         var fileName = "GSTR-1.zip";
@@ -217,14 +218,14 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
             periodSales.Select(x => x.CustomerId).Distinct().Count(),
             periodSales.Count(x => x.IsDuplicate),
             periodSales.Count(x => x.Status == SalesInvoiceStatus.Posted),
-            periodSales.Sum(x => x.SupplyType == SalesSupplyType.BackupCreditNote ? -x.TaxableValue : x.TaxableValue),
-            periodSales.Sum(x => x.SupplyType == SalesSupplyType.BackupCreditNote ? -x.TotalTax : x.TotalTax),
-            periodSales.Sum(x => x.SupplyType == SalesSupplyType.BackupCreditNote ? -x.InvoiceValue : x.InvoiceValue),
+            periodSales.Sum(x => x.SupplyType == SalesSupplyType.CreditNote ? -x.TaxableValue : x.TaxableValue),
+            periodSales.Sum(x => x.SupplyType == SalesSupplyType.CreditNote ? -x.TotalTax : x.TotalTax),
+            periodSales.Sum(x => x.SupplyType == SalesSupplyType.CreditNote ? -x.InvoiceValue : x.InvoiceValue),
             periodSales.Where(x => x.SupplyType == SalesSupplyType.Domestic).Sum(x => x.TaxableValue),
             periodSales.Where(x => x.SupplyType == SalesSupplyType.Sez).Sum(x => x.TaxableValue),
             periodSales.Where(x => x.SupplyType == SalesSupplyType.ExportWithIgst).Sum(x => x.TaxableValue),
-            periodSales.Count(x => x.SupplyType == SalesSupplyType.BackupCreditNote),
-            periodSales.Count(x => x.SupplyType == SalesSupplyType.Debit));
+            periodSales.Count(x => x.SupplyType == SalesSupplyType.CreditNote),
+            periodSales.Count(x => x.SupplyType == SalesSupplyType.DebitNote));
         // Used later to mark the export register present when exports came in through the sales
         // register.
         var exportCount = periodSales.Count(x => x.SupplyType == SalesSupplyType.ExportWithIgst);
@@ -359,10 +360,10 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
         
         // Portal sources are given no posted IDs, so their import status depends only on
         // PostingStatus. The raw-data checks below can override it.
-        var gstr2b = SourceStatus(imports, ImportType.Gstr2b, "GSTR-2B", returnPeriod);
+        var gstr2b = SourceStatus(imports, ImportType.Gstr2B, "GSTR-2B", returnPeriod);
         var gstr1 = SourceStatus(imports, ImportType.Gstr1, "GSTR-1", returnPeriod);
-        var gstr3b = SourceStatus(imports, ImportType.PriorGstr3b, "GSTR-3B Previous / Filed", returnPeriod);
-        var einvoice = SourceStatus(imports, ImportType.Einvoice, "E-Invoice", returnPeriod);
+        var gstr3b = SourceStatus(imports, ImportType.Gstr3B, "GSTR-3B Previous / Filed", returnPeriod);
+        var einvoice = SourceStatus(imports, ImportType.EInvoice, "E-Invoice", returnPeriod);
 
         // --- DYNAMIC RAW DATA SCANNING FALLBACK: Auto-detect from stored portal raw data ---
         var gstr2bRecordCount = GetGstr2bRecordCount(companyId, returnPeriod);
@@ -484,9 +485,8 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
                 ? "Partial"
                 : latest.PostingStatus switch
                 {
-                    ReturnPostingStatus.Loaded or
+                    ReturnPostingStatus.Staged or
                     ReturnPostingStatus.Validated => "Processing Required",
-                    ReturnPostingStatus.ReadyToPost => "Partial",
                     _ => "Needs Review"
                 };
         var issueText = latest.RecordsFailed == 0 ? "Passed" : $"{latest.RecordsFailed} issue(s)";

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text.Json;
 using GSTCompliance.Application.Common.Interfaces;
 using GSTCompliance.Application.Features.Purchases.DTOs;
-using GSTCompliance.Application.Features.Purchases.Services;
 using GSTCompliance.Application.Services.Base;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Entities.Base;
@@ -54,7 +53,7 @@ public class PurchaseRegisterService : ServiceBase, IPurchaseRegisterService
 
         var rows = history.Batches
             .SelectMany(x => x.StagingRows)
-            .Where(x => x.Status == ImportRowStatus.Imported || x.Status == ImportRowStatus.Failed)
+            .Where(x => x.Status == ImportRowStatus.Valid)
             .OrderBy(x => x.RowNumber)
             .ToList();
 
@@ -104,9 +103,9 @@ public class PurchaseRegisterService : ServiceBase, IPurchaseRegisterService
         await _purchaseRepository.AddProcessingRunAsync(run, cancellationToken);
 
         history.PostingStatus = errors.Count == 0
-            ? ReturnPostingStatus.Completed
+            ? ReturnPostingStatus.Posted
             : createdInvoices > 0 || duplicateInvoices > 0
-                ? ReturnPostingStatus.PartiallyCompleted
+                ? ReturnPostingStatus.PartiallyPosted
                 : ReturnPostingStatus.Failed;
         await _importHistoryRepository.UpdateAsync(history, cancellationToken);
         await UnitOfWork.SaveChangesAsync(cancellationToken);
@@ -229,10 +228,10 @@ public class PurchaseRegisterService : ServiceBase, IPurchaseRegisterService
         invoice.Cess = request.Cess;
         invoice.TotalTax = totalTax;
         invoice.TotalValue = request.TaxableValue + totalTax;
-        invoice.TaxType = request.IGST > 0 ? PurchaseTaxType.IGST : PurchaseTaxType.CGSTAndSGST;
+        invoice.TaxType = request.IGST > 0 ? PurchaseTaxType.InterState : PurchaseTaxType.IntraState;
         invoice.DocumentCategory = request.DocumentCategory;
         invoice.SupplyCategory = request.SupplyCategory;
-        invoice.IsRcm = request.SupplyCategory == SupplyCategory.ReverseCharge || request.SupplyCategory == SupplyCategory.ImportOfServices;
+        invoice.IsRcm = request.SupplyCategory == SupplyCategory.ReverseCharge || request.SupplyCategory == SupplyCategory.ImportServices;
         invoice.RcmType = invoice.IsRcm ? "Manual reverse charge" : "N/A";
         invoice.PortCode = string.IsNullOrWhiteSpace(request.PortCode) ? null : request.PortCode.Trim();
         invoice.BillOfEntryNumber = string.IsNullOrWhiteSpace(request.BillOfEntryNumber) ? null : request.BillOfEntryNumber.Trim();
@@ -365,9 +364,9 @@ public class PurchaseRegisterService : ServiceBase, IPurchaseRegisterService
         CancellationToken cancellationToken)
     {
         var values = ReadValues(row.MappedDataJson, row.RawDataJson);
-        var isImportOfGoods = history.ImportType == ImportType.IgstImports;
-        var isImportOfServices = history.ImportType == ImportType.ImportsOfServices;
-        var isRcmRegister = history.ImportType == ImportType.Rcm;
+        var isImportOfGoods = history.ImportType == ImportType.ImportOfGoods;
+        var isImportOfServices = history.ImportType == ImportType.ImportOfServices;
+        var isRcmRegister = history.ImportType == ImportType.RcmRegister;
 
         // Extract common fields
         var gstin = NormalizeGstin(Get(values, "GSTIN", "GSTIN/UIN", "GSTIN of supplier", "Supplier GSTIN", "SupplierGSTIN"));
@@ -418,7 +417,7 @@ public class PurchaseRegisterService : ServiceBase, IPurchaseRegisterService
             || Get(values, "ReverseCharge", "Reverse Charge").Equals("Yes", StringComparison.OrdinalIgnoreCase);
 
         var documentCategory = isImportOfGoods ? DocumentCategory.BillOfEntry
-            : isImportOfServices ? DocumentCategory.ImportServicesInvoice
+            : isImportOfServices ? DocumentCategory.ImportServices
             : ParseDocumentCategory(Get(values, "DocumentCategory", "Document Category", "InvoiceType", "Invoice Type", "Vch Type", "Voucher Type"), isRcm);
 
         var invoice = new PurchaseInvoice
@@ -442,7 +441,7 @@ public class PurchaseRegisterService : ServiceBase, IPurchaseRegisterService
             Cess = cess,
             TotalTax = totalTax,
             TotalValue = taxableValue + totalTax,
-            TaxType = igst > 0 ? PurchaseTaxType.IGST : PurchaseTaxType.CGSTAndSGST,
+            TaxType = igst > 0 ? PurchaseTaxType.InterState : PurchaseTaxType.IntraState,
             IsDuplicate = duplicate,
             Status = GetInvoiceStatus(duplicate, invoiceDate, history.FinancialYear),
             ValidationSummary = GetValidationSummary(duplicate, invoiceDate, history.FinancialYear),
@@ -452,9 +451,9 @@ public class PurchaseRegisterService : ServiceBase, IPurchaseRegisterService
             ParentInvoiceNumber = string.IsNullOrWhiteSpace(parentInvoiceNumber) ? null : parentInvoiceNumber,
             ParentInvoiceDate = parentInvoiceDate,
             IsRcm = isRcm,
-            SupplyCategory = isImportOfGoods ? SupplyCategory.ImportOfGoods
-                : isImportOfServices ? SupplyCategory.ImportOfServices
-                : isRcm ? SupplyCategory.ReverseCharge : SupplyCategory.Taxable,
+            SupplyCategory = isImportOfGoods ? SupplyCategory.ImportGoods
+                : isImportOfServices ? SupplyCategory.ImportServices
+                : isRcm ? SupplyCategory.ReverseCharge : SupplyCategory.ForwardCharge,
             DocumentCategory = documentCategory,
             RcmType = isImportOfServices ? "Import of services" : isRcm ? Get(values, "SupplyType", "RCM Type", "Tax Treatment", "Nature of Supply", "Expense Type", "Service Type", "Category") is { Length: > 0 } rcmValue ? rcmValue : "Reverse Charge" : "N/A",
             ReturnPeriod = history.ReturnPeriod ?? string.Empty,
@@ -488,7 +487,7 @@ public class PurchaseRegisterService : ServiceBase, IPurchaseRegisterService
             return PurchaseInvoiceStatus.TransactionDateOutsideAnyFiling;
 
         if (invoiceDate.Date > financialYear.EndDate.Date)
-            return PurchaseInvoiceStatus.Future;
+            return PurchaseInvoiceStatus.FuturePeriodBooked;
 
         return PurchaseInvoiceStatus.Validated;
     }
@@ -517,7 +516,7 @@ public class PurchaseRegisterService : ServiceBase, IPurchaseRegisterService
         if ((createdInvoices + duplicateInvoices) > 0 && failedRows == 0)
             return ImportStatus.Completed;
         if ((createdInvoices + duplicateInvoices) > 0 && failedRows > 0)
-            return ImportStatus.PartiallySuccessful;
+            return ImportStatus.PartialSuccess;
         return ImportStatus.Imported;
     }
 
@@ -691,10 +690,10 @@ public class PurchaseRegisterService : ServiceBase, IPurchaseRegisterService
             "CREDITNOTE" or "CN" or "PURCHASECREDITNOTE" => DocumentCategory.CreditNote,
             "DN" or "DEBITNOTE" or "PURCHASEDEBITNOTE" => DocumentCategory.DebitNote,
             "BILLOFENTRY" or "IMPORTGOODS" or "BOE" => DocumentCategory.BillOfEntry,
-            "IMPORTSERVICES" => DocumentCategory.ImportServicesInvoice,
+            "IMPORTSERVICES" => DocumentCategory.ImportServices,
             "RCMINVOICE" or "RCM" or "REVERSECHARGE" => DocumentCategory.RcmInvoice,
-            "ISD" => DocumentCategory.IsdInvoice,
-            "NILRATED" => DocumentCategory.NilRatedSupply,
+            "ISD" => DocumentCategory.ISD,
+            "NILRATED" => DocumentCategory.NilRated,
             "EXEMPT" or "EXEMPTSUPPLY" => DocumentCategory.ExemptSupply,
             "NONGST" or "NONGSTSUPPLY" => DocumentCategory.NonGstSupply,
             _ => isRcm ? DocumentCategory.RcmInvoice : DocumentCategory.TaxInvoice
@@ -805,7 +804,7 @@ public class PurchaseRegisterService : ServiceBase, IPurchaseRegisterService
             return PurchaseInvoiceStatus.TransactionDateOutsideAnyFiling;
 
         if (invoice.InvoiceDate.Date > invoice.FinancialYear.EndDate.Date)
-            return PurchaseInvoiceStatus.Future;
+            return PurchaseInvoiceStatus.FuturePeriodBooked;
 
         return PurchaseInvoiceStatus.Validated;
     }
@@ -818,7 +817,7 @@ public class PurchaseRegisterService : ServiceBase, IPurchaseRegisterService
         return status switch
         {
             PurchaseInvoiceStatus.TransactionDateOutsideAnyFiling => $"Prior-period invoice booked in {invoice.FinancialYear.FYName} for tracking.",
-            PurchaseInvoiceStatus.Future => $"Future-period invoice booked in {invoice.FinancialYear.FYName} for tracking.",
+            PurchaseInvoiceStatus.FuturePeriodBooked => $"Future-period invoice booked in {invoice.FinancialYear.FYName} for tracking.",
             _ => invoice.ValidationSummary
         };
     }

@@ -14,9 +14,9 @@ public static class ReturnSectionClassifier
         var normalized = Normalize(worksheetName);
         return importType switch
         {
-            ImportType.Gstr3bItc => ClassifyGstr3b(normalized),
+            ImportType.Gstr3B => ClassifyGstr3b(normalized),
             ImportType.Gstr1 => ClassifyGstr1(normalized),
-            _ => new(null, ReturnMovementType.None, ReturnImportMode.Authoritative),
+            _ => new(null, ReturnMovementType.NotApplicable, ReturnImportMode.Authoritative),
         };
     }
 
@@ -26,22 +26,22 @@ public static class ReturnSectionClassifier
     /// </summary>
     private static ReturnSectionClassification ClassifyGstr3b(string name)
     {
-        if (ContainsAny(name, "4D1", "RECLAIM", "PREVIOUSMONTHITC", "EARLIERPERIODITC")) return new("4A(5)/4D(1)", ReturnMovementType.ReclaimAdjustment, ReturnImportMode.NetOnly);
-        if (ContainsAny(name, "4D2", "INELIGIBLE")) return new("4D(2)", ReturnMovementType.ReversalAvailable, ReturnImportMode.NetOnly);
+        if (ContainsAny(name, "4D1", "RECLAIM", "PREVIOUSMONTHITC", "EARLIERPERIODITC")) return new("4A(5)/4D(1)", ReturnMovementType.Reclaim, ReturnImportMode.NetOnly);
+        if (ContainsAny(name, "4D2", "INELIGIBLE")) return new("4D(2)", ReturnMovementType.Reversal, ReturnImportMode.NetOnly);
         if (ContainsAny(name, "4B1", "PERMANENTREVERSAL", "RULE38", "RULE42", "RULE43", "SECTION175", "BLOCKED")) return new("4B(1)", ReturnMovementType.PermanentReversal, ReturnImportMode.NetOnly);
         // Plain "REVERSAL" is tested after the 4B(1) line because "PERMANENTREVERSAL" also
         // contains it.
-        if (ContainsAny(name, "4B2", "TEMPORARYREVERSAL", "MISSINGINBOOKS", "REVERSAL")) return new("4B(2)", ReturnMovementType.TemporaryReversal, ReturnImportMode.NetOnly);
-        if (ContainsAny(name, "4A1", "IMPORTGOODS")) return new("4A(1)", ReturnMovementType.Availed, ReturnImportMode.NetOnly);
-        if (ContainsAny(name, "4A2", "IMPORTSERVICES")) return new("4A(2)", ReturnMovementType.Availed, ReturnImportMode.NetOnly);
-        if (ContainsAny(name, "4A3", "RCM")) return new("4A(3)", ReturnMovementType.Availed, ReturnImportMode.NetOnly);
-        if (ContainsAny(name, "4A4", "ISD")) return new("4A(4)", ReturnMovementType.Availed, ReturnImportMode.NetOnly);
-        if (ContainsAny(name, "4A5", "CURRENTCLAIM", "FRESHCLAIM", "ALL OTHER ITC")) return new("4A(5)", ReturnMovementType.Availed, ReturnImportMode.NetOnly);
+        if (ContainsAny(name, "4B2", "TEMPORARYREVERSAL", "MISSINGINBOOKS", "REVERSAL")) return new("4B(2)", ReturnMovementType.Reversal, ReturnImportMode.NetOnly);
+        if (ContainsAny(name, "4A1", "IMPORTGOODS")) return new("4A(1)", ReturnMovementType.FreshClaim, ReturnImportMode.NetOnly);
+        if (ContainsAny(name, "4A2", "IMPORTSERVICES")) return new("4A(2)", ReturnMovementType.FreshClaim, ReturnImportMode.NetOnly);
+        if (ContainsAny(name, "4A3", "RCM")) return new("4A(3)", ReturnMovementType.FreshClaim, ReturnImportMode.NetOnly);
+        if (ContainsAny(name, "4A4", "ISD")) return new("4A(4)", ReturnMovementType.FreshClaim, ReturnImportMode.NetOnly);
+        if (ContainsAny(name, "4A5", "CURRENTCLAIM", "FRESHCLAIM", "ALL OTHER ITC")) return new("4A(5)", ReturnMovementType.FreshClaim, ReturnImportMode.NetOnly);
         // "31" is a substring test, so any remaining name containing those two digits lands in
         // 3.1.
-        if (ContainsAny(name, "31", "OUTWARD", "LIABILITY")) return new("3.1", ReturnMovementType.OutwardLiability, ReturnImportMode.NetOnly);
-        if (ContainsAny(name, "SUMMARY", "FILED")) return new("FiledSummary", ReturnMovementType.None, ReturnImportMode.FiledReference);
-        return new("4A(5)", ReturnMovementType.Availed, ReturnImportMode.NetOnly);
+        if (ContainsAny(name, "31", "OUTWARD", "LIABILITY")) return new("3.1", ReturnMovementType.Liability, ReturnImportMode.NetOnly);
+        if (ContainsAny(name, "SUMMARY", "FILED")) return new("FiledSummary", ReturnMovementType.NotApplicable, ReturnImportMode.FiledReturn);
+        return new("4A(5)", ReturnMovementType.FreshClaim, ReturnImportMode.NetOnly);
     }
 
     private static ReturnSectionClassification ClassifyGstr1(string name)
@@ -52,7 +52,7 @@ public static class ReturnSectionClassifier
         var section = new[] { "B2BA", "B2B", "B2CLA", "B2CL", "B2CSA", "B2CS", "CDNRA", "CDNR", "EXPA", "EXP", "HSN", "NIL", "ATA", "AT", "TXPA", "TXP", "DOCS" }.FirstOrDefault(name.Contains) ?? "Other";
         // A trailing 'A' marks an amendment section, and every CDNR section is also treated as an
         // amendment.
-        var movement = section.EndsWith('A') || section.StartsWith("CDNR", StringComparison.Ordinal) ? ReturnMovementType.Amendment : ReturnMovementType.OutwardLiability;
+        var movement = section.EndsWith('A') || section.StartsWith("CDNR", StringComparison.Ordinal) ? ReturnMovementType.Amendment : ReturnMovementType.Liability;
         return new(section, movement, ReturnImportMode.NetOnly);
     }
 

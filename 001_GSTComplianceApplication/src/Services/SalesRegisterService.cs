@@ -73,7 +73,7 @@ public class SalesRegisterService : ServiceBase, ISalesRegisterService
             invoices.Count,
             invoices.Select(x => x.CustomerId).Distinct().Count(),
             invoices.Count(x => x.IsDuplicate),
-            invoices.Count(x => x.Status == SalesInvoiceStatus.ValidationErrors),
+            invoices.Count(x => x.Status == SalesInvoiceStatus.Invalid),
             invoices.Sum(x => x.SupplyType == SalesSupplyType.CreditNote ? -x.TaxableValue : x.TaxableValue),
             invoices.Sum(x => x.SupplyType == SalesSupplyType.CreditNote ? -x.TotalTax : x.TotalTax),
             invoices.Sum(x => x.SupplyType == SalesSupplyType.CreditNote ? -x.InvoiceValue : x.InvoiceValue),
@@ -291,7 +291,7 @@ public class SalesRegisterService : ServiceBase, ISalesRegisterService
             IsDuplicate = duplicate,
             Status = duplicate
                 ? SalesInvoiceStatus.Duplicate
-                : isOutOfPeriod ? SalesInvoiceStatus.ValidationErrors : SalesInvoiceStatus.Ready,
+                : isOutOfPeriod ? SalesInvoiceStatus.Invalid : SalesInvoiceStatus.Ready,
             ValidationSummary = duplicate
                 ? "Duplicate customer GSTIN, invoice number, and invoice date."
                 : isOutOfPeriod ? "Invoice date is outside the selected financial year; tracked for current-year reporting." : "Imported from staging.",
@@ -404,17 +404,17 @@ public class SalesRegisterService : ServiceBase, ISalesRegisterService
         var documentType = string.Join(" ", values2);
         if (documentType.Contains("b2c", StringComparison.OrdinalIgnoreCase)) return SalesSupplyType.B2C;
         if (documentType.Contains("b2b", StringComparison.OrdinalIgnoreCase)) return SalesSupplyType.B2B;
-        if (documentType.Contains("nil", StringComparison.OrdinalIgnoreCase)) return SalesSupplyType.Nil;
-        if (documentType.Contains("exempt", StringComparison.OrdinalIgnoreCase)) return SalesSupplyType.Exempt;
-        if (documentType.Contains("non-gst", StringComparison.OrdinalIgnoreCase) || documentType.Contains("non gst", StringComparison.OrdinalIgnoreCase)) return SalesSupplyType.NonGST;
+        if (documentType.Contains("nil", StringComparison.OrdinalIgnoreCase)) return SalesSupplyType.NilRated;
+        if (documentType.Contains("exempt", StringComparison.OrdinalIgnoreCase)) return SalesSupplyType.ExemptSupply;
+        if (documentType.Contains("non-gst", StringComparison.OrdinalIgnoreCase) || documentType.Contains("non gst", StringComparison.OrdinalIgnoreCase)) return SalesSupplyType.NonGstSupply;
         if (documentType.Contains("export", StringComparison.OrdinalIgnoreCase)) return SalesSupplyType.Export;
         if (!string.IsNullOrWhiteSpace(worksheetName))
         {
             var sheet = worksheetName.Trim().ToLowerInvariant();
             if (IsCreditNoteText(sheet)) return SalesSupplyType.CreditNote;
             if (IsDebitNoteText(sheet)) return SalesSupplyType.DebitNote;
-            if (sheet.Contains("3.1c") || sheet.Contains("exempt") || sheet.Contains("nil")) return SalesSupplyType.Exempt;
-            if (sheet.Contains("3.1e") || sheet.Contains("non-gst") || sheet.Contains("nongst")) return SalesSupplyType.NonGST;
+            if (sheet.Contains("3.1c") || sheet.Contains("exempt") || sheet.Contains("nil")) return SalesSupplyType.ExemptSupply;
+            if (sheet.Contains("3.1e") || sheet.Contains("non-gst") || sheet.Contains("nongst")) return SalesSupplyType.NonGstSupply;
             if (sheet.Contains("3.1b") || sheet.Contains("zero-rated") || sheet.Contains("zerorated")) return SalesSupplyType.Export;
         }
         return string.IsNullOrWhiteSpace(gstin) ? SalesSupplyType.B2C : SalesSupplyType.B2B;

@@ -152,7 +152,7 @@ public sealed class TallyGSTTransactionNormalizer : ITallyGSTTransactionNormaliz
         IReadOnlyCollection<TallyGSTTransactionLedger> ledgers,
         IReadOnlyCollection<TallyGSTTransactionTaxLine> taxLines)
     {
-        if (documentType == TallyGSTDocumentType.Journal) return TallyGSTClassificationStatus.AdjustmentOrNonGst;
+        if (documentType == TallyGSTDocumentType.JournalAdjustment) return TallyGSTClassificationStatus.AdjustmentOrNonGst;
         if (voucher.IsCancelled) return TallyGSTClassificationStatus.Classified;
         var hasUnknownLedger = ledgers.Any(x => x.TaxClassification == TallyTaxClassification.Unknown);
         var hasMappedLedger = ledgers.Any(x => x.TaxClassification != TallyTaxClassification.Unknown);
@@ -174,7 +174,7 @@ public sealed class TallyGSTTransactionNormalizer : ITallyGSTTransactionNormaliz
         // Normal.
         if (voucher.IsCancelled) return TallyGSTSourceState.Cancelled;
         if (voucher.IsModified) return TallyGSTSourceState.Modified;
-        return documentType == TallyGSTDocumentType.Journal ? TallyGSTSourceState.AdjustmentOnly : TallyGSTSourceState.Normal;
+        return documentType == TallyGSTDocumentType.JournalAdjustment ? TallyGSTSourceState.AdjustmentOnly : TallyGSTSourceState.Normal;
     }
 
     private static TallyGSTDocumentType MapDocumentType(string voucherType)
@@ -184,9 +184,9 @@ public sealed class TallyGSTTransactionNormalizer : ITallyGSTTransactionNormaliz
         {
             "CREDIT NOTE" => TallyGSTDocumentType.CreditNote,
             "DEBIT NOTE" => TallyGSTDocumentType.DebitNote,
-            "JOURNAL" => TallyGSTDocumentType.Journal,
+            "JOURNAL" => TallyGSTDocumentType.JournalAdjustment,
             "PURCHASE" or "SALES" or "SALES INVOICE" or "PURCHASE INVOICE" => TallyGSTDocumentType.Invoice,
-            "ADVANCE" => TallyGSTDocumentType.AdvanceVoucher,
+            "ADVANCE" => TallyGSTDocumentType.Advance,
             _ => TallyGSTDocumentType.Unknown
         };
     }

@@ -1,3 +1,5 @@
+using FluentValidation.Results;
+
 namespace GSTCompliance.Application.Validation;
 
 /// <summary>

@@ -52,7 +52,7 @@ public class ItcLedgerRepository : RepositoryBase<ItcLedgerEntry>, IItcLedgerRep
                 && !e.IsExpired
                 && e.ExpiryDate.HasValue
                 && e.ExpiryDate.Value <= thresholdDate
-                && (e.Status == ItcStatus.Eligible || e.Status == ItcStatus.PartiallyUtilised))
+                && (e.Status == ItcStatus.Available || e.Status == ItcStatus.PartiallyClaimed))
             .OrderBy(e => e.ExpiryDate)
             .ToListAsync(cancellationToken);
     }

@@ -436,8 +436,8 @@ public sealed class PortalAutomationService : IPortalAutomationService, IAsyncDi
         {
             GstReturnType.Gstr2B => "GSTR-2B",
             GstReturnType.Gstr1 => "GSTR-1",
-            GstReturnType.Gstr3b => "GSTR-3B",
-            GstReturnType.EInvoice => "E-Invoice",
+            GstReturnType.Gstr3B => "GSTR-3B",
+            GstReturnType.Einvoice => "E-Invoice",
             _ => returnType.ToString()
         };
 
@@ -512,7 +512,7 @@ public sealed class PortalAutomationService : IPortalAutomationService, IAsyncDi
                 // download through this method is long-running.
                 download = await HandleGstr1JsonDownloadPageAsync(page, period, cancellationToken);
             }
-            else if (returnType == GstReturnType.EInvoice)
+            else if (returnType == GstReturnType.Einvoice)
             {
                 // The e-invoice Excel action lives on the GSTR-1 page. The tile must open it,
                 // otherwise a snapshot is saved and the call throws.
@@ -644,7 +644,7 @@ public sealed class PortalAutomationService : IPortalAutomationService, IAsyncDi
             }
 
             // 6. Fallback download click on any download button
-            if (download is null && returnType != GstReturnType.Gstr2B && returnType != GstReturnType.EInvoice)
+            if (download is null && returnType != GstReturnType.Gstr2B && returnType != GstReturnType.Einvoice)
             {
                 download = await TryDownloadByClickingFirstAvailableAsync(page, 15000,
                     "a:has-text('Click here to download - File 1')",
@@ -960,7 +960,7 @@ public sealed class PortalAutomationService : IPortalAutomationService, IAsyncDi
             return;
         }
 
-        if (returnType == GstReturnType.Gstr3b)
+        if (returnType == GstReturnType.Gstr3B)
         {
             if (!upper.Contains("GSTR3B", StringComparison.Ordinal) && !upper.Contains("GSTR-3B", StringComparison.Ordinal))
             {
@@ -978,7 +978,7 @@ public sealed class PortalAutomationService : IPortalAutomationService, IAsyncDi
             return;
         }
 
-        if (returnType == GstReturnType.EInvoice)
+        if (returnType == GstReturnType.Einvoice)
         {
             var extension = Path.GetExtension(fileName);
             if (!extension.Equals(".json", StringComparison.OrdinalIgnoreCase) &&

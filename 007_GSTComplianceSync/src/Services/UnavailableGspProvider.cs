@@ -16,16 +16,16 @@ public sealed class UnavailableGspProvider : IGspProvider, IGstSyncProvider
     }
 
     /// <summary>
-    /// Never downloads or throws; the result always has Success false, zero processed items, no
-    /// output path and a message pointing to portal automation.
+    /// Never downloads or throws; the result always has Success false, zero records, no raw JSON
+    /// and a message pointing to portal automation.
     /// </summary>
     public Task<GstSyncDownloadResult> DownloadAsync(CreateGstSyncJobRequest request, CancellationToken cancellationToken = default)
     {
         return Task.FromResult(new GstSyncDownloadResult(
             Success: false,
-            ProcessedCount: 0,
-            OutputFilePath: string.Empty,
-            ErrorMessage: "No licensed GSP API provider is configured. Use GST Portal automation or configure a production GSP integration.",
+            RecordsDownloaded: 0,
+            RawJson: null,
+            Message: "No licensed GSP API provider is configured. Use GST Portal automation or configure a production GSP integration.",
             Errors: Array.Empty<GstSyncErrorDto>()));
     }
 }

@@ -13,7 +13,8 @@ public interface IUserManagementService
     Task<IReadOnlyList<AppRoleDto>> GetRolesAsync(CancellationToken cancellationToken = default);
     Task<AppUserDto> CreateUserAsync(CreateUserRequest request, CancellationToken cancellationToken = default);
     /// <summary>
-    /// Returns a result DTO rather than throwing on a failed login.
+    /// A failed login throws InvalidOperationException; a successful one returns the user, the
+    /// role and the role's permissions.
     /// </summary>
     Task<LoginResultDto> AuthenticateAsync(LoginRequest request, CancellationToken cancellationToken = default);
     Task ChangePasswordAsync(ChangePasswordRequest request, CancellationToken cancellationToken = default);

@@ -56,7 +56,7 @@ public static class TallySyntheticScenarioFactory
             Name = "Office RDP Server",
             Host = "localhost",
             Port = 9000,
-            Protocol = TallyConnectionProtocol.Http,
+            Protocol = TallyConnectionProtocol.XmlHttp,
             IsActive = true
         };
 
@@ -200,17 +200,17 @@ public static class TallySyntheticScenarioFactory
                 source.Id,
                 registration.Id,
                 variants.Item1,
-                TallyTaxClassification.Cgst));
+                TallyTaxClassification.InputCGST));
             mappings.Add(CreateLedgerMapping(
                 source.Id,
                 registration.Id,
                 variants.Item2,
-                TallyTaxClassification.Sgst));
+                TallyTaxClassification.InputSGST));
             mappings.Add(CreateLedgerMapping(
                 source.Id,
                 registration.Id,
                 variants.Item3,
-                TallyTaxClassification.Igst));
+                TallyTaxClassification.InputIGST));
             // Each registration also gets one unmapped ledger, so every scenario includes mapping
             // gaps.
             mappings.Add(CreateLedgerMapping(
@@ -365,11 +365,11 @@ public static class TallySyntheticScenarioFactory
                 new TallyPocLedgerAllocation(
                     "Source Specific CGST",
                     12000,
-                    isRcm ? TallyTaxClassification.ReverseChargeCgst : TallyTaxClassification.Cgst),
+                    isRcm ? TallyTaxClassification.RcmInputCGST : TallyTaxClassification.InputCGST),
                 new TallyPocLedgerAllocation(
                     "Source Specific SGST",
                     12000,
-                    isRcm ? TallyTaxClassification.ReverseChargeSgst : TallyTaxClassification.Sgst),
+                    isRcm ? TallyTaxClassification.RcmInputSGST : TallyTaxClassification.InputSGST),
                 new TallyPocLedgerAllocation("Unreviewed GST Ledger", 10, TallyTaxClassification.Unmapped)
             }
             : new[]
@@ -377,7 +377,7 @@ public static class TallySyntheticScenarioFactory
                 new TallyPocLedgerAllocation(
                     "Bank",
                     150000,
-                    TallyTaxClassification.NonGstOrUnknown)
+                    TallyTaxClassification.Unknown)
             };
 
         return new TallyPocGstTransaction(

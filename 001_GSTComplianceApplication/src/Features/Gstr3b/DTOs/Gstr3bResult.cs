@@ -9,7 +9,7 @@ public sealed record Gstr3bWorkingRequest(
     Guid CompanyId,
     Guid FinancialYearId,
     string ReturnPeriod,
-    ScopeType DateInterpretation = ScopeType.Invoice,
+    ScopeType DateInterpretation = ScopeType.InvoiceDate,
     decimal ToleranceAmount = 1m,
     bool IncludeCrossFinancialYear = false);
 

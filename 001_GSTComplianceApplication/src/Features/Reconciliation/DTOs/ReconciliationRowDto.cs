@@ -38,8 +38,8 @@ public record ReconciliationRowDto
         : BookTotalTax;
     public decimal BookInvoiceValue { get; init; }
     public bool BookIsRcm { get; init; }
-    public SupplyCategory BookSupplyCategory { get; init; } = SupplyCategory.Domestic;
-    public DocumentCategory BookDocumentCategory { get; init; } = DocumentCategory.Invoice;
+    public SupplyCategory BookSupplyCategory { get; init; } = SupplyCategory.ForwardCharge;
+    public DocumentCategory BookDocumentCategory { get; init; } = DocumentCategory.TaxInvoice;
     public string BookPortCode { get; init; } = string.Empty;
     public string? BookBillOfEntryNumber { get; init; }
     public DateTime? BookBillOfEntryDate { get; init; }
@@ -67,8 +67,8 @@ public record ReconciliationRowDto
     public decimal GstInvoiceValue { get; init; }
     public string GstReturnPeriod { get; init; } = string.Empty;
     public bool GstIsRcm { get; init; }
-    public SupplyCategory GstSupplyCategory { get; init; } = SupplyCategory.Domestic;
-    public DocumentCategory GstDocumentCategory { get; init; } = DocumentCategory.Invoice;
+    public SupplyCategory GstSupplyCategory { get; init; } = SupplyCategory.ForwardCharge;
+    public DocumentCategory GstDocumentCategory { get; init; } = DocumentCategory.TaxInvoice;
     public string GstPortCode { get; init; } = string.Empty;
     public string? GstBillOfEntryNumber { get; init; }
     public DateTime? GstBillOfEntryDate { get; init; }

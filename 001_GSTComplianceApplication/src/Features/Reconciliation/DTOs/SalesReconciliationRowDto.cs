@@ -27,7 +27,7 @@ namespace GSTCompliance.Application.Features.Reconciliation.DTOs
         /// </summary>
         public decimal BookSignedTotalTax => BookDocumentCategory == DocumentCategory.CreditNote ? -Math.Abs(BookTotalTax) : BookTotalTax;
         public decimal BookInvoiceValue { get; init; }
-        public DocumentCategory BookDocumentCategory { get; init; } = DocumentCategory.Invoice;
+        public DocumentCategory BookDocumentCategory { get; init; } = DocumentCategory.TaxInvoice;
 
         // GST / Portal Side
         public string GstInvoiceNumber { get; init; } = string.Empty;
@@ -47,7 +47,7 @@ namespace GSTCompliance.Application.Features.Reconciliation.DTOs
         public decimal GstInvoiceValue { get; init; }
         public string GstReturnPeriod { get; init; } = string.Empty;
         public string GstSection { get; init; } = string.Empty;
-        public DocumentCategory GstDocumentCategory { get; init; } = DocumentCategory.Invoice;
+        public DocumentCategory GstDocumentCategory { get; init; } = DocumentCategory.TaxInvoice;
 
         /// <summary>
         /// Unlike the invoice fields, these three stay settable after creation; both statuses start
