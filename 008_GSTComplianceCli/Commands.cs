@@ -13,7 +13,8 @@ namespace GSTCompliance.Cli;
 public static partial class Commands
 {
     public static IEnumerable<Command> All =>
-        Licence().Concat(Users()).Concat(Settings()).Concat(Companies()).Concat(Backups());
+        Licence().Concat(Users()).Concat(Settings()).Concat(Companies()).Concat(Imports()).Concat(Registers())
+            .Concat(Portal()).Concat(Tally()).Concat(Reconciliation()).Concat(Gstr3b()).Concat(Compliance()).Concat(Backups());
 
     private static T S<T>(IServiceProvider sp) where T : notnull => sp.GetRequiredService<T>();
 
@@ -116,57 +117,6 @@ public static partial class Commands
             var check = await updates.CheckForUpdatesAsync();
             if (!check.IsUpdateAvailable || check.Manifest is null) return check;
             return await updates.DownloadUpdateAsync(check.Manifest, new Progress<double>());
-        }),
-    ];
-
-    // Job 4: companies and financial years
-    private static IEnumerable<Command> Companies() =>
-    [
-        new("company-create", CompanyUsage, true, async (a, sp) => await S<ICompanyService>(sp).CreateCompanyAsync(ToCreate(a))),
-        new("company-update", "--id ID " + CompanyUsage, true, async (a, sp) =>
-        {
-            var c = ToCreate(a);
-            await S<ICompanyService>(sp).UpdateCompanyAsync(new UpdateCompanyCommand(a.Id("id"), c.CompanyCode, c.CompanyName,
-                c.TradeName, c.GSTIN, c.PAN, c.StateCode, c.State, c.RegistrationType, c.CompanyType, c.Status, c.ConstitutionType,
-                c.AddressLine1, c.AddressLine2, c.City, c.Pincode, c.Email, c.Mobile, c.AuthorizedPerson, c.GSTUsername));
-            return await S<ICompanyService>(sp).GetCompanyByIdAsync(a.Id("id"));
-        }),
-        new("company-delete", "--id ID", true, async (a, sp) =>
-        {
-            await S<ICompanyService>(sp).DeleteCompanyAsync(a.Id("id"));
-            return "Company deleted.";
-        }),
-        new("company", "--id ID", true, async (a, sp) => await S<ICompanyService>(sp).GetCompanyByIdAsync(a.Id("id"))),
-        new("companies", "[--search TEXT] [--status S] [--type T]", true, async (a, sp) =>
-            await S<ICompanyService>(sp).SearchCompaniesAsync(new SearchCompaniesQuery(a.Opt("search"),
-                a.Opt("status") is null ? null : a.Enum<CompanyStatus>("status"), a.Opt("type") is null ? null : a.Enum<CompanyType>("type")))),
-        new("companies-detail", "", true, async (a, sp) => await S<ICompanyService>(sp).GetAllCompaniesWithDetailsAsync()),
-    ];
-
-    private const string CompanyUsage = "--code C --name N --gstin G --pan P --state-code 27 --state S [--type Trading] [--constitution PrivateLimited]";
-
-    private static CreateCompanyCommand ToCreate(CliArgs a) => new(
-        a.Get("code"), a.Get("name"), a.Opt("trade-name"), a.Get("gstin"), a.Get("pan"), a.Get("state-code"), a.Get("state"),
-        a.Enum("registration", GSTRegistrationType.Regular), a.Enum("type", CompanyType.Trading), a.Enum("status", CompanyStatus.Active),
-        a.Enum("constitution", ConstitutionType.PrivateLimited), a.Get("address1", ""), a.Get("address2", ""), a.Get("city", ""),
-        a.Get("pincode", ""), a.Get("email", ""), a.Get("mobile", ""), a.Get("authorized", ""), a.Get("gst-user", ""));
-
-    // Job 27: backup, verify, staged restore (applied at the next start), maintenance
-    private static IEnumerable<Command> Backups() =>
-    [
-        new("backup", "", true, async (a, sp) => await S<IDatabaseBackupService>(sp).CreateBackupAsync()),
-        new("backup-verify", "--file PATH", true, async (a, sp) => await S<IDatabaseBackupService>(sp).VerifyBackupAsync(a.Get("file"))),
-        new("restore-stage", "--file PATH", true, async (a, sp) =>
-        {
-            await S<IDatabaseBackupService>(sp).StageRestoreAsync(a.Get("file"));
-            return "Restore staged; it is applied at the next start.";
-        }),
-        new("backup-retention", "", true, async (a, sp) => await S<IDatabaseBackupService>(sp).EnforceRetentionAsync()),
-        new("maintenance", "", true, async (a, sp) =>
-        {
-            await S<IDatabaseMaintenanceService>(sp).DeduplicateAsync();
-            await S<IDatabaseMaintenanceService>(sp).VacuumAsync();
-            return "Deduplicated and vacuumed.";
         }),
     ];
 }

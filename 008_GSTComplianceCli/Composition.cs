@@ -19,10 +19,12 @@ namespace GSTCompliance.Cli;
 /// </summary>
 public static class Composition
 {
-    public static ServiceProvider Build(string? connectionString = null, IOtpPromptService? otpPrompt = null)
+    public static ServiceProvider Build(string? connectionString = null, IOtpPromptService? otpPrompt = null) =>
+        Register(new ServiceCollection(), connectionString, otpPrompt).BuildServiceProvider();
+
+    public static IServiceCollection Register(IServiceCollection services, string? connectionString = null, IOtpPromptService? otpPrompt = null)
     {
         Log.Logger = SerilogConfiguration.CreateLogger();
-        var services = new ServiceCollection();
         services.AddLogging(builder => builder.AddSerilog(dispose: false));
         services.AddApplicationServices();
         services.AddInfrastructureServices();
@@ -30,7 +32,7 @@ public static class Composition
         services.AddReportingServices();
         services.AddSyncServices();
         services.AddSingleton(otpPrompt ?? new ConsoleOtpPromptService());
-        return services.BuildServiceProvider();
+        return services;
     }
 
     /// <summary>
