@@ -22,11 +22,11 @@ public static partial class Commands
     private static IEnumerable<Command> Licence() =>
     [
         new("licence-status", "", false, async (a, sp) => await S<ILicenseService>(sp).GetCurrentStatusAsync()),
-        new("licence-activate", "--key KEY --customer NAME [--api URL]", false, async (a, sp) =>
+        new("licence-activate", "--key KEY [--customer NAME] [--api URL]", false, async (a, sp) =>
             await S<ILicenseService>(sp).ActivateAsync(new LicenseActivationRequest
             {
                 LicenseKey = a.Get("key"),
-                CustomerName = a.Get("customer"),
+                CustomerName = a.Get("customer", ""),
                 ApiBaseUrl = a.Get("api", S<IApplicationSettingsService>(sp).CurrentSettings.LicenseApiBaseUrl)
             })),
         new("licence-clear", "", false, async (a, sp) => await S<ILicenseService>(sp).ClearLicenseAsync()),
@@ -36,12 +36,18 @@ public static partial class Commands
     private static IEnumerable<Command> Users() =>
     [
         new("setup-status", "", false, async (a, sp) => await S<IUserManagementService>(sp).IsInitialSetupRequiredAsync()),
-        new("setup-admin", "--name N --email E --mobile M --new-password P", false, async (a, sp) =>
+        new("setup-admin", "--name N --email E [--mobile M] --new-password P", false, async (a, sp) =>
             await S<IUserManagementService>(sp).CreateInitialAdminAsync(new CreateInitialAdminRequest
             {
                 UserName = a.Get("name"), Email = a.Get("email"), Mobile = a.Get("mobile", ""), Password = a.Get("new-password")
             })),
         new("login", "--user U --password P", false, async (a, sp) => await Program.SignInAsync(sp, a)),
+        new("logout", "", true, async (a, sp) =>
+        {
+            await S<ILicenseService>(sp).EndSessionAsync();
+            S<ICurrentUserService>(sp).SignOut();
+            return "Signed out.";
+        }),
         new("users", "", true, async (a, sp) => await S<IUserManagementService>(sp).GetUsersAsync()),
         new("user-create", "--name N --email E --role R --new-password P [--mobile M] [--must-change]", true, async (a, sp) =>
             await S<IUserManagementService>(sp).CreateUserAsync(new CreateUserRequest

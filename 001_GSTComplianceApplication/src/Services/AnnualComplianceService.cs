@@ -122,7 +122,7 @@ namespace GSTCompliance.Application.Services
             var grossTurnoverBooks = sales.Sum(x => x.InvoiceValue);
             var taxableTurnoverBooks = sales.Where(x => x.SupplyType != SalesSupplyType.ExemptSupply).Sum(x => x.TaxableValue);
             var exemptTurnoverBooks = sales.Where(x => x.SupplyType == SalesSupplyType.ExemptSupply).Sum(x => x.TaxableValue);
-            var exportsTurnoverBooks = sales.Where(x => x.SupplyType == SalesSupplyType.ExemptSupply).Sum(x => x.InvoiceValue);
+            var exportsTurnoverBooks = sales.Where(IsExport).Sum(x => x.InvoiceValue);
 
             // 2. ITC:
             var itcRcmLiabilityBooks = purchases.Where(x => x.IsRcm).Sum(x => x.CGST + x.SGST + x.IGST + x.Cess);
@@ -171,7 +171,9 @@ namespace GSTCompliance.Application.Services
             };
 
             // 4. GSTR-9 tables
-            var gstr9Working = GenerateGstr9Working(sales, purchases, summaries3B, ledgers, dbAdjustments, portalSales, portalItc);
+            var portalExports = _gstr1Raw.Query().Where(x => x.CompanyId == companyId && x.FinancialYearId == financialYearId).ToList()
+                .Sum(x => CalculateSignedGstr1RawTotal(x.RawJson, DocumentCategory.Export));
+            var gstr9Working = GenerateGstr9Working(sales, purchases, summaries3B, ledgers, dbAdjustments, portalSales, portalExports, portalItc);
             var turnoverSummary = GenerateTurnoverSummary(sales, portalSales, summaries3B, dbAdjustments);
             var comparison = GenerateComparison(sales, portalSales, summaries3B, gstr9Working);
 
@@ -258,7 +260,10 @@ namespace GSTCompliance.Application.Services
                 TurnoverSummary: turnoverSummary,
                 Gstr9Working: gstr9Working,
                 ComparisonSummary: comparison,
-                ItcWorking: new ItcWorkingDto(500000, portalItcClaimsGoodsAndServicesNetBooks, itcAvailablePortal, itcReversedBooks, itcReclaimedBooks, itcExpiredBooks, 25000, 15000, 500000 + portalItcClaimsGoodsAndServicesNetBooks - itcReversedBooks - itcExpiredBooks + itcReclaimedBooks),
+                ItcWorking: new ItcWorkingDto(0, portalItcClaimsGoodsAndServicesNetBooks, itcAvailablePortal, itcReversedBooks, itcReclaimedBooks, itcExpiredBooks,
+                    ledgers.Where(x => x.Eligibility == ItcEligibility.Blocked).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
+                    ledgers.Where(x => x.Eligibility == ItcEligibility.Ineligible).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
+                    portalItcClaimsGoodsAndServicesNetBooks - itcReversedBooks - itcExpiredBooks + itcReclaimedBooks),
                 Reversals: reversals,
                 Reclaims: reclaims,
                 VendorCompliance: vendorSummary,
@@ -268,6 +273,9 @@ namespace GSTCompliance.Application.Services
                 AuditTrail: auditDto,
                 NoticeScrutiny: noticeScrutiny);
         }
+
+        private static bool IsExport(SalesInvoice x) =>
+            x.SupplyType is SalesSupplyType.Export or SalesSupplyType.ExportWithIgst or SalesSupplyType.ExportWithoutPayment;
 
         private decimal CalculatePortalSalesForPeriod(Guid companyId, Guid financialYearId, string period)
         {
@@ -459,6 +467,10 @@ namespace GSTCompliance.Application.Services
         public async Task MarkFilingCompletedAsync(Guid companyId, Guid financialYearId, string userName, CancellationToken cancellationToken = default)
         {
             var state = await GetAnnualComplianceDataAsync(companyId, financialYearId, cancellationToken);
+            var approved = _approvals.Query()
+                .Where(x => x.CompanyId == companyId && x.FinancialYearId == financialYearId && x.Status == "Approved")
+                .OrderByDescending(x => x.OccurredOn)
+                .ToList();
 
             var history = new AnnualFilingHistory
             {
@@ -466,8 +478,8 @@ namespace GSTCompliance.Application.Services
                 FinancialYearId = financialYearId,
                 FilingDate = DateTime.UtcNow,
                 PreparedBy = userName,
-                ReviewedBy = "Senior Auditor",
-                ApprovedBy = "Partner",
+                ReviewedBy = approved.FirstOrDefault(x => x.Role != "Partner")?.UserName ?? string.Empty,
+                ApprovedBy = approved.FirstOrDefault(x => x.Role == "Partner")?.UserName ?? string.Empty,
                 Status = "Filed",
                 SnapshotDataJson = JsonSerializer.Serialize(state)
             };
@@ -564,7 +576,7 @@ namespace GSTCompliance.Application.Services
             return total;
         }
 
-        private static decimal CalculateSignedGstr1RawTotal(string rawJson)
+        private static decimal CalculateSignedGstr1RawTotal(string rawJson, DocumentCategory? onlyCategory = null)
         {
             try
             {
@@ -586,7 +598,8 @@ namespace GSTCompliance.Application.Services
                         ? parsedCategory
                         : DocumentCategory.B2B;
 
-                    total += Gstr1AccountingRules.GetSignedAmount(category, taxValue);
+                    if (onlyCategory is null || category == onlyCategory)
+                        total += Gstr1AccountingRules.GetSignedAmount(category, taxValue);
                 }
 
                 return total;
@@ -626,39 +639,39 @@ namespace GSTCompliance.Application.Services
 
         private List<Gstr9RowDto> GenerateGstr9Working(IReadOnlyList<SalesInvoice> sales, IReadOnlyList<PurchaseInvoice> purchases,
             IReadOnlyList<Gstr3bSummary> summaries3b, IReadOnlyList<ItcLedgerEntry> ledgers, IReadOnlyList<AnnualAdjustment> adjs,
-            decimal portalSales, decimal portalItc)
+            decimal portalSales, decimal portalExports, decimal portalItc)
         {
             var rows = new List<Gstr9RowDto>();
 
             // Part II - Table 4: Outward & Turnover
             // 4A: Supplies made to registered persons (B2B)
             var b2bAdj = adjs.Where(x => x.Section == "Part II" && x.AdjustmentType == "B2B").Sum(x => x.Amount);
-            var b2bBooks = sales.Where(x => x.SupplyType != SalesSupplyType.ExemptSupply).Sum(x => x.TotalTax);
+            var b2bBooks = sales.Where(x => x.SupplyType != SalesSupplyType.ExemptSupply && !IsExport(x)).Sum(x => x.TotalTax);
             rows.Add(new Gstr9RowDto(
                 Part: "Part II",
                 SectionName: "Table 4A - B2B Supplies",
                 Description: "Supplies made to registered persons",
                 Books: b2bBooks,
-                Portal: portalSales * 0.8m,
+                Portal: portalSales - portalExports,
                 ManualAdjustment: b2bAdj,
                 FinalReturn: b2bBooks + b2bAdj,
-                Variance: (portalSales * 0.8m) - (b2bBooks + b2bAdj),
-                InvoiceCount: sales.Count(x => x.SupplyType != SalesSupplyType.ExemptSupply),
+                Variance: (portalSales - portalExports) - (b2bBooks + b2bAdj),
+                InvoiceCount: sales.Count(x => x.SupplyType != SalesSupplyType.ExemptSupply && !IsExport(x)),
                 Status: "Verified"));
 
             // 4C: Zero Rated Supplies (Exports)
             var exportAdj = adjs.Where(x => x.Section == "Part II" && x.AdjustmentType == "Exports").Sum(x => x.Amount);
-            var exportBooks = sales.Where(x => x.SupplyType == SalesSupplyType.ExemptSupply).Sum(x => x.TotalTax);
+            var exportBooks = sales.Where(IsExport).Sum(x => x.TotalTax);
             rows.Add(new Gstr9RowDto(
                 Part: "Part II",
                 SectionName: "Table 4C - Zero Rated (Exports)",
                 Description: "Exports of goods/services on payment of tax",
                 Books: exportBooks,
-                Portal: portalSales * 0.2m,
+                Portal: portalExports,
                 ManualAdjustment: exportAdj,
                 FinalReturn: exportBooks + exportAdj,
-                Variance: (portalSales * 0.2m) - (exportBooks + exportAdj),
-                InvoiceCount: sales.Count(x => x.SupplyType == SalesSupplyType.ExemptSupply),
+                Variance: portalExports - (exportBooks + exportAdj),
+                InvoiceCount: sales.Count(IsExport),
                 Status: "Verified"));
 
             // Part III - Table 6: Input Tax Credit
@@ -669,10 +682,10 @@ namespace GSTCompliance.Application.Services
                 SectionName: "Table 6B - Inward Supplies",
                 Description: "Inward supplies other than imports and RCM",
                 Books: itcBooks,
-                Portal: portalItc * 0.9m,
+                Portal: portalItc,
                 ManualAdjustment: itcAdj,
                 FinalReturn: itcBooks + itcAdj,
-                Variance: (portalItc * 0.9m) - (itcBooks + itcAdj),
+                Variance: portalItc - (itcBooks + itcAdj),
                 InvoiceCount: ledgers.Count,
                 Status: "Reviewed"));
 

@@ -244,7 +244,7 @@ public partial class GstReconciliationService : IGstReconciliationService
             };
             await _gstr1Repository.AddAsync(rawData1, cancellationToken);
         }
-        else if (history.ImportType == ImportType.ManualReturnData)
+        else if (history.ImportType is ImportType.Gstr3B or ImportType.ManualReturnData)
         {
             // Unlike GSTR-1, this starts from the import's own period, and a first-row period that
             // fails to parse leaves it in place. "Manual" is used only when both are missing.

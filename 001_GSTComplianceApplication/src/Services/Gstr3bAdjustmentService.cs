@@ -63,7 +63,7 @@ public sealed class Gstr3bAdjustmentService : IGstr3bAdjustmentService
             TableCode = tableCode,
             AdjustmentAmount = amount,
             Reason = reason,
-            Remarks = remarks,
+            Remarks = remarks ?? string.Empty,
             SupportingDocumentPath = supportingDocPath,
             UserName = userName,
             OccurredOn = now,

@@ -29,6 +29,7 @@ namespace GSTCompliance.Application.Services
         private readonly IGstr3bWorkingPaperExportService _exporter;
         private readonly IUnitOfWork _unitOfWork;
         private readonly GSTCompliance.Application.Common.Interfaces.ICurrentUserService _currentUser;
+        private readonly IReturnPeriodLockService _periodLock;
 
         public Gstr3bFilingCenterService(
             IGstr3bRecommendationService recommendations,
@@ -47,7 +48,8 @@ namespace GSTCompliance.Application.Services
             IRepository<Gstr3bSummary> gstr3bSummaries,
             IGstr3bWorkingPaperExportService exporter,
             IUnitOfWork unitOfWork,
-            GSTCompliance.Application.Common.Interfaces.ICurrentUserService currentUser)
+            GSTCompliance.Application.Common.Interfaces.ICurrentUserService currentUser,
+            IReturnPeriodLockService periodLock)
         {
             _recommendations = recommendations;
             _adjustments = adjustments;
@@ -66,6 +68,7 @@ namespace GSTCompliance.Application.Services
             _exporter = exporter;
             _unitOfWork = unitOfWork;
             _currentUser = currentUser;
+            _periodLock = periodLock;
         }
 
         public async Task<Gstr3bFilingCenterDto> GetFilingCenterDataAsync(
@@ -99,7 +102,7 @@ namespace GSTCompliance.Application.Services
             bool itcReviewed = working.Table4A.Count > 0;
             bool reversalsReviewed = working.Table4B.Count > 0;
             bool rcmVerified = working.Table4A.Any(x => x.Code == "4A-3");
-            bool variancesResolved = working.Variance < 10000m;
+            bool variancesResolved = Math.Abs(working.Variance) < 10000m;
             bool approved = dbApprovals.Any(x => x.Role == "CA/Partner approver" && x.Status == "Approved");
 
             var checklist = new List<FilingChecklistItemDto>
@@ -156,7 +159,7 @@ namespace GSTCompliance.Application.Services
 
             // Risk Score calculation (0 to 100)
             decimal riskScore = 0m;
-            if (working.Variance > 25000m) riskScore += 30m;
+            if (Math.Abs(working.Variance) > 25000m) riskScore += 30m;
             if (working.ManualAdjustmentItc > 50000m) riskScore += 20m;
             if (working.Variances.Any(x => x.Classification == Gstr3bVarianceClass.MajorDifference)) riskScore += 25m;
             if (blockers.Count > 0) riskScore += 15m;
@@ -796,7 +799,7 @@ namespace GSTCompliance.Application.Services
                 ReturnPeriod = returnPeriod,
                 Role = role,
                 Status = status,
-                Remarks = remarks,
+                Remarks = remarks ?? string.Empty,
                 UserName = userName,
                 OccurredOn = DateTime.UtcNow
             };
@@ -809,7 +812,8 @@ namespace GSTCompliance.Application.Services
             GSTCompliance.Application.Common.Security.Permissions.Demand(_currentUser, "Compliance:Approve");
             var approvals = _approvals.Query().Where(x => x.CompanyId == companyId && x.FinancialYearId == financialYearId && x.ReturnPeriod == returnPeriod).ToList();
 
-            if (_history.Query().Any(x => x.CompanyId == companyId && x.FinancialYearId == financialYearId && x.ReturnPeriod == returnPeriod && x.Status == "Filed"))
+            // A filed period that an approved reopen has unlocked can be filed again as a revision.
+            if (_periodLock.IsLocked(companyId, financialYearId, returnPeriod))
                 throw new InvalidOperationException("This return period is already archived as filed.");
 
             var partnerApproval = approvals

@@ -15,8 +15,8 @@ public partial class ItcTrackingService : IItcTrackingService
     /// <summary>
     /// Matching runs in three tiers, and the first tier that finds anything wins. The tiers are
     /// GSTIN, invoice and date; then GSTIN and invoice with any date; then GSTIN, date and amount
-    /// within ₹1. Only active entries flagged ineligible under Section 17(5) are candidates. A
-    /// claim with no invoice date can only match through the second tier.
+    /// within ₹1. Only active entries not flagged ineligible under Section 17(5) are candidates.
+    /// A claim with no invoice date can only match through the second tier.
     /// </summary>
     private static List<ItcLedgerEntry> FindFiledClaimLedgerMatches(
         IReadOnlyList<ItcLedgerEntry> entries,
@@ -32,7 +32,7 @@ public partial class ItcTrackingService : IItcTrackingService
                 string.Equals(NormalizeClaimKey(e.SupplierGSTIN), claimGstin, StringComparison.OrdinalIgnoreCase)
                 && string.Equals(NormalizeClaimKey(e.InvoiceNumber), claimInvoice, StringComparison.OrdinalIgnoreCase)
                 && claimDate.HasValue && e.InvoiceDate.Date == claimDate.Value
-                && e.IsIneligibleUnderSection17_5)
+                && !e.IsIneligibleUnderSection17_5)
             .ToList();
         if (exact.Count > 0)
             return SelectBestFiledClaimMatches(exact);
@@ -40,7 +40,7 @@ public partial class ItcTrackingService : IItcTrackingService
         var supplierAndInvoice = activeEntries.Where(e =>
                 string.Equals(NormalizeClaimKey(e.SupplierGSTIN), claimGstin, StringComparison.OrdinalIgnoreCase)
                 && string.Equals(NormalizeClaimKey(e.InvoiceNumber), claimInvoice, StringComparison.OrdinalIgnoreCase)
-                && e.IsIneligibleUnderSection17_5)
+                && !e.IsIneligibleUnderSection17_5)
             .ToList();
         if (supplierAndInvoice.Count > 0)
             return SelectBestFiledClaimMatches(supplierAndInvoice);
@@ -52,7 +52,7 @@ public partial class ItcTrackingService : IItcTrackingService
                 && claimDate.HasValue
                 && e.InvoiceDate.Date == claimDate.Value
                 && Math.Abs(e.TotalItc - claimAmount) <= 1m
-                && e.IsIneligibleUnderSection17_5)
+                && !e.IsIneligibleUnderSection17_5)
             .ToList());
     }
 

@@ -322,10 +322,10 @@ public partial class ItcTrackingService : IItcTrackingService
         string? billOfEntryNumber,
         DateTime? billOfEntryDate)
     {
-        // The bill of entry number wins over the invoice number whenever both are present. This
-        // lets an import ledger row and its book row share a key even when their invoice numbers
-        // differ.
-        var normalizedInvoice = NormalizeInvoiceNumber(billOfEntryNumber ?? invoiceNumber);
+        // The bill of entry number wins over the invoice number whenever both are present (not
+        // blank: manual GSTR-2B rows carry an empty one). This lets an import ledger row and its
+        // book row share a key even when their invoice numbers differ.
+        var normalizedInvoice = NormalizeInvoiceNumber(string.IsNullOrWhiteSpace(billOfEntryNumber) ? invoiceNumber : billOfEntryNumber);
         if (string.IsNullOrWhiteSpace(normalizedInvoice))
             return string.Empty;
 

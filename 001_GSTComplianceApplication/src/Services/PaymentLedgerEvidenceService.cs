@@ -258,7 +258,7 @@ public sealed class PaymentLedgerEvidenceService : IPaymentLedgerEvidenceService
 
     public async Task<IReadOnlyList<PaymentLedgerEvidence>> GetAsync(Guid companyId, Guid financialYearId, string returnPeriod, CancellationToken cancellationToken = default) =>
         await Task.FromResult(_repository.Query()
-            .Where(x => x.CompanyId == companyId && x.FinancialYearId == financialYearId && x.ReturnPeriod == returnPeriod)
+            .Where(x => x.CompanyId == companyId && x.FinancialYearId == financialYearId && (returnPeriod == null || x.ReturnPeriod == returnPeriod))
             .OrderByDescending(x => x.EvidenceDate)
             .ToList());
 

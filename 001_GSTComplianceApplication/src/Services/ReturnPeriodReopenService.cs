@@ -44,7 +44,7 @@ public sealed class ReturnPeriodReopenService : IReturnPeriodReopenService
         var now = _dateTime.UtcNow;
         var request = new ReturnPeriodReopenRequest { CompanyId = companyId, FinancialYearId = financialYearId, ReturnPeriod = returnPeriod, Reason = reason.Trim(), RequestedBy = username, RequestedOn = now };
         await _requests.AddAsync(request, cancellationToken);
-        await AddAuditAsync(request, ComplianceAuditAction.Rejected, reason, filing.Id, cancellationToken);
+        await AddAuditAsync(request, ComplianceAuditAction.StatusTransition, reason, filing.Id, cancellationToken);
         await _unitOfWork.SaveChangesAsync(cancellationToken);
         return request;
     }
@@ -70,7 +70,7 @@ public sealed class ReturnPeriodReopenService : IReturnPeriodReopenService
         request.ReviewedOn = _dateTime.UtcNow;
         request.ReviewRemarks = remarks.Trim();
         await _requests.UpdateAsync(request, cancellationToken);
-        await AddAuditAsync(request, ComplianceAuditAction.Rejected, remarks, null, cancellationToken);
+        await AddAuditAsync(request, approve ? ComplianceAuditAction.StatusTransition : ComplianceAuditAction.Rejected, remarks, null, cancellationToken);
         await _unitOfWork.SaveChangesAsync(cancellationToken);
     }
 

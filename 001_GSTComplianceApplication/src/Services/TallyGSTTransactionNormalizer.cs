@@ -30,6 +30,8 @@ public sealed class TallyGSTTransactionNormalizer : ITallyGSTTransactionNormaliz
         var documentType = MapDocumentType(voucher.VoucherType);
         var ledgers = voucher.LedgerEntries.Select(x => NormalizeLedger(x, sourceCompany.Id, gstRegistration.Id, ledgerMappings)).ToList();
         var taxLines = voucher.TaxLines.Select(NormalizeTaxLine).ToList();
+        // The XML source reads no tax lines, so one is then derived from the ledgers mapped to a tax head.
+        if (taxLines.Count == 0 && DeriveTaxLine(voucher, ledgers) is { } derived) taxLines.Add(derived);
         // Status reads the mapped ledger classifications, so ledgers must be normalised before
         // this call.
         var status = CalculateStatus(voucher, documentType, ledgers, taxLines);
@@ -131,6 +133,37 @@ public sealed class TallyGSTTransactionNormalizer : ITallyGSTTransactionNormaliz
             ClassificationStatus = taxLine.ClassificationStatus
         };
     }
+
+    /// <summary>
+    /// One line at the voucher's rate holding, per head, the sum of the ledgers mapped to it without
+    /// its sign (null for a head with no ledger). It is only partly classified while any ledger of
+    /// the voucher is unmapped, as that one may carry tax too. Null when no ledger maps to a head.
+    /// </summary>
+    private static TallyGSTTransactionTaxLine? DeriveTaxLine(TallyVoucherDto voucher, IReadOnlyCollection<TallyGSTTransactionLedger> ledgers)
+    {
+        var taxed = ledgers.Where(x => TaxHead(x.TaxClassification) is not null).ToList();
+        if (taxed.Count == 0) return null;
+        decimal? Sum(string head) => taxed.Any(x => TaxHead(x.TaxClassification) == head) ? Math.Abs(taxed.Where(x => TaxHead(x.TaxClassification) == head).Sum(x => x.Amount)) : null;
+        return new TallyGSTTransactionTaxLine
+        {
+            TaxRate = voucher.GSTContext.RateOfInvoiceTax,
+            CGST = Sum("CGST"),
+            SGST = Sum("SGST"),
+            IGST = Sum("IGST"),
+            Cess = Sum("Cess"),
+            ClassificationSource = TallyTaxClassificationSource.LedgerMapping,
+            ClassificationStatus = ledgers.Any(x => x.TaxClassification == TallyTaxClassification.Unknown) ? TallyGSTClassificationStatus.PartiallyClassified : TallyGSTClassificationStatus.Classified
+        };
+    }
+
+    private static string? TaxHead(TallyTaxClassification classification) => classification switch
+    {
+        TallyTaxClassification.InputCGST or TallyTaxClassification.OutputCGST or TallyTaxClassification.RcmInputCGST or TallyTaxClassification.RcmOutputCGST => "CGST",
+        TallyTaxClassification.InputSGST or TallyTaxClassification.OutputSGST or TallyTaxClassification.RcmInputSGST or TallyTaxClassification.RcmOutputSGST => "SGST",
+        TallyTaxClassification.InputIGST or TallyTaxClassification.OutputIGST or TallyTaxClassification.RcmInputIGST or TallyTaxClassification.RcmOutputIGST => "IGST",
+        TallyTaxClassification.InputCess or TallyTaxClassification.OutputCess => "Cess",
+        _ => null
+    };
 
     private static bool DetermineGstRelevance(TallyVoucherDto voucher, IReadOnlyCollection<TallyGSTTransactionLedger> ledgers, IReadOnlyCollection<TallyGSTTransactionTaxLine> taxLines)
     {

@@ -56,7 +56,7 @@ public class DashboardChartService : IDashboardChartService
                         x.InvoiceDate.Year == month.Year &&
                         x.InvoiceDate.Month == month.Month)
                     .Sum(x =>
-                        x.DocumentCategory == DocumentCategory.DebitNote
+                        x.DocumentCategory == DocumentCategory.CreditNote
                             ? -Math.Abs(x.TotalTax)
                             : Math.Abs(x.TotalTax))))
             .ToList();

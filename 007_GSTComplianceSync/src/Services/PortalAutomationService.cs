@@ -204,11 +204,11 @@ public sealed class PortalAutomationService : IPortalAutomationService, IAsyncDi
         // _browser.
         _playwright ??= await Playwright.CreateAsync();
         _browser ??= await LaunchChromiumWithInstallRecoveryAsync(headless, cancellationToken);
-        _context ??= await _browser.NewContextAsync(new BrowserNewContextOptions
+        _context ??= await RouteToStandInPortalAsync(await _browser.NewContextAsync(new BrowserNewContextOptions
         {
             AcceptDownloads = true,
             ViewportSize = new ViewportSize { Width = 1366, Height = 768 }
-        });
+        }));
 
         if (_page is null)
         {
@@ -220,11 +220,11 @@ public sealed class PortalAutomationService : IPortalAutomationService, IAsyncDi
             {
                 await CloseBrowserAsync();
                 _browser = await LaunchChromiumWithInstallRecoveryAsync(headless, cancellationToken);
-                _context = await _browser.NewContextAsync(new BrowserNewContextOptions
+                _context = await RouteToStandInPortalAsync(await _browser.NewContextAsync(new BrowserNewContextOptions
                 {
                     AcceptDownloads = true,
                     ViewportSize = new ViewportSize { Width = 1366, Height = 768 }
-                });
+                }));
                 _page = await _context.NewPageAsync();
             }
         }
@@ -2541,7 +2541,7 @@ public sealed class PortalAutomationService : IPortalAutomationService, IAsyncDi
         {
             return await LaunchChromiumAsync(headless);
         }
-        catch (PlaywrightException ex) when (IsChromiumMissingException(ex))
+        catch (PlaywrightException ex) when (IsChromiumMissingException(ex) && ChromiumExecutablePath is null)
         {
             Log.Warning(ex, "Playwright Chromium browser is missing. Attempting one-time browser installation.");
             await EnsureChromiumInstalledAsync(cancellationToken);
@@ -2561,8 +2561,43 @@ public sealed class PortalAutomationService : IPortalAutomationService, IAsyncDi
         return _playwright.Chromium.LaunchAsync(new BrowserTypeLaunchOptions
         {
             Headless = headless,
-            SlowMo = headless ? 0 : 80
+            SlowMo = headless ? 0 : 80,
+            ExecutablePath = ChromiumExecutablePath
         });
+    }
+
+    /// <summary>
+    /// GSTC_CHROMIUM_PATH names a Chromium already on the machine (e.g. /usr/bin/chromium) to use
+    /// instead of Playwright's own download; null when unset, and then the one-time install applies.
+    /// </summary>
+    private static string? ChromiumExecutablePath =>
+        Environment.GetEnvironmentVariable("GSTC_CHROMIUM_PATH") is { Length: > 0 } path ? path : null;
+
+    /// <summary>
+    /// When GSTC_PORTAL_URL is set (a stand-in portal, e.g. http://127.0.0.1:5080/), every request
+    /// for a gst.gov.in host is fetched from that address with the same path and query and answered
+    /// to the page as the portal's own, so the page URLs and every URL check here keep the real host
+    /// names. Unset, the context is left as it is.
+    /// </summary>
+    private static async Task<IBrowserContext> RouteToStandInPortalAsync(IBrowserContext context)
+    {
+        var standIn = Environment.GetEnvironmentVariable("GSTC_PORTAL_URL");
+        if (string.IsNullOrWhiteSpace(standIn))
+        {
+            return context;
+        }
+
+        var baseUri = new Uri(standIn);
+        await context.RouteAsync(new System.Text.RegularExpressions.Regex(@"^https?://([^/]+\.)?gst\.gov\.in/", System.Text.RegularExpressions.RegexOptions.IgnoreCase), async route =>
+        {
+            var response = await route.FetchAsync(new RouteFetchOptions
+            {
+                Url = new Uri(baseUri, new Uri(route.Request.Url).PathAndQuery).ToString(),
+                MaxRedirects = 0
+            });
+            await route.FulfillAsync(new RouteFulfillOptions { Response = response });
+        });
+        return context;
     }
 
     private static async Task EnsureChromiumInstalledAsync(CancellationToken cancellationToken)
