@@ -13,14 +13,14 @@ public static partial class Commands
     private static IEnumerable<Command> Compliance() =>
     [
         // Job 23: monthly compliance workspace
-        new("monthly-workspace", "--company ID --fy ID --period MMYYYY [--tolerance 1]", true, async (a, sp) =>
+        new("monthly-workspace", PeriodUsage + " [--tolerance 1]", true, async (a, sp) =>
             await S<IMonthlyComplianceWorkspaceService>(sp).BuildWorkspaceAsync(
                 new MonthlyComplianceRequest(a.Id("company"), a.Id("fy"), a.Get("period"), a.Dec("tolerance", 1m)))),
 
         // Job 24: compliance exception register
-        new("exceptions-refresh", "--company ID --fy ID --period MMYYYY", true, async (a, sp) =>
+        new("exceptions-refresh", PeriodUsage, true, async (a, sp) =>
             await S<IComplianceExceptionService>(sp).RefreshAsync(a.Id("company"), a.Id("fy"), a.Get("period"))),
-        new("exceptions", "--company ID --fy ID --period MMYYYY", true, async (a, sp) =>
+        new("exceptions", PeriodUsage, true, async (a, sp) =>
             await S<IComplianceExceptionService>(sp).GetOpenAsync(a.Id("company"), a.Id("fy"), a.Get("period"))),
         new("exception-assign", "--id ID --to USER", true, async (a, sp) =>
         {
@@ -42,28 +42,26 @@ public static partial class Commands
         {
             var annual = S<IAnnualComplianceService>(sp);
             await annual.AddAdjustmentAsync(a.Id("company"), a.Id("fy"), a.Get("section"), a.Get("type"), a.Get("tax-type"),
-                a.Dec("amount", 0m), a.Get("reason"), a.Get("remarks", ""), ComplianceUser(sp));
+                a.Dec("amount", 0m), a.Get("reason"), a.Get("remarks", ""), UserName(sp));
             return (await annual.GetAnnualComplianceDataAsync(a.Id("company"), a.Id("fy"))).Adjustments.First();
         }),
         new("annual-approve", "--company ID --fy ID --role Partner --status Approved --remarks R", true, async (a, sp) =>
         {
             await S<IAnnualComplianceService>(sp).SubmitApprovalAsync(a.Id("company"), a.Id("fy"), a.Get("role"), a.Get("status"),
-                a.Get("remarks"), ComplianceUser(sp));
+                a.Get("remarks"), UserName(sp));
             return "Approval recorded.";
         }),
         new("annual-mark-filed", "--company ID --fy ID", true, async (a, sp) =>
         {
             var annual = S<IAnnualComplianceService>(sp);
-            await annual.MarkFilingCompletedAsync(a.Id("company"), a.Id("fy"), ComplianceUser(sp));
+            await annual.MarkFilingCompletedAsync(a.Id("company"), a.Id("fy"), UserName(sp));
             return (await annual.GetAnnualComplianceDataAsync(a.Id("company"), a.Id("fy"))).History.First();
         }),
         new("annual-export", "--company ID --fy ID --format excel|pdf", true, async (a, sp) =>
         {
             var annual = S<IAnnualComplianceService>(sp);
             var data = await annual.GetAnnualComplianceDataAsync(a.Id("company"), a.Id("fy"));
-            return a.Get("format").Equals("pdf", StringComparison.OrdinalIgnoreCase)
-                ? await annual.ExportPdfAsync(data)
-                : await annual.ExportExcelAsync(data);
+            return IsPdf(a) ? await annual.ExportPdfAsync(data) : await annual.ExportExcelAsync(data);
         }),
 
         // Job 26: audit trail, dashboard charts, report export
@@ -87,14 +85,12 @@ public static partial class Commands
                 a.Get("name", $"GST-Trend-{company.GSTIN}-{year.FYName}"),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"),
                 new ProfessionalReportMetadata("Monthly GST and ITC Trend", "Dashboard", company.CompanyName, company.GSTIN, year.FYName,
-                    "All", ComplianceUser(sp), DateTime.Now, "None", typeof(Commands).Assembly.GetName().Version?.ToString() ?? string.Empty),
+                    "All", UserName(sp), DateTime.Now, "None", typeof(Commands).Assembly.GetName().Version?.ToString() ?? string.Empty),
                 [new("Month", "Month"), new("OutputGst", "Output GST", "#,##0.00"), new("Itc", "ITC", "#,##0.00")],
                 rows,
                 new Dictionary<string, object?> { ["Output GST"] = rows.Sum(x => (decimal)x["OutputGst"]!), ["ITC"] = rows.Sum(x => (decimal)x["Itc"]!) }));
         }),
     ];
-
-    private static string ComplianceUser(IServiceProvider sp) => S<ICurrentUserService>(sp).Username ?? "System";
 
     private static async Task<(FinancialYear Year, List<ChartDataPoint> Gst, List<ChartDataPoint> Itc)> ChartSeries(CliArgs a, IServiceProvider sp)
     {

@@ -1,4 +1,3 @@
-using GSTCompliance.Application.Common.Interfaces;
 using GSTCompliance.Application.Features.Gstr3b.DTOs;
 using GSTCompliance.Application.Services;
 using GSTCompliance.Domain.Enums;
@@ -11,12 +10,12 @@ public static partial class Commands
     private static IEnumerable<Command> Gstr3b() =>
     [
         // Job 19: working paper, drill-down, manual adjustments
-        new("gstr3b-working", G3PeriodUsage + " " + G3ScopeUsage, true, async (a, sp) =>
-            await S<IGstr3bRecommendationService>(sp).GenerateAsync(G3WorkingRequest(a, ScopeType.InvoiceDate))),
-        new("gstr3b-drilldown", G3PeriodUsage + " --key KEY [--skip 0] [--take 100] " + G3ScopeUsage, true, async (a, sp) =>
-            await S<IGstr3bRecommendationService>(sp).GetDrillDownAsync(G3WorkingRequest(a, ScopeType.InvoiceDate), a.Get("key"),
+        new("gstr3b-working", PeriodUsage + " " + G3ScopeUsage, true, async (a, sp) =>
+            await S<IGstr3bRecommendationService>(sp).GenerateAsync(G3WorkingRequest(a))),
+        new("gstr3b-drilldown", PeriodUsage + " --key KEY [--skip 0] [--take 100] " + G3ScopeUsage, true, async (a, sp) =>
+            await S<IGstr3bRecommendationService>(sp).GetDrillDownAsync(G3WorkingRequest(a), a.Get("key"),
                 (int)a.Dec("skip", 0), (int)a.Dec("take", 100))),
-        new("gstr3b-adjust", G3PeriodUsage + " --table CODE --amount N --reason R [--remarks R] [--doc PATH]", true, async (a, sp) =>
+        new("gstr3b-adjust", PeriodUsage + " --table CODE --amount N --reason R [--remarks R] [--doc PATH]", true, async (a, sp) =>
             await S<IGstr3bAdjustmentService>(sp).AddAdjustmentAsync(a.Id("company"), a.Id("fy"), a.Get("period"), a.Get("table"),
                 a.Dec("amount", 0m), a.Get("reason"), a.Opt("remarks"), a.Opt("doc"))),
         new("gstr3b-adjust-reverse", "--id ID --reason R", true, async (a, sp) =>
@@ -27,53 +26,53 @@ public static partial class Commands
             await S<IGstr3bAdjustmentService>(sp).GetAuditTrailAsync(a.Id("company"), a.Id("fy"))),
 
         // Job 20: filing centre, confirmations, mark filed, exports
-        new("gstr3b-filing", G3PeriodUsage + " " + G3ScopeUsage, true, async (a, sp) => await G3FilingCenter(a, sp)),
-        new("gstr3b-note", G3PeriodUsage + " --type T --remarks R", true, async (a, sp) =>
+        new("gstr3b-filing", PeriodUsage + " " + G3ScopeUsage, true, async (a, sp) => await G3FilingCenter(a, sp)),
+        new("gstr3b-note", PeriodUsage + " --type T --remarks R", true, async (a, sp) =>
         {
             await S<IGstr3bFilingCenterService>(sp).AddReviewerNoteAsync(a.Id("company"), a.Id("fy"), a.Get("period"), a.Get("type"),
-                a.Get("remarks"), G3UserName(sp));
+                a.Get("remarks"), UserName(sp));
             return "Reviewer note added.";
         }),
-        new("gstr3b-approve", G3PeriodUsage + " --role \"CA/Partner approver\" --status Approved [--remarks R]", true, async (a, sp) =>
+        new("gstr3b-approve", PeriodUsage + " --role \"CA/Partner approver\" --status Approved [--remarks R]", true, async (a, sp) =>
         {
             await S<IGstr3bFilingCenterService>(sp).SubmitApprovalAsync(a.Id("company"), a.Id("fy"), a.Get("period"), a.Get("role"),
-                a.Get("status"), a.Opt("remarks"), G3UserName(sp));
+                a.Get("status"), a.Opt("remarks"), UserName(sp));
             return "Approval recorded.";
         }),
-        new("gstr3b-confirm-4b2", G3PeriodUsage + " " + G3ScopeUsage, true, async (a, sp) =>
+        new("gstr3b-confirm-4b2", PeriodUsage + " " + G3ScopeUsage, true, async (a, sp) =>
         {
             await S<IGstr3bFilingCenterService>(sp).ConfirmCurrentPeriodTemporaryReversalAsync(a.Id("company"), a.Id("fy"), a.Get("period"),
                 a.Enum("dates", ScopeType.Portal), a.Dec("tolerance", 1m), a.Flag("cross-fy"));
             return "Table 4B(2) temporary reversals confirmed.";
         }),
-        new("gstr3b-confirm-4d1", G3PeriodUsage + " --ids ID[,ID...]", true, async (a, sp) =>
+        new("gstr3b-confirm-4d1", PeriodUsage + " --ids ID[,ID...]", true, async (a, sp) =>
         {
             await S<IGstr3bFilingCenterService>(sp).ConfirmReclaimAsync(a.Id("company"), a.Id("fy"), a.Get("period"),
                 a.Get("ids").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(Guid.Parse).ToList());
             return "Table 4D(1) reclaims confirmed.";
         }),
-        new("gstr3b-mark-filed", G3PeriodUsage, true, async (a, sp) =>
+        new("gstr3b-mark-filed", PeriodUsage, true, async (a, sp) =>
         {
-            await S<IGstr3bFilingCenterService>(sp).MarkFilingCompletedAsync(a.Id("company"), a.Id("fy"), a.Get("period"), G3UserName(sp));
+            await S<IGstr3bFilingCenterService>(sp).MarkFilingCompletedAsync(a.Id("company"), a.Id("fy"), a.Get("period"), UserName(sp));
             return (await G3FilingCenter(a, sp)).History.First();
         }),
-        new("gstr3b-filing-export", G3PeriodUsage + " --format excel|pdf " + G3ScopeUsage, true, async (a, sp) =>
+        new("gstr3b-filing-export", PeriodUsage + " --format excel|pdf " + G3ScopeUsage, true, async (a, sp) =>
         {
             var data = await G3FilingCenter(a, sp);
             var center = S<IGstr3bFilingCenterService>(sp);
-            return G3IsPdf(a) ? await center.ExportFilingCenterPdfAsync(data) : await center.ExportFilingCenterExcelAsync(data);
+            return IsPdf(a) ? await center.ExportFilingCenterPdfAsync(data) : await center.ExportFilingCenterExcelAsync(data);
         }),
-        new("gstr3b-working-export", G3PeriodUsage + " --format excel|pdf " + G3ScopeUsage, true, async (a, sp) =>
+        new("gstr3b-working-export", PeriodUsage + " --format excel|pdf " + G3ScopeUsage, true, async (a, sp) =>
         {
-            var working = await S<IGstr3bRecommendationService>(sp).GenerateAsync(G3WorkingRequest(a, ScopeType.InvoiceDate));
+            var working = await S<IGstr3bRecommendationService>(sp).GenerateAsync(G3WorkingRequest(a));
             var exporter = S<IGstr3bWorkingPaperExportService>(sp);
-            return G3IsPdf(a) ? await exporter.ExportPdfAsync(working) : await exporter.ExportExcelAsync(working);
+            return IsPdf(a) ? await exporter.ExportPdfAsync(working) : await exporter.ExportExcelAsync(working);
         }),
 
         // Job 21: period lock and reopen requests (a period locks when the filing centre marks it filed)
-        new("period-locked", G3PeriodUsage, true, async (a, sp) =>
+        new("period-locked", PeriodUsage, true, async (a, sp) =>
             await Task.FromResult<object?>(S<IReturnPeriodLockService>(sp).IsLocked(a.Id("company"), a.OptId("fy"), a.Get("period")))),
-        new("reopen-request", G3PeriodUsage + " --reason R", true, async (a, sp) =>
+        new("reopen-request", PeriodUsage + " --reason R", true, async (a, sp) =>
             await S<IReturnPeriodReopenService>(sp).RequestAsync(a.Id("company"), a.Id("fy"), a.Get("period"), a.Get("reason"))),
         new("reopen-decide", "--id ID --decision Approve|Reject --remarks R", true, async (a, sp) =>
         {
@@ -85,27 +84,22 @@ public static partial class Commands
             await S<IReturnPeriodReopenService>(sp).GetRequestsAsync(a.Id("company"), a.Id("fy"))),
 
         // Job 22: GSTR-1 filing centre and its Excel
-        new("gstr1-filing", G3PeriodUsage, true, async (a, sp) =>
+        new("gstr1-filing", PeriodUsage, true, async (a, sp) =>
             await S<IGstr1FilingCenterService>(sp).GetFilingCenterDataAsync(a.Id("company"), a.Id("fy"), a.Get("period"))),
-        new("gstr1-filing-excel", G3PeriodUsage, true, async (a, sp) =>
+        new("gstr1-filing-excel", PeriodUsage, true, async (a, sp) =>
         {
             var center = S<IGstr1FilingCenterService>(sp);
             return await center.ExportFilingCenterExcelAsync(await center.GetFilingCenterDataAsync(a.Id("company"), a.Id("fy"), a.Get("period")));
         }),
     ];
 
-    private const string G3PeriodUsage = "--company ID --fy ID --period MMYYYY";
     private const string G3ScopeUsage = "[--dates ScopeType] [--tolerance 1] [--cross-fy]";
 
-    private static Gstr3bWorkingRequest G3WorkingRequest(CliArgs a, ScopeType dates) =>
-        new(a.Id("company"), a.Id("fy"), a.Get("period"), a.Enum("dates", dates), a.Dec("tolerance", 1m), a.Flag("cross-fy"));
+    private static Gstr3bWorkingRequest G3WorkingRequest(CliArgs a) =>
+        new(a.Id("company"), a.Id("fy"), a.Get("period"), a.Enum("dates", ScopeType.InvoiceDate), a.Dec("tolerance", 1m), a.Flag("cross-fy"));
 
     /// <summary>The filing centre as the shell showed it: portal dates, tolerance 1, as mark filed reads it.</summary>
     private static Task<Gstr3bFilingCenterDto> G3FilingCenter(CliArgs a, IServiceProvider sp) =>
         S<IGstr3bFilingCenterService>(sp).GetFilingCenterDataAsync(a.Id("company"), a.Id("fy"), a.Get("period"),
             a.Enum("dates", ScopeType.Portal), a.Dec("tolerance", 1m), a.Flag("cross-fy"));
-
-    private static string G3UserName(IServiceProvider sp) => S<ICurrentUserService>(sp).Username ?? "System";
-
-    private static bool G3IsPdf(CliArgs a) => a.Get("format").Equals("pdf", StringComparison.OrdinalIgnoreCase);
 }

@@ -28,8 +28,7 @@ public static partial class Commands
         }),
         new("company", "--id ID", true, async (a, sp) => await S<ICompanyService>(sp).GetCompanyByIdAsync(a.Id("id"))),
         new("companies", "[--search TEXT] [--status S] [--type T]", true, async (a, sp) =>
-            await S<ICompanyService>(sp).SearchCompaniesAsync(new SearchCompaniesQuery(a.Opt("search"),
-                a.Opt("status") is null ? null : a.Enum<CompanyStatus>("status"), a.Opt("type") is null ? null : a.Enum<CompanyType>("type")))),
+            await S<ICompanyService>(sp).SearchCompaniesAsync(new SearchCompaniesQuery(a.Opt("search"), a.OptEnum<CompanyStatus>("status"), a.OptEnum<CompanyType>("type")))),
         new("companies-detail", "", true, async (a, sp) => await S<ICompanyService>(sp).GetAllCompaniesWithDetailsAsync()),
     ];
 

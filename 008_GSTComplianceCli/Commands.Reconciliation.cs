@@ -41,13 +41,12 @@ public static partial class Commands
         // Job 16: books against the filed GSTR-3B; the GSTR-3B reconciliation run and its views
         new("reco-3b", RecoScopeUsage, true, async (a, sp) =>
             await S<IGstReconciliationService>(sp).ReconcileGstr3bAsync(RecoScope(a))),
-        new("reco-3b-run", "--company ID --fy ID --period MMYYYY", true, async (a, sp) =>
+        new("reco-3b-run", PeriodUsage, true, async (a, sp) =>
             await S<IGstr3bReconciliationService>(sp).RunReconciliationAsync(a.Id("company"), a.Id("fy"), a.Get("period"))),
         new("reco-3b-dashboard", "--company ID --fy ID", true, async (a, sp) =>
             await S<IGstr3bReconciliationService>(sp).GetDashboardAsync(a.Id("company"), a.Id("fy"))),
         new("reco-3b-results", "--company ID --fy ID [--period MMYYYY] [--search TEXT] [--status Gstr3bMatchStatus]", true, async (a, sp) =>
-            await S<IGstr3bReconciliationService>(sp).GetResultsAsync(a.Id("company"), a.Id("fy"), a.Opt("period"), a.Opt("search"),
-                a.Opt("status") is null ? null : a.Enum<Gstr3bMatchStatus>("status"))),
+            await S<IGstr3bReconciliationService>(sp).GetResultsAsync(a.Id("company"), a.Id("fy"), a.Opt("period"), a.Opt("search"), a.OptEnum<Gstr3bMatchStatus>("status"))),
         new("reco-3b-liability", "--company ID --fy ID", true, async (a, sp) =>
             await S<IGstr3bReconciliationService>(sp).GetLiabilityAsync(a.Id("company"), a.Id("fy"))),
         new("reco-3b-periods", "--company ID --fy ID", true, async (a, sp) =>
@@ -57,8 +56,7 @@ public static partial class Commands
         new("reco-3b-vendors", "--company ID --fy ID", true, async (a, sp) =>
             await S<IGstr3bReconciliationService>(sp).GetVendorAnalysisAsync(a.Id("company"), a.Id("fy"))),
         new("reco-3b-export", "--company ID --fy ID --name REPORT [--period MMYYYY] [--status Gstr3bMatchStatus]", true, async (a, sp) =>
-            await S<IGstr3bReconciliationService>(sp).ExportReportAsync(a.Id("company"), a.Id("fy"), a.Get("name"), a.Opt("period"),
-                a.Opt("status") is null ? null : a.Enum<Gstr3bMatchStatus>("status"))),
+            await S<IGstr3bReconciliationService>(sp).ExportReportAsync(a.Id("company"), a.Id("fy"), a.Get("name"), a.Opt("period"), a.OptEnum<Gstr3bMatchStatus>("status"))),
 
         // Job 17: ITC ledger from the reconciliation and its read views, Excel workbook
         new("itc-generate", RecoScopeUsage, true, async (a, sp) =>
@@ -102,9 +100,9 @@ public static partial class Commands
             await S<IItcTrackingService>(sp).ReclaimItcAsync(a.Id("id"), a.Dec("amount", 0m), a.Get("period"), a.Opt("remarks"));
             return "ITC reclaimed.";
         }),
-        new("itc-allocate", "--company ID --fy ID --period MMYYYY", true, async (a, sp) =>
+        new("itc-allocate", PeriodUsage, true, async (a, sp) =>
             await S<IItcTrackingService>(sp).AllocateFiledGstr3bClaimsAsync(a.Id("company"), a.Id("fy"), a.Get("period"))),
-        new("itc-filed-claims", "--company ID --fy ID --period MMYYYY", true, async (a, sp) =>
+        new("itc-filed-claims", PeriodUsage, true, async (a, sp) =>
             await S<IItcTrackingService>(sp).GetFiledClaimDetailsAsync(a.Id("company"), a.Id("fy"), a.Get("period"))),
         new("itc-expiry-run", "--company ID", true, async (a, sp) => await S<IItcTrackingService>(sp).RunExpiryCheckAsync(a.Id("company"))),
     ];

@@ -16,35 +16,32 @@ public static partial class Commands
             await S<IPurchaseRegisterService>(sp).GetProcessingRunsAsync(a.Id("company"), a.OptId("fy"))),
         new("purchase-run", "--id ID", true, async (a, sp) => await S<IPurchaseRegisterService>(sp).GetProcessingRunDetailsAsync(a.Id("id"))),
         new("purchases", RegisterFilterUsage, true, async (a, sp) =>
-            await S<IPurchaseRegisterService>(sp).SearchInvoicesAsync(a.Id("company"), a.OptId("fy"), a.Opt("search"),
-                a.Opt("status") is null ? null : a.Enum<PurchaseInvoiceStatus>("status"))),
+            await S<IPurchaseRegisterService>(sp).SearchInvoicesAsync(a.Id("company"), a.OptId("fy"), a.Opt("search"), a.OptEnum<PurchaseInvoiceStatus>("status"))),
         new("purchase", "--id ID", true, async (a, sp) => await S<IPurchaseRegisterService>(sp).GetInvoiceAsync(a.Id("id"))),
         new("purchase-save", "[--id ID] --company ID [--fy ID] --number N --date D [--gstin G] [--supplier NAME] " + AmountsUsage
             + " [--category TaxInvoice] [--supply ForwardCharge] [--port P] [--boe N] [--boe-date D] [--parent N] [--parent-date D]", true, async (a, sp) =>
             await S<IPurchaseRegisterService>(sp).SaveInvoiceAsync(new SavePurchaseInvoiceRequest(a.OptId("id"), a.Id("company"), a.OptId("fy"),
                 a.Date("date"), a.Get("number"), a.Get("gstin", ""), a.Get("supplier", ""), a.Dec("taxable", 0), a.Dec("cgst", 0), a.Dec("sgst", 0),
                 a.Dec("igst", 0), a.Dec("cess", 0), a.Dec("value", 0), a.Enum("category", DocumentCategory.TaxInvoice),
-                a.Enum("supply", SupplyCategory.ForwardCharge), a.Opt("port"), a.Opt("boe"), OptDate(a, "boe-date"), a.Opt("parent"),
-                OptDate(a, "parent-date")))),
+                a.Enum("supply", SupplyCategory.ForwardCharge), a.Opt("port"), a.Opt("boe"), a.OptDate("boe-date"), a.Opt("parent"),
+                a.OptDate("parent-date")))),
         new("purchase-delete", "--id ID", true, async (a, sp) =>
         {
             await S<IPurchaseRegisterService>(sp).DeleteInvoiceAsync(a.Id("id"));
             return "Purchase invoice deleted.";
         }),
         new("purchase-export", RegisterFilterUsage, true, async (a, sp) =>
-            await S<IPurchaseRegisterService>(sp).ExportInvoicesAsync(a.Id("company"), a.OptId("fy"), a.Opt("search"),
-                a.Opt("status") is null ? null : a.Enum<PurchaseInvoiceStatus>("status"))),
+            await S<IPurchaseRegisterService>(sp).ExportInvoicesAsync(a.Id("company"), a.OptId("fy"), a.Opt("search"), a.OptEnum<PurchaseInvoiceStatus>("status"))),
         new("vendors", "--company ID [--search TEXT]", true, async (a, sp) =>
             await S<IPurchaseRegisterService>(sp).SearchVendorsAsync(a.Id("company"), a.Opt("search"))),
         new("vendor", "--id ID", true, async (a, sp) => await S<IPurchaseRegisterService>(sp).GetVendorAsync(a.Id("id"))),
         new("purchase-dashboard", DashboardUsage, true, async (a, sp) =>
-            await S<IPurchaseRegisterService>(sp).GetDashboardAsync(a.Id("company"), a.OptId("fy"), OptDate(a, "from"), OptDate(a, "to"))),
+            await S<IPurchaseRegisterService>(sp).GetDashboardAsync(a.Id("company"), a.OptId("fy"), a.OptDate("from"), a.OptDate("to"))),
 
         // Job 9: sales register
         new("sales-post", "--import ID", true, async (a, sp) => await S<ISalesRegisterService>(sp).ProcessImportAsync(a.Id("import"))),
         new("sales", RegisterFilterUsage, true, async (a, sp) =>
-            await S<ISalesRegisterService>(sp).SearchInvoicesAsync(a.Id("company"), a.OptId("fy"), a.Opt("search"),
-                a.Opt("status") is null ? null : a.Enum<SalesInvoiceStatus>("status"))),
+            await S<ISalesRegisterService>(sp).SearchInvoicesAsync(a.Id("company"), a.OptId("fy"), a.Opt("search"), a.OptEnum<SalesInvoiceStatus>("status"))),
         new("sale", "--id ID", true, async (a, sp) => await S<ISalesRegisterService>(sp).GetInvoiceAsync(a.Id("id"))),
         new("sales-save", "[--id ID] --company ID [--fy ID] --number N --date D [--gstin G] [--customer NAME] " + AmountsUsage
             + " [--supply B2B] [--pos 27] [--type T]", true, async (a, sp) =>
@@ -57,15 +54,14 @@ public static partial class Commands
             return "Sales invoice deleted.";
         }),
         new("sales-export", RegisterFilterUsage, true, async (a, sp) =>
-            await S<ISalesRegisterService>(sp).ExportInvoicesAsync(a.Id("company"), a.OptId("fy"), a.Opt("search"),
-                a.Opt("status") is null ? null : a.Enum<SalesInvoiceStatus>("status"))),
+            await S<ISalesRegisterService>(sp).ExportInvoicesAsync(a.Id("company"), a.OptId("fy"), a.Opt("search"), a.OptEnum<SalesInvoiceStatus>("status"))),
         new("customers", "--company ID [--search TEXT]", true, async (a, sp) =>
             await S<ISalesRegisterService>(sp).SearchCustomersAsync(a.Id("company"), a.Opt("search"))),
         new("customer", "--id ID", true, async (a, sp) => await S<ISalesRegisterService>(sp).GetCustomerAsync(a.Id("id"))),
         new("customers-export", "--company ID [--search TEXT]", true, async (a, sp) =>
             await S<ISalesRegisterService>(sp).ExportCustomersAsync(a.Id("company"), a.Opt("search"))),
         new("sales-dashboard", DashboardUsage, true, async (a, sp) =>
-            await S<ISalesRegisterService>(sp).GetDashboardAsync(a.Id("company"), a.OptId("fy"), OptDate(a, "from"), OptDate(a, "to"))),
+            await S<ISalesRegisterService>(sp).GetDashboardAsync(a.Id("company"), a.OptId("fy"), a.OptDate("from"), a.OptDate("to"))),
 
         // Job 10: post a manual GSTR-2B, GSTR-1 or GSTR-3B import into the return tables
         new("return-post", "--import ID", true, async (a, sp) =>
@@ -75,7 +71,7 @@ public static partial class Commands
         }),
 
         // Job 11: payment ledger evidence
-        new("payment-import", "--company ID --fy ID --period MMYYYY --type ElectronicCashLedger|ElectronicCreditLedger|ElectronicLiabilityLedger|PMT06 --file PATH", true, async (a, sp) =>
+        new("payment-import", PeriodUsage + " --type ElectronicCashLedger|ElectronicCreditLedger|ElectronicLiabilityLedger|PMT06 --file PATH", true, async (a, sp) =>
             await S<IPaymentLedgerEvidenceService>(sp).ImportAsync(a.Id("company"), a.Id("fy"), a.Get("period"), a.Get("type"), a.Get("file"),
                 PaymentLedgerEvidenceParser.Parse(a.Get("file")))),
         new("payment-verify", "--id ID --remarks TEXT", true, async (a, sp) =>
@@ -90,6 +86,4 @@ public static partial class Commands
     private const string RegisterFilterUsage = "--company ID [--fy ID] [--search TEXT] [--status S]";
     private const string DashboardUsage = "--company ID [--fy ID] [--from DATE] [--to DATE]";
     private const string AmountsUsage = "--taxable X [--cgst X] [--sgst X] [--igst X] [--cess X] [--value X]";
-
-    private static DateTime? OptDate(CliArgs a, string name) => a.Opt(name) is null ? null : a.Date(name);
 }

@@ -33,7 +33,7 @@ public static partial class Commands
     private static TallySyncRequest ToSyncRequest(CliArgs a) => new()
     {
         TallyGSTRegistrationId = a.Id("registration"), CompanyId = a.OptId("company") ?? Guid.Empty, FinancialYearId = a.OptId("fy") ?? Guid.Empty,
-        FromDate = a.Opt("from") is null ? default : a.Date("from"), ToDate = a.Opt("to") is null ? default : a.Date("to"),
+        FromDate = a.OptDate("from") ?? default, ToDate = a.OptDate("to") ?? default,
         SyncMode = a.Enum("mode", TallySyncMode.DateRange), ForceRefresh = a.Flag("force"), IncludeCancelled = a.Flag("include-cancelled")
     };
 

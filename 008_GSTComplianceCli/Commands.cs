@@ -18,6 +18,13 @@ public static partial class Commands
 
     private static T S<T>(IServiceProvider sp) where T : notnull => sp.GetRequiredService<T>();
 
+    private const string PeriodUsage = "--company ID --fy ID --period MMYYYY";
+
+    /// <summary>The signed-in user's name, as the shell stamped it on notes, approvals and filings.</summary>
+    private static string UserName(IServiceProvider sp) => S<ICurrentUserService>(sp).Username ?? "System";
+
+    private static bool IsPdf(CliArgs a) => a.Get("format").Equals("pdf", StringComparison.OrdinalIgnoreCase);
+
     // Job 1: licence
     private static IEnumerable<Command> Licence() =>
     [

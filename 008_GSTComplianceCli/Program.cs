@@ -97,10 +97,12 @@ public sealed class CliArgs
     public string? Opt(string name) => _values.TryGetValue(name, out var value) ? value : null;
     public Guid Id(string name) => Guid.Parse(Get(name));
     public Guid? OptId(string name) => Opt(name) is { } value ? Guid.Parse(value) : null;
+    public DateTime? OptDate(string name) => Opt(name) is null ? null : Date(name);
     public decimal Dec(string name, decimal fallback) => Opt(name) is { } value ? decimal.Parse(value, System.Globalization.CultureInfo.InvariantCulture) : fallback;
     public bool Flag(string name) => Opt(name) is { } value && bool.Parse(value);
     public DateTime Date(string name) => DateTime.Parse(Get(name), System.Globalization.CultureInfo.InvariantCulture);
     public T Enum<T>(string name) where T : struct, System.Enum => System.Enum.Parse<T>(Get(name), true);
     public T Enum<T>(string name, T fallback) where T : struct, System.Enum =>
         Opt(name) is { } value ? System.Enum.Parse<T>(value, true) : fallback;
+    public T? OptEnum<T>(string name) where T : struct, System.Enum => Opt(name) is null ? null : Enum<T>(name);
 }

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -18,12 +16,10 @@ namespace GSTCompliance.Tests;
 /// <summary>Jobs 1-3: licence, users and roles, settings and the update check.</summary>
 public class AccessTests
 {
-    private static readonly string UsersFile = Path.Combine(TestHost.Root, "GSTCompliance", "Config", "security-users-roles.json");
-
     [Fact]
     public async Task Licence_is_unlicensed_activation_is_refused_by_the_licence_server_and_clear_keeps_it_unlicensed()
     {
-        using var server = LicenceServer.Start(FreePort());
+        using var server = LicenceServer.Start(TestHost.FreePort());
         Assert.Equal("Unlicensed", (await TestHost.Run<LicenseStatusDto>("licence-status")).Status);
         await TestHost.Run("settings-set", "--licence-api", server.BaseAddress.ToString());
         try
@@ -193,7 +189,7 @@ public class AccessTests
     [Fact]
     public async Task Sign_in_in_cloud_mode_goes_to_the_licence_server_and_is_refused()
     {
-        using var server = LicenceServer.Start(FreePort());
+        using var server = LicenceServer.Start(TestHost.FreePort());
         var settings = TestHost.Services.GetRequiredService<IApplicationSettingsService>();
         settings.CurrentSettings.LicenseApiBaseUrl = server.BaseAddress.ToString();
         try
@@ -215,18 +211,11 @@ public class AccessTests
     /// </summary>
     private static async Task WithUsersAsync(Func<UserManagementService, CurrentUserService, Task> test)
     {
-        var original = await File.ReadAllBytesAsync(UsersFile);
+        var original = await File.ReadAllBytesAsync(TestHost.UsersFile);
         try
         {
-            await File.WriteAllTextAsync(UsersFile, JsonSerializer.Serialize(new
-            {
-                Users = new[]
-                {
-                    User("chief", "Admin", "Chief@12345", true), User("deputy", "Admin", "Deputy@12345", false),
-                    User("viewer", "Viewer", "Viewer@12345", true)
-                },
-                Roles = Array.Empty<object>()
-            }));
+            TestHost.WriteUsersFile(User("chief", "Admin", "Chief@12345", true), User("deputy", "Admin", "Deputy@12345", false),
+                User("viewer", "Viewer", "Viewer@12345", true));
             var current = new CurrentUserService();
             var services = TestHost.Services;
             await test(new UserManagementService(services.GetRequiredService<ILicenseService>(), current,
@@ -234,26 +223,18 @@ public class AccessTests
         }
         finally
         {
-            await File.WriteAllBytesAsync(UsersFile, original);
+            await File.WriteAllBytesAsync(TestHost.UsersFile, original);
         }
     }
 
-    private static AppUserDto User(string name, string role, string password, bool active)
-    {
-        var hash = typeof(UserManagementService).GetMethod("HashPassword", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var salt = Convert.ToBase64String(RandomNumberGenerator.GetBytes(16));
-        return new AppUserDto
-        {
-            Id = Guid.NewGuid(), UserName = name, Email = name + "@example.test", Role = role, IsActive = active,
-            PasswordSalt = salt, PasswordHash = (string)hash.Invoke(null, [password, salt])!
-        };
-    }
+    private static AppUserDto User(string name, string role, string password, bool active) =>
+        TestHost.WithPassword(new AppUserDto { Id = Guid.NewGuid(), UserName = name, Email = name + "@example.test", Role = role, IsActive = active }, password);
 
     /// <summary>Serves update.json for the version and the installer it names from a fresh folder.</summary>
     private static UpdateServer ServeUpdate(string version, byte[] installer, string sha256)
     {
         var folder = Directory.CreateTempSubdirectory("gstc-update-").FullName;
-        var port = FreePort();
+        var port = TestHost.FreePort();
         var name = $"GSTCompliance-Setup-{version}.exe";
         File.WriteAllBytes(Path.Combine(folder, name), installer);
         File.WriteAllText(Path.Combine(folder, "update.json"), JsonSerializer.Serialize(new
@@ -261,12 +242,5 @@ public class AccessTests
             version, releaseDate = "2026-01-01", downloadUrl = $"http://127.0.0.1:{port}/{name}", sha256
         }));
         return UpdateServer.Start(folder, port);
-    }
-
-    private static int FreePort()
-    {
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        return ((IPEndPoint)probe.LocalEndpoint).Port;
     }
 }

@@ -12,7 +12,6 @@ using GSTCompliance.Domain.Entities;
 using GSTCompliance.Persistence.Context;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
-using UglyToad.PdfPig;
 
 namespace GSTCompliance.Tests;
 
@@ -28,27 +27,21 @@ public class ComplianceTests
     private static async Task<(Guid Company, Guid Year, string[] Scope)> SeedBooksAsync()
     {
         var (company, year) = TestHost.SeedCompany();
-        string[] scope = ["--company", company.ToString(), "--fy", year.ToString()];
-        var purchases = await Import(scope, "PurchaseRegister",
+        var scope = TestData.Ids(company, year);
+        await TestData.Post(scope, "PurchaseRegister", "purchase-post", [
             "GSTIN,Supplier Name,Invoice Number,Invoice Date,Document Category,Taxable Value,CGST,SGST,IGST,Invoice Value",
             "29AAGCB7383J1Z4,Bravo Ltd,INV-1,05-05-2025,Invoice,1000,0,0,180,1180",
-            "29AAGCB7383J1Z4,Bravo Ltd,CN-1,07-05-2025,Credit Note,100,0,0,18,118");
-        await TestHost.Run("purchase-post", "--import", purchases.ImportHistoryId.ToString());
-        var sales = await Import(scope, "SalesRegister",
+            "29AAGCB7383J1Z4,Bravo Ltd,CN-1,07-05-2025,Credit Note,100,0,0,18,118"], "--period", Period);
+        await TestData.Post(scope, "SalesRegister", "sales-post", [
             "GSTIN,Customer Name,Invoice Number,Invoice Date,Taxable Value,CGST,SGST,IGST,Invoice Value",
-            "29AAGCB7383J1Z4,Bravo Ltd,S-1,06-05-2025,2000,0,0,360,2360");
-        await TestHost.Run("sales-post", "--import", sales.ImportHistoryId.ToString());
+            "29AAGCB7383J1Z4,Bravo Ltd,S-1,06-05-2025,2000,0,0,360,2360"], "--period", Period);
         return (company, year, scope);
     }
 
     private static Task<ImportExecutionResultDto> Import(string[] scope, string type, params string[] lines) =>
-        TestHost.Run<ImportExecutionResultDto>("import", [.. scope, "--type", type, "--period", Period, "--file", TestData.Csv(lines)]);
+        TestData.Import(scope, type, TestData.Csv(lines), "--period", Period);
 
-    private static string PdfText(string path)
-    {
-        using var pdf = PdfDocument.Open(path);
-        return string.Join(" ", pdf.GetPages().SelectMany(x => x.GetWords()).Select(x => x.Text));
-    }
+    private static string PdfText(string path) => string.Join(" ", TestData.PdfWords(path));
 
     [Fact]
     public async Task Monthly_workspace_totals_the_period_books_and_flags_the_unfiled_output_tax()
@@ -71,7 +64,7 @@ public class ComplianceTests
     public async Task Exception_register_raises_a_failed_import_then_assigns_and_resolves_it()
     {
         var (company, year) = TestHost.SeedCompany();
-        string[] scope = ["--company", company.ToString(), "--fy", year.ToString()];
+        var scope = TestData.Ids(company, year);
         var import = await Import(scope, "PurchaseRegister",
             "GSTIN,Supplier Name,Invoice Number,Invoice Date,Taxable Value,IGST,Invoice Value",
             "29AAGCB7383J1Z4,Bravo Ltd,INV-1,05-05-2025,1000,180,1180",
@@ -95,14 +88,12 @@ public class ComplianceTests
     public async Task Annual_compliance_works_gstr9_adjusts_approves_files_and_exports()
     {
         var (_, _, scope) = await SeedBooksAsync();
-        var exports = await Import(scope, "ExportRegister", "Customer Name,Invoice Number,Invoice Date,Taxable Value,IGST,Invoice Value",
-            "Overseas Inc,E-1,10-05-2025,5000,900,5900");
-        await TestHost.Run("sales-post", "--import", exports.ImportHistoryId.ToString());
-        var gstr1 = await Import(scope, "Gstr1",
+        await TestData.Post(scope, "ExportRegister", "sales-post", ["Customer Name,Invoice Number,Invoice Date,Taxable Value,IGST,Invoice Value",
+            "Overseas Inc,E-1,10-05-2025,5000,900,5900"], "--period", Period);
+        await TestData.Post(scope, "Gstr1", "return-post", [
             "GSTIN,Invoice Number,Invoice Date,Return Period,Document Category,Taxable Value,IGST,Invoice Value",
             "29AAGCB7383J1Z4,S-1,06-05-2025,052025,TaxInvoice,2000,360,2360",
-            ",E-1,10-05-2025,052025,Export,5000,900,5900");
-        await TestHost.Run("return-post", "--import", gstr1.ImportHistoryId.ToString());
+            ",E-1,10-05-2025,052025,Export,5000,900,5900"], "--period", Period);
 
         await TestHost.Run("annual-adjust", [.. scope, "--section", "Part II", "--type", "B2B", "--tax-type", "IGST", "--amount", "40", "--reason", "Late invoice"]);
         await TestHost.Run("annual-approve", [.. scope, "--role", "Partner", "--status", "Approved", "--remarks", "Signed off"]);

@@ -1,16 +1,10 @@
 using System.Text.Json;
 using ClosedXML.Excel;
-using GSTCompliance.Application.Common.Interfaces;
 using GSTCompliance.Application.Features.Gstr1.DTOs;
 using GSTCompliance.Application.Features.Gstr3b.DTOs;
 using GSTCompliance.Application.Features.GstSync.DTOs;
-using GSTCompliance.Application.Features.Imports.DTOs;
-using GSTCompliance.Application.Services;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
-using GSTCompliance.Domain.Interfaces.Repositories;
-using Microsoft.Extensions.DependencyInjection;
-using UglyToad.PdfPig;
 
 namespace GSTCompliance.Tests;
 
@@ -34,7 +28,7 @@ public class Gstr3bTests
         Assert.Equal(180m, paper.FiledItc);
         var sale = Assert.Single(await TestHost.Run<IReadOnlyList<Gstr3bDrillDownDto>>("gstr3b-drilldown", [.. ids, "--period", May, "--key", "3.1(a)"]));
         Assert.Equal(("S-1", 900m), (sale.InvoiceNumber, sale.ItcAmount));
-        Assert.Contains("₹900.00", PdfWords(await TestHost.Run<string>("gstr3b-working-export", [.. ids, "--period", May, "--format", "pdf"])));
+        Assert.Contains("₹900.00", TestData.PdfWords(await TestHost.Run<string>("gstr3b-working-export", [.. ids, "--period", May, "--format", "pdf"])));
 
         var added = await TestHost.Run<Gstr3bManualAdjustment>("gstr3b-adjust", [.. ids, "--period", May, "--table", "3.1(a)", "--amount", "100", "--reason", "Advance received"]);
         Assert.Equal(1000m, (await Working(ids, May)).Table31.Single(x => x.Code == "3.1(a)").FinalReturn);
@@ -63,12 +57,12 @@ public class Gstr3bTests
 
         var filed = await TestHost.Run<FilingHistoryDto>("gstr3b-mark-filed", [.. ids, "--period", May]);
         Assert.Equal(("Filed", TestHost.AdminName), (filed.Status, filed.ApprovedBy));
-        Assert.Contains("₹900.00", PdfWords(filed.PdfPath));
+        Assert.Contains("₹900.00", TestData.PdfWords(filed.PdfPath));
         using (var archived = new XLWorkbook(filed.ExcelPath))
             Assert.Equal(900, archived.Worksheet("Table 3.1 Outward Supplies").Cell(6, 3).GetValue<decimal>());
 
         var pdf = await TestHost.Run<string>("gstr3b-filing-export", [.. ids, "--period", May, "--format", "pdf"]);
-        Assert.Contains("Outward tax agrees with GSTR-1", string.Join(" ", PdfWords(pdf)));
+        Assert.Contains("Outward tax agrees with GSTR-1", string.Join(" ", TestData.PdfWords(pdf)));
         var excel = await TestHost.Run<string>("gstr3b-filing-export", [.. ids, "--period", May, "--format", "excel"]);
         using var workbook = new XLWorkbook(excel);
         Assert.Equal((Partner, "Approved"), (workbook.Worksheet("Approvals").Cell(6, 3).GetString(), workbook.Worksheet("Approvals").Cell(6, 4).GetString()));
@@ -83,7 +77,7 @@ public class Gstr3bTests
         Assert.Contains("locked after filing", refused.Message);
 
         var request = await TestHost.Run<ReturnPeriodReopenRequest>("reopen-request", [.. ids, "--period", May, "--reason", "Missed a credit note"]);
-        await AsReviewer(() => TestHost.Run("reopen-decide", "--id", request.Id.ToString(), "--decision", "Approve", "--remarks", "Revise the return"));
+        await TestHost.AsUser("reviewer", () => TestHost.Run("reopen-decide", "--id", request.Id.ToString(), "--decision", "Approve", "--remarks", "Revise the return"));
         Assert.False(await Locked(ids));
         await Adjust(ids);
 
@@ -96,11 +90,11 @@ public class Gstr3bTests
     public async Task Gstr1_filing_centre_sorts_sales_into_tables_and_writes_them_to_excel()
     {
         var (c, fy) = TestHost.SeedCompany();
-        string[] ids = ["--company", c.ToString(), "--fy", fy.ToString()];
-        await Post(ids, "SalesRegister", "sales-post", [], SalesHeader,
+        var ids = TestData.Ids(c, fy);
+        await TestData.Post(ids, "SalesRegister", "sales-post", [SalesHeader,
             $"{Bravo},Bravo Ltd,S-1,10-05-2025,5000,0,0,900,5900,8471",
             ",Walk-in,S-2,12-05-2025,300000,0,0,54000,354000,8471",
-            ",Walk-in,S-3,13-05-2025,1000,90,90,0,1180,8471");
+            ",Walk-in,S-3,13-05-2025,1000,90,90,0,1180,8471"]);
 
         var data = await TestHost.Run<Gstr1FilingCenterDto>("gstr1-filing", [.. ids, "--period", May]);
         Assert.Equal(("S-1", 900m), (data.B2BRows.Single().InvoiceNumber, data.B2BRows.Single().IGST));
@@ -175,7 +169,7 @@ public class Gstr3bTests
         var own = await Assert.ThrowsAsync<InvalidOperationException>(() => TestHost.Run("reopen-decide", "--id", request.Id.ToString(), "--decision", "Approve", "--remarks", "Self"));
         Assert.StartsWith("Maker-checker control", own.Message);
 
-        await AsReviewer(() => TestHost.Run("reopen-decide", "--id", request.Id.ToString(), "--decision", "Reject", "--remarks", "Not needed"));
+        await TestHost.AsUser("reviewer", () => TestHost.Run("reopen-decide", "--id", request.Id.ToString(), "--decision", "Reject", "--remarks", "Not needed"));
         Assert.True(await Locked(ids));
         var audit = (await TestHost.Run<IReadOnlyList<ComplianceAuditEvent>>("gstr3b-audit", ids)).Where(x => x.EntityId == request.Id).ToList();
         Assert.Equal(ComplianceAuditAction.StatusTransition, audit.Single(x => x.Reason == "Revise").Action);
@@ -190,12 +184,12 @@ public class Gstr3bTests
     private static async Task<(Guid Company, Guid Year, string[] Ids)> MayBooksAndReturns(decimal filedItc = 180m)
     {
         var (c, fy) = TestHost.SeedCompany();
-        string[] ids = ["--company", c.ToString(), "--fy", fy.ToString()];
-        await Post(ids, "PurchaseRegister", "purchase-post", [], PurchaseHeader,
-            $"{Bravo},Bravo Ltd,INV-1,05-05-2025,1000,0,0,180,1180", $"{Bravo},Bravo Ltd,INV-2,06-05-2025,2000,0,0,360,2360");
-        await Post(ids, "SalesRegister", "sales-post", [], SalesHeader, $"{Bravo},Bravo Ltd,S-1,10-05-2025,5000,0,0,900,5900,8471");
-        await Post(ids, "Gstr1", "return-post", ["--period", May, "--section", "B2B"], PurchaseHeader, $"{Bravo},Bravo Ltd,S-1,10-05-2025,5000,0,0,900,5900");
-        await Post(ids, "ManualReturnData", "return-post", [], "Return Period,Outward IGST,ITC IGST", $"{May},900,{filedItc}");
+        var ids = TestData.Ids(c, fy);
+        await TestData.Post(ids, "PurchaseRegister", "purchase-post", [PurchaseHeader,
+            $"{Bravo},Bravo Ltd,INV-1,05-05-2025,1000,0,0,180,1180", $"{Bravo},Bravo Ltd,INV-2,06-05-2025,2000,0,0,360,2360"]);
+        await TestData.Post(ids, "SalesRegister", "sales-post", [SalesHeader, $"{Bravo},Bravo Ltd,S-1,10-05-2025,5000,0,0,900,5900,8471"]);
+        await TestData.Post(ids, "Gstr1", "return-post", [PurchaseHeader, $"{Bravo},Bravo Ltd,S-1,10-05-2025,5000,0,0,900,5900"], "--period", May, "--section", "B2B");
+        await TestData.Post(ids, "ManualReturnData", "return-post", ["Return Period,Outward IGST,ITC IGST", $"{May},900,{filedItc}"]);
         await Gstr2bDownload(c, fy, May, ("INV-1", "05-05-2025", 1000m, 180m));
         await TestHost.Run("itc-generate", [.. ids, "--from", "2025-05-01", "--to", "2025-05-31"]);
         return (c, fy, ids);
@@ -209,42 +203,17 @@ public class Gstr3bTests
         return may;
     }
 
-    private static async Task Post(string[] ids, string type, string post, string[] more, params string[] lines)
-    {
-        var import = await TestHost.Run<ImportExecutionResultDto>("import", [.. ids, "--type", type, "--file", TestData.Csv(lines), .. more]);
-        Assert.Equal(0, import.RecordsFailed);
-        await TestHost.Run(post, "--import", import.ImportHistoryId.ToString());
-    }
-
-    /// <summary>
-    /// A GSTR-2B reaches the store as the portal job leaves it: the downloaded return kept as a raw
-    /// row for its period, then handed to the auto-import pipeline, which parses it into the rows
-    /// the reconciliation reads.
-    /// </summary>
-    private static async Task Gstr2bDownload(Guid c, Guid fy, string period, params (string Number, string Date, decimal Taxable, decimal Igst)[] invoices)
+    /// <summary>The GSTR-2B of the period as the portal job downloads it, through to the rows the reconciliation reads.</summary>
+    private static Task Gstr2bDownload(Guid c, Guid fy, string period, params (string Number, string Date, decimal Taxable, decimal Igst)[] invoices)
     {
         var json = JsonSerializer.Serialize(new
         {
             data = new { docdata = new { b2b = new[] { new { ctin = Bravo, trdnm = "Bravo Ltd",
                 inv = invoices.Select(x => new { inum = x.Number, dt = x.Date, val = x.Taxable + x.Igst, txval = x.Taxable, igst = x.Igst }) } } } }
         });
-        using var scope = TestHost.Services.CreateScope();
-        await scope.ServiceProvider.GetRequiredService<IRepository<Gstr2bRawData>>().AddAsync(new Gstr2bRawData
-        {
-            CompanyId = c, FinancialYearId = fy, GstSyncJobId = Guid.NewGuid(), Period = period, RawJson = json, DownloadedAt = DateTime.UtcNow
-        });
-        await scope.ServiceProvider.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
-        var result = await scope.ServiceProvider.GetRequiredService<IGstAutoImportPipeline>()
-            .ExecuteAsync(c, fy, [new GstPortalDownloadedFile(period, $"GSTR2B_{period}.json", json, invoices.Length)]);
-        Assert.True(result.Success, result.Message);
-    }
-
-    /// <summary>Runs an action signed in as a second user with every permission, then signs the admin back in.</summary>
-    private static async Task AsReviewer(Func<Task> action)
-    {
-        TestHost.Services.GetRequiredService<ICurrentUserService>().SignIn(Guid.NewGuid(), "reviewer", "reviewer@example.test", "Admin", ["*"]);
-        try { await action(); }
-        finally { await TestHost.SignInAdminAsync(); }
+        return TestData.Downloaded(c, fy,
+            new Gstr2bRawData { CompanyId = c, FinancialYearId = fy, GstSyncJobId = Guid.NewGuid(), Period = period, RawJson = json, DownloadedAt = DateTime.UtcNow },
+            new GstPortalDownloadedFile(period, $"GSTR2B_{period}.json", json, invoices.Length));
     }
 
     private static Task<Gstr3bWorkingDto> Working(string[] ids, string period) =>
@@ -260,10 +229,4 @@ public class Gstr3bTests
 
     private static (decimal Books, decimal Portal, int Invoices) Row(IEnumerable<Table31Dto> rows, string code) =>
         rows.Where(x => x.Code == code).Select(x => (x.Books, x.Portal, x.InvoiceCount)).Single();
-
-    private static List<string> PdfWords(string path)
-    {
-        using var pdf = PdfDocument.Open(path);
-        return pdf.GetPages().SelectMany(x => x.GetWords()).Select(x => x.Text).ToList();
-    }
 }

@@ -196,7 +196,7 @@ public class ImportTests
     }
 
     private static Task<ImportExecutionResultDto> Import(Guid company, Guid fy, string file, params string[] more) =>
-        TestHost.Run<ImportExecutionResultDto>("import", ["--company", company.ToString(), "--fy", fy.ToString(), "--type", "PurchaseRegister", "--file", file, .. more]);
+        TestData.Import(TestData.Ids(company, fy), "PurchaseRegister", file, more);
 
     /// <summary>Writes a workbook with a leading "Notes" sheet and the rows on a "Purchases" sheet.</summary>
     private static string Xlsx(params object[][] rows)

@@ -2,7 +2,6 @@ using System.Text.Json;
 using ClosedXML.Excel;
 using GSTCompliance.Application.Features.Gstr3b.DTOs;
 using GSTCompliance.Application.Features.GstSync.DTOs;
-using GSTCompliance.Application.Features.Imports.DTOs;
 using GSTCompliance.Application.Features.Itc.DTOs;
 using GSTCompliance.Application.Features.Reconciliation.DTOs;
 using GSTCompliance.Application.Services;
@@ -56,14 +55,14 @@ public class ReconciliationTests
     public async Task Sales_against_gstr1_and_against_e_invoices()
     {
         var (c, fy) = TestHost.SeedCompany();
-        await TestHost.Run("sales-post", "--import", (await Import(c, fy, "SalesRegister", null, SalesHeader, [
+        await TestData.Post(TestData.Ids(c, fy), "SalesRegister", "sales-post", [SalesHeader,
             $"{Bravo},Bravo Ltd,S-1,05-05-2025,1000,0,0,180,1180",
             $"{Bravo},Bravo Ltd,S-2,10-05-2025,2000,0,0,360,2360",
-            $"{Bravo},Bravo Ltd,S-3,12-05-2025,500,0,0,90,590"])).ToString());
-        await TestHost.Run("return-post", "--import", (await Import(c, fy, "Gstr1", "052025", SalesHeader, [
+            $"{Bravo},Bravo Ltd,S-3,12-05-2025,500,0,0,90,590"]);
+        await TestData.Post(TestData.Ids(c, fy), "Gstr1", "return-post", [SalesHeader,
             $"{Bravo},Bravo Ltd,S-1,05-05-2025,1000,0,0,180,1180",
             $"{Bravo},Bravo Ltd,S-2,10-05-2025,2000,0,0,300,2300",
-            $"{Other},Other Co,S-9,20-05-2025,100,9,9,0,118"], "--section", "B2B")).ToString());
+            $"{Other},Other Co,S-9,20-05-2025,100,9,9,0,118"], "--period", "052025", "--section", "B2B");
         await Einvoices(c, fy, "052025", (Bravo, "S-1", 1000, 180), (Bravo, "S-2", 2000, 360));
 
         var rows = await TestHost.Run<IReadOnlyList<SalesReconciliationRowDto>>("reco-sales", Scope(c, fy));
@@ -82,8 +81,8 @@ public class ReconciliationTests
     public async Task Books_against_the_filed_gstr3b_and_the_gstr3b_reconciliation_run()
     {
         var (c, fy) = await BooksAndGstr2b();
-        await TestHost.Run("sales-post", "--import", (await Import(c, fy, "SalesRegister", null, SalesHeader, [$"{Bravo},Bravo Ltd,S-1,{D},5000,0,0,900,5900"])).ToString());
-        await TestHost.Run("return-post", "--import", (await Import(c, fy, "Gstr3B", Period, "Return Period,Outward IGST,ITC IGST", [$"{Period},1000,500"], "--section", "FiledSummary")).ToString());
+        await TestData.Post(TestData.Ids(c, fy), "SalesRegister", "sales-post", [SalesHeader, $"{Bravo},Bravo Ltd,S-1,{D},5000,0,0,900,5900"]);
+        await TestData.Post(TestData.Ids(c, fy), "Gstr3B", "return-post", ["Return Period,Outward IGST,ITC IGST", $"{Period},1000,500"], "--period", Period, "--section", "FiledSummary");
 
         var books = await TestHost.Run<Gstr3bReconciliationDto>("reco-3b", CurrentScope(c, fy));
         Assert.Equal((900m, 1000m, 630m, 500m, "High Risk"), (books.BooksOutputTotal, books.Gstr3bOutputTotal, books.BooksItcTotal, books.Gstr3bItcTotal, books.OutputRiskLevel));
@@ -91,7 +90,7 @@ public class ReconciliationTests
         await TestHost.Run("itc-generate", CurrentScope(c, fy));
         var inv1 = (await TestHost.Run<IReadOnlyList<ItcLedgerDto>>("itc-ledger", CurrentScope(c, fy))).Single(x => x.InvoiceNumber == "INV-1");
         await TestHost.Run("itc-claim", "--id", inv1.Id.ToString(), "--amount", "180", "--period", Period);
-        string[] ids = ["--company", c.ToString(), "--fy", fy.ToString()];
+        var ids = TestData.Ids(c, fy);
         var run = await TestHost.Run<Gstr3bRunResultDto>("reco-3b-run", [.. ids, "--period", Period]);
         Assert.Equal((588m, 500m, 1, 3), (run.AvailableItc, run.ClaimedItc, run.MatchedCount, run.NotClaimedCount));
 
@@ -156,9 +155,10 @@ public class ReconciliationTests
         var history = await TestHost.Run<IReadOnlyList<ItcClaimHistoryDto>>("itc-history", "--id", inv3.Id.ToString());
         Assert.Equal([("Claim", 90m), ("Reclaim", 40m), ("Reversal", 40m)], history.Select(x => (x.ActionType, x.Amount)).Order());
 
-        await Import(c, fy, "Gstr3BItcClaimRegister", Period, "GSTIN,Supplier Name,Invoice Number,Invoice Date,ITC IGST",
-            [$"{Bravo},Bravo Ltd,INV-1,{D},180", $"{Bravo},Bravo Ltd,INV-2,{D},300", $"{Other},Other Co,NB-5,{D},50"]);
-        string[] ids = ["--company", c.ToString(), "--fy", fy.ToString(), "--period", Period];
+        var claims = await TestData.Import(TestData.Ids(c, fy), "Gstr3BItcClaimRegister", TestData.Csv("GSTIN,Supplier Name,Invoice Number,Invoice Date,ITC IGST",
+            $"{Bravo},Bravo Ltd,INV-1,{D},180", $"{Bravo},Bravo Ltd,INV-2,{D},300", $"{Other},Other Co,NB-5,{D},50"), "--period", Period);
+        Assert.Equal(0, claims.RecordsFailed);
+        string[] ids = [.. TestData.Ids(c, fy), "--period", Period];
         var allocation = await TestHost.Run<ItcFiledClaimAllocationResult>("itc-allocate", ids);
         Assert.Equal((530m, 480m, 2, 1), (allocation.FiledItc, allocation.NewlyAllocated, allocation.InvoiceCount, allocation.MissingInBooksCount));
         var inv1 = await Entry(c, fy, "INV-1");
@@ -190,9 +190,9 @@ public class ReconciliationTests
     {
         var (c, fy) = SeedCurrentYear();
         const string rcmHeader = Header + ",Reverse Charge";
-        await TestHost.Run("purchase-post", "--import", (await Import(c, fy, "PurchaseRegister", null, rcmHeader, [$"{Bravo},Bravo Ltd,R-1,{D},1000,90,90,0,1180,Y"])).ToString());
-        await TestHost.Run("return-post", "--import", (await Import(c, fy, "Gstr2B", Period, rcmHeader,
-            [$"{Bravo},Bravo Ltd,R-1,{D},1000,90,90,0,1180,Y", $"{Other},Other Co,R-9,{D},100,9,9,0,118,Y"])).ToString());
+        await TestData.Post(TestData.Ids(c, fy), "PurchaseRegister", "purchase-post", [rcmHeader, $"{Bravo},Bravo Ltd,R-1,{D},1000,90,90,0,1180,Y"]);
+        await TestData.Post(TestData.Ids(c, fy), "Gstr2B", "return-post",
+            [rcmHeader, $"{Bravo},Bravo Ltd,R-1,{D},1000,90,90,0,1180,Y", $"{Other},Other Co,R-9,{D},100,9,9,0,118,Y"], "--period", Period);
 
         var books = await TestHost.Run<Gstr3bReconciliationDto>("reco-3b", CurrentScope(c, fy));
         Assert.Equal((180m, 180m), (books.BooksOutputTotal, books.BooksItcTotal));
@@ -289,13 +289,7 @@ public class ReconciliationTests
     private static (Guid CompanyId, Guid FinancialYearId) SeedCurrentYear()
     {
         var (c, _) = TestHost.SeedCompany();
-        var start = new DateTime(Day.Month >= 4 ? Day.Year : Day.Year - 1, 4, 1);
-        using var scope = TestHost.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<GSTComplianceDbContext>();
-        var year = new FinancialYear { Id = Guid.NewGuid(), CompanyId = c, FYName = $"{start.Year}-{(start.Year + 1) % 100:00}", StartDate = start, EndDate = start.AddYears(1).AddDays(-1) };
-        db.Add(year);
-        db.SaveChanges();
-        return (c, year.Id);
+        return (c, TestHost.SeedFinancialYear(c, Day));
     }
 
     private static string[] CurrentScope(Guid c, Guid fy, params string[] more) =>
@@ -319,19 +313,11 @@ public class ReconciliationTests
     private static Task<IReadOnlyList<ReconciliationRowDto>> Reco(Guid c, Guid fy, params string[] more) =>
         TestHost.Run<IReadOnlyList<ReconciliationRowDto>>("reco-purchases", Scope(c, fy, more));
 
-    private static async Task<Guid> Import(Guid c, Guid fy, string type, string? period, string header, string[] lines, params string[] more)
-    {
-        string[] args = ["--company", c.ToString(), "--fy", fy.ToString(), "--type", type, "--file", TestData.Csv([header, .. lines]), .. more];
-        var result = await TestHost.Run<ImportExecutionResultDto>("import", period is null ? args : [.. args, "--period", period]);
-        Assert.Equal(0, result.RecordsFailed);
-        return result.ImportHistoryId;
-    }
+    private static Task Purchases(Guid c, Guid fy, params string[] lines) =>
+        TestData.Post(TestData.Ids(c, fy), "PurchaseRegister", "purchase-post", [Header, .. lines]);
 
-    private static async Task Purchases(Guid c, Guid fy, params string[] lines) =>
-        await TestHost.Run("purchase-post", "--import", (await Import(c, fy, "PurchaseRegister", null, Header, lines)).ToString());
-
-    private static async Task Gstr2b(Guid c, Guid fy, string period, params string[] lines) =>
-        await TestHost.Run("return-post", "--import", (await Import(c, fy, "Gstr2B", period, Header, lines)).ToString());
+    private static Task Gstr2b(Guid c, Guid fy, string period, params string[] lines) =>
+        TestData.Post(TestData.Ids(c, fy), "Gstr2B", "return-post", [Header, .. lines], "--period", period);
 
     /// <summary>
     /// E-invoices reach the store only from a portal download: the portal job keeps the download
@@ -349,14 +335,8 @@ public class ReconciliationTests
             book.SaveAs(path);
         }
         var artifact = JsonSerializer.Serialize(new { returnType = "Einvoice", period, downloadedFiles = new[] { new { path } } });
-        using var scope = TestHost.Services.CreateScope();
-        await scope.ServiceProvider.GetRequiredService<IRepository<EinvoiceRawData>>().AddAsync(new EinvoiceRawData
-        {
-            CompanyId = c, FinancialYearId = fy, GstSyncJobId = Guid.NewGuid(), Period = period, RawJson = artifact, DownloadedAt = DateTime.UtcNow
-        });
-        await scope.ServiceProvider.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
-        var result = await scope.ServiceProvider.GetRequiredService<IGstAutoImportPipeline>()
-            .ExecuteAsync(c, fy, [new GstPortalDownloadedFile(period, Path.GetFileName(path), artifact, rows.Length)]);
-        Assert.True(result.Success, result.Message);
+        await TestData.Downloaded(c, fy,
+            new EinvoiceRawData { CompanyId = c, FinancialYearId = fy, GstSyncJobId = Guid.NewGuid(), Period = period, RawJson = artifact, DownloadedAt = DateTime.UtcNow },
+            new GstPortalDownloadedFile(period, Path.GetFileName(path), artifact, rows.Length));
     }
 }

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using GSTCompliance.Application.Common.Interfaces;
 using GSTCompliance.Application.Features.Imports.DTOs;
 using GSTCompliance.Application.Features.Purchases.DTOs;
 using GSTCompliance.Application.Features.Sales.DTOs;
@@ -16,9 +15,8 @@ public class RegisterTests
     private const string PurchaseHeader = "GSTIN,Supplier Name,Invoice Number,Invoice Date,Taxable Value,CGST,SGST,IGST,Invoice Value";
     private const string SalesHeader = "GSTIN,Customer Name,Invoice Number,Invoice Date,Taxable Value,CGST,SGST,IGST,Invoice Value";
 
-    private static async Task<ImportExecutionResultDto> Import((Guid CompanyId, Guid FinancialYearId) c, string type, string file, params string[] extra) =>
-        await TestHost.Run<ImportExecutionResultDto>("import", ["--company", c.CompanyId.ToString(), "--fy", c.FinancialYearId.ToString(),
-            "--type", type, "--file", file, .. extra]);
+    private static Task<ImportExecutionResultDto> Import((Guid CompanyId, Guid FinancialYearId) c, string type, string file, params string[] extra) =>
+        TestData.Import(TestData.Ids(c.CompanyId, c.FinancialYearId), type, file, extra);
 
     private static T Db<T>(Func<GSTComplianceDbContext, T> read)
     {
@@ -138,16 +136,7 @@ public class RegisterTests
         var self = await Assert.ThrowsAsync<InvalidOperationException>(() => TestHost.Run("payment-verify", "--id", id, "--remarks", "ok"));
         Assert.StartsWith("Maker-checker", self.Message);
 
-        var user = TestHost.Services.GetRequiredService<ICurrentUserService>();
-        user.SignIn(Guid.NewGuid(), "checker", "checker@example.test", "Admin", ["*"]);
-        try
-        {
-            await TestHost.Run("payment-verify", "--id", id, "--remarks", "Matched with bank statement");
-        }
-        finally
-        {
-            await TestHost.SignInAdminAsync();
-        }
+        await TestHost.AsUser("checker", () => TestHost.Run("payment-verify", "--id", id, "--remarks", "Matched with bank statement"));
         var verified = Db(db => db.PaymentLedgerEvidence.Single(x => x.Id == Guid.Parse(id)));
         Assert.Equal((true, "checker"), (verified.IsVerified, verified.VerifiedBy));
     }

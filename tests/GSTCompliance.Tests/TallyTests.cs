@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using GSTCompliance.Application.Features.Tally.Sync;
 using GSTCompliance.Cli;
@@ -70,8 +68,8 @@ public class TallyTests
     [Fact]
     public async Task A_refused_connection_is_reported_not_thrown_and_diagnostics_tell_it_from_a_listening_port()
     {
-        var closed = FreePort();
-        using var stub = new TallyStubServer(FreePort(), WriteData(Path.Combine(TestHost.Root, "tally-empty.json")));
+        var closed = TestHost.FreePort();
+        using var stub = new TallyStubServer(TestHost.FreePort(), WriteData(Path.Combine(TestHost.Root, "tally-empty.json")));
         stub.Start();
 
         var test = await TestHost.Run<TallyConnectionTestResult>("tally-test", "--host", "127.0.0.1", "--port", closed.ToString());
@@ -90,16 +88,10 @@ public class TallyTests
     private static async Task<(TallyStubServer Stub, TallySetupResult Setup, string Data)> StartAsync(params Dictionary<string, object>[] vouchers)
     {
         var data = WriteData(Path.Combine(TestHost.Root, $"tally-{Guid.NewGuid():N}.json"), vouchers);
-        var stub = new TallyStubServer(FreePort(), data);
+        var stub = new TallyStubServer(TestHost.FreePort(), data);
         stub.Start();
         var (companyId, _) = TestHost.SeedCompany(Gstin);
-        using (var scope = TestHost.Services.CreateScope())
-        {
-            var db = scope.ServiceProvider.GetRequiredService<GSTComplianceDbContext>();
-            var start = new DateTime(DateTime.Today.Month >= 4 ? DateTime.Today.Year : DateTime.Today.Year - 1, 4, 1);
-            db.Add(new FinancialYear { CompanyId = companyId, FYName = $"{start.Year}-{(start.Year + 1) % 100:00}", StartDate = start, EndDate = start.AddYears(1).AddDays(-1) });
-            await db.SaveChangesAsync();
-        }
+        TestHost.SeedFinancialYear(companyId, DateTime.Today);
 
         var setup = await TestHost.Run<TallySetupResult>("tally-setup", "--host", "127.0.0.1", "--port", stub.Port.ToString(),
             "--tally-company", TallyCompany, "--company", companyId.ToString());
@@ -145,15 +137,5 @@ public class TallyTests
             ["vouchers"] = vouchers
         }));
         return path;
-    }
-
-    /// <summary>A port nothing listens on: bound on 0 to learn it, then released.</summary>
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
@@ -24,6 +26,7 @@ public static class TestHost
     public const string AdminName = "admin";
     public const string AdminPassword = "Admin@12345";
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "gstc-tests-" + Guid.NewGuid().ToString("N"));
+    public static readonly string UsersFile = Path.Combine(Root, "GSTCompliance", "Config", "security-users-roles.json");
     private static readonly Lazy<ServiceProvider> LazyServices = new(Start);
 
     [ModuleInitializer]
@@ -50,19 +53,38 @@ public static class TestHost
     /// <summary>Writes the local users file with the user's password hashed by the service's own PBKDF2 routine.</summary>
     public static void SeedUsersFile(AppUserDto user, string password)
     {
-        var hash = typeof(UserManagementService).GetMethod("HashPassword", BindingFlags.NonPublic | BindingFlags.Static)!;
         user.Id = user.Id == Guid.Empty ? Guid.NewGuid() : user.Id;
         user.IsActive = true;
+        WriteUsersFile(WithPassword(user, password));
+    }
+
+    /// <summary>Gives the user a fresh salt and the password's hash by the service's own PBKDF2 routine.</summary>
+    public static AppUserDto WithPassword(AppUserDto user, string password)
+    {
+        var hash = typeof(UserManagementService).GetMethod("HashPassword", BindingFlags.NonPublic | BindingFlags.Static)!;
         user.PasswordSalt = Convert.ToBase64String(Guid.NewGuid().ToByteArray());
         user.PasswordHash = (string)hash.Invoke(null, [password, user.PasswordSalt])!;
-        var path = Path.Combine(Root, "GSTCompliance", "Config", "security-users-roles.json");
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, JsonSerializer.Serialize(new { Users = new[] { user }, Roles = Array.Empty<object>() }));
+        return user;
+    }
+
+    /// <summary>Writes the local users file with these users and no custom roles.</summary>
+    public static void WriteUsersFile(params AppUserDto[] users)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(UsersFile)!);
+        File.WriteAllText(UsersFile, JsonSerializer.Serialize(new { Users = users, Roles = Array.Empty<object>() }));
     }
 
     /// <summary>Signs the seeded admin in through the start, as the shell did.</summary>
     public static Task<LoginResultDto> SignInAdminAsync() =>
         Program.SignInAsync(Services, CliArgs.Parse(["login", "--user", AdminName, "--password", AdminPassword]));
+
+    /// <summary>Runs an action signed in as another user with every permission, then signs the admin back in.</summary>
+    public static async Task AsUser(string userName, Func<Task> action)
+    {
+        Services.GetRequiredService<ICurrentUserService>().SignIn(Guid.NewGuid(), userName, userName + "@example.test", "Admin", ["*"]);
+        try { await action(); }
+        finally { await SignInAdminAsync(); }
+    }
 
     /// <summary>Runs one command of the start in its own scope, signed in as the admin, and returns its result.</summary>
     public static async Task<object?> Run(string command, params string[] args)
@@ -91,14 +113,32 @@ public static class TestHost
             GSTIN = gstin, PAN = gstin.Substring(2, 10), StateCode = gstin[..2], State = "Maharashtra",
             CompanyType = CompanyType.Trading, ConstitutionType = ConstitutionType.PrivateLimited, Status = CompanyStatus.Active
         };
+        db.Add(company);
+        db.SaveChanges();
+        return (company.Id, SeedFinancialYear(company.Id, new DateTime(2025, 4, 1)));
+    }
+
+    /// <summary>Seeds the company's April-March financial year that holds the day and returns its id.</summary>
+    public static Guid SeedFinancialYear(Guid companyId, DateTime day)
+    {
+        using var scope = Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<GSTComplianceDbContext>();
+        var start = new DateTime(day.Month >= 4 ? day.Year : day.Year - 1, 4, 1);
         var year = new FinancialYear
         {
-            Id = Guid.NewGuid(), CompanyId = company.Id, FYName = "2025-26",
-            StartDate = new DateTime(2025, 4, 1), EndDate = new DateTime(2026, 3, 31)
+            Id = Guid.NewGuid(), CompanyId = companyId, FYName = $"{start.Year}-{(start.Year + 1) % 100:00}",
+            StartDate = start, EndDate = start.AddYears(1).AddDays(-1)
         };
-        db.Add(company);
         db.Add(year);
         db.SaveChanges();
-        return (company.Id, year.Id);
+        return year.Id;
+    }
+
+    /// <summary>A loopback port nothing listens on: bound on 0 to learn it, then released.</summary>
+    public static int FreePort()
+    {
+        using var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        return ((IPEndPoint)probe.LocalEndpoint).Port;
     }
 }

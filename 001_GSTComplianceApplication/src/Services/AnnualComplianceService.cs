@@ -116,6 +116,7 @@ namespace GSTCompliance.Application.Services
             var ledgers = await _itcLedger.GetByCompanyAsync(companyId, financialYearId, cancellationToken);
 
             var portalSales = await AggregatePortalSalesAsync(companyId, financialYearId, cancellationToken);
+            var portalExports = await AggregatePortalSalesAsync(companyId, financialYearId, cancellationToken, DocumentCategory.Export);
             var portalItc = await AggregatePortalItcAsync(companyId, financialYearId, cancellationToken);
 
             // 1. Turnover:
@@ -171,8 +172,6 @@ namespace GSTCompliance.Application.Services
             };
 
             // 4. GSTR-9 tables
-            var portalExports = _gstr1Raw.Query().Where(x => x.CompanyId == companyId && x.FinancialYearId == financialYearId).ToList()
-                .Sum(x => CalculateSignedGstr1RawTotal(x.RawJson, DocumentCategory.Export));
             var gstr9Working = GenerateGstr9Working(sales, purchases, summaries3B, ledgers, dbAdjustments, portalSales, portalExports, portalItc);
             var turnoverSummary = GenerateTurnoverSummary(sales, portalSales, summaries3B, dbAdjustments);
             var comparison = GenerateComparison(sales, portalSales, summaries3B, gstr9Working);
@@ -564,13 +563,13 @@ namespace GSTCompliance.Application.Services
             return _exporter.ExportPdfAsync(data, cancellationToken);
         }
 
-        private async Task<decimal> AggregatePortalSalesAsync(Guid companyId, Guid financialYearId, CancellationToken cancellationToken)
+        private async Task<decimal> AggregatePortalSalesAsync(Guid companyId, Guid financialYearId, CancellationToken cancellationToken, DocumentCategory? onlyCategory = null)
         {
             var allGstr1 = _gstr1Raw.Query().Where(x => x.CompanyId == companyId && x.FinancialYearId == financialYearId).ToList();
             decimal total = 0;
             foreach (var row in allGstr1)
             {
-                total += CalculateSignedGstr1RawTotal(row.RawJson);
+                total += CalculateSignedGstr1RawTotal(row.RawJson, onlyCategory);
             }
 
             return total;

@@ -141,9 +141,10 @@ public sealed class TallyGSTTransactionNormalizer : ITallyGSTTransactionNormaliz
     /// </summary>
     private static TallyGSTTransactionTaxLine? DeriveTaxLine(TallyVoucherDto voucher, IReadOnlyCollection<TallyGSTTransactionLedger> ledgers)
     {
-        var taxed = ledgers.Where(x => TaxHead(x.TaxClassification) is not null).ToList();
-        if (taxed.Count == 0) return null;
-        decimal? Sum(string head) => taxed.Any(x => TaxHead(x.TaxClassification) == head) ? Math.Abs(taxed.Where(x => TaxHead(x.TaxClassification) == head).Sum(x => x.Amount)) : null;
+        var heads = ledgers.Where(x => TaxHead(x.TaxClassification) is not null)
+            .GroupBy(x => TaxHead(x.TaxClassification)!).ToDictionary(g => g.Key, g => Math.Abs(g.Sum(x => x.Amount)));
+        if (heads.Count == 0) return null;
+        decimal? Sum(string head) => heads.TryGetValue(head, out var amount) ? amount : null;
         return new TallyGSTTransactionTaxLine
         {
             TaxRate = voucher.GSTContext.RateOfInvoiceTax,
