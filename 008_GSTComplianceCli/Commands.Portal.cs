@@ -27,8 +27,10 @@ public static partial class Commands
         new("portal-queue", "--company ID --credential ID [--fy ID] --type Gstr2B|Gstr1|Gstr3B|Einvoice --from MMYYYY --to MMYYYY [--auto-import]", true, async (a, sp) =>
             await S<IGstPortalSyncService>(sp).QueueDownloadAsync(new CreateGstSyncJobRequest(a.Id("company"), a.Id("credential"), a.OptId("fy"),
                 a.Enum<GstReturnType>("type"), a.Get("from"), a.Get("to"), GstSyncProviderType.Portal, a.Flag("auto-import")))),
+        // No console progress: the service reports steps from pool threads, and a write to stderr that
+        // races Playwright's start (it sets the console encodings) deadlocks the console.
         new("portal-run", "--job ID [--direct]", true, async (a, sp) =>
-            await S<IGstPortalSyncService>(sp).RunJobAsync(a.Id("job"), new Progress<string>(Console.Error.WriteLine), a.Flag("direct"))),
+            await S<IGstPortalSyncService>(sp).RunJobAsync(a.Id("job"), null, a.Flag("direct"))),
         new("portal-jobs", "--company ID", true, async (a, sp) => await S<IGstPortalSyncService>(sp).GetJobsAsync(a.Id("company"))),
         new("portal-dashboard", "--company ID", true, async (a, sp) => await S<IGstPortalSyncService>(sp).GetDashboardAsync(a.Id("company"))),
         new("portal-history", PortalHistoryUsage, true, async (a, sp) =>

@@ -140,7 +140,7 @@ public class PortalTests(PortalFixture fixture) : IClassFixture<PortalFixture>
             var shown = Portal.Captcha;
             var run = Task.Run(command);
             await Until(() => Portal.Captcha is { } captcha && captcha != shown || run.IsCompleted);
-            await Task.Delay(TimeSpan.FromSeconds(6));
+            await Task.Delay(TimeSpan.FromSeconds(10));
             var refused = Portal.RefusedLogins;
             Xdotool("search --onlyvisible --class chromium windowfocus");
             Xdotool($"type --delay 80 {(wrongCaptcha ? "000000" : Portal.Captcha)}");
@@ -177,7 +177,6 @@ public class PortalTests(PortalFixture fixture) : IClassFixture<PortalFixture>
     {
         public override string? ReadLine()
         {
-
             SpinWait.SpinUntil(() => portal.SentOtp is not null, TimeSpan.FromMinutes(1));
             return portal.SentOtp;
         }

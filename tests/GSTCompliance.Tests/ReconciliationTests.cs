@@ -335,8 +335,8 @@ public class ReconciliationTests
             book.SaveAs(path);
         }
         var artifact = JsonSerializer.Serialize(new { returnType = "Einvoice", period, downloadedFiles = new[] { new { path } } });
-        await TestData.Downloaded(c, fy,
-            new EinvoiceRawData { CompanyId = c, FinancialYearId = fy, GstSyncJobId = Guid.NewGuid(), Period = period, RawJson = artifact, DownloadedAt = DateTime.UtcNow },
+        // No raw row is stored first: the pipeline adds the download's row itself.
+        await TestData.Downloaded<EinvoiceRawData>(c, fy, null,
             new GstPortalDownloadedFile(period, Path.GetFileName(path), artifact, rows.Length));
     }
 }

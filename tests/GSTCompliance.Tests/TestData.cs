@@ -40,13 +40,14 @@ public static class TestData
 
     /// <summary>
     /// A portal download reaches the store as the portal job leaves it: kept as a raw row for its
-    /// period, then handed to the auto-import pipeline, which parses it into the rows the
-    /// reconciliation reads.
+    /// period (or, with no row given, added by the pipeline itself), then handed to the
+    /// auto-import pipeline, which parses it into the rows the reconciliation reads.
     /// </summary>
-    public static async Task Downloaded<T>(Guid company, Guid fy, T raw, GstPortalDownloadedFile file) where T : BaseEntity
+    public static async Task Downloaded<T>(Guid company, Guid fy, T? raw, GstPortalDownloadedFile file) where T : BaseEntity
     {
         using var scope = TestHost.Services.CreateScope();
-        await scope.ServiceProvider.GetRequiredService<IRepository<T>>().AddAsync(raw);
+        if (raw is not null)
+            await scope.ServiceProvider.GetRequiredService<IRepository<T>>().AddAsync(raw);
         await scope.ServiceProvider.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
         var result = await scope.ServiceProvider.GetRequiredService<IGstAutoImportPipeline>().ExecuteAsync(company, fy, [file]);
         Assert.True(result.Success, result.Message);

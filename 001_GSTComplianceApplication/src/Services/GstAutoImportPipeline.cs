@@ -97,7 +97,6 @@ public sealed class GstAutoImportPipeline : IGstAutoImportPipeline
                             () => new Gstr2bRawData { CompanyId = companyId, FinancialYearId = financialYearId, Period = period, DownloadedAt = DateTime.UtcNow },
                             cancellationToken);
                         raw.RawJson = WithContent(source, "records", JsonSerializer.SerializeToNode(records));
-                        await _gstr2bRaw.UpdateAsync(raw, cancellationToken);
                         recordCount += records.Count;
                         break;
                     }
@@ -112,7 +111,6 @@ public sealed class GstAutoImportPipeline : IGstAutoImportPipeline
                             () => new Gstr1RawData { CompanyId = companyId, FinancialYearId = financialYearId, Period = period, DownloadedAt = DateTime.UtcNow },
                             cancellationToken);
                         raw.RawJson = WithContent(source, "records", JsonSerializer.SerializeToNode(records));
-                        await _gstr1Raw.UpdateAsync(raw, cancellationToken);
                         recordCount += records.Count;
                         break;
                     }
@@ -127,7 +125,6 @@ public sealed class GstAutoImportPipeline : IGstAutoImportPipeline
                             () => new EinvoiceRawData { CompanyId = companyId, FinancialYearId = financialYearId, Period = period, DownloadedAt = DateTime.UtcNow },
                             cancellationToken);
                         raw.RawJson = WithContent(source, "records", JsonSerializer.SerializeToNode(records));
-                        await _einvoiceRaw.UpdateAsync(raw, cancellationToken);
                         recordCount += records.Count;
                         break;
                     }
@@ -144,7 +141,6 @@ public sealed class GstAutoImportPipeline : IGstAutoImportPipeline
                             () => new Gstr3bRawData { CompanyId = companyId, FinancialYearId = financialYearId, Period = period, DownloadedAt = DateTime.UtcNow },
                             cancellationToken);
                         raw.RawJson = WithContent(source, null, JsonSerializer.SerializeToNode(figures.ToRawFigures(period)));
-                        await _gstr3bRaw.UpdateAsync(raw, cancellationToken);
                         await AddSummaryVersionAsync(companyId, financialYearId, period, raw.Id, figures, cancellationToken);
                         recordCount++;
                         break;
@@ -636,7 +632,8 @@ public sealed class GstAutoImportPipeline : IGstAutoImportPipeline
 
     /// <summary>
     /// The raw row of the period whose RawJson is exactly the download's (the row the portal job
-    /// stored just before this call), else a new row.
+    /// stored just before this call), else a new row. Either way it is tracked, so the caller's
+    /// changes are saved with the unit of work.
     /// </summary>
     private static async Task<T> FindOrAddAsync<T>(
         IRepository<T> repository,

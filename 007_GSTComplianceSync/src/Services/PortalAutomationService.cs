@@ -2577,7 +2577,8 @@ public sealed class PortalAutomationService : IPortalAutomationService, IAsyncDi
     /// When GSTC_PORTAL_URL is set (a stand-in portal, e.g. http://127.0.0.1:5080/), every request
     /// for a gst.gov.in host is fetched from that address with the same path and query and answered
     /// to the page as the portal's own, so the page URLs and every URL check here keep the real host
-    /// names. Unset, the context is left as it is.
+    /// names. Redirects are not followed (Chromium does not follow a 3xx answered this way either),
+    /// so a stand-in moves the page on by script. Unset, the context is left as it is.
     /// </summary>
     private static async Task<IBrowserContext> RouteToStandInPortalAsync(IBrowserContext context)
     {
