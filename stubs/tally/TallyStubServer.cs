@@ -18,12 +18,6 @@ namespace TallyStub;
 /// </summary>
 public sealed class TallyStubServer : IDisposable
 {
-    /// <summary>Header ID of the companies collection request.</summary>
-    public const string CompaniesCollectionId = "TelneRexCompanies";
-
-    /// <summary>Header ID of the GST vouchers collection request.</summary>
-    public const string VouchersCollectionId = "TelneRexGSTVouchers";
-
     private readonly HttpListener _listener = new();
 
     public TallyStubServer(int port, string dataFilePath)
@@ -98,15 +92,16 @@ public sealed class TallyStubServer : IDisposable
 
     private (int Status, string Body) Answer(XDocument request)
     {
-        var id = Value(request, "ID");
+        // Like Tally, a TDL collection is answered by the type of object it collects.
+        var type = request.Descendants("COLLECTION").Elements("TYPE").FirstOrDefault()?.Value.Trim();
         var data = JsonNode.Parse(File.ReadAllText(DataFilePath))!;
         IEnumerable<XElement> items;
 
-        if (id == CompaniesCollectionId)
+        if (string.Equals(type, "Company", StringComparison.OrdinalIgnoreCase))
         {
             items = data["companies"]!.AsArray().Select(x => ToElement("COMPANY", x!.AsObject()));
         }
-        else if (id == VouchersCollectionId)
+        else if (string.Equals(type, "Voucher", StringComparison.OrdinalIgnoreCase))
         {
             var company = Value(request, "SVCURRENTCOMPANY") ?? string.Empty;
             var from = Value(request, "SVFROMDATE") ?? "00000000";
@@ -121,7 +116,7 @@ public sealed class TallyStubServer : IDisposable
         }
         else
         {
-            return (400, $"Unknown collection ID '{id}'.");
+            return (400, $"Unknown collection type '{type}'.");
         }
 
         var envelope = new XElement("ENVELOPE",
