@@ -19,19 +19,18 @@ namespace GSTCompliance.Cli;
 /// </summary>
 public static class Composition
 {
-    public static ServiceProvider Build(string? connectionString = null, IOtpPromptService? otpPrompt = null) =>
-        Register(new ServiceCollection(), connectionString, otpPrompt).BuildServiceProvider();
+    public static ServiceProvider Build() => Register(new ServiceCollection()).BuildServiceProvider();
 
-    public static IServiceCollection Register(IServiceCollection services, string? connectionString = null, IOtpPromptService? otpPrompt = null)
+    public static IServiceCollection Register(IServiceCollection services)
     {
         Log.Logger = SerilogConfiguration.CreateLogger();
         services.AddLogging(builder => builder.AddSerilog(dispose: false));
         services.AddApplicationServices();
         services.AddInfrastructureServices();
-        services.AddPersistenceServices(connectionString);
+        services.AddPersistenceServices();
         services.AddReportingServices();
         services.AddSyncServices();
-        services.AddSingleton(otpPrompt ?? new ConsoleOtpPromptService());
+        services.AddSingleton<IOtpPromptService, ConsoleOtpPromptService>();
         return services;
     }
 
@@ -55,7 +54,7 @@ public sealed class ConsoleOtpPromptService : IOtpPromptService
 {
     public Task<string> RequestOtpAsync(string gstin, string username, CancellationToken cancellationToken = default)
     {
-        Console.Write($"OTP for {username} ({gstin}): ");
+        Console.Error.Write($"OTP for {username} ({gstin}): ");
         return Task.FromResult(Console.ReadLine()?.Trim() ?? string.Empty);
     }
 }

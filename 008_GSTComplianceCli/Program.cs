@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
 using GSTCompliance.Application.Common.Interfaces;
 using GSTCompliance.Application.Features.Security.DTOs;
 using Microsoft.Extensions.DependencyInjection;
@@ -17,8 +18,17 @@ public static class Program
     {
         WriteIndented = true,
         ReferenceHandler = ReferenceHandler.IgnoreCycles,
-        Converters = { new JsonStringEnumConverter() }
+        Converters = { new JsonStringEnumConverter() },
+        TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { HidePasswords } }
     };
+
+    /// <summary>Users print without their password hash and salt, as the shell never showed them.</summary>
+    private static void HidePasswords(JsonTypeInfo info)
+    {
+        if (info.Type != typeof(AppUserDto)) return;
+        foreach (var property in info.Properties.Where(x => x.Name is nameof(AppUserDto.PasswordHash) or nameof(AppUserDto.PasswordSalt)).ToList())
+            info.Properties.Remove(property);
+    }
 
     public static async Task<int> Main(string[] argv)
     {

@@ -214,7 +214,7 @@ public class AccessTests
         var original = await File.ReadAllBytesAsync(TestHost.UsersFile);
         try
         {
-            TestHost.WriteUsersFile(User("chief", "Admin", "Chief@12345", true), User("deputy", "Admin", "Deputy@12345", false),
+            TestHost.WriteUsersFile(TestHost.UsersFile, User("chief", "Admin", "Chief@12345", true), User("deputy", "Admin", "Deputy@12345", false),
                 User("viewer", "Viewer", "Viewer@12345", true));
             var current = new CurrentUserService();
             var services = TestHost.Services;

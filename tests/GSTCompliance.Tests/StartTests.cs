@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Text.Json;
+using GSTCompliance.Application.Features.Security.DTOs;
 using GSTCompliance.Cli;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -16,20 +18,40 @@ public class StartTests
     }
 
     [Fact]
-    public async Task Start_on_a_fresh_folder_creates_the_database_and_reports_unlicensed()
+    public async Task Start_on_a_fresh_folder_creates_the_database_reports_unlicensed_and_prints_only_json_results()
     {
         var data = Directory.CreateTempSubdirectory("gstc-fresh-").FullName;
-        var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "gstc.dll"), "licence-status"])
+        var (status, log) = await Gstc(data, "licence-status");
+        Assert.Equal("Unlicensed", JsonDocument.Parse(status).RootElement.GetProperty("Status").GetString());
+        Assert.Contains("Licence: Unlicensed", log);
+        Assert.True(File.Exists(Path.Combine(data, "GSTCompliance", "Database", "GSTCompliance.db")));
+
+        await Gstc(data, "settings-set", "--licence-api", "");
+        TestHost.WriteUsersFile(Path.Combine(data, "GSTCompliance", "Config", "security-users-roles.json"),
+            TestHost.WithPassword(new AppUserDto { Id = Guid.NewGuid(), UserName = "owner", Email = "owner@example.test", Role = "Admin", IsActive = true }, "Owner@12345"));
+        string[] signIn = ["--user", "owner", "--password", "Owner@12345"];
+        var user = JsonDocument.Parse((await Gstc(data, ["users", .. signIn])).Out).RootElement.EnumerateArray().Single();
+        Assert.Equal("owner", user.GetProperty("UserName").GetString());
+        Assert.False(user.TryGetProperty("PasswordHash", out _) || user.TryGetProperty("PasswordSalt", out _));
+        // The history query logs a warning: it goes to stderr, so stdout stays JSON.
+        var (history, warnings) = await Gstc(data, ["import-history", "--company", Guid.NewGuid().ToString(), .. signIn]);
+        Assert.Empty(JsonDocument.Parse(history).RootElement.EnumerateArray());
+        Assert.Contains("WRN", warnings);
+    }
+
+    /// <summary>Runs gstc.dll as a process on the data folder; returns its stdout and stderr apart.</summary>
+    private static async Task<(string Out, string Error)> Gstc(string data, params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "gstc.dll"), .. args])
         {
             RedirectStandardOutput = true, RedirectStandardError = true, Environment = { ["XDG_DATA_HOME"] = data, ["HOME"] = data }
         };
         using var process = Process.Start(start)!;
-        var output = await process.StandardOutput.ReadToEndAsync() + await process.StandardError.ReadToEndAsync();
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = process.StandardError.ReadToEndAsync();
         await process.WaitForExitAsync();
-
-        Assert.Equal(0, process.ExitCode);
-        Assert.Contains("Licence: Unlicensed", output);
-        Assert.True(File.Exists(Path.Combine(data, "GSTCompliance", "Database", "GSTCompliance.db")));
+        Assert.True(process.ExitCode == 0, await error);
+        return (await output, await error);
     }
 
     [Fact]

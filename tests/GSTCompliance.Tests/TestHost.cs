@@ -55,7 +55,7 @@ public static class TestHost
     {
         user.Id = user.Id == Guid.Empty ? Guid.NewGuid() : user.Id;
         user.IsActive = true;
-        WriteUsersFile(WithPassword(user, password));
+        WriteUsersFile(UsersFile, WithPassword(user, password));
     }
 
     /// <summary>Gives the user a fresh salt and the password's hash by the service's own PBKDF2 routine.</summary>
@@ -67,11 +67,11 @@ public static class TestHost
         return user;
     }
 
-    /// <summary>Writes the local users file with these users and no custom roles.</summary>
-    public static void WriteUsersFile(params AppUserDto[] users)
+    /// <summary>Writes a local users file with these users and no custom roles.</summary>
+    public static void WriteUsersFile(string path, params AppUserDto[] users)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(UsersFile)!);
-        File.WriteAllText(UsersFile, JsonSerializer.Serialize(new { Users = users, Roles = Array.Empty<object>() }));
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, JsonSerializer.Serialize(new { Users = users, Roles = Array.Empty<object>() }));
     }
 
     /// <summary>Signs the seeded admin in through the start, as the shell did.</summary>

@@ -60,10 +60,6 @@ public class ItcLedgerEntry : AuditableEntity
     public string? Itc2bReason { get; set; }
     public bool IsRecon { get; set; }
     public bool IsReconciled2b { get; set; }
-    /// <summary>
-    /// Import that supplied the GSTR-2A data for this entry; null when none did.
-    /// </summary>
-    public Guid? Gstr2AImportId { get; set; }
     
     public decimal ClaimedAmount { get; set; }
     public decimal ReversedAmount { get; set; }
