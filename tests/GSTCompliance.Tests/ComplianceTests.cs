@@ -115,6 +115,13 @@ public class ComplianceTests
         Assert.Contains("400.00", pdf);
         using var workbook = new XLWorkbook(await TestHost.Run<string>("annual-export", [.. scope, "--format", "excel"]));
         Assert.Equal(8260d, workbook.Worksheet("Executive Dashboard").Cell(6, 2).GetDouble());
+
+        // Month rows come from each month's own books and returns: May as above, June only books.
+        await TestData.Post(scope, "SalesRegister", "sales-post", ["GSTIN,Customer Name,Invoice Number,Invoice Date,Taxable Value,CGST,SGST,IGST,Invoice Value",
+            "29AAGCB7383J1Z4,Bravo Ltd,S-2,12-06-2025,1000,0,0,180,1180"], "--period", "062025");
+        var months = (await TestHost.Run<AnnualComplianceDto>("annual", scope)).TurnoverSummary.Take(3);
+        Assert.Equal([("April", 0m, 0m, 0m, 0m), ("May", 8260m, 1260m, 0m, 8260m), ("June", 1180m, 0m, 0m, 1180m)],
+            months.Select(x => (x.Month, x.BooksTurnover, x.Gstr1Turnover, x.Gstr3bTurnover, x.Gstr9Turnover)));
     }
 
     [Fact]

@@ -114,6 +114,8 @@ public class Gstr3bTests
         Assert.Equal(360m, (await Filing(ids)).ItcFlow.ProposedCurrentPeriodTemporaryReversal);
 
         await TestHost.Run("gstr3b-confirm-4b2", [.. ids, "--period", May]);
+        var twice = await Assert.ThrowsAsync<InvalidOperationException>(() => TestHost.Run("gstr3b-confirm-4b2", [.. ids, "--period", May]));
+        Assert.Equal("No unreversed current-period unmatched ITC is available for 4B(2).", twice.Message);
         var may = await Working(ids, May);
         Assert.Equal(360m, may.Table4B.Single(x => x.Code == "4B-2").Books);
         Assert.Equal(("Pending", 360m), (may.Reclaims.Single().Status, may.Reclaims.Single().RemainingBalance));

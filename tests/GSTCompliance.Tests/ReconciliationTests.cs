@@ -164,7 +164,8 @@ public class ReconciliationTests
         var inv1 = await Entry(c, fy, "INV-1");
         Assert.Equal((ItcStatus.Claimed, 180m, Period), (inv1.Status, inv1.ClaimedAmount, inv1.ClaimPeriod));
         var filed = await TestHost.Run<IReadOnlyList<FiledItcClaimDetailDto>>("itc-filed-claims", ids);
-        Assert.Equal([("INV-1", 180m), ("INV-2", 300m), ("NB-5", 0m)], filed.Select(x => (x.InvoiceNumber, x.AllocatedAmount)).OrderBy(x => x.InvoiceNumber));
+        Assert.Equal([("INV-1", 180m, "Matched"), ("INV-2", 300m, "Matched"), ("NB-5", 0m, "MissingInBooks")],
+            filed.Select(x => (x.InvoiceNumber, x.AllocatedAmount, x.ClaimMatchStatus)).OrderBy(x => x.InvoiceNumber));
     }
 
     [Theory]

@@ -173,7 +173,7 @@ namespace GSTCompliance.Application.Services
 
             // 4. GSTR-9 tables
             var gstr9Working = GenerateGstr9Working(sales, purchases, summaries3B, ledgers, dbAdjustments, portalSales, portalExports, portalItc);
-            var turnoverSummary = GenerateTurnoverSummary(sales, portalSales, summaries3B, dbAdjustments);
+            var turnoverSummary = GenerateTurnoverSummary(companyId, fy, sales, summaries3B, dbAdjustments);
             var comparison = GenerateComparison(sales, portalSales, summaries3B, gstr9Working);
 
             // 5. Reversals & Reclaims
@@ -705,21 +705,22 @@ namespace GSTCompliance.Application.Services
             return rows;
         }
 
-        private List<TurnoverSummaryRowDto> GenerateTurnoverSummary(IReadOnlyList<SalesInvoice> sales, decimal portalSales, IReadOnlyList<Gstr3bSummary> summaries3b, IReadOnlyList<AnnualAdjustment> adjs)
+        private List<TurnoverSummaryRowDto> GenerateTurnoverSummary(Guid companyId, FinancialYear fy, IReadOnlyList<SalesInvoice> sales, IReadOnlyList<Gstr3bSummary> summaries3b, IReadOnlyList<AnnualAdjustment> adjs)
         {
             var rows = new List<TurnoverSummaryRowDto>();
             string[] months = { "April", "May", "June", "July", "August", "September", "October", "November", "December", "January", "February", "March" };
 
             for (int i = 0; i < months.Length; i++)
             {
-                var b = sales.Sum(x => x.InvoiceValue) / 12;
-                var g1 = (portalSales / 12);
-                var g3bOut = summaries3b.Sum(x => x.OutputCGST + x.OutputSGST + x.OutputIGST + x.OutputCESS) / 12;
-                if (g3bOut == 0) g3bOut = b * 0.18m;
+                var month = new DateTime(fy.StartDate.Year, fy.StartDate.Month, 1).AddMonths(i);
+                var period = month.ToString("MMyyyy", CultureInfo.InvariantCulture);
+                var b = sales.Where(x => x.InvoiceDate.Year == month.Year && x.InvoiceDate.Month == month.Month).Sum(x => x.InvoiceValue);
+                var g1 = CalculatePortalSalesForPeriod(companyId, fy.Id, period);
+                var g3bOut = summaries3b.Where(x => x.TaxPeriod == period).Sum(x => x.OutputCGST + x.OutputSGST + x.OutputIGST + x.OutputCESS);
 
-                var adj = sales.Sum(x => x.InvoiceValue) / 12 + adjs.Sum(x => x.Amount) / 12;
+                var adj = b + adjs.Where(x => x.CreatedDate.Year == month.Year && x.CreatedDate.Month == month.Month).Sum(x => x.Amount);
 
-                rows.Add(new TurnoverSummaryRowDto(months[i], b, g1 * 5.5m, g3bOut * 5.5m, adj, Math.Abs(b - adj)));
+                rows.Add(new TurnoverSummaryRowDto(months[i], b, g1, g3bOut, adj, Math.Abs(b - adj)));
             }
             return rows;
         }

@@ -7,6 +7,7 @@ using GSTCompliance.Application.Features.Gstr3b.DTOs;
 using GSTCompliance.Domain.Interfaces.Repositories;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
+using Microsoft.EntityFrameworkCore;
 
 namespace GSTCompliance.Application.Services
 {
@@ -931,7 +932,7 @@ namespace GSTCompliance.Application.Services
                 dateInterpretation,
                 toleranceAmount,
                 includeCrossFinancialYear);
-            var ledgerRows = _itcLedger.Query()
+            var ledgerRows = _itcLedger.Query().Include(x => x.ClaimHistory)
                 .Where(x => x.CompanyId == companyId && x.FinancialYearId == financialYearId)
                 .AsEnumerable()
                 .Where(x => IsLedgerInPeriod(x, request))

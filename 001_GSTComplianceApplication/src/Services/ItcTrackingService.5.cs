@@ -284,7 +284,7 @@ public partial class ItcTrackingService : IItcTrackingService
         var softwareTotalItc = 0m;
 
         // Precedence is duplicate, then no ledger match, then several matches, then one match.
-        // Duplicate and excess rows keep "Not in Software".
+        // Duplicate rows and rows missing in books keep "Not in Software".
         if (duplicateKeys.Contains(key))
         {
             matchStatus = FiledItcClaimMatchStatus.DuplicateClaim;
@@ -293,7 +293,7 @@ public partial class ItcTrackingService : IItcTrackingService
         }
         else if (matches.Count == 0)
         {
-            matchStatus = FiledItcClaimMatchStatus.AmountExceeded;
+            matchStatus = FiledItcClaimMatchStatus.MissingInBooks;
             matchReason = "Claimed in filed GSTR-3B sheet, but the invoice is not available in the software ITC ledger/books. Import the purchase invoice and generate ITC ledger, or review this as an excess/manual claim.";
         }
         else if (matches.Count > 1)
