@@ -47,11 +47,17 @@ public class ComplianceTests
     public async Task Monthly_workspace_totals_the_period_books_and_flags_the_unfiled_output_tax()
     {
         var (_, _, scope) = await SeedBooksAsync();
+        await TestData.Post(scope, "SalesRegister", "sales-post", ["Customer Name,Invoice Number,Invoice Date,Supply Type,Taxable Value,Invoice Value",
+            "Overseas Inc,E-1,10-05-2025,Export,5000,5000"], "--period", Period);
+        await TestData.Post(scope, "Gstr2B", "return-post", ["GSTIN,Supplier Name,Invoice Number,Invoice Date,Taxable Value,IGST",
+            "29AAGCB7383J1Z4,Bravo Ltd,INV-1,05-05-2025,1000,180"], "--period", Period);
 
         var workspace = await TestHost.Run<MonthlyComplianceWorkspaceDto>("monthly-workspace", [.. scope, "--period", Period]);
 
         Assert.Equal((2, 162m), (workspace.PurchaseReview.BooksInvoices, workspace.PurchaseReview.BooksPurchase));
-        Assert.Equal((1, 360m), (workspace.SalesReview.BooksInvoices, workspace.SalesReview.BooksSales));
+        Assert.Equal((2, 360m, 5000m), (workspace.SalesReview.BooksInvoices, workspace.SalesReview.BooksSales, workspace.SalesReview.Exports));
+        Assert.Equal([("Export Register", "Ready", 1, "Valid"), ("GSTR-2B", "Ready", 1, "Passed")], workspace.DataCollection.Sources
+            .Where(x => x.Source is "Export Register" or "GSTR-2B").Select(x => (x.Source, x.Status, x.RowsImported, x.ValidationStatus)));
         Assert.Equal(360m, workspace.TaxLiability.Variance);
         Assert.All(workspace.DataCollection.Sources.Where(x => x.Source is "Purchase Register" or "Sales Register"),
             x => Assert.Equal("Ready", x.Status));

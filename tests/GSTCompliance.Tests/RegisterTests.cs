@@ -1,6 +1,7 @@
 using System.Text.Json;
 using GSTCompliance.Application.Features.Imports.DTOs;
 using GSTCompliance.Application.Features.Purchases.DTOs;
+using GSTCompliance.Application.Features.Reconciliation.DTOs;
 using GSTCompliance.Application.Features.Sales.DTOs;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
@@ -56,6 +57,11 @@ public class RegisterTests
         var inv2 = (await TestHost.Run<IReadOnlyList<PurchaseInvoiceListDto>>("purchases", "--company", company, "--search", "INV-2")).Single();
         await TestHost.Run("purchase-delete", "--id", inv2.Id.ToString());
         Assert.Equal(["INV-1"], (await TestHost.Run<IReadOnlyList<PurchaseInvoiceListDto>>("purchases", "--company", company)).Select(x => x.InvoiceNumber));
+
+        var added = await TestHost.Run<PurchaseInvoiceListDto>("purchase-save", "--company", company, "--fy", c.FinancialYearId.ToString(),
+            "--number", "INV-9", "--date", "2025-05-20", "--gstin", "27AABCU9603R1ZN", "--supplier", "Charlie Co", "--taxable", "300", "--cgst", "27", "--sgst", "27");
+        var saved = await TestHost.Run<PurchaseInvoiceDetailDto>("purchase", "--id", added.Id.ToString());
+        Assert.Equal(("INV-9", 354m, 300m, 54m), (saved.InvoiceNumber, saved.InvoiceValue, saved.Items.Single().TaxableValue, saved.Items.Single().TotalTax));
     }
 
     [Fact]
@@ -87,12 +93,23 @@ public class RegisterTests
         var s2 = (await TestHost.Run<IReadOnlyList<SalesInvoiceListDto>>("sales", "--company", company, "--search", "S-2")).Single();
         await TestHost.Run("sales-delete", "--id", s2.Id.ToString());
         Assert.Equal(["S-1"], (await TestHost.Run<IReadOnlyList<SalesInvoiceListDto>>("sales", "--company", company)).Select(x => x.InvoiceNumber));
+
+        var added = await TestHost.Run<SalesInvoiceListDto>("sales-save", "--company", company, "--fy", c.FinancialYearId.ToString(),
+            "--number", "S-9", "--date", "2025-05-20", "--gstin", "27AABCU9603R1ZN", "--customer", "Charlie Co", "--taxable", "300", "--cgst", "27", "--sgst", "27");
+        var saved = await TestHost.Run<SalesInvoiceDetailDto>("sale", "--id", added.Id.ToString());
+        Assert.Equal(("S-9", 354m, 300m, 27m), (saved.InvoiceNumber, saved.InvoiceValue, saved.Items.Single().TaxableValue, saved.Items.Single().CGST));
     }
 
     [Fact]
-    public async Task Manual_return_imports_post_into_the_gstr2b_gstr1_and_gstr3b_tables()
+    public async Task Manual_return_imports_post_into_the_gstr2b_gstr1_gstr3b_and_e_invoice_tables()
     {
         var c = TestHost.SeedCompany();
+        var ids = TestData.Ids(c.CompanyId, c.FinancialYearId);
+        await TestData.Post(ids, "SalesRegister", "sales-post", [SalesHeader, "29AAGCB7383J1Z4,Bravo Ltd,S-1,05-05-2025,1000,0,0,180,1180",
+            "29AAGCB7383J1Z4,Bravo Ltd,S-2,10-05-2025,2000,0,0,360,2360", "29AAGCB7383J1Z4,Bravo Ltd,S-3,12-05-2025,500,0,0,90,590"]);
+        var einvoice = await Import(c, "EInvoice", TestData.Csv(SalesHeader, "29AAGCB7383J1Z4,Bravo Ltd,S-1,05-05-2025,1000,0,0,180,1180",
+            "29AAGCB7383J1Z4,Bravo Ltd,S-2,10-05-2025,2000,0,0,300,2300", "27AABCU9603R1ZN,Echo Ltd,E-9,20-05-2025,100,9,9,0,118",
+            "27AABCU9603R1ZN,Echo Ltd,E-10,x,100,9,9,0,118"));
         var gstr2b = await Import(c, "Gstr2B", TestData.Csv("GSTIN,Supplier Name,Invoice Number,Invoice Date,Taxable Value,IGST",
             "29AAGCB7383J1Z4,Bravo Ltd,INV-1,05-05-2025,1000,180",
             "29AAGCB7383J1Z5,Bad Gstin,INV-2,06-05-2025,500,90"));
@@ -102,10 +119,11 @@ public class RegisterTests
         var gstr3b = await Import(c, "Gstr3B", TestData.Csv("Outward CGST,Outward SGST,Outward IGST,ITC CGST,ITC SGST,ITC IGST",
             "100,100,50,40,40,20",
             "10,10,x,4,4,2"), "--period", "052025");
-        foreach (var import in new[] { gstr2b, gstr1, gstr3b })
+        foreach (var import in new[] { gstr2b, gstr1, gstr3b, einvoice })
         {
-            Assert.Equal((1, 1), (import.RecordsImported, import.RecordsFailed));
+            Assert.Equal(import == einvoice ? (3, 1) : (1, 1), (import.RecordsImported, import.RecordsFailed));
             await TestHost.Run("return-post", "--import", import.ImportHistoryId.ToString());
+            Assert.Equal(ReturnPostingStatus.Posted, Db(db => db.ImportHistories.Single(x => x.Id == import.ImportHistoryId).PostingStatus));
         }
 
         static JsonElement Records(string json) => JsonDocument.Parse(json).RootElement.GetProperty("records");
@@ -120,6 +138,10 @@ public class RegisterTests
         Assert.Equal(("052025", 250m, 100m, true), (summary.TaxPeriod, summary.Table31A, summary.Table4A, summary.IsCurrentVersion));
         var raw3b = Db(db => db.Gstr3bRawData.Single(x => x.CompanyId == c.CompanyId));
         Assert.Equal(gstr3b.ImportHistoryId, JsonDocument.Parse(raw3b.RawJson).RootElement.GetProperty("source_import_history_id").GetGuid());
+        var reco = await TestHost.Run<IReadOnlyList<SalesReconciliationRowDto>>("reco-einvoice", [.. ids, "--from", "2025-04-01", "--to", "2026-03-31"]);
+        Assert.Equal([("S-1", "S-1", "Matched"), ("S-2", "S-2", "PartialMatch"), ("S-3", "", "MissingInGST"), ("", "E-9", "MissingInBooks")],
+            reco.Select(x => (x.BookInvoiceNumber, x.GstInvoiceNumber, x.MatchStatus)).OrderBy(x => x.BookInvoiceNumber == "").ThenBy(x => x.BookInvoiceNumber));
+        Assert.Equal(("Echo Ltd", 18m), reco.Where(x => x.GstInvoiceNumber == "E-9").Select(x => (x.GstCustomerName, x.GstTotalTax)).Single());
     }
 
     [Fact]

@@ -274,7 +274,7 @@ namespace GSTCompliance.Application.Services
         }
 
         private static bool IsExport(SalesInvoice x) =>
-            x.SupplyType is SalesSupplyType.Export or SalesSupplyType.ExportWithIgst or SalesSupplyType.ExportWithoutPayment;
+            x.SupplyType is SalesSupplyType.Export;
 
         private decimal CalculatePortalSalesForPeriod(Guid companyId, Guid financialYearId, string period)
         {

@@ -48,15 +48,14 @@ public partial class GstReconciliationService : IGstReconciliationService
         var gstrNil = allGstr1.Where(x => string.Equals(x.Section, "NIL", StringComparison.OrdinalIgnoreCase)).ToList();
         var gstrNonNil = allGstr1.Except(gstrNil).ToList();
 
-        // UnregisteredOutward is always B2C. Any other type except export without payment is B2C
-        // when the GSTIN is blank or "URD". An export without payment stays in the invoice-level
-        // passes even with no GSTIN.
+        // UnregisteredOutward is always B2C. Any other type except an export is B2C when the GSTIN
+        // is blank or "URD". An export stays in the invoice-level passes even with no GSTIN.
         var booksB2c = booksNonNil
             .Where(x => x.SupplyType == SalesSupplyType.B2C
-                || (x.SupplyType != SalesSupplyType.ExportWithoutPayment && (string.IsNullOrWhiteSpace(x.CustomerGSTIN) || string.Equals(x.CustomerGSTIN, "URD", StringComparison.OrdinalIgnoreCase))))
+                || (x.SupplyType != SalesSupplyType.Export && (string.IsNullOrWhiteSpace(x.CustomerGSTIN) || string.Equals(x.CustomerGSTIN, "URD", StringComparison.OrdinalIgnoreCase))))
             .ToList();
 
-        // Holds book invoices with a GSTIN, plus exports without payment.
+        // Holds book invoices with a GSTIN, plus exports.
         var booksB2bExpWop = booksNonNil.Except(booksB2c).ToList();
 
         var gstrB2cs = gstrNonNil.Where(x => string.Equals(x.Section, "B2CS", StringComparison.OrdinalIgnoreCase)).ToList();
@@ -80,7 +79,7 @@ public partial class GstReconciliationService : IGstReconciliationService
             var bookCategory = GetSalesDocumentCategory(book);
 
             // A candidate must have a compatible category and either the same GSTIN and number,
-            // or, for an export without payment, an EXP section and the same number with GSTIN
+            // or, for an export, an EXP section and the same number with GSTIN
             // ignored. The Section null check keeps Equals from throwing.
             var exactMatch = gstrNonB2cs.FirstOrDefault(g =>
                 !matchedGstInvoices.Contains(g) &&
@@ -88,7 +87,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                 (
                 (string.Equals(NormalizeGstin(g.CustomerGstin), bookNormGstin, StringComparison.OrdinalIgnoreCase) &&
                  string.Equals(NormalizeInvoiceNumber(g.InvoiceNumber), bookNormNo, StringComparison.OrdinalIgnoreCase)) ||
-                (book.SupplyType == SalesSupplyType.ExportWithoutPayment &&
+                (book.SupplyType == SalesSupplyType.Export &&
                  g.Section != null && g.Section.Equals("EXP", StringComparison.OrdinalIgnoreCase) &&
                  string.Equals(NormalizeInvoiceNumber(g.InvoiceNumber), bookNormNo, StringComparison.OrdinalIgnoreCase))
                 ));
@@ -210,7 +209,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                 (
                 (string.Equals(NormalizeGstin(g.CustomerGstin), bookNormGstin, StringComparison.OrdinalIgnoreCase) &&
                  IsFuzzyMatch(NormalizeInvoiceNumber(g.InvoiceNumber), bookNormNo)) ||
-                (book.SupplyType == SalesSupplyType.ExportWithoutPayment &&
+                (book.SupplyType == SalesSupplyType.Export &&
                  g.Section != null && g.Section.Equals("EXP", StringComparison.OrdinalIgnoreCase) &&
                  IsFuzzyMatch(NormalizeInvoiceNumber(g.InvoiceNumber), bookNormNo))
                 ));
@@ -294,15 +293,15 @@ public partial class GstReconciliationService : IGstReconciliationService
             var bookCategory = GetSalesDocumentCategory(book);
 
             // Invoice numbers are ignored here. With the default tolerance, a book tax of 180.00
-            // pairs with a same-GSTIN portal tax of 180.90 but not 181.50. For exports without
-            // payment, taxable value is compared instead of tax.
+            // pairs with a same-GSTIN portal tax of 180.90 but not 181.50. For exports,
+            // taxable value is compared instead of tax.
             var taxMatch = gstrNonB2cs.FirstOrDefault(g =>
                 !matchedGstInvoices.Contains(g) &&
                 AreSalesDocumentCategoriesCompatible(bookCategory, g.DocumentCategory) &&
                 (
                 (string.Equals(NormalizeGstin(g.CustomerGstin), bookNormGstin, StringComparison.OrdinalIgnoreCase) &&
                  Math.Abs(book.TotalTax - (g.CGST + g.SGST + g.IGST + g.Cess)) <= amountTolerance) ||
-                (book.SupplyType == SalesSupplyType.ExportWithoutPayment &&
+                (book.SupplyType == SalesSupplyType.Export &&
                  g.Section != null && g.Section.Equals("EXP", StringComparison.OrdinalIgnoreCase) &&
                  Math.Abs(book.TaxableValue - g.TaxableValue) <= amountTolerance)
                 ));

@@ -36,7 +36,7 @@ public partial class GstReconciliationService : IGstReconciliationService
 
             // Extract base info
             var gstin = values.GetValueOrDefault("GSTIN") ?? string.Empty;
-            var supplierName = values.GetValueOrDefault("SupplierName") ?? string.Empty;
+            var supplierName = values.GetValueOrDefault("SupplierName") ?? values.GetValueOrDefault("CustomerName") ?? string.Empty;
             var invoiceNumber = values.GetValueOrDefault("InvoiceNumber") ?? string.Empty;
             var invoiceDate = values.GetValueOrDefault("InvoiceDate") ?? string.Empty;
 
@@ -173,8 +173,8 @@ public partial class GstReconciliationService : IGstReconciliationService
         }
 
         var jsonObject = new Dictionary<string, object> { { "records", records } };
-        // This JSON is stored for GSTR-2B and GSTR-1 only. The manual return branch serializes its
-        // own totals.
+        // This JSON is stored for GSTR-2B and GSTR-1; e-invoices store the same records with the
+        // recipient keys added. The manual return branch serializes its own totals.
         var jsonString = JsonSerializer.Serialize(jsonObject);
 
         // Fetch company GSTIN as fallback
@@ -243,6 +243,28 @@ public partial class GstReconciliationService : IGstReconciliationService
                 DownloadedAt = DateTime.UtcNow
             };
             await _gstr1Repository.AddAsync(rawData1, cancellationToken);
+        }
+        else if (history.ImportType == ImportType.EInvoice)
+        {
+            // As for GSTR-2B, a re-import replaces the earlier manual rows. The e-invoice reader
+            // takes the party (the recipient here) from CustomerGSTIN and CustomerName.
+            foreach (var item in _einvoiceRepository.Query().Where(x => x.CompanyId == history.CompanyId && x.FinancialYearId == history.FinancialYearId && x.Period == "Manual").ToList())
+            {
+                await _einvoiceRepository.DeleteAsync(item, cancellationToken);
+            }
+
+            records.ForEach(x => (x["CustomerGSTIN"], x["CustomerName"]) = (x["SupplierGSTIN"], x["SupplierName"]));
+            var rawDataEinv = new EinvoiceRawData
+            {
+                CompanyId = history.CompanyId,
+                FinancialYearId = history.FinancialYearId,
+                GstSyncJobId = Guid.Empty,
+                Gstin = companyGstin,
+                Period = "Manual",
+                RawJson = JsonSerializer.Serialize(jsonObject),
+                DownloadedAt = DateTime.UtcNow
+            };
+            await _einvoiceRepository.AddAsync(rawDataEinv, cancellationToken);
         }
         else if (history.ImportType is ImportType.Gstr3B or ImportType.ManualReturnData)
         {
@@ -362,7 +384,7 @@ public partial class GstReconciliationService : IGstReconciliationService
         // The status change and every add, update and delete above are persisted by the single
         // SaveChangesAsync below.
         history.Status = ImportStatus.Completed;
-        history.PostingStatus = ReturnPostingStatus.Validated;
+        history.PostingStatus = ReturnPostingStatus.Posted;
         await _importHistoryRepository.UpdateAsync(history, cancellationToken);
         await _unitOfWork.SaveChangesAsync(cancellationToken);
     }

@@ -211,7 +211,7 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
         var periodSales = _salesInvoices.Query()
             .Where(x => x.CompanyId == request.CompanyId && x.BookPeriod == request.ReturnPeriod)
             .ToList();
-        // Only the overall totals negate backup credit notes. The domestic, SEZ and export totals
+        // Only the overall totals negate backup credit notes. The B2B, B2C and export totals
         // are unsigned sums of their own rows.
         var salesDashboard = new SalesDashboardDto(
             periodSales.Count,
@@ -221,14 +221,14 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
             periodSales.Sum(x => x.SupplyType == SalesSupplyType.CreditNote ? -x.TaxableValue : x.TaxableValue),
             periodSales.Sum(x => x.SupplyType == SalesSupplyType.CreditNote ? -x.TotalTax : x.TotalTax),
             periodSales.Sum(x => x.SupplyType == SalesSupplyType.CreditNote ? -x.InvoiceValue : x.InvoiceValue),
-            periodSales.Where(x => x.SupplyType == SalesSupplyType.Domestic).Sum(x => x.TaxableValue),
-            periodSales.Where(x => x.SupplyType == SalesSupplyType.Sez).Sum(x => x.TaxableValue),
-            periodSales.Where(x => x.SupplyType == SalesSupplyType.ExportWithIgst).Sum(x => x.TaxableValue),
+            periodSales.Where(x => x.SupplyType == SalesSupplyType.B2B).Sum(x => x.TaxableValue),
+            periodSales.Where(x => x.SupplyType == SalesSupplyType.B2C).Sum(x => x.TaxableValue),
+            periodSales.Where(x => x.SupplyType == SalesSupplyType.Export).Sum(x => x.TaxableValue),
             periodSales.Count(x => x.SupplyType == SalesSupplyType.CreditNote),
             periodSales.Count(x => x.SupplyType == SalesSupplyType.DebitNote));
         // Used later to mark the export register present when exports came in through the sales
         // register.
-        var exportCount = periodSales.Count(x => x.SupplyType == SalesSupplyType.ExportWithIgst);
+        var exportCount = periodSales.Count(x => x.SupplyType == SalesSupplyType.Export);
 
         var purchaseSummary = await _reconciliation.GetSummaryAsync(scope, request.AmountTolerance, cancellationToken);
         var salesSummary = await _reconciliation.GetSalesSummaryAsync(scope, request.AmountTolerance, cancellationToken);

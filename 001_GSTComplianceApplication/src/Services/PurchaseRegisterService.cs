@@ -255,7 +255,8 @@ public class PurchaseRegisterService : ServiceBase, IPurchaseRegisterService
         item.Cess = request.Cess;
         item.TotalTax = totalTax;
 
-        await _purchaseRepository.UpdateInvoiceAsync(invoice, cancellationToken);
+        if (request.Id.HasValue && request.Id.Value != Guid.Empty)
+            await _purchaseRepository.UpdateInvoiceAsync(invoice, cancellationToken);
         await UnitOfWork.SaveChangesAsync(cancellationToken);
         return ToListDto(invoice);
     }

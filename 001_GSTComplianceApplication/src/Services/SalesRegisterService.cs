@@ -159,7 +159,8 @@ public class SalesRegisterService : ServiceBase, ISalesRegisterService
         firstItem.IGST = request.IGST;
         firstItem.Cess = request.Cess;
 
-        await _salesRepository.UpdateInvoiceAsync(invoice, cancellationToken);
+        if (request.Id.HasValue && request.Id.Value != Guid.Empty)
+            await _salesRepository.UpdateInvoiceAsync(invoice, cancellationToken);
         await UnitOfWork.SaveChangesAsync(cancellationToken);
         return ToListDto(invoice);
     }

@@ -12,9 +12,5 @@ public enum SalesSupplyType
     DebitNote = 5,
     NilRated = 6,
     ExemptSupply = 7,
-    NonGstSupply = 8,
-    Domestic = 9,
-    ExportWithIgst = 10,
-    ExportWithoutPayment = 11,
-    Sez = 12
+    NonGstSupply = 8
 }
