@@ -24,8 +24,8 @@ public static partial class Commands
             return a.Flag("inactive") ? "Credential deactivated." : "Credential activated.";
         }),
         new("portal-credential-test", "--id ID", true, async (a, sp) => await S<IGstPortalSyncService>(sp).TestCredentialAsync(a.Id("id"))),
-        new("portal-queue", "--company ID --credential ID [--fy ID] --type Gstr2B|Gstr1|Gstr3B|Einvoice --from MMYYYY --to MMYYYY [--auto-import]", true, async (a, sp) =>
-            await S<IGstPortalSyncService>(sp).QueueDownloadAsync(new CreateGstSyncJobRequest(a.Id("company"), a.Id("credential"), a.OptId("fy"),
+        new("portal-queue", "--company ID --credential ID --fy ID --type Gstr2B|Gstr1|Gstr3B|Einvoice --from MMYYYY --to MMYYYY [--auto-import]", true, async (a, sp) =>
+            await S<IGstPortalSyncService>(sp).QueueDownloadAsync(new CreateGstSyncJobRequest(a.Id("company"), a.Id("credential"), a.Id("fy"),
                 a.Enum<GstReturnType>("type"), a.Get("from"), a.Get("to"), GstSyncProviderType.Portal, a.Flag("auto-import")))),
         // No console progress: the service reports steps from pool threads, and a write to stderr that
         // races Playwright's start (it sets the console encodings) deadlocks the console.

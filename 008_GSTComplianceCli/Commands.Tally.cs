@@ -20,6 +20,7 @@ public static partial class Commands
         new("tally-registrations", "--host H --port P --tally-company NAME", false, async (a, sp) =>
             await S<ITallyGSTVoucherSource>(sp).DiscoverGSTRegistrationsAsync(a.Get("host"), int.Parse(a.Get("port")), a.Get("tally-company"), CancellationToken.None)),
         new("tally-setup", "--host H --port P --tally-company NAME --company ID [--gstin G]", true, async (a, sp) => await TallySetupAsync(a, sp)),
+        new("tally-ledger-map", "--registration ID|--source-company ID --ledger NAME --classification InputCGST|OutputIGST|NotTax|...", true, async (a, sp) => await TallyLedgerMapAsync(a, sp)),
         new("tally-preview", TallySyncUsage, true, async (a, sp) => await S<ITallyGSTSyncService>(sp).PreviewAsync(ToSyncRequest(a), CancellationToken.None)),
         new("tally-sync", TallySyncUsage, true, async (a, sp) => await S<ITallyGSTSyncService>(sp).SyncAsync(ToSyncRequest(a), null, CancellationToken.None)),
         new("tally-diagnose", "[--endpoints URL1,URL2] [--timeout SECONDS]", false, async (a, sp) =>
@@ -71,6 +72,27 @@ public static partial class Commands
             await mappings.AddAsync(new TallySourceGSTMapping { TallyGSTRegistrationId = stored.Id, TelneRexCompanyId = company.Id });
         await S<IUnitOfWork>(sp).SaveChangesAsync();
         return new TallySetupResult(profile.Id, sourceCompany.Id, stored.Id, stored.GSTIN, company.Id);
+    }
+
+    /// <summary>
+    /// What the shell's ledger-mapping screen stored: a Tally ledger's tax classification, chosen by
+    /// the user, for one registration (--registration) or company-wide for its Tally company
+    /// (--source-company). A ledger already mapped there gets the new classification.
+    /// </summary>
+    private static async Task<TallyLedgerMapping> TallyLedgerMapAsync(CliArgs a, IServiceProvider sp)
+    {
+        var registrationId = a.OptId("registration");
+        var sourceCompanyId = registrationId is { } id
+            ? (await S<IRepository<TallyGSTRegistration>>(sp).GetByIdAsync(id) ?? throw new ArgumentException("Tally registration not found.")).TallySourceCompanyId
+            : a.Id("source-company");
+        var (ledger, classification) = (a.Get("ledger"), a.Enum<TallyTaxClassification>("classification"));
+        var mappings = S<IRepository<TallyLedgerMapping>>(sp);
+        var mapping = await mappings.Query().FirstOrDefaultAsync(x => x.TallySourceCompanyId == sourceCompanyId && x.TallyGSTRegistrationId == registrationId
+                && x.TallyLedgerName.ToLower() == ledger.ToLower())
+            ?? await mappings.AddAsync(new TallyLedgerMapping { TallySourceCompanyId = sourceCompanyId, TallyGSTRegistrationId = registrationId, TallyLedgerName = ledger });
+        (mapping.TaxClassification, mapping.MappingStatus, mapping.IsUserOverride) = (classification, TallyLedgerMappingStatus.UserConfirmed, true);
+        await S<IUnitOfWork>(sp).SaveChangesAsync();
+        return mapping;
     }
 }
 

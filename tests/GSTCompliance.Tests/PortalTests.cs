@@ -103,7 +103,7 @@ public class PortalTests(PortalFixture fixture) : IClassFixture<PortalFixture>
     }
 
     [Fact]
-    public async Task Wrong_captcha_is_refused_and_the_job_fails_with_its_error_kept()
+    public async Task Wrong_captcha_or_otp_is_refused_and_the_test_and_job_fail_with_their_error_kept()
     {
         var (company, fy) = TestHost.SeedCompany(Gstin);
         var credential = await TestHost.Run<Guid>("portal-credential-save", "--company", $"{company}", "--gstin", Gstin,
@@ -111,10 +111,15 @@ public class PortalTests(PortalFixture fixture) : IClassFixture<PortalFixture>
         var refused = Portal.RefusedLogins;
 
         var job = await AsUser(() => RunJob(company, fy, credential, "Gstr3B", "042025", "042025"), wrongCaptcha: true);
+        var otpTest = await AsUser(() => TestHost.Run<GstPortalCredentialDto>("portal-credential-test", "--id", $"{credential}"), wrongOtp: "000000");
+        var otpJob = await AsUser(() => RunJob(company, fy, credential, "Gstr3B", "042025", "042025"), wrongOtp: "000000");
 
         Assert.Equal((GstSyncJobStatus.Failed, refused + 1), (job.Status, Portal.RefusedLogins));
-        var history = Assert.Single(await TestHost.Run<IReadOnlyList<GstSyncHistoryDto>>("portal-history", "--company", $"{company}"));
-        Assert.Contains("closed", history.ErrorMessage);
+        Assert.False(otpTest.LastTestSucceeded, otpTest.LastTestMessage);
+        Assert.Equal(GstSyncJobStatus.Failed, otpJob.Status);
+        var history = (await TestHost.Run<IReadOnlyList<GstSyncHistoryDto>>("portal-history", "--company", $"{company}")).ToDictionary(x => x.GstSyncJobId);
+        Assert.Contains("closed", history[job.Id].ErrorMessage);
+        Assert.Equal("The GST portal refused the OTP 000000.", history[otpJob.Id].ErrorMessage);
         using var scope = TestHost.Services.CreateScope();
         Assert.False(scope.ServiceProvider.GetRequiredService<GSTComplianceDbContext>().Gstr3bRawData.Any(x => x.CompanyId == company));
     }
@@ -130,9 +135,9 @@ public class PortalTests(PortalFixture fixture) : IClassFixture<PortalFixture>
     /// Runs a portal command while playing the user: once the login page is up and the start has
     /// filled in the username and password, the captcha it shows is typed into the browser window
     /// and Enter pressed; the OTP prompt on the console is answered with the SMS. With a wrong
-    /// captcha the user sees the refusal and closes the window.
+    /// captcha the user sees the refusal and closes the window; with a wrong OTP it is typed instead of the SMS.
     /// </summary>
-    private async Task<T> AsUser<T>(Func<Task<T>> command, bool wrongCaptcha = false)
+    private async Task<T> AsUser<T>(Func<Task<T>> command, bool wrongCaptcha = false, string? wrongOtp = null)
     {
         var console = Console.In;
         try
@@ -146,7 +151,7 @@ public class PortalTests(PortalFixture fixture) : IClassFixture<PortalFixture>
             Xdotool($"type --delay 80 {(wrongCaptcha ? "000000" : Portal.Captcha)}");
             Xdotool("key Return");
             // Set only now: starting Playwright resets Console.In (it sets Console.InputEncoding).
-            Console.SetIn(new SmsReader(Portal));
+            Console.SetIn(new SmsReader(Portal, wrongOtp));
             if (wrongCaptcha)
             {
                 await Until(() => Portal.RefusedLogins > refused || run.IsCompleted);
@@ -172,13 +177,13 @@ public class PortalTests(PortalFixture fixture) : IClassFixture<PortalFixture>
         process.WaitForExit();
     }
 
-    /// <summary>The console the OTP prompt reads: the user types the OTP once the SMS has come.</summary>
-    private sealed class SmsReader(GstPortalServer portal) : TextReader
+    /// <summary>The console the OTP prompt reads: the user types the OTP (or a wrong one) once the SMS has come.</summary>
+    private sealed class SmsReader(GstPortalServer portal, string? wrongOtp) : TextReader
     {
         public override string? ReadLine()
         {
             SpinWait.SpinUntil(() => portal.SentOtp is not null, TimeSpan.FromMinutes(1));
-            return portal.SentOtp;
+            return wrongOtp ?? portal.SentOtp;
         }
     }
 }

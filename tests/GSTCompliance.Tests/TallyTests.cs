@@ -83,7 +83,8 @@ public class TallyTests
 
     /// <summary>
     /// Starts the stand-in on the vouchers, seeds a company whose financial year holds today, runs
-    /// tally-setup from discovery, and maps every ledger of the test data except the cess one.
+    /// tally-setup from discovery, and maps every ledger of the test data except the cess one through
+    /// tally-ledger-map: tax ledgers for the registration, the others company-wide.
     /// </summary>
     private static async Task<(TallyStubServer Stub, TallySetupResult Setup, string Data)> StartAsync(params Dictionary<string, object>[] vouchers)
     {
@@ -95,18 +96,14 @@ public class TallyTests
 
         var setup = await TestHost.Run<TallySetupResult>("tally-setup", "--host", "127.0.0.1", "--port", stub.Port.ToString(),
             "--tally-company", TallyCompany, "--company", companyId.ToString());
-        using (var scope = TestHost.Services.CreateScope())
+        // Input CGST is first mapped wrongly and then put right: the second mapping updates the row.
+        foreach (var (ledger, classification) in new[]
         {
-            var db = scope.ServiceProvider.GetRequiredService<GSTComplianceDbContext>();
-            foreach (var (ledger, classification) in new[]
-            {
-                ("Purchase @ 18%", TallyTaxClassification.NotTax), ("Input CGST", TallyTaxClassification.InputCGST), ("Input SGST", TallyTaxClassification.InputSGST),
-                ("Supplier", TallyTaxClassification.NotTax), ("Sales", TallyTaxClassification.NotTax), ("Output IGST", TallyTaxClassification.OutputIGST),
-                ("Customer", TallyTaxClassification.NotTax)
-            })
-                db.Add(new TallyLedgerMapping { TallySourceCompanyId = setup.TallySourceCompanyId, TallyLedgerName = ledger, TaxClassification = classification, MappingStatus = TallyLedgerMappingStatus.UserConfirmed });
-            await db.SaveChangesAsync();
-        }
+            ("Input CGST", "InputIGST"), ("Purchase @ 18%", "NotTax"), ("Input CGST", "InputCGST"), ("Input SGST", "InputSGST"),
+            ("Supplier", "NotTax"), ("Sales", "NotTax"), ("Output IGST", "OutputIGST"), ("Customer", "NotTax")
+        })
+            await TestHost.Run("tally-ledger-map", classification == "NotTax" ? "--source-company" : "--registration",
+                (classification == "NotTax" ? setup.TallySourceCompanyId : setup.TallyGSTRegistrationId).ToString(), "--ledger", ledger, "--classification", classification);
 
         return (stub, setup, data);
     }

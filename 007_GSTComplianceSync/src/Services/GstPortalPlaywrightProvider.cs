@@ -142,6 +142,7 @@ public sealed class GstPortalPlaywrightProvider : IGstPortalProvider, IGstPortal
     /// <summary>
     /// Opens a visible browser and waits for the user to finish the captcha. Returns false when
     /// the portal wants an OTP and none is available; no OTP is requested then, so none is wasted.
+    /// Throws when the portal still asks for the OTP after it was entered, i.e. refused it.
     /// </summary>
     private async Task<bool> SignInAsync(string gstin, string username, string password, IProgress<string>? progress, CancellationToken cancellationToken)
     {
@@ -168,6 +169,11 @@ public sealed class GstPortalPlaywrightProvider : IGstPortalProvider, IGstPortal
         }
 
         await _portal.VerifyOtpAsync(otp.Trim(), cancellationToken);
+        if (await _portal.IsOtpRequestedAsync(cancellationToken))
+        {
+            throw new InvalidOperationException($"The GST portal refused the OTP {otp.Trim()}.");
+        }
+
         return true;
     }
 
