@@ -126,8 +126,11 @@ public partial class GstReconciliationService : IGstReconciliationService
 
             // Each later branch replaces both status and remarks. For example, a tax-only
             // difference turns a document-type PossibleMatch into PartialMatch.
-            var status = "Matched";
-            var remarks = "Matched using sales reconciliation logic: recipient GSTIN and invoice number. Tax checked on total CGST + SGST/UTGST + IGST + Cess; IRN is not used as a matching key.";
+            var invoiceNumbersMatch = NormalizeInvoiceNumber(match.InvoiceNumber).Equals(bookInvoiceNo, StringComparison.OrdinalIgnoreCase);
+            var status = invoiceNumbersMatch ? "Matched" : "PossibleMatch";
+            var remarks = invoiceNumbersMatch
+                ? "Matched using sales reconciliation logic: recipient GSTIN and invoice number. Tax checked on total CGST + SGST/UTGST + IGST + Cess; IRN is not used as a matching key."
+                : $"Invoice number differs: Books = {book.InvoiceNumber}, E-Invoice = {match.InvoiceNumber}. Paired on recipient GSTIN with a similar invoice number or total tax; verify before filing.";
             if (bookCategory != match.DocumentCategory)
             {
                 status = "PossibleMatch";
