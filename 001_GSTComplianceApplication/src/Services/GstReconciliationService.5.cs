@@ -196,10 +196,10 @@ public partial class GstReconciliationService : IGstReconciliationService
         var gstr3bTotalOutput = gstr3bOutputCgst + gstr3bOutputSgst + gstr3bOutputIgst + gstr3bOutputCess;
         var gstr3bTotalItc = gstr3bItcCgst + gstr3bItcSgst + gstr3bItcIgst + gstr3bItcCess;
         var differenceOutput = booksTotalOutput - gstr3bTotalOutput;
-        // The percentage is taken against the filed total, and is 0 when the filed total is zero
-        // or negative. Example: books 105, filed 100 gives 5%, which is Medium because High needs
-        // more than 5.
-        var outputPercentage = gstr3bTotalOutput > 0 ? (System.Math.Abs(differenceOutput) / gstr3bTotalOutput) * 100 : 0m;
+        // The percentage is taken against the filed total; when the filed total is zero or negative
+        // it is 100 if the books differ, else 0. Example: books 105, filed 100 gives 5%, which is
+        // Medium because High needs more than 5.
+        var outputPercentage = gstr3bTotalOutput > 0 ? (System.Math.Abs(differenceOutput) / gstr3bTotalOutput) * 100 : (differenceOutput != 0 ? 100m : 0m);
 
         // Summary rows count as a filed return even when all their amounts are zero. Raw rows
         // count only when they yield a non-zero output or ITC total.
