@@ -296,12 +296,15 @@ public partial class GstReconciliationService : IGstReconciliationService
             var uniquePeriod = $"{targetPeriod}{sectionSuffix}{sheetSuffix}|v{history.SectionVersion}";
             decimal outwardCgst = 0, outwardSgst = 0, outwardIgst = 0, outwardCess = 0;
             decimal itcCgst = 0, itcSgst = 0, itcIgst = 0, itcCess = 0;
+            bool hasOutward = false, hasItc = false;
 
             // All rows are summed into one set of totals per import. Fields missing from a row add
             // whatever ParseDecimal returns for null.
             foreach (var row in rows)
             {
                 var values = ReadMappedValues(row.MappedDataJson);
+                hasOutward |= new[] { "OutwardCGST", "OutwardSGST", "OutwardIGST", "OutwardCess" }.Any(k => !string.IsNullOrWhiteSpace(values.GetValueOrDefault(k)));
+                hasItc |= new[] { "ItcCGST", "ItcSGST", "ItcIGST", "ItcCess" }.Any(k => !string.IsNullOrWhiteSpace(values.GetValueOrDefault(k)));
                 outwardCgst += ParseDecimal(values.GetValueOrDefault("OutwardCGST"));
                 outwardSgst += ParseDecimal(values.GetValueOrDefault("OutwardSGST"));
                 outwardIgst += ParseDecimal(values.GetValueOrDefault("OutwardIGST"));
@@ -348,6 +351,23 @@ public partial class GstReconciliationService : IGstReconciliationService
                 x.FinancialYearId == history.FinancialYearId &&
                 x.TaxPeriod == targetPeriod).ToList();
             
+            // Columns this import does not carry keep the figures of the current summary.
+            var priorSummary = existingSummaries.FirstOrDefault(x => x.IsCurrentVersion);
+            if (priorSummary != null && !hasOutward)
+            {
+                outwardCgst = priorSummary.OutputCGST;
+                outwardSgst = priorSummary.OutputSGST;
+                outwardIgst = priorSummary.OutputIGST;
+                outwardCess = priorSummary.OutputCESS;
+            }
+            if (priorSummary != null && !hasItc)
+            {
+                itcCgst = priorSummary.ClaimedCGST;
+                itcSgst = priorSummary.ClaimedSGST;
+                itcIgst = priorSummary.ClaimedIGST;
+                itcCess = priorSummary.ClaimedCESS;
+            }
+
             foreach (var mSummary in existingSummaries)
             {
                 mSummary.IsCurrentVersion = false;
