@@ -293,10 +293,13 @@ public partial class GstReconciliationService : IGstReconciliationService
     try {
         using var doc = JsonDocument.Parse(rawJson);
         var root = doc.RootElement;
-        return root.TryGetProperty("records", out var records) &&
+        return root.ValueKind == JsonValueKind.Object &&
+               root.TryGetProperty("records", out var records) &&
                records.ValueKind == JsonValueKind.Array &&
                records.EnumerateArray().Any(record =>
+                   record.ValueKind == JsonValueKind.Object &&
                    record.TryGetProperty("Gstr1Section", out var section) &&
+                   section.ValueKind == JsonValueKind.String &&
                    string.Equals(section.GetString(), "NIL", StringComparison.OrdinalIgnoreCase));
     } catch (JsonException) {
         return false;
