@@ -19,8 +19,8 @@ public partial class GstReconciliationService : IGstReconciliationService
 {
     /// <summary>
     /// Accepts two shapes: a flat "records" array, or the grouped sections described by
-    /// DefaultParserConfigs. Any exception (malformed JSON, a non-numeric amount) ends parsing, and
-    /// the invoices read before it are still returned.
+    /// DefaultParserConfigs. Any exception (malformed JSON, a non-numeric amount) ends parsing and
+    /// is passed on to the caller.
     /// </summary>
     private List<Gstr2BInvoice> ParseGstr2bJson(string jsonString, Guid? financialYearId, string rawPeriod)
     {
@@ -102,6 +102,7 @@ public partial class GstReconciliationService : IGstReconciliationService
         }
         catch (Exception)
         {
+            throw;
         }
         return invoices;
     }
@@ -345,10 +346,10 @@ public partial class GstReconciliationService : IGstReconciliationService
             return string.Empty;
 
         var normalized = value.Replace("-", "").Replace("/", "").Trim();
-        // Any six-digit value has its last two digits moved to the front, e.g. "2024-03" gives
-        // "202403" and then "032024". Other values only lose separators and are uppercased. Trim
-        // runs after the replacements, so inner spaces stay.
-        if (normalized.Length == 6 && int.TryParse(normalized, out _) && char.IsDigit(normalized[0]) && char.IsDigit(normalized[1]) && char.IsDigit(normalized[2]) && char.IsDigit(normalized[3]))
+        // A six-digit value whose first two digits are not a month has its last two digits moved
+        // to the front, e.g. "2024-03" gives "202403" and then "032024". Other values only lose
+        // separators and are uppercased. Trim runs after the replacements, so inner spaces stay.
+        if (normalized.Length == 6 && int.TryParse(normalized, out _) && char.IsDigit(normalized[0]) && char.IsDigit(normalized[1]) && char.IsDigit(normalized[2]) && char.IsDigit(normalized[3]) && int.Parse(normalized.Substring(0, 2)) > 12)
         {
             return normalized.Substring(4, 2) + normalized.Substring(0, 4);
         }
