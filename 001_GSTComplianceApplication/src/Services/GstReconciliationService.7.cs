@@ -125,10 +125,9 @@ public partial class GstReconciliationService : IGstReconciliationService
                     DocumentCategory = category
                 });
             }
-        } catch (Exception) {
-            // A row that fails midway keeps the records already added from it. Later rows are
-            // still read.
-            continue;
+        } catch (Exception ex) {
+            // A row that fails midway stops the load with an error naming the row's period.
+            throw new InvalidOperationException($"Stored e-invoice data for period '{raw.Period}' could not be read.", ex);
         }
     }
 

@@ -34,7 +34,7 @@ public partial class GstReconciliationService
             try
             {
                 // A failure anywhere in a row, including a non-numeric amount in GetDecimal,
-                // abandons the rest of that row. Records already added from it stay.
+                // stops the load with an error naming the row's period.
                 using var doc = JsonDocument.Parse(raw.RawJson);
                 var root = doc.RootElement;
 
@@ -65,9 +65,9 @@ public partial class GstReconciliationService
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Ignore parsing errors
+                throw new InvalidOperationException($"Stored GSTR-1 data for period '{raw.Period}' could not be read.", ex);
             }
         }
 
