@@ -75,7 +75,7 @@ public class Gstr1FilingCenterService : IGstr1FilingCenterService
             .ToList();
 
         // Cancelled rows are dropped here, so every table, summary, count and the checklist below
-        // work only on the remaining rows.
+        // work only on the remaining rows, except the document summary, which counts cancelled rows.
         var normalInvoices = invoices.Where(x => x.Status != SalesInvoiceStatus.Cancelled).ToList();
         var creditNotes = normalInvoices.Where(IsCreditNote).ToList();
         var debitNotes = normalInvoices.Where(IsDebitNote).ToList();
@@ -121,7 +121,7 @@ public class Gstr1FilingCenterService : IGstr1FilingCenterService
 
         var nilExempt = BuildNilExemptRows(nilRows);
         var hsnSummary = BuildHsnSummary(items);
-        var documentSummary = BuildDocumentSummary(normalInvoices);
+        var documentSummary = BuildDocumentSummary(invoices);
         // Rows 150-183 pull entries from this list by index: 0 is 6C, 1-6 are 9A, 7 is 9B CDNUR,
         // 8-9 are 9C, 10 is table 10, 11-14 are table 11, 15-16 are table 14 and 17-19 are table
         // 15. Inserting or reordering an entry here shifts what lands in the summary.
@@ -485,7 +485,7 @@ public class Gstr1FilingCenterService : IGstr1FilingCenterService
     {
         var issues = new List<Gstr1FilingIssueDto>();
         // A B2B GSTIN passes this check only when its trimmed length is 15.
-        var missingB2BGstin = invoices.Count(x => IsB2B(x) && x.CustomerGSTIN.Trim().Length != 15);
+        var missingB2BGstin = invoices.Count(x => IsB2B(x) && x.CustomerGSTIN?.Trim().Length != 15);
         if (missingB2BGstin > 0)
             issues.Add(new Gstr1FilingIssueDto("High", "B2B", $"{missingB2BGstin} B2B invoice(s) have missing or invalid GSTIN.", "Correct customer GSTIN before filing GSTR-1."));
 
@@ -616,9 +616,9 @@ public class Gstr1FilingCenterService : IGstr1FilingCenterService
             return;
 
         AddSheetTitle(ws, name, "GSTR-1 table-level control summary.");
-        // The table name is the sheet name without spaces. Excel table names cannot contain spaces
+        // The table name is the sheet name without spaces or hyphens. Excel table names cannot contain spaces
         // and must be unique within the workbook, so two sheets with the same name would clash.
-        ws.Cell(5, 1).InsertTable(rows, name.Replace(" ", string.Empty), true).Theme = XLTableTheme.TableStyleMedium4;
+        ws.Cell(5, 1).InsertTable(rows, name.Replace(" ", string.Empty).Replace("-", string.Empty), true).Theme = XLTableTheme.TableStyleMedium4;
         FormatSheet(ws, 5, true);
     }
 
