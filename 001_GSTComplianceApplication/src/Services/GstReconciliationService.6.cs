@@ -432,8 +432,7 @@ public partial class GstReconciliationService : IGstReconciliationService
             else // InvoiceDateWithinFinancialYear
             {
                 // In financial-year mode, invoices dated after EndDate are always excluded.
-                // Earlier-dated ones get through only when the cross-year flag is set and the
-                // resolved date is still in range.
+                // Earlier-dated ones get through only when the cross-year flag is set.
                 var isWithinFy = inv.InvoiceDate >= scope.StartDate && inv.InvoiceDate <= scope.EndDate;
                 var isAfterFy = inv.InvoiceDate > scope.EndDate;
 
@@ -442,7 +441,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                     if (isWithinFy || scope.IncludeCrossFinancialYearTransactions)
                     {
                         // Apply cross-year period bucket filtering condition if specified, otherwise just bounds guard
-                        if (resolvedDate >= scope.StartDate && resolvedDate <= scope.EndDate)
+                        if (resolvedDate <= scope.EndDate)
                         {
                             filtered.Add(inv);
                         }
@@ -479,7 +478,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                     if (isWithinFy || scope.IncludeCrossFinancialYearTransactions)
                     {
                         // Apply cross-year period bucket filtering condition if specified, otherwise just bounds guard
-                        if (resolvedDate >= scope.StartDate && resolvedDate <= scope.EndDate)
+                        if (resolvedDate <= scope.EndDate)
                         {
                             filtered.Add(inv);
                         }

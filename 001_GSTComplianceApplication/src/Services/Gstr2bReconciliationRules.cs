@@ -35,7 +35,7 @@ public static class Gstr2bReconciliationRules
             return false;
         }
 
-        return invoiceDate >= startDate && invoiceDate <= endDate;
+        return true;
     }
 
     /// <summary>
