@@ -194,7 +194,7 @@ public class Gstr3bReconciliationService : IGstr3bReconciliationService
         var periods = sales.Select(x => ToPeriod(x.InvoiceDate))
             .Concat(summaries.Select(x => x.TaxPeriod))
             .Distinct()
-            .OrderBy(x => x)
+            .OrderBy(x => x.Length == 6 ? x[2..] + x[..2] : x)
             .ToList();
         return periods.Select(period =>
         {
@@ -218,7 +218,7 @@ public class Gstr3bReconciliationService : IGstr3bReconciliationService
             .Concat(summaries.Select(x => x.TaxPeriod))
             .Where(x => !string.IsNullOrWhiteSpace(x))
             .Distinct()
-            .OrderBy(x => x)
+            .OrderBy(x => x.Length == 6 ? x[2..] + x[..2] : x)
             .ToList();
         return periods.Select(period =>
         {
@@ -325,7 +325,7 @@ public class Gstr3bReconciliationService : IGstr3bReconciliationService
     private Gstr3bSummarySnapshot? GetSummary(Guid companyId, Guid financialYearId, string? period)
     {
         var summaries = GetSummaries(companyId, financialYearId);
-        if (!string.IsNullOrWhiteSpace(period)) summaries = summaries.Where(x => x.TaxPeriod == NormalizePeriod(period)).ToList();
+        if (!string.IsNullOrWhiteSpace(NormalizePeriod(period))) summaries = summaries.Where(x => x.TaxPeriod == NormalizePeriod(period)).ToList();
         return summaries.Count == 0
             ? null
             : new Gstr3bSummarySnapshot(summaries.Sum(x => x.ClaimedTotal()), summaries.Sum(x => x.OutputTotal()));
@@ -386,7 +386,7 @@ public class Gstr3bReconciliationService : IGstr3bReconciliationService
     {
         // A claim counts only when it was made in the requested period. With a blank or "All"
         // period the entry's whole claimed amount counts.
-        if (!string.IsNullOrWhiteSpace(period) && ledger.ClaimPeriod != NormalizePeriod(period)) return 0;
+        if (!string.IsNullOrWhiteSpace(NormalizePeriod(period)) && ledger.ClaimPeriod != NormalizePeriod(period)) return 0;
         return ledger.ClaimedAmount;
     }
 
