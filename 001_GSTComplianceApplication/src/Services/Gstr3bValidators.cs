@@ -141,7 +141,7 @@ public static class Gstr3bSectionImportAggregator
                     }
                 }
             }
-            catch (JsonException)
+            catch (Exception ex) when (ex is JsonException or InvalidOperationException)
             {
                 // A malformed historical row must not corrupt the statutory auto-fill.
             }
