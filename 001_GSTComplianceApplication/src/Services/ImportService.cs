@@ -146,7 +146,7 @@ public class ImportService : ServiceBase, IImportService
                     "Use the existing Import History record or import a revised source file.");
             }
             // Current versions are matched regardless of file hash. They are all marked superseded
-            // once the new record is built.
+            // once the new record is built, unless the new import failed.
             currentVersions = _historyRepository.Query().Where(x =>
                 x.CompanyId == request.CompanyId &&
                 x.FinancialYearId == request.FinancialYearId &&
@@ -189,8 +189,10 @@ public class ImportService : ServiceBase, IImportService
             ReturnImportMode = importMode,
             ReturnMovementType = movementType,
             SectionVersion = currentVersions.Count == 0 ? 1 : currentVersions.Max(x => x.SectionVersion) + 1,
-            IsCurrentSectionVersion = true,
-            SupersedesImportHistoryId = currentVersions.FirstOrDefault()?.Id,
+            IsCurrentSectionVersion = finalStatus != ImportStatus.Failed,
+            SupersedesImportHistoryId = finalStatus == ImportStatus.Failed
+                ? null
+                : currentVersions.FirstOrDefault()?.Id,
             PostingStatus = finalStatus == ImportStatus.Failed
                 ? ReturnPostingStatus.Reversed
                 : ReturnPostingStatus.Imported,
@@ -208,7 +210,9 @@ public class ImportService : ServiceBase, IImportService
         AddErrors(history, validation.Errors);
         // Superseding and adding the new record are committed by the same SaveChangesAsync call
         // below.
-        foreach (var version in currentVersions)
+        foreach (var version in finalStatus == ImportStatus.Failed
+            ? Array.Empty<ImportHistory>()
+            : currentVersions)
         {
             version.IsCurrentSectionVersion = false;
             version.PostingStatus = ReturnPostingStatus.Superseded;
