@@ -26,8 +26,10 @@ public partial class ItcTrackingService : IItcTrackingService
 
         // Roll forward
         var summaries = _gstr3bSummaryRepository.Query()
-            .Where(x => x.CompanyId == companyId && x.FinancialYearId == financialYearId)
-            .OrderBy(x => x.TaxPeriod)
+            .Where(x => x.CompanyId == companyId && x.FinancialYearId == financialYearId && x.IsCurrentVersion)
+            .ToList()
+            .OrderBy(x => GetTaxPeriodSortKey(x.TaxPeriod))
+            .ThenBy(x => x.TaxPeriod)
             .ToList();
 
         decimal rolledOpening = 0m;
@@ -115,6 +117,13 @@ public partial class ItcTrackingService : IItcTrackingService
         }
 
         await _unitOfWork.SaveChangesAsync(cancellationToken);
+    }
+
+    private static DateTime GetTaxPeriodSortKey(string taxPeriod)
+    {
+        if (DateTime.TryParseExact(taxPeriod, "MMyyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var p))
+            return p;
+        return DateTime.TryParse(taxPeriod, out var p2) ? p2 : DateTime.MaxValue;
     }
 #endif
 
