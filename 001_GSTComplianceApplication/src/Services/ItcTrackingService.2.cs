@@ -119,9 +119,9 @@ namespace GSTCompliance.Application.Services
 
             // Partially claimed entries count as available here. The same figures are reused as
             // the current-year values in the result.
-            var availableCount = availableEntries.Count + partiallyClaimedEntries.Count;
+            var availableCount = availableEntries.Concat(partiallyClaimedEntries).DistinctBy(e => e.Id).Count();
             var totalBalanceAmount = allEntries.Sum(ItcLedgerAccountingPolicy.CalculateBalance);
-            var availableAmount = availableEntries.Sum(ItcLedgerAccountingPolicy.CalculateBalance) + partiallyClaimedEntries.Sum(ItcLedgerAccountingPolicy.CalculateBalance);
+            var availableAmount = availableEntries.Concat(partiallyClaimedEntries).DistinctBy(e => e.Id).Sum(ItcLedgerAccountingPolicy.CalculateBalance);
 
             // PartiallyClaimedAmount reports the amount already claimed, not what is left.
             // TotalAvailable adds the carried-forward balance to the period's available balance.

@@ -157,8 +157,8 @@ public partial class ItcTrackingService : IItcTrackingService
                 break;
             case "CurrentAvailable":
                 rows = available.Concat(partiallyClaimed).DistinctBy(e => e.Id).ToList();
-                invoiceCount = available.Count + partiallyClaimed.Count;
-                amount = available.Sum(ItcLedgerAccountingPolicy.CalculateBalance) + partiallyClaimed.Sum(ItcLedgerAccountingPolicy.CalculateBalance);
+                invoiceCount = rows.Count;
+                amount = rows.Sum(ItcLedgerAccountingPolicy.CalculateBalance);
                 title = "Claimable ITC Invoice Details";
                 basis = "Current scope available and partially claimed non-expired entries.";
                 break;
