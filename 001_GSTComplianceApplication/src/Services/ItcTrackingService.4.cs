@@ -180,6 +180,7 @@ namespace GSTCompliance.Application.Services
                     }
 
                     var proportion = entry.TotalItc > 0 ? amount / entry.TotalItc : 0m;
+                    var claimedShare = detail.ClaimedTotal > 0 ? amount / detail.ClaimedTotal : 0m;
                     await _claimHistoryRepository.AddAsync(new ItcClaimHistory
                     {
                         ItcLedgerEntryId = entry.Id,
@@ -187,10 +188,10 @@ namespace GSTCompliance.Application.Services
                         ActionDate = System.DateTime.UtcNow,
                         ReturnPeriod = returnPeriod,
                         Amount = amount,
-                        CgstAmount = detail.ClaimedCgst > 0 ? System.Math.Min(detail.ClaimedCgst, entry.CGST) : System.Math.Round(entry.CGST * proportion, 2),
-                        SgstAmount = detail.ClaimedSgst > 0 ? System.Math.Min(detail.ClaimedSgst, entry.SGST) : System.Math.Round(entry.SGST * proportion, 2),
-                        IgstAmount = detail.ClaimedIgst > 0 ? System.Math.Min(detail.ClaimedIgst, entry.IGST) : System.Math.Round(entry.IGST * proportion, 2),
-                        CessAmount = detail.ClaimedCess > 0 ? System.Math.Min(detail.ClaimedCess, entry.Cess) : System.Math.Round(entry.Cess * proportion, 2),
+                        CgstAmount = detail.ClaimedCgst > 0 ? System.Math.Min(System.Math.Round(detail.ClaimedCgst * claimedShare, 2), entry.CGST) : System.Math.Round(entry.CGST * proportion, 2),
+                        SgstAmount = detail.ClaimedSgst > 0 ? System.Math.Min(System.Math.Round(detail.ClaimedSgst * claimedShare, 2), entry.SGST) : System.Math.Round(entry.SGST * proportion, 2),
+                        IgstAmount = detail.ClaimedIgst > 0 ? System.Math.Min(System.Math.Round(detail.ClaimedIgst * claimedShare, 2), entry.IGST) : System.Math.Round(entry.IGST * proportion, 2),
+                        CessAmount = detail.ClaimedCess > 0 ? System.Math.Min(System.Math.Round(detail.ClaimedCess * claimedShare, 2), entry.Cess) : System.Math.Round(entry.Cess * proportion, 2),
                         Reason = "Invoice matched to imported filed GSTR-3B claim register" + warningSuffix,
                         Remarks = $"Source import {detail.ImportHistoryId}; source row {detail.ImportStagingRowId}.",
                         SourceImportHistoryId = detail.ImportHistoryId,
