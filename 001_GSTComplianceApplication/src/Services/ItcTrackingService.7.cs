@@ -188,15 +188,18 @@ public partial class ItcTrackingService : IItcTrackingService
         var allEntries = await _itcLedgerRepository.GetByCompanyAsync(companyId, cancellationToken: cancellationToken);
         var today = DateTime.UtcNow;
         int changedCount = 0;
+        bool expiryUpdated = false;
 
         foreach (var entry in allEntries)
         {
             // The expiry is recalculated before the expired flag is evaluated, so the flag follows
             // the current expiry rule rather than a stored date.
             var expectedExpiry = ItcLedgerAccountingPolicy.CalculateExpiryDate(entry);
+            var expiryChanged = false;
             if (entry.ExpiryDate != expectedExpiry)
             {
                 entry.ExpiryDate = expectedExpiry;
+                expiryChanged = true;
             }
 
             // The comparison is strict against the current UTC instant, so an expiry equal to now
@@ -215,11 +218,16 @@ public partial class ItcTrackingService : IItcTrackingService
                 await _itcLedgerRepository.UpdateAsync(entry, cancellationToken);
                 changedCount++;
             }
+            else if (expiryChanged)
+            {
+                await _itcLedgerRepository.UpdateAsync(entry, cancellationToken);
+                expiryUpdated = true;
+            }
         }
 
-        // Changes are saved only when at least one expired flag changed state. The returned count
-        // covers only those transitions.
-        if (changedCount > 0)
+        // Changes are saved only when at least one expired flag or expiry date changed. The
+        // returned count covers only expired flag transitions.
+        if (changedCount > 0 || expiryUpdated)
         {
             await _unitOfWork.SaveChangesAsync(cancellationToken);
         }
