@@ -82,8 +82,8 @@ public static class PaymentLedgerEvidenceParser
 
         var headerRow = sheet.Row(1);
         var headers = new List<string>();
-        // Headers are read from column 1 up to the count of used columns.
-        for (int c = 1; c <= sheet.ColumnsUsed().Count(); c++)
+        // Headers are read from column 1 up to the last used column.
+        for (int c = 1; c <= (sheet.LastColumnUsed()?.ColumnNumber() ?? 0); c++)
         {
             headers.Add(headerRow.Cell(c).Value.ToString().Trim().ToLowerInvariant());
         }
@@ -185,8 +185,8 @@ public sealed class PaymentLedgerEvidenceService : IPaymentLedgerEvidenceService
         if (rows.Count == 0) throw new InvalidOperationException("Payment evidence contains no rows.");
 
         var bytes = await File.ReadAllBytesAsync(sourceFilePath, cancellationToken);
-        // The hash covers the raw file bytes, so changing a single byte gives a new hash and turns
-        // off repeat skipping for that file.
+        // The hash covers the raw file bytes and is stored with each row as a record of the
+        // source file.
         var hash = Convert.ToHexString(SHA256.HashData(bytes));
         var user = _currentUser.Username ?? "System";
         var now = _dateTime.UtcNow;
@@ -200,12 +200,11 @@ public sealed class PaymentLedgerEvidenceService : IPaymentLedgerEvidenceService
             if (row.CGST < 0 || row.SGST < 0 || row.IGST < 0 || row.Cess < 0 || row.Interest < 0 || row.LateFee < 0) throw new InvalidOperationException($"Payment evidence '{row.ReferenceNumber}' contains a negative amount.");
 
             var reference = row.ReferenceNumber.Trim();
-            // A row counts as a repeat only when the same company already has this reference from
-            // a file with the same content hash. The same reference arriving in a file with
-            // different bytes is imported again.
+            // A row counts as a repeat when the same company already has this reference for the
+            // same evidence type, whichever file it came from.
             var duplicate = _repository.Query().Any(x =>
                 x.CompanyId == companyId &&
-                x.SourceFileHash == hash &&
+                x.EvidenceType == evidenceType &&
                 x.ReferenceNumber == reference);
             if (duplicate) continue;
 
