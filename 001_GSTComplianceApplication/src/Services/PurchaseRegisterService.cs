@@ -179,7 +179,7 @@ public class PurchaseRegisterService : ServiceBase, IPurchaseRegisterService
 
     public async Task<PurchaseInvoiceListDto> SaveInvoiceAsync(SavePurchaseInvoiceRequest request, CancellationToken cancellationToken = default)
     {
-        RequirePermission("Purchase:View");
+        RequirePermission("Purchase:Edit");
 
         if (string.IsNullOrWhiteSpace(request.InvoiceNumber))
             throw new InvalidOperationException("Invoice number is required.");
@@ -263,7 +263,7 @@ public class PurchaseRegisterService : ServiceBase, IPurchaseRegisterService
 
     public async Task DeleteInvoiceAsync(Guid invoiceId, CancellationToken cancellationToken = default)
     {
-        RequirePermission("Purchase:View");
+        RequirePermission("Purchase:Delete");
 
         var invoice = await _purchaseRepository.GetInvoiceAsync(invoiceId, cancellationToken)
             ?? throw new InvalidOperationException("Purchase invoice was not found.");

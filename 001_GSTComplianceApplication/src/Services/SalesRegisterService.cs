@@ -95,7 +95,7 @@ public class SalesRegisterService : ServiceBase, ISalesRegisterService
 
     public async Task<SalesInvoiceListDto> SaveInvoiceAsync(SaveSalesInvoiceRequest request, CancellationToken cancellationToken = default)
     {
-        RequirePermission("Sales:View");
+        RequirePermission("Sales:Edit");
         if (string.IsNullOrWhiteSpace(request.InvoiceNumber))
         {
             throw new InvalidOperationException("Invoice number is required.");
@@ -167,7 +167,7 @@ public class SalesRegisterService : ServiceBase, ISalesRegisterService
 
     public async Task DeleteInvoiceAsync(Guid invoiceId, CancellationToken cancellationToken = default)
     {
-        RequirePermission("Sales:View");
+        RequirePermission("Sales:Delete");
         var invoice = await _salesRepository.GetInvoiceAsync(invoiceId, cancellationToken)
             ?? throw new InvalidOperationException("Sales invoice was not found.");
         await _salesRepository.DeleteInvoiceAsync(invoice, cancellationToken);
