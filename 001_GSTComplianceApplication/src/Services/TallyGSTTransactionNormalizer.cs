@@ -199,7 +199,7 @@ public sealed class TallyGSTTransactionNormalizer : ITallyGSTTransactionNormaliz
         if (hasMappedLedger || hasUsableTaxLine || hasTaxLineGap) return TallyGSTClassificationStatus.PartiallyClassified;
         // Reached only when there are no tax lines and every ledger is Unknown, which includes
         // having no ledgers at all.
-        return voucher.GSTContext.GSTStatusApplicable != true ? TallyGSTClassificationStatus.Unknown : TallyGSTClassificationStatus.AdjustmentOrNonGst;
+        return voucher.GSTContext.GSTStatusApplicable == true ? TallyGSTClassificationStatus.Unknown : TallyGSTClassificationStatus.AdjustmentOrNonGst;
     }
 
     private static TallyGSTSourceState CalculateSourceState(TallyVoucherDto voucher, TallyGSTDocumentType documentType)
