@@ -37,7 +37,7 @@ namespace GSTCompliance.Infrastructure.Services
             }
             catch (FormatException)
             {
-                return string.Empty;
+                return DecryptLegacyAes(cipherText);
             }
         }
 
