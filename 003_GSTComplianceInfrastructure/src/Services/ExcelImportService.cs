@@ -183,15 +183,15 @@ public class ExcelImportService : IExcelImportService, IImportFileReader
                     var strVal = string.Empty;
                     if (val != null)
                     {
-                        // In this path dates are written as yyyy-MM-dd, while GetCellImportValue
-                        // writes dd-MM-yyyy for the ClosedXML path.
+                        // Dates are written as dd-MM-yyyy, as GetCellImportValue writes them for
+                        // the ClosedXML path, and other values use the invariant culture.
                         if (val is DateTime dt)
                         {
-                            strVal = dt.ToString("yyyy-MM-dd");
+                            strVal = dt.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture);
                         }
                         else
                         {
-                            strVal = val.ToString() ?? string.Empty;
+                            strVal = Convert.ToString(val, CultureInfo.InvariantCulture) ?? string.Empty;
                         }
                     }
                     row.Add(strVal);
