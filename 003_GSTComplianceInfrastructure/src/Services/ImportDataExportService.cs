@@ -76,10 +76,18 @@ public class ImportDataExportService : IImportDataExportService
     }
 
     /// <summary>
-    /// A JSON null gives an empty dictionary. A non-null result uses the serializer's default key
-    /// comparer, so key lookups in it are case-sensitive.
+    /// A JSON null gives an empty dictionary. Key lookups in the result ignore case, and when a row
+    /// repeats a key in another casing the first value is kept.
     /// </summary>
     private static Dictionary<string, string?> ReadRawValues(string json)
-        => JsonSerializer.Deserialize<Dictionary<string, string?>>(json)
-            ?? new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
+    {
+        var values = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
+        foreach (var pair in JsonSerializer.Deserialize<Dictionary<string, string?>>(json)
+            ?? new Dictionary<string, string?>())
+        {
+            values.TryAdd(pair.Key, pair.Value);
+        }
+
+        return values;
+    }
 }
