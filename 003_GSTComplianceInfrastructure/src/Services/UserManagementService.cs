@@ -86,6 +86,11 @@ public sealed class UserManagementService : IUserManagementService
         }
         ValidatePassword(request.Password);
 
+        if (state.Users.Any(x => x.Email.Equals(email, StringComparison.OrdinalIgnoreCase)))
+        {
+            throw new InvalidOperationException("User email already exists.");
+        }
+
         // Restores the Admin role if someone removed it, because the new user is assigned the role
         // by name and login fails when the role name is not found.
         if (!state.Roles.Any(x => x.RoleName.Equals("Admin", StringComparison.OrdinalIgnoreCase)))
