@@ -287,8 +287,9 @@ public sealed class LiveTallyGSTVoucherSource : ITallyGSTVoucherSource
     private static IEnumerable<TallyLedgerEntryDto> ParseLedgerEntries(XElement voucher)
     {
         // Both list names are matched at any depth below the voucher. If a reply carries both
-        // lists or nested ones, each matching element produces its own entry.
-        foreach (var ledger in voucher.Descendants().Where(x => string.Equals(x.Name.LocalName, "ALLLEDGERENTRIES.LIST", StringComparison.OrdinalIgnoreCase) || string.Equals(x.Name.LocalName, "LEDGERENTRIES.LIST", StringComparison.OrdinalIgnoreCase)))
+        // lists, only ALLLEDGERENTRIES.LIST is used; nested matches each produce their own entry.
+        var allLedgers = voucher.Descendants().Where(x => string.Equals(x.Name.LocalName, "ALLLEDGERENTRIES.LIST", StringComparison.OrdinalIgnoreCase)).ToList();
+        foreach (var ledger in allLedgers.Count > 0 ? allLedgers : voucher.Descendants().Where(x => string.Equals(x.Name.LocalName, "LEDGERENTRIES.LIST", StringComparison.OrdinalIgnoreCase)))
         {
             var name = ChildValue(ledger, "LEDGERNAME");
             var amount = ParseDecimal(ChildValue(ledger, "AMOUNT"));
@@ -308,14 +309,14 @@ public sealed class LiveTallyGSTVoucherSource : ITallyGSTVoucherSource
 
     /// <summary>
     /// Only direct children are searched, the first case-insensitive match wins, and the value is
-    /// trimmed. An empty element yields "" rather than null, so the ?? fallbacks used with this
-    /// helper do not fire for it.
+    /// trimmed. An empty element yields null, so the ?? fallbacks used with this helper fire for
+    /// it.
     /// </summary>
     private static string? ChildValue(XElement element, string localName) =>
         element.Elements()
             .FirstOrDefault(x => string.Equals(x.Name.LocalName, localName, StringComparison.OrdinalIgnoreCase))
             ?.Value
-            ?.Trim();
+            ?.Trim() is { Length: > 0 } value ? value : null;
 
     private static DateTime? ParseTallyDate(string? value)
     {
