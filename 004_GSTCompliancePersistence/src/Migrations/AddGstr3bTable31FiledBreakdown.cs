@@ -74,7 +74,7 @@ namespace GSTCompliance.Persistence.Migrations
             migrationBuilder.Sql(
                 @"UPDATE Gstr3bSummaries
 SET Table31A = OutputCGST + OutputSGST + OutputIGST + OutputCESS
-WHERE Table31A = 0;");
+WHERE CAST(Table31A AS REAL) = 0;");
         }
 
         protected override void Down(MigrationBuilder migrationBuilder)
