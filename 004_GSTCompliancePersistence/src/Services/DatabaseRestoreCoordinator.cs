@@ -28,6 +28,7 @@ public static class DatabaseRestoreCoordinator
         }
         try
         {
+            if (safetyCopy is not null && File.Exists(databasePath + "-wal")) File.Move(databasePath + "-wal", safetyCopy + "-wal");
             File.Move(pendingPath, databasePath);
             // Old WAL and shared-memory files belong to the replaced database and must not be
             // applied to the restored one.
@@ -38,7 +39,11 @@ public static class DatabaseRestoreCoordinator
         catch
         {
             // The safety copy is moved back only when no database file took its place.
-            if (safetyCopy is not null && File.Exists(safetyCopy) && !File.Exists(databasePath)) File.Move(safetyCopy, databasePath);
+            if (safetyCopy is not null && File.Exists(safetyCopy) && !File.Exists(databasePath))
+            {
+                File.Move(safetyCopy, databasePath);
+                if (File.Exists(safetyCopy + "-wal") && !File.Exists(databasePath + "-wal")) File.Move(safetyCopy + "-wal", databasePath + "-wal");
+            }
             throw;
         }
     }
