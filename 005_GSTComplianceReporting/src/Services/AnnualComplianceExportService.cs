@@ -266,7 +266,7 @@ public sealed class AnnualComplianceExportService : IAnnualComplianceExportServi
                 // The quoted percent sign is literal text, so Excel shows the stored number
                 // unchanged with "%" appended instead of multiplying it by 100; 87 displays as
                 // "87%".
-                sheet.Cell(row, 2).Style.NumberFormat.Format = "0'%'";
+                sheet.Cell(row, 2).Style.NumberFormat.Format = "0\"%\"";
             }
             else
             {
