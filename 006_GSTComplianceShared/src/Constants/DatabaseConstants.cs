@@ -73,7 +73,7 @@ public static class DatabaseConstants
     }
 
     /// <summary>
-    /// Stays null until the first successful or fallback lookup; after that every call returns the
+    /// Stays null until the first successful lookup; after that every call returns the
     /// same value for the life of the process.
     /// </summary>
     private static string _cachedPassword = null!;
@@ -127,8 +127,10 @@ public static class DatabaseConstants
         }
         catch
         {
-            // Fallback if protected data is unavailable (e.g. OS not supported or permissions fail)
-            _cachedPassword = "FALLBACK_DB_KEY_PLACEHOLDER";
+            // Protected data unavailable (e.g. OS not supported or permissions fail); the error is
+            // passed to the caller and nothing is cached, so a later call tries again.
+            _cachedPassword = null!;
+            throw;
         }
 
         return _cachedPassword;
@@ -171,8 +173,9 @@ public static class DatabaseConstants
         }
         catch
         {
-            _cachedPassword = "FALLBACK_OFFICE_DB_KEY_PLACEHOLDER";
-            return _cachedPassword;
+            // A key that was not read or saved is not kept, so a later call tries the share again.
+            _cachedPassword = null!;
+            throw;
         }
     }
 
