@@ -121,7 +121,7 @@ public class ImportTests
     }
 
     [Fact]
-    public async Task The_same_return_file_is_refused_twice_and_a_revised_one_supersedes_it()
+    public async Task The_same_return_file_is_refused_twice_and_a_revised_one_supersedes_it_but_a_failed_one_does_not()
     {
         var (company, fy) = TestHost.SeedCompany(NewGstin());
         const string header = "GSTIN/UIN of Recipient,Receiver Name,Invoice Number,Invoice date,Taxable Value,Integrated Tax";
@@ -137,6 +137,11 @@ public class ImportTests
         Assert.Equal((2, true), history.Where(x => x.Id == revised.ImportHistoryId).Select(x => (x.SectionVersion, x.IsCurrentSectionVersion)).Single());
         Assert.Equal((false, ReturnPostingStatus.Superseded),
             history.Where(x => x.Id == original.ImportHistoryId).Select(x => (x.IsCurrentSectionVersion, x.PostingStatus)).Single());
+
+        var failed = await Import(company, fy, TestData.Csv(header, "29AAGCB7383J1Z4,Bravo Ltd,,07-05-2025,700,126"), gstr1);
+        Assert.Equal(ImportStatus.Failed, failed.Status);
+        history = await TestHost.Run<IReadOnlyList<ImportHistoryDto>>("import-history", "--company", company.ToString());
+        Assert.Equal([revised.ImportHistoryId], history.Where(x => x.IsCurrentSectionVersion).Select(x => x.Id));
     }
 
     [Theory]

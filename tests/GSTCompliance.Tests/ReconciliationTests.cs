@@ -58,12 +58,13 @@ public class ReconciliationTests
         await TestData.Post(TestData.Ids(c, fy), "SalesRegister", "sales-post", [SalesHeader,
             $"{Bravo},Bravo Ltd,S-1,05-05-2025,1000,0,0,180,1180",
             $"{Bravo},Bravo Ltd,S-2,10-05-2025,2000,0,0,360,2360",
-            $"{Bravo},Bravo Ltd,S-3,12-05-2025,500,0,0,90,590"]);
+            $"{Bravo},Bravo Ltd,S-3,12-05-2025,500,0,0,90,590",
+            $"{Bravo},Bravo Ltd,S-4,05-05-2025,400,0,0,72,472"]);
         await TestData.Post(TestData.Ids(c, fy), "Gstr1", "return-post", [SalesHeader,
             $"{Bravo},Bravo Ltd,S-1,05-05-2025,1000,0,0,180,1180",
             $"{Bravo},Bravo Ltd,S-2,10-05-2025,2000,0,0,300,2300",
             $"{Other},Other Co,S-9,20-05-2025,100,9,9,0,118"], "--period", "052025", "--section", "B2B");
-        await Einvoices(c, fy, "052025", (Bravo, "S-1", 1000, 180), (Bravo, "S-2", 2000, 360));
+        await Einvoices(c, fy, "052025", (Bravo, "S-1", 1000, 180), (Bravo, "S-2", 2000, 360), (Bravo, "S-4/A", 400, 72));
 
         var rows = await TestHost.Run<IReadOnlyList<SalesReconciliationRowDto>>("reco-sales", Scope(c, fy));
         Assert.Equal("Matched", rows.Single(x => x.BookInvoiceNumber == "S-1").MatchStatus);
@@ -72,7 +73,7 @@ public class ReconciliationTests
         Assert.Equal("MissingInBooks", rows.Single(x => x.GstInvoiceNumber == "S-9").MatchStatus);
 
         var einvoice = await TestHost.Run<IReadOnlyList<SalesReconciliationRowDto>>("reco-einvoice", Scope(c, fy));
-        Assert.Equal(["Matched", "Matched", "MissingInGST"], einvoice.OrderBy(x => x.BookInvoiceNumber).Select(x => x.MatchStatus));
+        Assert.Equal(["Matched", "Matched", "MissingInGST", "PossibleMatch"], einvoice.OrderBy(x => x.BookInvoiceNumber).Select(x => x.MatchStatus));
         var summary = await TestHost.Run<SalesReconciliationSummaryDto>("reco-einvoice-summary", Scope(c, fy));
         Assert.Equal(2, summary.MatchedCount);
     }
@@ -83,6 +84,7 @@ public class ReconciliationTests
         var (c, fy) = await BooksAndGstr2b();
         await TestData.Post(TestData.Ids(c, fy), "SalesRegister", "sales-post", [SalesHeader, $"{Bravo},Bravo Ltd,S-1,{D},5000,0,0,900,5900"]);
         await TestData.Post(TestData.Ids(c, fy), "Gstr3B", "return-post", ["Return Period,Outward IGST,ITC IGST", $"{Period},1000,500"], "--period", Period, "--section", "FiledSummary");
+        await TestData.Post(TestData.Ids(c, fy), "Gstr3B", "return-post", ["Return Period,ITC IGST", $"{Period},500"], "--period", Period, "--section", "4A(5)");
 
         var books = await TestHost.Run<Gstr3bReconciliationDto>("reco-3b", CurrentScope(c, fy));
         Assert.Equal((900m, 1000m, 630m, 500m, "High Risk"), (books.BooksOutputTotal, books.Gstr3bOutputTotal, books.BooksItcTotal, books.Gstr3bItcTotal, books.OutputRiskLevel));

@@ -98,6 +98,13 @@ public class RegisterTests
             "--number", "S-9", "--date", "2025-05-20", "--gstin", "27AABCU9603R1ZN", "--customer", "Charlie Co", "--taxable", "300", "--cgst", "27", "--sgst", "27");
         var saved = await TestHost.Run<SalesInvoiceDetailDto>("sale", "--id", added.Id.ToString());
         Assert.Equal(("S-9", 354m, 300m, 27m), (saved.InvoiceNumber, saved.InvoiceValue, saved.Items.Single().TaxableValue, saved.Items.Single().CGST));
+
+        await TestHost.AsUser("viewer", async () =>
+        {
+            var refused = await Assert.ThrowsAsync<UnauthorizedAccessException>(() => TestHost.Run("sales-delete", "--id", added.Id.ToString()));
+            Assert.Equal("Access denied. Required permission: Sales:Delete.", refused.Message);
+        }, "Viewer", "Sales:View");
+        Assert.NotNull(await TestHost.Run<SalesInvoiceDetailDto>("sale", "--id", added.Id.ToString()));
     }
 
     [Fact]

@@ -78,10 +78,10 @@ public static class TestHost
     public static Task<LoginResultDto> SignInAdminAsync() =>
         Program.SignInAsync(Services, CliArgs.Parse(["login", "--user", AdminName, "--password", AdminPassword]));
 
-    /// <summary>Runs an action signed in as another user with every permission, then signs the admin back in.</summary>
-    public static async Task AsUser(string userName, Func<Task> action)
+    /// <summary>Runs an action signed in as another user, by default an admin with every permission, then signs the admin back in.</summary>
+    public static async Task AsUser(string userName, Func<Task> action, string role = "Admin", params string[] permissions)
     {
-        Services.GetRequiredService<ICurrentUserService>().SignIn(Guid.NewGuid(), userName, userName + "@example.test", "Admin", ["*"]);
+        Services.GetRequiredService<ICurrentUserService>().SignIn(Guid.NewGuid(), userName, userName + "@example.test", role, permissions.Length > 0 ? permissions : ["*"]);
         try { await action(); }
         finally { await SignInAdminAsync(); }
     }
