@@ -9,6 +9,11 @@ using GSTCompliance.Domain.Enums;
 using GSTCompliance.Domain.Interfaces.Repositories;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
+using System.Text.Json;
+using GSTCompliance.Domain.Exceptions;
+using GSTCompliance.Domain.Interfaces;
+using System.Linq.Expressions;
+using System.Collections.Concurrent;
 
 namespace GSTCompliance.Application.Services;
 
