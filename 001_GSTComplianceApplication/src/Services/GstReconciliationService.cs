@@ -255,7 +255,7 @@ public partial class GstReconciliationService : IGstReconciliationService
 
         // Tax from all three matched buckets, including possible matches.
         var bookAvailableForItc = matchedTax + partialTax + possibleTax;
-        var onlyGstAmount = onlyBookTax;
+        var itcRiskTax = onlyBookTax;
 
         return new ReconciliationSummaryDto(
             matchedCount,
@@ -273,6 +273,6 @@ public partial class GstReconciliationService : IGstReconciliationService
             gstInvoiceCount,
             gstTax,
             bookAvailableForItc,
-            onlyGstAmount);
+            itcRiskTax);
     }
 }
