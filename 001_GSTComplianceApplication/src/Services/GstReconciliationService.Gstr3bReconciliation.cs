@@ -59,7 +59,7 @@ public partial class GstReconciliationService : IGstReconciliationService
             .Select(x => x.Id)
             .ToHashSet();
 
-        var orphanedRawData = new List<Gstr3bRawData>();
+        var authoritativeRawData = new List<Gstr3bRawData>();
         var legacyRawData = new List<Gstr3bRawData>();
 
         foreach (var raw in rawData)
@@ -87,7 +87,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                 // Gstr3b2b version; rows from any other import are dropped here and never reach
                 // the legacy list.
                 if (authoritativeImportVersionIds.Contains(sourceImportHistoryId.Value))
-                    orphanedRawData.Add(raw);
+                    authoritativeRawData.Add(raw);
             }
             else
             {
@@ -102,7 +102,7 @@ public partial class GstReconciliationService : IGstReconciliationService
             .Select(g => g.OrderByDescending(x => x.DownloadedAt).First())
             .ToList();
 
-        var allSettledRawData = orphanedRawData.Concat(deduplicatedLegacyRawData)
+        var allSettledRawData = authoritativeRawData.Concat(deduplicatedLegacyRawData)
             .Where(raw => {
                 // A row whose period cannot be parsed is excluded. Otherwise the parsed period
                 // must lie within both scope bounds, inclusive.
@@ -169,7 +169,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                     var movementType = root.TryGetProperty("movement_type", out var mtEl) ? mtEl.GetString() : null;
                     // Reversal and PermanentReversal movements negate ITC only; outward tax from
                     // the same row is still added. The match ignores case.
-                    decimal fraction = string.Equals(movementType, "Reversal", StringComparison.OrdinalIgnoreCase)
+                    decimal itcSign = string.Equals(movementType, "Reversal", StringComparison.OrdinalIgnoreCase)
                                     || string.Equals(movementType, "PermanentReversal", StringComparison.OrdinalIgnoreCase)
                                     ? -1.0m
                                     : 1.0m;
@@ -180,10 +180,10 @@ public partial class GstReconciliationService : IGstReconciliationService
                     gstr3bOutputCess += ReadGstr3bDecimal(root, "outward_cess", "OutwardCess");
 
                     // Subtract reversals from ITC if applicable
-                    gstr3bItcCgst += ReadGstr3bDecimal(root, "itc_cgst", "ItcCgst") * fraction;
-                    gstr3bItcSgst += ReadGstr3bDecimal(root, "itc_sgst", "ItcSgst") * fraction;
-                    gstr3bItcIgst += ReadGstr3bDecimal(root, "itc_igst", "ItcIgst") * fraction;
-                    gstr3bItcCess += ReadGstr3bDecimal(root, "itc_cess", "ItcCess") * fraction;
+                    gstr3bItcCgst += ReadGstr3bDecimal(root, "itc_cgst", "ItcCgst") * itcSign;
+                    gstr3bItcSgst += ReadGstr3bDecimal(root, "itc_sgst", "ItcSgst") * itcSign;
+                    gstr3bItcIgst += ReadGstr3bDecimal(root, "itc_igst", "ItcIgst") * itcSign;
+                    gstr3bItcCess += ReadGstr3bDecimal(root, "itc_cess", "ItcCess") * itcSign;
                 }
                 catch (System.Exception)
                 {
