@@ -229,8 +229,8 @@ public partial class GstReconciliationService : IGstReconciliationService
             }
             // Without the sheet suffix, imports of different sheets for the same month would share
             // one Period value, e.g. "042024|B2B".
-            var sectionSuffix = !string.IsNullOrEmpty(history.WorksheetName) ? $"|{history.WorksheetName}" : "";
-            var uniquePeriod = targetPeriod + sectionSuffix;
+            var sheetSuffix = !string.IsNullOrEmpty(history.WorksheetName) ? $"|{history.WorksheetName}" : "";
+            var uniquePeriod = targetPeriod + sheetSuffix;
 
             var rawData1 = new Gstr1RawData
             {
