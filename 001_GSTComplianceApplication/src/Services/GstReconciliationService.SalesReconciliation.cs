@@ -472,7 +472,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                 // Only total tax decides the B2C status. Taxable value and invoice value are
                 // reported but not compared.
                 var status = taxDiff <= amountTolerance ? "Matched" : "PartialMatch";
-                var exp = status == "Matched" ? $"B2C outward supply consolidated state-wise match (POS {key.POS}, Rate {key.Rate}%)." : $"B2C outward supply tax amount differs by INR {taxDiff:F2}: Books = {locTax:F2}, Portal = {gstrTax:F2}.";
+                var explanation = status == "Matched" ? $"B2C outward supply consolidated state-wise match (POS {key.POS}, Rate {key.Rate}%)." : $"B2C outward supply tax amount differs by INR {taxDiff:F2}: Books = {locTax:F2}, Portal = {gstrTax:F2}.";
 
                 // Amounts are group sums. The first portal row only supplies number, date, period,
                 // section and category.
@@ -512,7 +512,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                     GstDocumentCategory = firstGstr.DocumentCategory,
 
                     MatchStatus = status,
-                    Explanation = exp
+                    Explanation = explanation
                 });
             }
             else
@@ -606,7 +606,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                 var gstrTaxable = gstrGroup != null ? gstrGroup.Sum(x => x.TaxableValue) : 0m;
                 var diff = Math.Abs(locTaxable - gstrTaxable);
                 var status = diff <= amountTolerance ? "Matched" : "PartialMatch";
-                var exp = status == "Matched"
+                var explanation = status == "Matched"
                     ? $"NIL/Exempt outward supply consolidated match for {nilKey}."
                     : $"NIL/Exempt outward supply taxable value differs by INR {diff:F2}: Books = {locTaxable:F2}, Portal = {gstrTaxable:F2}.";
 
@@ -637,7 +637,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                         GstDocumentCategory = firstGstr.DocumentCategory,
 
                         MatchStatus = status,
-                        Explanation = exp
+                        Explanation = explanation
                     });
                 }
                 else if (localGroup != null)
