@@ -139,7 +139,7 @@ public partial class ItcTrackingService : IItcTrackingService
             }
         }
 
-        RecalculateMonthlySummary(inScopeEntries);
+        LogMonthlySummary(inScopeEntries);
 
         progress?.Report("Saving ITC ledger...");
         // Saved before merging because the merge reloads entries from the repository and must see
@@ -532,7 +532,7 @@ public partial class ItcTrackingService : IItcTrackingService
     /// ITC, remaining balance and stale entries, by tax period (the invoice month when no tax
     /// period is stored).
     /// </summary>
-    private static void RecalculateMonthlySummary(IReadOnlyCollection<ItcLedgerEntry> entries)
+    private static void LogMonthlySummary(IReadOnlyCollection<ItcLedgerEntry> entries)
     {
         var months = entries
             .Where(e => !e.IsDeleted)
