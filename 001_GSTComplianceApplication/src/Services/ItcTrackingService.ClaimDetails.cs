@@ -400,7 +400,7 @@ public partial class ItcTrackingService : IItcTrackingService
             .ThenBy(x => x.WorksheetName)
             .ToList();
 
-        var canonical = new List<Gstr3bClaimDetail>();
+        var seededRows = new List<Gstr3bClaimDetail>();
         foreach (var import in filedImports)
         {
             var details = await _importHistoryRepository.GetDetailsAsync(import.Id, cancellationToken);
@@ -500,13 +500,13 @@ public partial class ItcTrackingService : IItcTrackingService
                     ClaimedTotal = claimTotal
                 };
                 await _claimDetailRepository.AddAsync(claimRow, cancellationToken);
-                canonical.Add(claimRow);
+                seededRows.Add(claimRow);
             }
         }
 
         // Nothing is saved when every row is already seeded or none belongs to the period.
-        if (canonical.Count == 0)
-            return canonical;
+        if (seededRows.Count == 0)
+            return seededRows;
 
         var summary = _gstr3bSummaryRepository.Query()
             .Where(x => x.CompanyId == companyId &&
@@ -525,18 +525,18 @@ public partial class ItcTrackingService : IItcTrackingService
                 Version = 1,
                 IsCurrentVersion = true,
                 FilingStatus = "Filed",
-                ClaimedCGST = canonical.Sum(x => x.ClaimedCgst),
-                ClaimedSGST = canonical.Sum(x => x.ClaimedSgst),
-                ClaimedIGST = canonical.Sum(x => x.ClaimedIgst),
-                ClaimedCESS = canonical.Sum(x => x.ClaimedCess),
-                Table4A = canonical.Sum(x => x.ClaimedTotal),
+                ClaimedCGST = seededRows.Sum(x => x.ClaimedCgst),
+                ClaimedSGST = seededRows.Sum(x => x.ClaimedSgst),
+                ClaimedIGST = seededRows.Sum(x => x.ClaimedIgst),
+                ClaimedCESS = seededRows.Sum(x => x.ClaimedCess),
+                Table4A = seededRows.Sum(x => x.ClaimedTotal),
                 CreatedOn = DateTime.UtcNow
             };
             await _gstr3bSummaryRepository.AddAsync(summary, cancellationToken);
         }
 
         await _unitOfWork.SaveChangesAsync(cancellationToken);
-        return canonical;
+        return seededRows;
     }
 
     /// <summary>
