@@ -38,7 +38,7 @@ namespace GSTCompliance.Application.Services
             var totalOpeningBalance = historicalEntries.Sum(e => e.BalanceItc);
             var openingBalanceCount = historicalEntries.Count;
 
-            var allEntries = FilterLedgerEntries(allEntriesRaw, scope);
+            var currentScopeEntries = FilterLedgerEntries(allEntriesRaw, scope);
 
             // Themed wise (Lifecycle Modifiers from Claim History)
             var historyList = _claimHistoryRepository.Query()
@@ -49,18 +49,18 @@ namespace GSTCompliance.Application.Services
  
             // Credit notes count as available whatever their status, as long as they are not
             // expired. The expired list below never includes them.
-            var availableEntries = allEntries
+            var availableEntries = currentScopeEntries
                 .Where(e => (e.Status == ItcStatus.Available || e.DocumentCategory == DocumentCategory.CreditNote) && !e.IsExpired)
                 .ToList();
 
-            var partiallyClaimedEntries = allEntries
+            var partiallyClaimedEntries = currentScopeEntries
                 .Where(e => e.Status == ItcStatus.PartiallyClaimed && !e.IsExpired)
                 .ToList();
 
             // These are Claim history rows and they feed ClaimedCount and ClaimedAmount. The count
             // takes distinct ledger entries, so several claims on one entry count once, while the
             // amount adds up every claim.
-            var reversedEntries = historyList
+            var claimedEntries = historyList
                 .Where(x => x.ActionType == "Claim")
                 .ToList();
 
@@ -73,28 +73,28 @@ namespace GSTCompliance.Application.Services
                 .Where(x => x.ActionType == "Reclaim")
                 .ToList();
 
-            var expiredEntries = allEntries
+            var expiredEntries = currentScopeEntries
                 .Where(e => (e.Status == ItcStatus.Expired || e.IsExpired) && e.DocumentCategory != DocumentCategory.CreditNote)
                 .ToList();
 
             // At Risk: Not expired, expires within 30 days, and has an unutilized balance
-            var atRiskEntries = allEntries
+            var atRiskEntries = currentScopeEntries
                 .Where(e => !e.IsExpired && e.ExpiryDate.HasValue && e.ExpiryDate.Value <= atRiskThreshold &&
                            (e.Status == ItcStatus.Available || e.Status == ItcStatus.PartiallyClaimed))
                 .ToList();
 
             // Matched and unmatched split the period entries using the same test, so together they
             // cover every entry exactly once.
-            var matchedEntries = allEntries
+            var matchedEntries = currentScopeEntries
                 .Where(e => IsMatchedForItcDashboard(e))
                 .ToList();
 
-            var unmatchedEntries = allEntries
+            var unmatchedEntries = currentScopeEntries
                 .Where(e => !IsMatchedForItcDashboard(e))
                 .ToList();
 
-            var booksItcEntries = allEntries.Where(IsBooksItcEntry).ToList();
-            var portalItcEntries = allEntries.Where(IsPortalItcEntry).ToList();
+            var booksItcEntries = currentScopeEntries.Where(IsBooksItcEntry).ToList();
+            var portalItcEntries = currentScopeEntries.Where(IsPortalItcEntry).ToList();
             // An entry can sit in both the carried-forward list and the period lists, so
             // DistinctBy on Id keeps it to one count and one balance in the pending totals.
             var pendingToClaimEntries = historicalEntries.Concat(availableEntries).Concat(partiallyClaimedEntries).DistinctBy(e => e.Id).ToList();
@@ -120,7 +120,7 @@ namespace GSTCompliance.Application.Services
             // Partially claimed entries count as available here. The same figures are reused as
             // the current-year values in the result.
             var availableCount = availableEntries.Concat(partiallyClaimedEntries).DistinctBy(e => e.Id).Count();
-            var totalBalanceAmount = allEntries.Sum(ItcLedgerAccountingPolicy.CalculateBalance);
+            var totalBalanceAmount = currentScopeEntries.Sum(ItcLedgerAccountingPolicy.CalculateBalance);
             var availableAmount = availableEntries.Concat(partiallyClaimedEntries).DistinctBy(e => e.Id).Sum(ItcLedgerAccountingPolicy.CalculateBalance);
 
             // PartiallyClaimedAmount reports the amount already claimed, not what is left.
@@ -133,8 +133,8 @@ namespace GSTCompliance.Application.Services
                 AvailableCount = availableCount,
                 AvailableAmount = availableAmount,
 
-                ClaimedCount = reversedEntries.Select(x => x.ItcLedgerEntryId).Distinct().Count(),
-                ClaimedAmount = reversedEntries.Sum(x => x.Amount),
+                ClaimedCount = claimedEntries.Select(x => x.ItcLedgerEntryId).Distinct().Count(),
+                ClaimedAmount = claimedEntries.Sum(x => x.Amount),
 
                 PartiallyClaimedCount = partiallyClaimedEntries.Count,
                 PartiallyClaimedAmount = partiallyClaimedEntries.Sum(e => e.ClaimedAmount),
@@ -153,12 +153,12 @@ namespace GSTCompliance.Application.Services
 
                 TotalBalanceItc = totalBalanceAmount,
 
-                EligibleAmount = allEntries.Where(e => e.Eligibility == ItcEligibility.Eligible).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
-                IneligibleAmount = allEntries.Where(e => e.Eligibility == ItcEligibility.Ineligible).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
-                BlockedAmount = allEntries.Where(e => e.Eligibility == ItcEligibility.Blocked).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
-                PendingGstr2BAmount = allEntries.Where(e => e.Eligibility == ItcEligibility.PendingGstr2B).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
-                RcmAmount = allEntries.Where(e => e.Eligibility == ItcEligibility.RCM).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
-                CapitalGoodsAmount = allEntries.Where(e => e.Eligibility == ItcEligibility.CapitalGoods).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
+                EligibleAmount = currentScopeEntries.Where(e => e.Eligibility == ItcEligibility.Eligible).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
+                IneligibleAmount = currentScopeEntries.Where(e => e.Eligibility == ItcEligibility.Ineligible).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
+                BlockedAmount = currentScopeEntries.Where(e => e.Eligibility == ItcEligibility.Blocked).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
+                PendingGstr2BAmount = currentScopeEntries.Where(e => e.Eligibility == ItcEligibility.PendingGstr2B).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
+                RcmAmount = currentScopeEntries.Where(e => e.Eligibility == ItcEligibility.RCM).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
+                CapitalGoodsAmount = currentScopeEntries.Where(e => e.Eligibility == ItcEligibility.CapitalGoods).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
                 MatchedCount = matchedEntries.Count,
                 MatchedAmount = matchedItc,
                 UnmatchedCount = unmatchedEntries.Count,
