@@ -108,8 +108,8 @@ public partial class ItcTrackingService : IItcTrackingService
     {
         // Only the 500 most recent imports for the company are considered. An empty returnPeriod
         // selects every period of the year, but imports with a blank period are always excluded.
-        var tables = await _importHistoryRepository.GetRecentAsync(companyId, 500, cancellationToken);
-        var authoritativeImports = tables
+        var recentImports = await _importHistoryRepository.GetRecentAsync(companyId, 500, cancellationToken);
+        var authoritativeImports = recentImports
             .Where(x => x.FinancialYearId == financialYearId
                 && (string.IsNullOrWhiteSpace(returnPeriod) || x.ReturnPeriod == returnPeriod)
                 && !string.IsNullOrWhiteSpace(x.ReturnPeriod)
@@ -216,8 +216,8 @@ public partial class ItcTrackingService : IItcTrackingService
             // already read from the raw JSON are kept, and staging amounts are added to them.
             if (itcCgst + itcSgst + itcIgst + itcCess == 0)
             {
-                var tables = await _importHistoryRepository.GetRecentAsync(companyId, 100, cancellationToken);
-                var imports = tables.Where(x => x.FinancialYearId == financialYearId
+                var recentImports = await _importHistoryRepository.GetRecentAsync(companyId, 100, cancellationToken);
+                var imports = recentImports.Where(x => x.FinancialYearId == financialYearId
                     && x.ImportType == ImportType.Gstr2aInvoices
                     && x.ReturnPeriod == returnPeriod
                     && x.IsCurrentSectionVersion
