@@ -205,7 +205,7 @@ public partial class ItcTrackingService : IItcTrackingService
         var text = GetMappedText(values, keys);
         // Invariant culture is tried before current culture, so "1,234.50" reads as 1234.50.
         // Unparseable or missing text yields 0.
-        return decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var invariant) || decimal.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out invariant) ? invariant : 0m;
+        return decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed) || decimal.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out parsed) ? parsed : 0m;
     }
 
     public async Task<IReadOnlyList<FiledItcClaimDetailDto>> GetFiledClaimDetailsAsync(
