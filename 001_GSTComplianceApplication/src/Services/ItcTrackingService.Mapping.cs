@@ -33,10 +33,10 @@ public partial class ItcTrackingService : IItcTrackingService
             daysToExpiry = Math.Max(0, diff);
         }
 
-        var invoiceKey = (NormalizeGstin(entry.SupplierGSTIN), NormalizePeriod(entry.Gstr2bReturnPeriod));
+        var complianceKey = (NormalizeGstin(entry.SupplierGSTIN), NormalizePeriod(entry.Gstr2bReturnPeriod));
         // Both key parts are normalized, so the lookup must be built with the same normalization.
         // A supplier and period missing from it is reported as "Filed".
-        var vendorFilingStatus = complianceLookup.TryGetValue(invoiceKey, out var filingStatus)
+        var vendorFilingStatus = complianceLookup.TryGetValue(complianceKey, out var filingStatus)
             ? filingStatus
             : "Filed";
 
