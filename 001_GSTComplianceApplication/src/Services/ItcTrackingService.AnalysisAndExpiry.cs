@@ -142,7 +142,7 @@ public partial class ItcTrackingService : IItcTrackingService
         var today = DateTime.UtcNow;
         var thresholdDate = today.AddDays(daysThreshold);
 
-        var alerts = filteredEntries
+        return filteredEntries
             .Where(e => e.ExpiryDate.HasValue && !e.IsExpired &&
                         e.ExpiryDate.Value <= thresholdDate &&
                         (e.Status == ItcStatus.Available || e.Status == ItcStatus.PotentialRisk))
@@ -173,8 +173,6 @@ public partial class ItcTrackingService : IItcTrackingService
                 };
             })
             .ToList();
-
-        return alerts;
     }
 
     // ---------------------------------------------------------------------------
@@ -529,11 +527,10 @@ public partial class ItcTrackingService : IItcTrackingService
         var codes = _reasonCodeRepository.Query().ToList();
         // Keys are compared case-insensitively, so two codes that differ only by case make
         // ToDictionary throw.
-        var lookup = codes.ToDictionary(
+        return Task.FromResult(codes.ToDictionary(
             x => x.Code.ToUpperInvariant(),
             x => x.Description,
-            StringComparer.OrdinalIgnoreCase);
-        return Task.FromResult(lookup);
+            StringComparer.OrdinalIgnoreCase));
     }
 
     private static string NormalizePeriod(string? value)

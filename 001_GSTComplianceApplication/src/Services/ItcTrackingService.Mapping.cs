@@ -29,8 +29,7 @@ public partial class ItcTrackingService : IItcTrackingService
         {
             // TimeSpan.Days truncates, so 1 day 20 hours left shows as 1. A past expiry date on an
             // entry not yet flagged expired gives a negative difference, which is clamped to 0.
-            var diff = (entry.ExpiryDate.Value - DateTime.UtcNow).Days;
-            daysToExpiry = Math.Max(0, diff);
+            daysToExpiry = Math.Max(0, (entry.ExpiryDate.Value - DateTime.UtcNow).Days);
         }
 
         var complianceKey = (NormalizeGstin(entry.SupplierGSTIN), NormalizePeriod(entry.Gstr2bReturnPeriod));
