@@ -14,8 +14,7 @@ public partial class GstReconciliationService : IGstReconciliationService
         CancellationToken cancellationToken = default)
     {
         // Both summaries go through one builder, so their totals follow the same rules.
-        var rows = await ReconcileSalesAsync(scope, amountTolerance, cancellationToken);
-        return BuildSalesSummary(rows);
+        return BuildSalesSummary(await ReconcileSalesAsync(scope, amountTolerance, cancellationToken));
     }
 
     public async Task<SalesReconciliationSummaryDto> GetEinvoiceSalesSummaryAsync(
@@ -23,8 +22,7 @@ public partial class GstReconciliationService : IGstReconciliationService
         decimal amountTolerance = 1.0m,
         CancellationToken cancellationToken = default)
     {
-        var rows = await ReconcileEinvoiceSalesAsync(scope, amountTolerance, cancellationToken);
-        return BuildSalesSummary(rows);
+        return BuildSalesSummary(await ReconcileEinvoiceSalesAsync(scope, amountTolerance, cancellationToken));
     }
 
     /// <summary>
