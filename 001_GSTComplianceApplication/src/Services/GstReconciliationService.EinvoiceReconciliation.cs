@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using GSTCompliance.Application.Common.Exceptions;
 using GSTCompliance.Application.Common.Security;
 using GSTCompliance.Application.Features.Reconciliation.DTOs;
+using GSTCompliance.Domain.Constants;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
 
@@ -138,12 +139,12 @@ public partial class GstReconciliationService : IGstReconciliationService
             }
 
 
-            if (daysDiff > 5 && taxDiff > amountTolerance)
+            if (daysDiff > DomainConstants.DefaultDateToleranceDays && taxDiff > amountTolerance)
             {
                 status = "PossibleMatch";
                 remarks = $"E-invoice date differs by {daysDiff} days and tax differs by INR {taxDiff:F2}.";
             }
-            else if (daysDiff > 5)
+            else if (daysDiff > DomainConstants.DefaultDateToleranceDays)
             {
                 status = "PossibleMatch";
                 remarks = $"E-invoice date differs by {daysDiff} days.";

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using GSTCompliance.Application.Common.Security;
 using GSTCompliance.Application.Features.Reconciliation.DTOs;
+using GSTCompliance.Domain.Constants;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
 using GSTCompliance.Shared;
@@ -179,14 +180,14 @@ namespace GSTCompliance.Application.Services
                     // 7 days apart and a tax gap of 12.00 lands here. The same 7 days with a gap
                     // of 3.00 falls to the date-only branch, and the tax gap goes unreported.
                     // Exactly 5 days, or a tax gap equal to the tolerance, is not flagged.
-                    if (dayDiff > 5 && taxDiff > amountTolerance * 10)
+                    if (dayDiff > DomainConstants.DefaultDateToleranceDays && taxDiff > amountTolerance * 10)
                     {
                         matchStatus = "PossibleMatch";
                         explanation = $"Date differs by {dayDiff} days and Tax differs by INR {taxDiff:F2}.";
                         exType = ReconciliationExceptionType.DuplicateInvoice;
                         reasonCode = "RC006";
                     }
-                    else if (dayDiff > 5)
+                    else if (dayDiff > DomainConstants.DefaultDateToleranceDays)
                     {
                         matchStatus = "PossibleMatch";
                         explanation = $"Invoice date differs by {dayDiff} days: Books = {book.InvoiceDate:dd-MM-yyyy}, Portal = {match.InvoiceDate:dd-MM-yyyy}.";

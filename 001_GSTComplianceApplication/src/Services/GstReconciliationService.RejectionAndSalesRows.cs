@@ -1,4 +1,5 @@
 using GSTCompliance.Application.Features.Reconciliation.DTOs;
+using GSTCompliance.Domain.Constants;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
 using GSTCompliance.Domain.Interfaces.Repositories;
@@ -336,7 +337,7 @@ namespace GSTCompliance.Application.Services
         /// </summary>
         internal static string GetFunctionalDocType(SalesInvoice inv)
         {
-            var isB2B = !string.IsNullOrWhiteSpace(inv.CustomerGSTIN) && inv.CustomerGSTIN.Length >= 15;
+            var isB2B = !string.IsNullOrWhiteSpace(inv.CustomerGSTIN) && inv.CustomerGSTIN.Length >= DomainConstants.GstinLength;
             var isIntraState = true;
 
             if (!string.IsNullOrWhiteSpace(inv.CustomerGSTIN) && inv.CustomerGSTIN.Length >= 2)

@@ -1,5 +1,6 @@
 using GSTCompliance.Application.Common.Security;
 using GSTCompliance.Application.Features.Reconciliation.DTOs;
+using GSTCompliance.Domain.Constants;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
 
@@ -113,12 +114,12 @@ public partial class GstReconciliationService : IGstReconciliationService
                 // days and a tax gap over 10.00. A 7-day gap with a 3.00 tax gap reports only the
                 // date, and a 2-day gap with a 3.00 tax gap gives PartialMatch. When triggered,
                 // these branches replace the status and text set for a category mismatch above.
-                if (dateDiff > 5 && taxDiff > amountTolerance * 10)
+                if (dateDiff > DomainConstants.DefaultDateToleranceDays && taxDiff > amountTolerance * 10)
                 {
                     matchStatus = "PossibleMatch";
                     explanation = $"Date differs by {dateDiff} days and Tax differs by INR {taxDiff:F2}.";
                 }
-                else if (dateDiff > 5)
+                else if (dateDiff > DomainConstants.DefaultDateToleranceDays)
                 {
                     matchStatus = "PossibleMatch";
                     explanation = $"Invoice date differs by {dateDiff} days: Books = {book.InvoiceDate:dd-MM-yyyy}, Portal = {exactMatch.InvoiceDate:dd-MM-yyyy}.";
