@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using GSTCompliance.Application.Common.Exceptions;
 using GSTCompliance.Application.Common.Security;
 using GSTCompliance.Application.Features.Reconciliation.DTOs;
+using GSTCompliance.Domain.Constants;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
 using GSTCompliance.Domain.Interfaces.Repositories;
@@ -30,7 +31,7 @@ namespace GSTCompliance.Application.Services
             progress?.Report("Running reconciliation to generate ITC ledger...");
             var reconciliationRows = await _reconciliationService.ReconcileAsync(
                 scope,
-                1.0m,
+                DomainConstants.DefaultAmountTolerance,
                 cancellationToken);
 
             return await TrackReconciliationRowsAsync(scope, reconciliationRows, progress, cancellationToken);
