@@ -222,13 +222,13 @@ namespace GSTCompliance.Application.Services
                 working.Table4D,
                 filedSnapshot);
 
-            var table3A = table31.FirstOrDefault(x => x.Code == "3.1(d)");
+            var table31D = table31.FirstOrDefault(x => x.Code == "3.1(d)");
             var table4A3 = working.Table4A.FirstOrDefault(x => x.Code == "4A-3");
             var rcmVisibility = new Gstr3bRcmVisibilityDto(
-                table3A?.Books ?? 0m,
-                table3A?.Portal ?? 0m,
-                table3A?.Variance ?? 0m,
-                table3A?.InvoiceCount ?? 0,
+                table31D?.Books ?? 0m,
+                table31D?.Portal ?? 0m,
+                table31D?.Variance ?? 0m,
+                table31D?.InvoiceCount ?? 0,
                 table4A3?.Books ?? 0m,
                 table4A3?.Portal ?? 0m,
                 table4A3?.Variance ?? 0m,
@@ -319,40 +319,40 @@ namespace GSTCompliance.Application.Services
                     && gstr1Basis.Values.TryGetValue(row.Code, out var auto)
                         ? auto
                         : row.Books;
-                var autoBreakup = row.Code == "3.1(d)"
+                var booksBreakup = row.Code == "3.1(d)"
                     ? SumPurchaseComponents(purchaseInvoices.Where(Gstr3bTable31AccountingRules.IsRcmPurchase))
                     : SumSalesComponents(salesInvoices.Where(x => Gstr3bTable31AccountingRules.MatchesSalesRow(x, row.Code)));
-                var basisBreakup = row.Code == "3.1(d)"
-                    ? autoBreakup
+                var autoBreakup = row.Code == "3.1(d)"
+                    ? booksBreakup
                     : (gstr1Basis.Breakups.TryGetValue(row.Code, out var detailedAuto)
                         ? detailedAuto
-                        : autoBreakup);
+                        : booksBreakup);
                 if (row.Code == "3.1(c)" || row.Code == "3.1(e)")
                 {
+                    booksBreakup = DisclosureValueOnly(booksBreakup);
                     autoBreakup = DisclosureValueOnly(autoBreakup);
-                    basisBreakup = DisclosureValueOnly(basisBreakup);
                 }
                 var autoBasis = gstr1Basis.UseGstr1 ? "Portal GSTR-1 import" : "Books prepared GSTR-1 basis";
-                rows.Add(AutoRow("3.1 Outward / RCM", row.Code, row.Description, autoBreakup, basisBreakup, row.Books, bookAuto, FiledValue(filed, row.Code), row.ManualAdjustment, row.FinalReturn, row.InvoiceCount, row.Code == "3.1(d)" ? "Books RCM / filed 3B basis" : autoBasis, "Imported filed GSTR-3B draft/PDF", row.DrillDownKey));
+                rows.Add(AutoRow("3.1 Outward / RCM", row.Code, row.Description, booksBreakup, autoBreakup, row.Books, bookAuto, FiledValue(filed, row.Code), row.ManualAdjustment, row.FinalReturn, row.InvoiceCount, row.Code == "3.1(d)" ? "Books RCM / filed 3B basis" : autoBasis, "Imported filed GSTR-3B draft/PDF", row.DrillDownKey));
             }
 
             foreach (var row in table4A.Where(x => x.Code != "4A-TOTAL"))
             {
-                var autoBreakup = ItcComponentsForCode(ledgerEntries, row.Code, true);
-                var booksBreakup = ItcComponentsForCode(ledgerEntries, row.Code, false);
-                rows.Add(AutoRow("4A ITC Available", row.Code, row.Description, autoBreakup, booksBreakup, row.Books, row.Portal, FiledValue(filed, row.Code), row.ManualAdjustment, row.FinalReturn, row.InvoiceCount,
+                var booksBreakup = ItcComponentsForCode(ledgerEntries, row.Code, true);
+                var autoBreakup = ItcComponentsForCode(ledgerEntries, row.Code, false);
+                rows.Add(AutoRow("4A ITC Available", row.Code, row.Description, booksBreakup, autoBreakup, row.Books, row.Portal, FiledValue(filed, row.Code), row.ManualAdjustment, row.FinalReturn, row.InvoiceCount,
                     row.Code == "4A-5" && row.FinalReturn > row.Portal ? "GSTR-2B auto-populated base; reclaim is shown separately in ITC Flow" : "GSTR-2B / ITC ledger portal basis", "Imported filed GSTR-3B draft/PDF", row.DrillDownKey));
             }
 
             foreach (var row in table4B.Where(x => x.Code != "4B-TOTAL"))
             {
-                var autoBreakup = row.Code == "4B-2"
+                var booksBreakup = row.Code == "4B-2"
                     ? SumClaimHistoryComponents(ledgerEntries, "Reversal", request.ReturnPeriod)
                     : ItcComponentsForCode(ledgerEntries, row.Code, true);
-                var booksBreakup = row.Code == "4B-2"
-                    ? autoBreakup
+                var autoBreakup = row.Code == "4B-2"
+                    ? booksBreakup
                     : ItcComponentsForCode(ledgerEntries, row.Code, false);
-                rows.Add(AutoRow("4B ITC Reversal", row.Code, row.Description, autoBreakup, booksBreakup, row.Books, row.Portal, FiledValue(filed, row.Code), row.ManualAdjustment, row.FinalReturn, row.InvoiceCount, "ITC ledger reversal working", "Imported filed GSTR-3B draft/PDF", row.DrillDownKey));
+                rows.Add(AutoRow("4B ITC Reversal", row.Code, row.Description, booksBreakup, autoBreakup, row.Books, row.Portal, FiledValue(filed, row.Code), row.ManualAdjustment, row.FinalReturn, row.InvoiceCount, "ITC ledger reversal working", "Imported filed GSTR-3B draft/PDF", row.DrillDownKey));
             }
 
             foreach (var row in table4C)
@@ -366,13 +366,13 @@ namespace GSTCompliance.Application.Services
 
             foreach (var row in table4D.Where(x => x.Code != "4D-TOTAL"))
             {
-                var autoBreakup = row.Code == "4D-1"
+                var booksBreakup = row.Code == "4D-1"
                     ? reclaimBreakup
                     : ItcComponentsForCode(ledgerEntries, row.Code, true);
-                var booksBreakup = row.Code == "4D-1"
-                    ? autoBreakup
+                var autoBreakup = row.Code == "4D-1"
+                    ? booksBreakup
                     : ItcComponentsForCode(ledgerEntries, row.Code, false);
-                rows.Add(AutoRow("4D Other ITC", row.Code, row.Description, autoBreakup, booksBreakup, row.Books, row.Code == "4D-1" ? row.Books : row.Portal, FiledValue(filed, row.Code), row.ManualAdjustment, row.FinalReturn, row.InvoiceCount, row.Code == "4D-1" ? "Current-period reclaim of earlier 4B(2) temporary reversals" : "Ineligible ITC working", "Imported filed GSTR-3B draft/PDF", row.DrillDownKey));
+                rows.Add(AutoRow("4D Other ITC", row.Code, row.Description, booksBreakup, autoBreakup, row.Books, row.Code == "4D-1" ? row.Books : row.Portal, FiledValue(filed, row.Code), row.ManualAdjustment, row.FinalReturn, row.InvoiceCount, row.Code == "4D-1" ? "Current-period reclaim of earlier 4B(2) temporary reversals" : "Ineligible ITC working", "Imported filed GSTR-3B draft/PDF", row.DrillDownKey));
             }
 
             return rows;
