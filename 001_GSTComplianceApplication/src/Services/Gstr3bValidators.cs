@@ -52,11 +52,11 @@ public static class Gstr3bSectionImportAggregator
                 // code falls through to 3.1(A).
                 var sectionCode = Text(root, "section_code").ToUpperInvariant();
 
-                var credit = Number(root, "itc_cgst");
+                var cgst = Number(root, "itc_cgst");
                 var sgst = Number(root, "itc_sgst");
                 var igst = Number(root, "itc_igst");
                 var cess = Number(root, "itc_cess");
-                var itcTotal = credit + sgst + igst + cess;
+                var itcTotal = cgst + sgst + igst + cess;
 
                 // Outward heads are summed for every section and are never signed by movement
                 // type.
@@ -98,14 +98,14 @@ public static class Gstr3bSectionImportAggregator
                 // Reversal, Ineligible, PriorPeriod and CreditNote rows subtract from the claimed
                 // heads, but the 4B/4D tables below still add the unsigned total. A Reversal row
                 // with itc_cgst 100 gives ClaimedCgst -100 and Table4B2 +100.
-                var reversal = movement is ReturnMovementType.Reversal
+                var claimSign = movement is ReturnMovementType.Reversal
                     or ReturnMovementType.Ineligible
                     or ReturnMovementType.PriorPeriod
                     or ReturnMovementType.CreditNote ? -1m : 1m;
-                result.ClaimedCgst += credit * reversal;
-                result.ClaimedSgst += sgst * reversal;
-                result.ClaimedIgst += igst * reversal;
-                result.ClaimedCess += cess * reversal;
+                result.ClaimedCgst += cgst * claimSign;
+                result.ClaimedSgst += sgst * claimSign;
+                result.ClaimedIgst += igst * claimSign;
+                result.ClaimedCess += cess * claimSign;
 
                 // Movement type is tested before section code, so a CreditNote row filed under a
                 // 4A code still lands in 4B(1). The first matching branch wins.
