@@ -73,9 +73,9 @@ public sealed class Gstr3bRecommendationService(
         var netAvailable = table4C.First(x => x.Code == "4C-NET").FinalReturn;
         var filedOutput = filed?.OutputTotal() ?? 0m;
         var filedClaimed = filed?.ClaimedTotal() ?? 0m;
-        var filedUtilizationRaw = netAvailable - filedClaimed;
-        var risk = CalculateRisk(filedUtilizationRaw, netAvailable);
-        var variances = BuildVariances(ledgers, filed, filedUtilizationRaw, request.ToleranceAmount);
+        var filedItcVariance = netAvailable - filedClaimed;
+        var risk = CalculateRisk(filedItcVariance, netAvailable);
+        var variances = BuildVariances(ledgers, filed, filedItcVariance, request.ToleranceAmount);
         var readiness = CalculateReadiness(filed, variances, risk);
         var payableRaw = Math.Max(table31.First(x => x.Code == "3.1 Total").FinalReturn - netAvailable, 0m);
         var compliance = CalculateComplianceScore(variances, risk);
@@ -85,7 +85,7 @@ public sealed class Gstr3bRecommendationService(
             Summary("Output Tax", table31.First(x => x.Code == "3.1 Total").Books, table31.First(x => x.Code == "3.1 Total").Portal,
                 table31.First(x => x.Code == "3.1 Total").Books,
                 table31.First(x => x.Code == "3.1 Total").ManualAdjustment, table31.First(x => x.Code == "3.1 Total").FinalReturn, table31.First(x => x.Code == "3.1 Total").FinalReturn - filedOutput),
-            Summary("Input Tax Credit", booksRaw, portalRaw, recommended, manual, netAvailable, filedUtilizationRaw),
+            Summary("Input Tax Credit", booksRaw, portalRaw, recommended, manual, netAvailable, filedItcVariance),
             Summary("Net Liability", Math.Max(table31.First(x => x.Code == "3.1 Total").Books - booksRaw, 0m), Math.Max(table31.First(x => x.Code == "3.1 Total").Portal - portalRaw, 0m), Math.Max(table31.First(x => x.Code == "3.1 Total").Books - recommended, 0m), 0m,
                 payableRaw, Math.Max(table31.First(x => x.Code == "3.1 Total").FinalReturn - netAvailable, 0m) - Math.Max(filedOutput - filedClaimed, 0m)),
             Summary("RCM Inward Supplies", table4A.First(x => x.Code == "4A-3").Books, table4A.First(x => x.Code == "4A-3").Portal,
@@ -98,7 +98,7 @@ public sealed class Gstr3bRecommendationService(
         return new Gstr3bWorkingDto(
             company.CompanyName, company.GSTIN!, financialYear.FYName, request.ReturnPeriod, request.DateInterpretation.ToString(),
             DateTime.Now, currentUser.Username ?? "System", filed is null ? Gstr3bWorkingStatus.BooksOnly : Gstr3bWorkingStatus.Filed,
-            booksRaw, portalRaw, recommended, manual, netAvailable, filedClaimed, filedUtilizationRaw, risk,
+            booksRaw, portalRaw, recommended, manual, netAvailable, filedClaimed, filedItcVariance, risk,
             readiness, summaries, table31, table4A, table4B, table4C, table4D, variances,
             new RecommendationDto(table31.First(x => x.Code == "3.1 Total").FinalReturn, table4A.First(x => x.Code == "4A-TOTAL").FinalReturn, table4B.First(x => x.Code == "4B-TOTAL").FinalReturn,
                 table4D.First(x => x.Code == "4D-TOTAL").FinalReturn, netAvailable, table31.First(x => x.Code == "3.1 Total").FinalReturn, payableRaw, 0m, 0m, readiness, compliance),
@@ -278,9 +278,9 @@ public sealed class Gstr3bRecommendationService(
 
             foreach (var reclaim in reclaims)
             {
-                var fullyApplied = Math.Min(reclaim.Amount, amountToApply);
-                amountToApply = Math.Max(amountToApply - fullyApplied, 0m);
-                var remainingBalance = Math.Max(reclaim.Amount - fullyApplied, 0m);
+                var applied = Math.Min(reclaim.Amount, amountToApply);
+                amountToApply = Math.Max(amountToApply - applied, 0m);
+                var remainingBalance = Math.Max(reclaim.Amount - applied, 0m);
                 var status = remainingBalance == 0m ? "Reclaimed" : reclaim.Status == "Pending" && reclaim.OriginalReturnPeriod != request.ReturnPeriod
                     ? "Eligible"
                     : reclaim.Status;
@@ -528,21 +528,21 @@ public sealed class Gstr3bRecommendationService(
                 .Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc);
             var rcmImports = ledgers.Where(x => x.PurchaseInvoiceId.HasValue && x.SupplyCategory == SupplyCategory.ImportServices)
                 .Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc);
-            var booksProtected = booksRcm + rcmImports;
-            var filedRcmAndIsd = filed.Table4A2 + filed.Table4A3;
-            if (Math.Abs(booksProtected - filed.Table31D) > tolerance)
+            var booksRcmLiability = booksRcm + rcmImports;
+            var filedRcmItc = filed.Table4A2 + filed.Table4A3;
+            if (Math.Abs(booksRcmLiability - filed.Table31D) > tolerance)
             {
-                var difference = filed.Table31D - booksProtected;
+                var difference = filed.Table31D - booksRcmLiability;
                 var rcmClassification = Classify(difference, tolerance);
                 result.Add(new VarianceDto("RCM books liability differs from filed 3.1(d)", rcmClassification,
                     Severity(rcmClassification), difference, ledgers.Count(x => x.IsRcm && x.PurchaseInvoiceId.HasValue),
                     "Review RCM transactions and the cash-paid liability reported in GSTR-3B.", "GSTR-3B Working Paper", "RCM_LIABILITY"));
             }
 
-            if (RcmReconciliationPolicy.ClaimExceedsReportedLiability(filedRcmAndIsd, filed.Table31D, tolerance))
+            if (RcmReconciliationPolicy.ClaimExceedsReportedLiability(filedRcmItc, filed.Table31D, tolerance))
             {
                 result.Add(new VarianceDto("RCM ITC claimed exceeds liability reported in 3.1(d)",
-                    Gstr3bVarianceClass.CriticalDifference, "Critical", filedRcmAndIsd - filed.Table31D,
+                    Gstr3bVarianceClass.CriticalDifference, "Critical", filedRcmItc - filed.Table31D,
                     ledgers.Count(x => x.IsRcm && x.PurchaseInvoiceId.HasValue),
                     "Verify cash payment before retaining RCM ITC in 4A(2) or 4A(3).",
                     "GSTR-3B Working Paper", "RCM_CLAIM_BEFORE_PAYMENT"));
