@@ -127,8 +127,8 @@ namespace GSTCompliance.Application.Services
 
             // 2. ITC:
             var itcRcmLiabilityBooks = purchases.Where(x => x.IsRcm).Sum(x => x.CGST + x.SGST + x.IGST + x.Cess);
-            var portalItcClaimsGoodsAndServicesNetBooks = ledgers.Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc);
-            var itcAvailablePortal = summaries3B.Sum(x => x.ClaimedCGST + x.ClaimedSGST + x.ClaimedIGST + x.ClaimedCESS);
+            var itcBooks = ledgers.Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc);
+            var itcClaimed = summaries3B.Sum(x => x.ClaimedCGST + x.ClaimedSGST + x.ClaimedIGST + x.ClaimedCESS);
             var itcReversedBooks = ledgers.Sum(x => x.ReversedAmount);
             var itcReclaimedBooks = ledgers.Sum(x => x.ReclaimedAmount);
 
@@ -136,11 +136,11 @@ namespace GSTCompliance.Application.Services
                 .Where(x => x.IsExpired || x.Status == ItcStatus.Expired)
                 .Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc);
 
-            var itcLedgerBooksNetBooks = itcAvailablePortal - itcReversedBooks + itcReclaimedBooks;
+            var itcNet = itcClaimed - itcReversedBooks + itcReclaimedBooks;
 
             // Outward tax liability matching
             var taxPaidBooks = sales.Sum(x => x.CGST + x.SGST + x.IGST + x.Cess);
-            var matchedOutwardLiability = Math.Min(itcLedgerBooksNetBooks, taxPaidBooks);
+            var matchedOutwardLiability = Math.Min(itcNet, taxPaidBooks);
             var differenceOutwardLiability = Math.Max(0, taxPaidBooks - matchedOutwardLiability);
 
             // 3. Filing / Reconciliation status indicators
@@ -199,7 +199,7 @@ namespace GSTCompliance.Application.Services
             }
 
             var filingReadiness = Math.Max(0, 100 - exceptions.Count * 2.5m);
-            var auditDefenseReadiness = Math.Min(100, exceptions.Count(e => e.Severity == "High") * 10 + validationErrors.Count * 8);
+            var riskScore = Math.Min(100, exceptions.Count(e => e.Severity == "High") * 10 + validationErrors.Count * 8);
 
             // Map details
             var adjustmentsDto = dbAdjustments.Select(x => new AdjustmentDto(x.Id, x.Section, x.AdjustmentType, x.TaxType, x.Amount, x.Reason, x.Remarks, x.CreatedBy, x.CreatedDate)).ToList();
@@ -243,26 +243,26 @@ namespace GSTCompliance.Application.Services
                 ZeroRated: exemptTurnoverBooks,
                 Exports: exportsTurnoverBooks,
                 RcmLiability: itcRcmLiabilityBooks,
-                BooksItc: portalItcClaimsGoodsAndServicesNetBooks,
-                ClaimedItc: itcAvailablePortal,
+                BooksItc: itcBooks,
+                ClaimedItc: itcClaimed,
                 ReversedItc: itcReversedBooks,
                 ReclaimedItc: itcReclaimedBooks,
                 ExpiredItc: itcExpiredBooks,
-                NetItc: itcLedgerBooksNetBooks,
+                NetItc: itcNet,
                 AnnualTaxLiability: taxPaidBooks,
                 CashPaid: differenceOutwardLiability,
                 CreditUtilized: matchedOutwardLiability,
                 ComplianceScore: healthScore,
-                RiskScore: auditDefenseReadiness,
+                RiskScore: riskScore,
                 FilingReadiness: filingReadiness,
                 Checklist: checklist,
                 TurnoverSummary: turnoverSummary,
                 Gstr9Working: gstr9Working,
                 ComparisonSummary: comparison,
-                ItcWorking: new ItcWorkingDto(0, portalItcClaimsGoodsAndServicesNetBooks, itcAvailablePortal, itcReversedBooks, itcReclaimedBooks, itcExpiredBooks,
+                ItcWorking: new ItcWorkingDto(0, itcBooks, itcClaimed, itcReversedBooks, itcReclaimedBooks, itcExpiredBooks,
                     ledgers.Where(x => x.Eligibility == ItcEligibility.Blocked).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
                     ledgers.Where(x => x.Eligibility == ItcEligibility.Ineligible).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc),
-                    portalItcClaimsGoodsAndServicesNetBooks - itcReversedBooks - itcExpiredBooks + itcReclaimedBooks),
+                    itcBooks - itcReversedBooks - itcExpiredBooks + itcReclaimedBooks),
                 Reversals: reversals,
                 Reclaims: reclaims,
                 VendorCompliance: vendorSummary,
