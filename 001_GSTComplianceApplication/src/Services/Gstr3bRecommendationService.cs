@@ -482,8 +482,7 @@ public sealed class Gstr3bRecommendationService(
         };
 
         var ineligible = ledgers.Where(IsTable4D2).Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc);
-        var d2 = Table4DRow("4D-2", "Ineligible ITC", ineligible, filed?.Table4D2 ?? 0m, adjustments);
-        rows.Add(d2);
+        rows.Add(Table4DRow("4D-2", "Ineligible ITC", ineligible, filed?.Table4D2 ?? 0m, adjustments));
 
         rows.Add(Total4D(rows, filed?.Table4D ?? 0m));
         return rows;
