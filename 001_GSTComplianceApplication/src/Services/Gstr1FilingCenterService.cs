@@ -4,6 +4,7 @@ using GSTCompliance.Application.Common.Security;
 using GSTCompliance.Application.Features.Gstr1.DTOs;
 using GSTCompliance.Application.Features.Gstr3b.DTOs;
 using GSTCompliance.Application.Features.Reconciliation.DTOs;
+using GSTCompliance.Domain.Constants;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
 using GSTCompliance.Domain.Interfaces.Repositories;
@@ -220,7 +221,7 @@ public class Gstr1FilingCenterService : IGstr1FilingCenterService
         {
             // The reconciliation scope uses the same month bounds as the sales query above.
             var scope = new ReconciliationScope(companyId, financialYearId, periodStart, periodEnd, ScopeType.FilterGstr1, true, true);
-            einvoiceReconciliationRows = await _reconciliationService.ReconcileEinvoiceSalesAsync(scope, 1.0m, cancellationToken);
+            einvoiceReconciliationRows = await _reconciliationService.ReconcileEinvoiceSalesAsync(scope, DomainConstants.DefaultAmountTolerance, cancellationToken);
         }
         catch (Exception ex)
         {
@@ -485,7 +486,7 @@ public class Gstr1FilingCenterService : IGstr1FilingCenterService
     {
         var issues = new List<Gstr1FilingIssueDto>();
         // A B2B GSTIN passes this check only when its trimmed length is 15.
-        var missingB2BGstin = invoices.Count(x => IsB2B(x) && x.CustomerGSTIN?.Trim().Length != 15);
+        var missingB2BGstin = invoices.Count(x => IsB2B(x) && x.CustomerGSTIN?.Trim().Length != DomainConstants.GstinLength);
         if (missingB2BGstin > 0)
             issues.Add(new Gstr1FilingIssueDto("High", "B2B", $"{missingB2BGstin} B2B invoice(s) have missing or invalid GSTIN.", "Correct customer GSTIN before filing GSTR-1."));
 
