@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Text.Json;
 using GSTCompliance.Application.Features.Gstr3b.DTOs;
+using GSTCompliance.Domain.Constants;
 using GSTCompliance.Domain.Interfaces.Repositories;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
@@ -833,7 +834,7 @@ namespace GSTCompliance.Application.Services
                 throw new InvalidOperationException("A current filed GSTR-3B snapshot is required before this period can be archived as filed.");
 
             // Evaluate filing readiness before filing
-            var centerData = await GetFilingCenterDataAsync(companyId, financialYearId, returnPeriod, ScopeType.Portal, 1m, false, cancellationToken);
+            var centerData = await GetFilingCenterDataAsync(companyId, financialYearId, returnPeriod, ScopeType.Portal, DomainConstants.DefaultAmountTolerance, false, cancellationToken);
             if (centerData.FilingReadiness < 90m || centerData.ReadinessStatusText == "Blocked" || centerData.ReadinessStatusText == "Critical")
             {
                 throw new InvalidOperationException($"Filing readiness is {centerData.FilingReadiness:N0}%. Resolve all blocking issues before completion.");
