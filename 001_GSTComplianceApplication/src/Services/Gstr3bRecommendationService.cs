@@ -3,6 +3,7 @@ using System.Reflection;
 using GSTCompliance.Application.Common.Interfaces;
 using GSTCompliance.Application.Common.Security;
 using GSTCompliance.Application.Features.Gstr3b.DTOs;
+using GSTCompliance.Domain.Constants;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
 using GSTCompliance.Domain.Interfaces.Repositories;
@@ -557,7 +558,7 @@ public sealed class Gstr3bRecommendationService(
         var rows = source.ToList();
         if (rows.Count == 0) return;
         var amount = rows.Sum(ItcLedgerAccountingPolicy.GetSignedPortalItc);
-        var classification = Classify(amount, 1m);
+        var classification = Classify(amount, DomainConstants.DefaultAmountTolerance);
         target.Add(new VarianceDto(reason, classification, Severity(classification), amount, rows.Count,
             action, module, key));
     }
