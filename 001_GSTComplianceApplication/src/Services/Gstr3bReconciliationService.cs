@@ -3,6 +3,7 @@ using System.Text;
 using GSTCompliance.Application.Common.Interfaces;
 using GSTCompliance.Application.Common.Security;
 using GSTCompliance.Application.Features.Gstr3b.DTOs;
+using GSTCompliance.Domain.Constants;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
 using GSTCompliance.Domain.Interfaces.Repositories;
@@ -203,7 +204,7 @@ public class Gstr3bReconciliationService : IGstr3bReconciliationService
             var difference = invoiceTax - return3b;
             // Differences within ±1 are Matched. A positive difference means invoice tax is higher
             // than the GSTR-3B output, shown as "Short Liability".
-            return new Gstr3bLiabilityDto(period, invoiceTax, return3b, difference, Math.Abs(difference) <= 1 ? "Matched" : difference > 0 ? "Short Liability" : "Excess Liability");
+            return new Gstr3bLiabilityDto(period, invoiceTax, return3b, difference, Math.Abs(difference) <= DomainConstants.DefaultAmountTolerance ? "Matched" : difference > 0 ? "Short Liability" : "Excess Liability");
         }).ToList();
     }
 
