@@ -718,14 +718,13 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
         var filedTotalTax = comparison.Gstr3bOutputTotal + working.PortalItc;
         var portalTotalTax = comparison.Gstr3bOutputTotal + working.FiledItc;
         var reccomendedTotalTax = comparison.BooksOutputTotal + working.FinalReturnItc;
-        var tax = new MonthlyReadyToFileDto(
+        return new MonthlyReadyToFileDto(
             booksTotalTax,
             filedTotalTax,
             portalTotalTax,
             reccomendedTotalTax - portalTotalTax,
             reccomendedTotalTax,
             filing.ReadinessScore);
-        return tax;
     }
 
     private IReadOnlyList<MonthlyComplianceStepDto> BuildSteps(
