@@ -77,8 +77,7 @@ public class PurchaseRegisterService : ServiceBase, IPurchaseRegisterService
             catch (Exception ex)
             {
                 var snapshot = GetFailureSnapshot(row);
-                var message = $"Row {row.RowNumber}: {ex.Message}";
-                errors.Add(message);
+                errors.Add($"Row {row.RowNumber}: {ex.Message}");
                 run.Errors.Add(new PurchaseProcessingError
                 {
                     ImportStagingRowId = row.Id,
