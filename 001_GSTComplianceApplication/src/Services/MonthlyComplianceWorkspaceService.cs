@@ -717,13 +717,13 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
         var booksTotalTax = comparison.BooksOutputTotal + working.BooksItc;
         var filedTotalTax = comparison.Gstr3bOutputTotal + working.PortalItc;
         var portalTotalTax = comparison.Gstr3bOutputTotal + working.FiledItc;
-        var reccomendedTotalTax = comparison.BooksOutputTotal + working.FinalReturnItc;
+        var recommendedTotalTax = comparison.BooksOutputTotal + working.FinalReturnItc;
         return new MonthlyReadyToFileDto(
             booksTotalTax,
             filedTotalTax,
             portalTotalTax,
-            reccomendedTotalTax - portalTotalTax,
-            reccomendedTotalTax,
+            recommendedTotalTax - portalTotalTax,
+            recommendedTotalTax,
             filing.ReadinessScore);
     }
 
