@@ -711,18 +711,18 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
         Gstr3bWorkingDto working,
         MonthlyFilingReviewDto filing)
     {
-        // The fourth value is the recommended total minus the portal total. For example, books
+        // The fourth value is the recommended total minus the filed total. For example, books
         // output 1000 plus final ITC 300 against GSTR-3B output 900 plus filed ITC 250 gives 1300
         // - 1150 = 150.
         var booksTotalTax = comparison.BooksOutputTotal + working.BooksItc;
-        var filedTotalTax = comparison.Gstr3bOutputTotal + working.PortalItc;
-        var portalTotalTax = comparison.Gstr3bOutputTotal + working.FiledItc;
+        var portalTotalTax = comparison.Gstr3bOutputTotal + working.PortalItc;
+        var filedTotalTax = comparison.Gstr3bOutputTotal + working.FiledItc;
         var recommendedTotalTax = comparison.BooksOutputTotal + working.FinalReturnItc;
         return new MonthlyReadyToFileDto(
             booksTotalTax,
-            filedTotalTax,
             portalTotalTax,
-            recommendedTotalTax - portalTotalTax,
+            filedTotalTax,
+            recommendedTotalTax - filedTotalTax,
             recommendedTotalTax,
             filing.ReadinessScore);
     }
