@@ -584,9 +584,9 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
     {
         // The working paper's 4A rows are mapped to labels here. Any missing row counts as 0
         // through GetTable4AFinal.
-        var totalRcmItc = GetTable4AFinal(working, "4A-3");
-        var rcmOutwardMatchedItc = GetTable4AFinal(working, "4A-2");
-        var importOfServicesItc = GetTable4AFinal(working, "4A-1");
+        var inwardRcmItc = GetTable4AFinal(working, "4A-3");
+        var importOfServicesItc = GetTable4AFinal(working, "4A-2");
+        var importOfGoodsItc = GetTable4AFinal(working, "4A-1");
         return new MonthlyItcReviewDto(
             itcSummary.TotalItc,
             itcSummary.EligibleAmount,
@@ -596,8 +596,8 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
             itcSummary.TotalAvailableAmount,
             itcSummary.ReclaimedAmount,
             itcSummary.ExpiredAmount,
-            Math.Max(booksRcmAmount, totalRcmItc + rcmOutwardMatchedItc),
-            importOfServicesItc + rcmOutwardMatchedItc,
+            Math.Max(booksRcmAmount, inwardRcmItc + importOfServicesItc),
+            importOfGoodsItc + importOfServicesItc,
             0,
             itcSummary.UnmatchedAmount,
             itcSummary.ExpiredAmount);
