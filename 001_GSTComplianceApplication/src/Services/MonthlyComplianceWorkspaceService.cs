@@ -538,11 +538,11 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
         Gstr3bWorkingDto working,
         decimal booksRcmAmount)
     {
-        // The reversal value is the larger of the books RCM tax and 4A-2 + 4A-3. For example,
+        // The RCM value is the larger of the books RCM tax and 4A-2 + 4A-3. For example,
         // books 500 against 200 + 250 gives 500. The ITC review uses the same expression, so the
         // two must change together.
-        var inwardRcm = GetTable4AFinal(working, "4A-1") + GetTable4AFinal(working, "4A-2");
-        var reversalRcm = Math.Max(booksRcmAmount, GetTable4AFinal(working, "4A-2") + GetTable4AFinal(working, "4A-3"));
+        var importItc = GetTable4AFinal(working, "4A-1") + GetTable4AFinal(working, "4A-2");
+        var rcmItc = Math.Max(booksRcmAmount, GetTable4AFinal(working, "4A-2") + GetTable4AFinal(working, "4A-3"));
         return new MonthlyPurchaseReviewDto(
             purchaseDashboard.InvoiceCount,
             booksInputTax,
@@ -552,9 +552,9 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
             summary.MissingInBooksCount,
             summary.MissingInGstCount,
             summary.PartialMatchCount + summary.PossibleMatchCount,
-            inwardRcm,
+            importItc,
             0,
-            reversalRcm,
+            rcmItc,
             itcSummary.BlockedAmount,
             itcSummary.ReversedAmount,
             itcSummary.IneligibleAmount,
