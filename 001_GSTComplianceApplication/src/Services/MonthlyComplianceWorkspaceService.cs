@@ -611,23 +611,23 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
         // A missing "3.1 Total" or "3.1(d)" row yields 0 for the values taken from it.
         var table31 = working.Table31.FirstOrDefault(x => x.Code == "3.1 Total");
         var reverseCharge = working.Table31.FirstOrDefault(x => x.Code == "3.1(d)");
-        var booksOutputTax = table31?.FinalReturn ?? 0;
+        var finalOutputTax = table31?.FinalReturn ?? 0;
         // The reverse-charge liability is the larger of the books RCM tax and the working paper's
         // 3.1(d) final value.
         var gstr3bReverseChargeAmount = Math.Max(booksRcmAmount, reverseCharge?.FinalReturn ?? 0);
-        var filedOutputTax = table31?.ManualAdjustment ?? 0;
+        var manualAdjustment = table31?.ManualAdjustment ?? 0;
         // A negative final ITC is clamped to 0 before the cash calculation.
         var eligibleItc = Math.Max(0, working.FinalReturnItc);
         // cashRequired excludes interest and late fee by passing zeros. filedCashRequired below
         // passes them from the recommendation, so the two differ only by those amounts.
         var cashRequired = RcmReconciliationPolicy.CalculateCashRequired(
-            booksOutputTax,
+            finalOutputTax,
             gstr3bReverseChargeAmount,
             eligibleItc,
             0,
             0);
         var filedCashRequired = RcmReconciliationPolicy.CalculateCashRequired(
-            booksOutputTax,
+            finalOutputTax,
             gstr3bReverseChargeAmount,
             eligibleItc,
             working.Recommendation.Interest,
@@ -635,9 +635,9 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
         return new MonthlyTaxLiabilityReviewDto(
             comparison.BooksOutputTotal,
             comparison.Gstr3bOutputTotal,
-            booksOutputTax,
-            filedOutputTax,
-            booksOutputTax,
+            finalOutputTax,
+            manualAdjustment,
+            finalOutputTax,
             cashRequired,
             working.Recommendation.Interest,
             working.Recommendation.LateFee,
