@@ -618,15 +618,15 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
         var manualAdjustment = table31?.ManualAdjustment ?? 0;
         // A negative final ITC is clamped to 0 before the cash calculation.
         var eligibleItc = Math.Max(0, working.FinalReturnItc);
-        // cashRequired excludes interest and late fee by passing zeros. filedCashRequired below
+        // netLiability excludes interest and late fee by passing zeros. cashRequired below
         // passes them from the recommendation, so the two differ only by those amounts.
-        var cashRequired = RcmReconciliationPolicy.CalculateCashRequired(
+        var netLiability = RcmReconciliationPolicy.CalculateCashRequired(
             finalOutputTax,
             gstr3bReverseChargeAmount,
             eligibleItc,
             0,
             0);
-        var filedCashRequired = RcmReconciliationPolicy.CalculateCashRequired(
+        var cashRequired = RcmReconciliationPolicy.CalculateCashRequired(
             finalOutputTax,
             gstr3bReverseChargeAmount,
             eligibleItc,
@@ -638,11 +638,11 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
             finalOutputTax,
             manualAdjustment,
             finalOutputTax,
-            cashRequired,
+            netLiability,
             working.Recommendation.Interest,
             working.Recommendation.LateFee,
             gstr3bReverseChargeAmount,
-            filedCashRequired,
+            cashRequired,
             eligibleItc,
             comparison.OutputVariance);
     }
