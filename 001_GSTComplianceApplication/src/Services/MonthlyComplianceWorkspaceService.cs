@@ -337,7 +337,7 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
         // IDs. Exports are matched against sales-invoice import IDs.
         var purchase = SourceStatus(imports, ImportType.PurchaseRegister, "Purchase Register", returnPeriod, postedPurchaseImports);
         var sales = SourceStatus(imports, ImportType.SalesRegister, "Sales Register", returnPeriod, postedSalesImports);
-        var imports2 = SourceStatus(imports, ImportType.ImportOfGoods, "Import of Goods", returnPeriod, postedPurchaseImports);
+        var importOfGoods = SourceStatus(imports, ImportType.ImportOfGoods, "Import of Goods", returnPeriod, postedPurchaseImports);
         var services = SourceStatus(imports, ImportType.ImportOfServices, "Import of Services", returnPeriod, postedPurchaseImports);
         var rcm = SourceStatus(imports, ImportType.RcmRegister, "RCM Register", returnPeriod, postedPurchaseImports);
         var exports = SourceStatus(imports, ImportType.ExportRegister, "Export Register", returnPeriod, postedSalesImports);
@@ -429,7 +429,7 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
 
         return new MonthlyDataCollectionDto(
         [
-            purchase, sales, imports2, services, rcm, exports,
+            purchase, sales, importOfGoods, services, rcm, exports,
             gstr2b, gstr1, gstr3b, einvoice,
             new MonthlyDataSourceStatusDto("E-Way Bill", "Not Configured", 0, null, null, "Pending", "Connect/download when available")
         ]);
