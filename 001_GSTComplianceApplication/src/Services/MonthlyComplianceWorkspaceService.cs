@@ -346,7 +346,7 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
         // there is none.
         if (exports.Status == "Missing" && exportCount > 0)
         {
-            var lastExportImport = imports
+            var latestSalesImport = imports
                 .Where(x => x.ImportType == ImportType.SalesRegister)
                 .Where(x => string.IsNullOrWhiteSpace(x.ReturnPeriod) || x.ReturnPeriod == returnPeriod)
                 .OrderByDescending(x => x.ImportDate)
@@ -354,7 +354,7 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
 
             exports = new MonthlyDataSourceStatusDto(
                 "Export Register", "Ready", exportCount,
-                lastExportImport?.ImportDate ?? DateTime.UtcNow, lastExportImport?.CompletedAt ?? DateTime.UtcNow,
+                latestSalesImport?.ImportDate ?? DateTime.UtcNow, latestSalesImport?.CompletedAt ?? DateTime.UtcNow,
                 "Valid", "Imported via Sales Register");
         }
         
