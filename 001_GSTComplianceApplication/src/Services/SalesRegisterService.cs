@@ -397,12 +397,12 @@ public class SalesRegisterService : ServiceBase, ISalesRegisterService
 
     private static SalesSupplyType GetSupplyType(Dictionary<string, string> values, string gstin, string? worksheetName)
     {
-        var values2 = GetAll(values, "SupplyType", "Supply Type", "DocumentCategory", "Document Category", "DocumentType", "Document Type", "DocType", "Doc Type", "VoucherType", "Voucher Type", "Voucher Type Name", "VOUCHERTYPENAME", "Voucher Class", "Nature Of Document", "Nature of Document", "Nature", "Type For GSTR-01", "Type For GSTR-1", "GSTR1Type", "GSTR-1 Type", "InvoiceType", "Invoice Type").ToList();
-        if (values2.Any(IsCreditNoteText))
+        var documentTypeTexts = GetAll(values, "SupplyType", "Supply Type", "DocumentCategory", "Document Category", "DocumentType", "Document Type", "DocType", "Doc Type", "VoucherType", "Voucher Type", "Voucher Type Name", "VOUCHERTYPENAME", "Voucher Class", "Nature Of Document", "Nature of Document", "Nature", "Type For GSTR-01", "Type For GSTR-1", "GSTR1Type", "GSTR-1 Type", "InvoiceType", "Invoice Type").ToList();
+        if (documentTypeTexts.Any(IsCreditNoteText))
             return SalesSupplyType.CreditNote;
-        if (values2.Any(IsDebitNoteText))
+        if (documentTypeTexts.Any(IsDebitNoteText))
             return SalesSupplyType.DebitNote;
-        var documentType = string.Join(" ", values2);
+        var documentType = string.Join(" ", documentTypeTexts);
         if (documentType.Contains("b2c", StringComparison.OrdinalIgnoreCase)) return SalesSupplyType.B2C;
         if (documentType.Contains("b2b", StringComparison.OrdinalIgnoreCase)) return SalesSupplyType.B2B;
         if (documentType.Contains("nil", StringComparison.OrdinalIgnoreCase)) return SalesSupplyType.NilRated;
