@@ -420,9 +420,9 @@ public class ImportValidationService : IImportValidationService
         // here.
         if (supplyTypeMapping != null && !string.IsNullOrWhiteSpace(supplyTypeMapping.SourceColumnName))
         {
-            if (row.Values.TryGetValue(supplyTypeMapping.SourceColumnName, out var stVal))
+            if (row.Values.TryGetValue(supplyTypeMapping.SourceColumnName, out var supplyTypeValue))
             {
-                var normalized = CleanRawValue(stVal);
+                var normalized = CleanRawValue(supplyTypeValue);
                 if (normalized != null && (
                     normalized.Contains("B2C", StringComparison.OrdinalIgnoreCase) ||
                     normalized.Contains("Consumer", StringComparison.OrdinalIgnoreCase)))
@@ -438,11 +438,11 @@ public class ImportValidationService : IImportValidationService
             return true;
         }
 
-        var upperVal = gstinValue.Trim();
-        if (string.Equals(upperVal, "URD", StringComparison.OrdinalIgnoreCase) ||
-            string.Equals(upperVal, "UR", StringComparison.OrdinalIgnoreCase) ||
-            string.Equals(upperVal, "Unregistered", StringComparison.OrdinalIgnoreCase) ||
-            string.Equals(upperVal, "Consumer", StringComparison.OrdinalIgnoreCase))
+        var trimmedGstin = gstinValue.Trim();
+        if (string.Equals(trimmedGstin, "URD", StringComparison.OrdinalIgnoreCase) ||
+            string.Equals(trimmedGstin, "UR", StringComparison.OrdinalIgnoreCase) ||
+            string.Equals(trimmedGstin, "Unregistered", StringComparison.OrdinalIgnoreCase) ||
+            string.Equals(trimmedGstin, "Consumer", StringComparison.OrdinalIgnoreCase))
         {
             return true;
         }
@@ -456,7 +456,7 @@ public class ImportValidationService : IImportValidationService
             {
                 var cleaned = CleanRawValue(nameVal);
                 // A name typed into the GSTIN column signals an unregistered counterparty.
-                if (!string.IsNullOrWhiteSpace(cleaned) && string.Equals(cleaned, upperVal, StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrWhiteSpace(cleaned) && string.Equals(cleaned, trimmedGstin, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
