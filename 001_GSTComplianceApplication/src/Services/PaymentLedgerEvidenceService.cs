@@ -42,9 +42,9 @@ public static class PaymentLedgerEvidenceParser
 
         for (int i = 1; i < lines.Length; i++)
         {
-            var parts = lines[i].Trim();
-            if (string.IsNullOrEmpty(parts)) continue;
-            var cols = parts.Split(',');
+            var line = lines[i].Trim();
+            if (string.IsNullOrEmpty(line)) continue;
+            var cols = line.Split(',');
 
             // A missing reference column yields REF plus the zero-based line index, so the first
             // data line becomes REF1.
