@@ -37,7 +37,7 @@ public static class PaymentLedgerEvidenceParser
         int sgstIdx = headers.FindIndex(h => h.Contains("sgst") || h.Contains("state"));
         int igstIdx = headers.FindIndex(h => h.Contains("igst") || h.Contains("integrated"));
         int cessIdx = headers.FindIndex(h => h.Contains("cess"));
-        int intIdx = headers.FindIndex(h => h.Contains("interest"));
+        int interestIdx = headers.FindIndex(h => h.Contains("interest"));
         int feeIdx = headers.FindIndex(h => h.Contains("fee") || h.Contains("late"));
 
         for (int i = 1; i < lines.Length; i++)
@@ -63,11 +63,11 @@ public static class PaymentLedgerEvidenceParser
             decimal
  cess = cessIdx >= 0 && cessIdx < cols.Length && decimal.TryParse(cols[cessIdx], out var cs) ? cs : 0m;
             decimal
- intr = intIdx >= 0 && intIdx < cols.Length && decimal.TryParse(cols[intIdx], out var ir) ? ir : 0m;
+ interest = interestIdx >= 0 && interestIdx < cols.Length && decimal.TryParse(cols[interestIdx], out var ir) ? ir : 0m;
             decimal
  fee = feeIdx >= 0 && feeIdx < cols.Length && decimal.TryParse(cols[feeIdx], out var f) ? f : 0m;
 
-            list.Add(new PaymentEvidenceRow(refNo, date, cgst, sgst, igst, cess, intr, fee));
+            list.Add(new PaymentEvidenceRow(refNo, date, cgst, sgst, igst, cess, interest, fee));
         }
 
         return list;
@@ -96,7 +96,7 @@ public static class PaymentLedgerEvidenceParser
         int sgstIdx = headers.FindIndex(h => h.Contains("sgst") || h.Contains("state")) + 1;
         int igstIdx = headers.FindIndex(h => h.Contains("igst") || h.Contains("integrated")) + 1;
         int cessIdx = headers.FindIndex(h => h.Contains("cess")) + 1;
-        int intIdx = headers.FindIndex(h => h.Contains("interest")) + 1;
+        int interestIdx = headers.FindIndex(h => h.Contains("interest")) + 1;
         int feeIdx = headers.FindIndex(h => h.Contains("fee") || h.Contains("late")) + 1;
 
         var lastRow = sheet.LastRowUsed();
@@ -125,11 +125,11 @@ public static class PaymentLedgerEvidenceParser
             decimal
  cess = cessIdx > 0 && r.Cell(cessIdx).TryGetValue<decimal>(out var cs) ? cs : 0m;
             decimal
- intr = intIdx > 0 && r.Cell(intIdx).TryGetValue<decimal>(out var ir) ? ir : 0m;
+ interest = interestIdx > 0 && r.Cell(interestIdx).TryGetValue<decimal>(out var ir) ? ir : 0m;
             decimal
  fee = feeIdx > 0 && r.Cell(feeIdx).TryGetValue<decimal>(out var f) ? f : 0m;
 
-            list.Add(new PaymentEvidenceRow(refNo, date, cgst, sgst, igst, cess, intr, fee));
+            list.Add(new PaymentEvidenceRow(refNo, date, cgst, sgst, igst, cess, interest, fee));
         }
 
         return list;
