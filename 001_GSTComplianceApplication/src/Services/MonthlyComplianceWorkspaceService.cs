@@ -337,7 +337,7 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
         // IDs. Exports are matched against sales-invoice import IDs.
         var purchase = SourceStatus(imports, ImportType.PurchaseRegister, "Purchase Register", returnPeriod, postedPurchaseImports);
         var sales = SourceStatus(imports, ImportType.SalesRegister, "Sales Register", returnPeriod, postedSalesImports);
-        var imports2 = SourceStatus(imports, ImportType.ImportOfGoods, "Import of Goods", returnPeriod, postedPurchaseImports);
+        var importOfGoods = SourceStatus(imports, ImportType.ImportOfGoods, "Import of Goods", returnPeriod, postedPurchaseImports);
         var services = SourceStatus(imports, ImportType.ImportOfServices, "Import of Services", returnPeriod, postedPurchaseImports);
         var rcm = SourceStatus(imports, ImportType.RcmRegister, "RCM Register", returnPeriod, postedPurchaseImports);
         var exports = SourceStatus(imports, ImportType.ExportRegister, "Export Register", returnPeriod, postedSalesImports);
@@ -346,7 +346,7 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
         // there is none.
         if (exports.Status == "Missing" && exportCount > 0)
         {
-            var lastExportImport = imports
+            var latestSalesImport = imports
                 .Where(x => x.ImportType == ImportType.SalesRegister)
                 .Where(x => string.IsNullOrWhiteSpace(x.ReturnPeriod) || x.ReturnPeriod == returnPeriod)
                 .OrderByDescending(x => x.ImportDate)
@@ -354,7 +354,7 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
 
             exports = new MonthlyDataSourceStatusDto(
                 "Export Register", "Ready", exportCount,
-                lastExportImport?.ImportDate ?? DateTime.UtcNow, lastExportImport?.CompletedAt ?? DateTime.UtcNow,
+                latestSalesImport?.ImportDate ?? DateTime.UtcNow, latestSalesImport?.CompletedAt ?? DateTime.UtcNow,
                 "Valid", "Imported via Sales Register");
         }
         
@@ -429,7 +429,7 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
 
         return new MonthlyDataCollectionDto(
         [
-            purchase, sales, imports2, services, rcm, exports,
+            purchase, sales, importOfGoods, services, rcm, exports,
             gstr2b, gstr1, gstr3b, einvoice,
             new MonthlyDataSourceStatusDto("E-Way Bill", "Not Configured", 0, null, null, "Pending", "Connect/download when available")
         ]);
@@ -538,11 +538,11 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
         Gstr3bWorkingDto working,
         decimal booksRcmAmount)
     {
-        // The reversal value is the larger of the books RCM tax and 4A-2 + 4A-3. For example,
+        // The RCM value is the larger of the books RCM tax and 4A-2 + 4A-3. For example,
         // books 500 against 200 + 250 gives 500. The ITC review uses the same expression, so the
         // two must change together.
-        var inwardRcm = GetTable4AFinal(working, "4A-1") + GetTable4AFinal(working, "4A-2");
-        var reversalRcm = Math.Max(booksRcmAmount, GetTable4AFinal(working, "4A-2") + GetTable4AFinal(working, "4A-3"));
+        var importItc = GetTable4AFinal(working, "4A-1") + GetTable4AFinal(working, "4A-2");
+        var rcmItc = Math.Max(booksRcmAmount, GetTable4AFinal(working, "4A-2") + GetTable4AFinal(working, "4A-3"));
         return new MonthlyPurchaseReviewDto(
             purchaseDashboard.InvoiceCount,
             booksInputTax,
@@ -552,9 +552,9 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
             summary.MissingInBooksCount,
             summary.MissingInGstCount,
             summary.PartialMatchCount + summary.PossibleMatchCount,
-            inwardRcm,
+            importItc,
             0,
-            reversalRcm,
+            rcmItc,
             itcSummary.BlockedAmount,
             itcSummary.ReversedAmount,
             itcSummary.IneligibleAmount,
@@ -584,9 +584,9 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
     {
         // The working paper's 4A rows are mapped to labels here. Any missing row counts as 0
         // through GetTable4AFinal.
-        var totalRcmItc = GetTable4AFinal(working, "4A-3");
-        var rcmOutwardMatchedItc = GetTable4AFinal(working, "4A-2");
-        var importOfServicesItc = GetTable4AFinal(working, "4A-1");
+        var inwardRcmItc = GetTable4AFinal(working, "4A-3");
+        var importOfServicesItc = GetTable4AFinal(working, "4A-2");
+        var importOfGoodsItc = GetTable4AFinal(working, "4A-1");
         return new MonthlyItcReviewDto(
             itcSummary.TotalItc,
             itcSummary.EligibleAmount,
@@ -596,8 +596,8 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
             itcSummary.TotalAvailableAmount,
             itcSummary.ReclaimedAmount,
             itcSummary.ExpiredAmount,
-            Math.Max(booksRcmAmount, totalRcmItc + rcmOutwardMatchedItc),
-            importOfServicesItc + rcmOutwardMatchedItc,
+            Math.Max(booksRcmAmount, inwardRcmItc + importOfServicesItc),
+            importOfGoodsItc + importOfServicesItc,
             0,
             itcSummary.UnmatchedAmount,
             itcSummary.ExpiredAmount);
@@ -611,23 +611,23 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
         // A missing "3.1 Total" or "3.1(d)" row yields 0 for the values taken from it.
         var table31 = working.Table31.FirstOrDefault(x => x.Code == "3.1 Total");
         var reverseCharge = working.Table31.FirstOrDefault(x => x.Code == "3.1(d)");
-        var booksOutputTax = table31?.FinalReturn ?? 0;
+        var finalOutputTax = table31?.FinalReturn ?? 0;
         // The reverse-charge liability is the larger of the books RCM tax and the working paper's
         // 3.1(d) final value.
         var gstr3bReverseChargeAmount = Math.Max(booksRcmAmount, reverseCharge?.FinalReturn ?? 0);
-        var filedOutputTax = table31?.ManualAdjustment ?? 0;
+        var manualAdjustment = table31?.ManualAdjustment ?? 0;
         // A negative final ITC is clamped to 0 before the cash calculation.
         var eligibleItc = Math.Max(0, working.FinalReturnItc);
-        // cashRequired excludes interest and late fee by passing zeros. filedCashRequired below
+        // netLiability excludes interest and late fee by passing zeros. cashRequired below
         // passes them from the recommendation, so the two differ only by those amounts.
-        var cashRequired = RcmReconciliationPolicy.CalculateCashRequired(
-            booksOutputTax,
+        var netLiability = RcmReconciliationPolicy.CalculateCashRequired(
+            finalOutputTax,
             gstr3bReverseChargeAmount,
             eligibleItc,
             0,
             0);
-        var filedCashRequired = RcmReconciliationPolicy.CalculateCashRequired(
-            booksOutputTax,
+        var cashRequired = RcmReconciliationPolicy.CalculateCashRequired(
+            finalOutputTax,
             gstr3bReverseChargeAmount,
             eligibleItc,
             working.Recommendation.Interest,
@@ -635,14 +635,14 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
         return new MonthlyTaxLiabilityReviewDto(
             comparison.BooksOutputTotal,
             comparison.Gstr3bOutputTotal,
-            booksOutputTax,
-            filedOutputTax,
-            booksOutputTax,
-            cashRequired,
+            finalOutputTax,
+            manualAdjustment,
+            finalOutputTax,
+            netLiability,
             working.Recommendation.Interest,
             working.Recommendation.LateFee,
             gstr3bReverseChargeAmount,
-            filedCashRequired,
+            cashRequired,
             eligibleItc,
             comparison.OutputVariance);
     }
@@ -711,21 +711,20 @@ public sealed class MonthlyComplianceWorkspaceService : IMonthlyComplianceWorksp
         Gstr3bWorkingDto working,
         MonthlyFilingReviewDto filing)
     {
-        // The fourth value is the recommended total minus the portal total. For example, books
+        // The fourth value is the recommended total minus the filed total. For example, books
         // output 1000 plus final ITC 300 against GSTR-3B output 900 plus filed ITC 250 gives 1300
         // - 1150 = 150.
         var booksTotalTax = comparison.BooksOutputTotal + working.BooksItc;
-        var filedTotalTax = comparison.Gstr3bOutputTotal + working.PortalItc;
-        var portalTotalTax = comparison.Gstr3bOutputTotal + working.FiledItc;
-        var reccomendedTotalTax = comparison.BooksOutputTotal + working.FinalReturnItc;
-        var tax = new MonthlyReadyToFileDto(
+        var portalTotalTax = comparison.Gstr3bOutputTotal + working.PortalItc;
+        var filedTotalTax = comparison.Gstr3bOutputTotal + working.FiledItc;
+        var recommendedTotalTax = comparison.BooksOutputTotal + working.FinalReturnItc;
+        return new MonthlyReadyToFileDto(
             booksTotalTax,
-            filedTotalTax,
             portalTotalTax,
-            reccomendedTotalTax - portalTotalTax,
-            reccomendedTotalTax,
+            filedTotalTax,
+            recommendedTotalTax - filedTotalTax,
+            recommendedTotalTax,
             filing.ReadinessScore);
-        return tax;
     }
 
     private IReadOnlyList<MonthlyComplianceStepDto> BuildSteps(
