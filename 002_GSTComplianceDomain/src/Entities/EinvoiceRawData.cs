@@ -4,7 +4,7 @@ using GSTCompliance.Domain.Entities.Base;
 namespace GSTCompliance.Domain.Entities
 {
     /// <summary>
-    /// Stores raw JSON imported from a GST e-Invoice portal download (Phase 6).
+    /// Stores raw JSON imported from a GST e-Invoice portal download.
     /// </summary>
     public class EinvoiceRawData : AuditableEntity
     {

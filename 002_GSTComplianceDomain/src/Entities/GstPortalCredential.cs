@@ -4,8 +4,8 @@ using GSTCompliance.Domain.Entities.Base;
 namespace GSTCompliance.Domain.Entities
 {
     /// <summary>
-    /// Per-company encrypted GST portal credential. Phase 3 stores the GSTIN + username + password (encrypted
-    /// through IDataProtectionProvider) so the Phase 4 Playwright Portal Sync can replay them without operator
+    /// Per-company encrypted GST portal credential. Stores the GSTIN + username + password (encrypted
+    /// through IDataProtectionProvider) so the Playwright portal sync can replay them without operator
     /// prompts. The encrypted column is base64 of the ciphertext — never returned to the client.
     /// </summary>
     public class GstPortalCredential : AuditableEntity

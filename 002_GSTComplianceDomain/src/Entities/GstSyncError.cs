@@ -4,7 +4,7 @@ using GSTCompliance.Domain.Entities.Base;
 namespace GSTCompliance.Domain.Entities
 {
     /// <summary>
-    /// Atomic error encountered during a GST portal sync (Phase 4/5).
+    /// Atomic error encountered during a GST portal sync.
     /// </summary>
     public class GstSyncError : AuditableEntity
     {

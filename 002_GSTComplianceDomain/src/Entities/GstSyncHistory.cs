@@ -5,7 +5,7 @@ using GSTCompliance.Domain.Enums;
 namespace GSTCompliance.Domain.Entities
 {
     /// <summary>
-    /// Individual file download history record for GST return synchronization (Phase 4).
+    /// Individual file download history record for GST return synchronization.
     /// </summary>
     public class GstSyncHistory : AuditableEntity
     {

@@ -6,7 +6,7 @@ using GSTCompliance.Domain.Enums;
 namespace GSTCompliance.Domain.Entities
 {
     /// <summary>
-    /// Core job record representing a GST return download/synchronisation run (Phase 4).
+    /// Core job record representing a GST return download/synchronisation run.
     /// </summary>
     public class GstSyncJob : AuditableEntity
     {
@@ -67,7 +67,7 @@ namespace GSTCompliance.Domain.Entities
         /// <summary>Last fatal error message.</summary>
         public string? LastError { get; set; }
 
-        /// <summary>Flag if completion should automatically flow down to Phase 7 Portal Import.</summary>
+        /// <summary>Flag if completion should automatically flow down to the portal import.</summary>
         public bool AutoImportRequested { get; set; }
 
         /// <summary>

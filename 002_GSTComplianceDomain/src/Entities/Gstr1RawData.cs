@@ -4,7 +4,7 @@ using GSTCompliance.Domain.Entities.Base;
 namespace GSTCompliance.Domain.Entities
 {
     /// <summary>
-    /// Stores raw JSON imported from a GSTR-1 portal download (Phase 6).
+    /// Stores raw JSON imported from a GSTR-1 portal download.
     /// </summary>
     public class Gstr1RawData : AuditableEntity
     {

@@ -4,7 +4,7 @@ using GSTCompliance.Domain.Entities.Base;
 namespace GSTCompliance.Domain.Entities
 {
     /// <summary>
-    /// Stores raw JSON imported from GSTR-2B / GSTR-2 / GSTR-2A portal downloads (Phase 6).
+    /// Stores raw JSON imported from GSTR-2B / GSTR-2 / GSTR-2A portal downloads.
     /// </summary>
     public class Gstr2bRawData : AuditableEntity
     {

@@ -6,7 +6,7 @@ namespace GSTCompliance.Domain.Entities
 {
     /// <summary>
     /// One row per ITC invoice line claimed inside GSTR-3B Table 4(A). Captures the taxpayer's
-    /// self-declared ITC so the Phase 8 engine can compare it against the GSTR-2B entitlement and
+    /// self-declared ITC so the ITC claim matching can compare it against the GSTR-2B entitlement and
     /// auto-link rows back to the books.
     /// </summary>
     public class Gstr3bClaimDetail : AuditableEntity
@@ -42,7 +42,7 @@ namespace GSTCompliance.Domain.Entities
         public decimal ClaimedCess { get; set; }
         public decimal ClaimedTotal { get; set; }
 
-        /// <summary>Match outcome against the supplier's GSTR-2B entry. Phase 8 transitions Pending -> Matched / Mismatch.</summary>
+        /// <summary>Match outcome against the supplier's GSTR-2B entry. Matching moves Pending -> Matched / Mismatch.</summary>
         public FiledItcClaimMatchStatus MatchStatus { get; set; } = FiledItcClaimMatchStatus.Pending;
 
         /// <summary>Auto-link to the books when a hard match resolves an invoice. Null until reconciled.</summary>
@@ -51,7 +51,7 @@ namespace GSTCompliance.Domain.Entities
         /// <summary>Auto-link to the ITC ledger row this claim allocated against. Null until the allocator runs.</summary>
         public Guid? ItcLedgerEntryId { get; set; }
 
-        /// <summary>INR allocated against this row by the Phase 8 allocation engine; 0 when blocked / unmatched.</summary>
+        /// <summary>INR allocated against this row by the ITC claim allocation; 0 when blocked / unmatched.</summary>
         public decimal AllocatedAmount { get; set; }
 
         /// <summary>
