@@ -85,10 +85,10 @@ public static partial class GstinValidator
             sum += (product / ChecksumChars.Length) + (product % ChecksumChars.Length);
         }
 
-        var checkDigit = sum % ChecksumChars.Length;
+        var remainder = sum % ChecksumChars.Length;
         // The check character makes the total a multiple of 36. A remainder of 0 maps to '0'
         // because of the outer modulo.
-        var expectedCheckChar = ChecksumChars[(ChecksumChars.Length - checkDigit) % ChecksumChars.Length];
+        var expectedCheckChar = ChecksumChars[(ChecksumChars.Length - remainder) % ChecksumChars.Length];
 
         return gstin[14] == expectedCheckChar;
     }
