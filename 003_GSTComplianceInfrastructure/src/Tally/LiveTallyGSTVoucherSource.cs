@@ -235,11 +235,11 @@ public sealed class LiveTallyGSTVoucherSource : ITallyGSTVoucherSource
             // A GSTIN present in the reply takes precedence over the one the caller expected.
             var companyGstin = ChildValue(voucher, "CMPGSTIN") ?? expectedCompanyGstin;
             var ledgerEntries = ParseLedgerEntries(voucher).ToList();
-            var gstRelevant = ParseBool(ChildValue(voucher, "VCHGSTSTATUSISAPPLICABLE"));
+            var gstStatusApplicable = ParseBool(ChildValue(voucher, "VCHGSTSTATUSISAPPLICABLE"));
             // A voucher counts as GST-relevant if its applicable flag is set or either GSTIN is
             // present. Because companyGstin falls back to the requested GSTIN, every voucher
             // qualifies whenever the request carries one.
-            var isGstRelevant = gstRelevant.GetValueOrDefault() || !string.IsNullOrWhiteSpace(companyGstin) || !string.IsNullOrWhiteSpace(ChildValue(voucher, "PARTYGSTIN"));
+            var isGstRelevant = gstStatusApplicable.GetValueOrDefault() || !string.IsNullOrWhiteSpace(companyGstin) || !string.IsNullOrWhiteSpace(ChildValue(voucher, "PARTYGSTIN"));
 
             // A voucher is skipped only when it is both not GST-relevant and has no usable ledger
             // lines, so non-GST vouchers with ledger lines are still returned.
@@ -276,7 +276,7 @@ public sealed class LiveTallyGSTVoucherSource : ITallyGSTVoucherSource
                     ChildValue(voucher, "PLACEOFSUPPLY"),
                     ParseDecimal(ChildValue(voucher, "RATEOFINVOICETAX")),
                     ChildValue(voucher, "VCHGSTCLASS"),
-                    gstRelevant,
+                    gstStatusApplicable,
                     null),
                 LedgerEntries = ledgerEntries,
                 TaxLines = Array.Empty<TallyTaxLineDto>()
