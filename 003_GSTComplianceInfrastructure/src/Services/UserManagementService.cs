@@ -28,8 +28,8 @@ public sealed class UserManagementService : IUserManagementService
         _currentUser = currentUser ?? throw new ArgumentNullException(nameof(currentUser));
         _settingsService = settingsService ?? throw new ArgumentNullException(nameof(settingsService));
 
-        var roaming = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        var configDirectory = Path.Combine(roaming, "GSTCompliance", "Config");
+        var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var configDirectory = Path.Combine(localAppData, "GSTCompliance", "Config");
         Directory.CreateDirectory(configDirectory);
         _localStatePath = Path.Combine(configDirectory, "security-users-roles.json");
     }
@@ -771,8 +771,8 @@ public sealed class UserManagementService : IUserManagementService
     {
         try
         {
-            var roaming = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            var settingsPath = Path.Combine(roaming, "GSTCompliance", "Config", "settings.json");
+            var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            var settingsPath = Path.Combine(localAppData, "GSTCompliance", "Config", "settings.json");
             if (!File.Exists(settingsPath))
             {
                 return false;
