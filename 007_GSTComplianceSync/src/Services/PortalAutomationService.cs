@@ -311,12 +311,12 @@ public sealed class PortalAutomationService : IPortalAutomationService, IAsyncDi
                         break;
                     }
 
-                    var cUsername = await GetInputValueAsync(page, usernameSelectors);
-                    var cPassword = await GetInputValueAsync(page, passwordSelectors);
+                    var usernameFieldValue = await GetInputValueAsync(page, usernameSelectors);
+                    var passwordFieldValue = await GetInputValueAsync(page, passwordSelectors);
 
                     // Refilled whenever the field is empty, which covers the portal clearing the
                     // form after a failed captcha.
-                    if (string.IsNullOrEmpty(cUsername))
+                    if (string.IsNullOrEmpty(usernameFieldValue))
                     {
                         Log.Information("Username field is empty. Filling credentials...");
                         await FillFirstAvailableAsync(page, username, usernameSelectors);
@@ -324,7 +324,7 @@ public sealed class PortalAutomationService : IPortalAutomationService, IAsyncDi
 
                     // The password is filled at most once per call, so a value the user retyped or
                     // cleared by hand is never overwritten.
-                    if (string.IsNullOrEmpty(cPassword) && !passwordFillAttempted)
+                    if (string.IsNullOrEmpty(passwordFieldValue) && !passwordFillAttempted)
                     {
                         Log.Information("Password field is empty. Filling password...");
                         await FillPasswordAsync(page, password, usernameSelectors, passwordSelectors);
