@@ -1638,17 +1638,17 @@ public sealed class PortalAutomationService : IPortalAutomationService, IAsyncDi
 
         // Goes through the download helper, because on this page the generate click can itself
         // return the file.
-        var clickedGenerate = await TryDownloadByClickingFirstAvailableAsync(page, 5000,
+        var generateDownload = await TryDownloadByClickingFirstAvailableAsync(page, 5000,
             "button:has-text('GENERATE EXCEL FILE TO DOWNLOAD')",
             "button:has-text('Generate Excel File to Download')",
             "button:has-text('Generate Excel')",
             "a:has-text('GENERATE EXCEL FILE TO DOWNLOAD')",
             "a:has-text('Generate Excel File to Download')",
             "a:has-text('Generate Excel')");
-        if (clickedGenerate is not null)
+        if (generateDownload is not null)
         {
             Log.Information("GSTR-2B Excel downloaded immediately from generate button click.");
-            return clickedGenerate;
+            return generateDownload;
         }
 
         var attempts = 24;
