@@ -343,9 +343,7 @@ public class ExcelImportService : IExcelImportService, IImportFileReader
             var values = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
             for (var index = 0; index < headers.Count; index++)
             {
-                var value = GetCellImportValue(row.WorksheetRow().Cell(firstDataColumn + index));
-
-                values[headers[index]] = value;
+                values[headers[index]] = GetCellImportValue(row.WorksheetRow().Cell(firstDataColumn + index));
             }
 
             rows.Add(new ImportRowPreviewDto(row.RowNumber(), values));
