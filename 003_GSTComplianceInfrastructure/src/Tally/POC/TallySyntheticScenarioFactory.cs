@@ -1,3 +1,4 @@
+using GSTCompliance.Domain.Constants;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
 
@@ -140,7 +141,7 @@ public static class TallySyntheticScenarioFactory
             CompanyName = name,
             TradeName = name,
             GSTIN = gstin,
-            PAN = gstin.Substring(2, 10),
+            PAN = gstin.Substring(2, DomainConstants.PanLength),
             StateCode = stateCode,
             State = state,
             RegistrationType = GSTRegistrationType.Regular,
