@@ -230,8 +230,7 @@ public class GSTComplianceDbContext : DbContext
 
         try
         {
-            var savedRows = await base.SaveChangesAsync(cancellationToken);
-            return savedRows;
+            return await base.SaveChangesAsync(cancellationToken);
         }
         catch
         {
@@ -253,8 +252,7 @@ public class GSTComplianceDbContext : DbContext
 
         try
         {
-            var savedRows = base.SaveChanges();
-            return savedRows;
+            return base.SaveChanges();
         }
         catch
         {
@@ -358,7 +356,7 @@ public class GSTComplianceDbContext : DbContext
             entity.IsDeleted
         };
 
-        var auditEvent = new ComplianceAuditEvent
+        return new ComplianceAuditEvent
         {
             Id = Guid.NewGuid(),
             CompanyId = TryGetGuidProperty(entity, "CompanyId"),
@@ -375,8 +373,6 @@ public class GSTComplianceDbContext : DbContext
             CreatedDate = occurredOn,
             CreatedBy = username
         };
-
-        return auditEvent;
     }
 
     private static Guid? TryGetGuidProperty(object entity, string propertyName)
