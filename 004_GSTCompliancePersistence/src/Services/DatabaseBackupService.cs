@@ -1,6 +1,7 @@
 using System.Data.Common;
 using Microsoft.Data.Sqlite;
 using GSTCompliance.Application.Services;
+using GSTCompliance.Domain.Constants;
 using GSTCompliance.Shared.Constants;
 
 namespace GSTCompliance.Persistence.Services;
@@ -120,7 +121,7 @@ public sealed class DatabaseBackupService : IDatabaseBackupService
         if (!Directory.Exists(directory)) return Task.FromResult(0);
         // Ordering uses file creation time, not the timestamp in the name, so a copied-in backup
         // counts as new; every file after the 30 newest is deleted.
-        var deleted = Directory.GetFiles(directory, "*" + BackupExtension).OrderByDescending(File.GetCreationTimeUtc).Skip(30).ToList();
+        var deleted = Directory.GetFiles(directory, "*" + BackupExtension).OrderByDescending(File.GetCreationTimeUtc).Skip(DomainConstants.MaxBackupRetention).ToList();
         foreach (var file in deleted) { cancellationToken.ThrowIfCancellationRequested(); File.Delete(file); }
         return Task.FromResult(deleted.Count);
     }
