@@ -9,15 +9,15 @@ namespace GSTCompliance.Cli;
 
 public static partial class Commands
 {
-    // Jobs 23-26: monthly compliance workspace, exception register, annual compliance, audit/charts/exports
+    // Monthly compliance workspace, exception register, annual compliance, audit/charts/exports
     private static IEnumerable<Command> Compliance() =>
     [
-        // Job 23: monthly compliance workspace
+        // Monthly compliance workspace
         new("monthly-workspace", PeriodUsage + " [--tolerance 1]", true, async (a, sp) =>
             await S<IMonthlyComplianceWorkspaceService>(sp).BuildWorkspaceAsync(
                 new MonthlyComplianceRequest(a.Id("company"), a.Id("fy"), a.Get("period"), a.Dec("tolerance", 1m)))),
 
-        // Job 24: compliance exception register
+        // Compliance exception register
         new("exceptions-refresh", PeriodUsage, true, async (a, sp) =>
             await S<IComplianceExceptionService>(sp).RefreshAsync(a.Id("company"), a.Id("fy"), a.Get("period"))),
         new("exceptions", PeriodUsage, true, async (a, sp) =>
@@ -33,7 +33,7 @@ public static partial class Commands
             return "Exception resolved.";
         }),
 
-        // Job 25: annual compliance (GSTR-9 working), adjustments, approvals, filing, exports
+        // Annual compliance (GSTR-9 working), adjustments, approvals, filing, exports
         new("annual", "--company ID --fy ID", true, async (a, sp) =>
             await S<IAnnualComplianceService>(sp).GetAnnualComplianceDataAsync(a.Id("company"), a.Id("fy"))),
         new("annual-drilldown", "--company ID --fy ID --category GrossTurnover|TaxableTurnover|ReversedITC|ReclaimedITC|ExpiredITC (other: whole ITC ledger)", true, async (a, sp) =>
@@ -64,7 +64,7 @@ public static partial class Commands
             return IsPdf(a) ? await annual.ExportPdfAsync(data) : await annual.ExportExcelAsync(data);
         }),
 
-        // Job 26: audit trail, dashboard charts, report export
+        // Audit trail, dashboard charts, report export
         new("audit-trail", "[--take 200]", true, async (a, sp) => await S<IAuditTrailService>(sp).GetRecentAsync((int)a.Dec("take", 200))),
         new("dashboard-charts", "--company ID --fy ID", true, async (a, sp) =>
         {
@@ -100,7 +100,7 @@ public static partial class Commands
         return (year, await charts.GetMonthlyGstTrendAsync(a.Id("company"), year), await charts.GetItcTrendAsync(a.Id("company"), year));
     }
 
-    // Job 27: backup, verify, staged restore (applied at the next start), maintenance
+    // Backup, verify, staged restore (applied at the next start), maintenance
     private static IEnumerable<Command> Backups() =>
     [
         new("backup", "", true, async (a, sp) => await S<IDatabaseBackupService>(sp).CreateBackupAsync()),

@@ -6,10 +6,10 @@ namespace GSTCompliance.Cli;
 
 public static partial class Commands
 {
-    // Jobs 19-22: GSTR-3B working paper and filing centre, period locks, GSTR-1 filing centre
+    // GSTR-3B working paper and filing centre, period locks, GSTR-1 filing centre
     private static IEnumerable<Command> Gstr3b() =>
     [
-        // Job 19: working paper, drill-down, manual adjustments
+        // Working paper, drill-down, manual adjustments
         new("gstr3b-working", PeriodUsage + " " + G3ScopeUsage, true, async (a, sp) =>
             await S<IGstr3bRecommendationService>(sp).GenerateAsync(G3WorkingRequest(a))),
         new("gstr3b-drilldown", PeriodUsage + " --key KEY [--skip 0] [--take 100] " + G3ScopeUsage, true, async (a, sp) =>
@@ -25,7 +25,7 @@ public static partial class Commands
         new("gstr3b-audit", "--company ID --fy ID", true, async (a, sp) =>
             await S<IGstr3bAdjustmentService>(sp).GetAuditTrailAsync(a.Id("company"), a.Id("fy"))),
 
-        // Job 20: filing centre, confirmations, mark filed, exports
+        // Filing centre, confirmations, mark filed, exports
         new("gstr3b-filing", PeriodUsage + " " + G3ScopeUsage, true, async (a, sp) => await G3FilingCenter(a, sp)),
         new("gstr3b-note", PeriodUsage + " --type T --remarks R", true, async (a, sp) =>
         {
@@ -69,7 +69,7 @@ public static partial class Commands
             return IsPdf(a) ? await exporter.ExportPdfAsync(working) : await exporter.ExportExcelAsync(working);
         }),
 
-        // Job 21: period lock and reopen requests (a period locks when the filing centre marks it filed)
+        // Period lock and reopen requests (a period locks when the filing centre marks it filed)
         new("period-locked", PeriodUsage, true, async (a, sp) =>
             await Task.FromResult<object?>(S<IReturnPeriodLockService>(sp).IsLocked(a.Id("company"), a.OptId("fy"), a.Get("period")))),
         new("reopen-request", PeriodUsage + " --reason R", true, async (a, sp) =>
@@ -83,7 +83,7 @@ public static partial class Commands
         new("reopen-requests", "--company ID --fy ID", true, async (a, sp) =>
             await S<IReturnPeriodReopenService>(sp).GetRequestsAsync(a.Id("company"), a.Id("fy"))),
 
-        // Job 22: GSTR-1 filing centre and its Excel
+        // GSTR-1 filing centre and its Excel
         new("gstr1-filing", PeriodUsage, true, async (a, sp) =>
             await S<IGstr1FilingCenterService>(sp).GetFilingCenterDataAsync(a.Id("company"), a.Id("fy"), a.Get("period"))),
         new("gstr1-filing-excel", PeriodUsage, true, async (a, sp) =>

@@ -9,7 +9,7 @@ namespace GSTCompliance.Cli;
 
 public static partial class Commands
 {
-    // Job 4: companies and financial years
+    // Companies and financial years
     private static IEnumerable<Command> Companies() =>
     [
         new("company-create", CompanyUsage, true, async (a, sp) => await S<ICompanyService>(sp).CreateCompanyAsync(ToCreate(a))),
@@ -40,7 +40,7 @@ public static partial class Commands
         a.Enum("constitution", ConstitutionType.PrivateLimited), a.Get("address1", ""), a.Get("address2", ""), a.Get("city", ""),
         a.Get("pincode", ""), a.Get("email", ""), a.Get("mobile", ""), a.Get("authorized", ""), a.Get("gst-user", ""));
 
-    // Jobs 5-7: import a file into staging, templates and saved mappings, import history
+    // Import a file into staging, templates and saved mappings, import history
     private static IEnumerable<Command> Imports() =>
     [
         new("import-worksheets", "--file PATH", true, async (a, sp) => await S<IImportService>(sp).GetWorksheetsAsync(a.Get("file"))),

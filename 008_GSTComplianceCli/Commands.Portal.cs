@@ -6,7 +6,7 @@ namespace GSTCompliance.Cli;
 
 public static partial class Commands
 {
-    // Job 12: GST portal credentials, test, downloads and auto-import
+    // GST portal credentials, test, downloads and auto-import
     private static IEnumerable<Command> Portal() =>
     [
         new("portal-credentials", "--company ID", true, async (a, sp) => await S<IGstPortalSyncService>(sp).GetCredentialsAsync(a.Id("company"))),

@@ -9,10 +9,10 @@ namespace GSTCompliance.Cli;
 
 public static partial class Commands
 {
-    // Jobs 14-18: reconciliation with GSTR-2B, GSTR-1, e-invoices and GSTR-3B; ITC ledger and claims
+    // Reconciliation with GSTR-2B, GSTR-1, e-invoices and GSTR-3B; ITC ledger and claims
     private static IEnumerable<Command> Reconciliation() =>
     [
-        // Job 14: purchases against GSTR-2B, manual accept/reject of a suggested match
+        // Purchases against GSTR-2B, manual accept/reject of a suggested match
         new("reco-purchases", RecoScopeUsage + " [--tolerance 1]", true, async (a, sp) =>
             await S<IGstReconciliationService>(sp).ReconcileAsync(RecoScope(a), a.Dec("tolerance", 1m))),
         new("reco-purchases-summary", RecoScopeUsage + " [--tolerance 1]", true, async (a, sp) =>
@@ -28,7 +28,7 @@ public static partial class Commands
             return "Match rejected.";
         }),
 
-        // Job 15: sales against GSTR-1 and against e-invoices
+        // Sales against GSTR-1 and against e-invoices
         new("reco-sales", RecoScopeUsage + " [--tolerance 1]", true, async (a, sp) =>
             await S<IGstReconciliationService>(sp).ReconcileSalesAsync(RecoScope(a), a.Dec("tolerance", 1m))),
         new("reco-sales-summary", RecoScopeUsage + " [--tolerance 1]", true, async (a, sp) =>
@@ -38,7 +38,7 @@ public static partial class Commands
         new("reco-einvoice-summary", RecoScopeUsage + " [--tolerance 1]", true, async (a, sp) =>
             await S<IGstReconciliationService>(sp).GetEinvoiceSalesSummaryAsync(RecoScope(a), a.Dec("tolerance", 1m))),
 
-        // Job 16: books against the filed GSTR-3B; the GSTR-3B reconciliation run and its views
+        // Books against the filed GSTR-3B; the GSTR-3B reconciliation run and its views
         new("reco-3b", RecoScopeUsage, true, async (a, sp) =>
             await S<IGstReconciliationService>(sp).ReconcileGstr3bAsync(RecoScope(a))),
         new("reco-3b-run", PeriodUsage, true, async (a, sp) =>
@@ -58,7 +58,7 @@ public static partial class Commands
         new("reco-3b-export", "--company ID --fy ID --name REPORT [--period MMYYYY] [--status Gstr3bMatchStatus]", true, async (a, sp) =>
             await S<IGstr3bReconciliationService>(sp).ExportReportAsync(a.Id("company"), a.Id("fy"), a.Get("name"), a.Opt("period"), a.OptEnum<Gstr3bMatchStatus>("status"))),
 
-        // Job 17: ITC ledger from the reconciliation and its read views, Excel workbook
+        // ITC ledger from the reconciliation and its read views, Excel workbook
         new("itc-generate", RecoScopeUsage, true, async (a, sp) =>
             await S<IItcTrackingService>(sp).GenerateLedgerFromReconciliationAsync(RecoScope(a))),
         new("itc-ledger", RecoScopeUsage, true, async (a, sp) => await S<IItcTrackingService>(sp).GetLedgerAsync(RecoScope(a))),
@@ -84,7 +84,7 @@ public static partial class Commands
             return a.Get("file");
         }),
 
-        // Job 18: claim, reverse and reclaim an entry; allocate the filed GSTR-3B claim register; expiry run
+        // Claim, reverse and reclaim an entry; allocate the filed GSTR-3B claim register; expiry run
         new("itc-claim", "--id LEDGER_ENTRY_ID --amount N --period MMYYYY [--remarks R]", true, async (a, sp) =>
         {
             await S<IItcTrackingService>(sp).ClaimItcAsync(a.Id("id"), a.Dec("amount", 0m), a.Get("period"), a.Opt("remarks"));

@@ -7,10 +7,10 @@ namespace GSTCompliance.Cli;
 
 public static partial class Commands
 {
-    // Jobs 8-11: purchase and sales registers, manual returns, payment evidence
+    // Purchase and sales registers, manual returns, payment evidence
     private static IEnumerable<Command> Registers() =>
     [
-        // Job 8: purchase register
+        // Purchase register
         new("purchase-post", "--import ID", true, async (a, sp) => await S<IPurchaseRegisterService>(sp).ProcessImportAsync(a.Id("import"))),
         new("purchase-runs", "--company ID [--fy ID]", true, async (a, sp) =>
             await S<IPurchaseRegisterService>(sp).GetProcessingRunsAsync(a.Id("company"), a.OptId("fy"))),
@@ -38,7 +38,7 @@ public static partial class Commands
         new("purchase-dashboard", DashboardUsage, true, async (a, sp) =>
             await S<IPurchaseRegisterService>(sp).GetDashboardAsync(a.Id("company"), a.OptId("fy"), a.OptDate("from"), a.OptDate("to"))),
 
-        // Job 9: sales register
+        // Sales register
         new("sales-post", "--import ID", true, async (a, sp) => await S<ISalesRegisterService>(sp).ProcessImportAsync(a.Id("import"))),
         new("sales", RegisterFilterUsage, true, async (a, sp) =>
             await S<ISalesRegisterService>(sp).SearchInvoicesAsync(a.Id("company"), a.OptId("fy"), a.Opt("search"), a.OptEnum<SalesInvoiceStatus>("status"))),
@@ -63,14 +63,14 @@ public static partial class Commands
         new("sales-dashboard", DashboardUsage, true, async (a, sp) =>
             await S<ISalesRegisterService>(sp).GetDashboardAsync(a.Id("company"), a.OptId("fy"), a.OptDate("from"), a.OptDate("to"))),
 
-        // Job 10: post a manual GSTR-2B, GSTR-1 or GSTR-3B import into the return tables
+        // Post a manual GSTR-2B, GSTR-1 or GSTR-3B import into the return tables
         new("return-post", "--import ID", true, async (a, sp) =>
         {
             await S<IGstReconciliationService>(sp).ProcessManualImportAsync(a.Id("import"));
             return "Return import posted.";
         }),
 
-        // Job 11: payment ledger evidence
+        // Payment ledger evidence
         new("payment-import", PeriodUsage + " --type ElectronicCashLedger|ElectronicCreditLedger|ElectronicLiabilityLedger|PMT06 --file PATH", true, async (a, sp) =>
             await S<IPaymentLedgerEvidenceService>(sp).ImportAsync(a.Id("company"), a.Id("fy"), a.Get("period"), a.Get("type"), a.Get("file"),
                 PaymentLedgerEvidenceParser.Parse(a.Get("file")))),

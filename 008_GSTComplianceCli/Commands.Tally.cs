@@ -10,7 +10,7 @@ namespace GSTCompliance.Cli;
 
 public static partial class Commands
 {
-    // Job 13: Tally connection test, discovery, preview and sync
+    // Tally connection test, discovery, preview and sync
     private static IEnumerable<Command> Tally() =>
     [
         new("tally-test", "--host H --port P", false, async (a, sp) =>

@@ -25,7 +25,7 @@ public static partial class Commands
 
     private static bool IsPdf(CliArgs a) => a.Get("format").Equals("pdf", StringComparison.OrdinalIgnoreCase);
 
-    // Job 1: licence
+    // Licence
     private static IEnumerable<Command> Licence() =>
     [
         new("licence-status", "", false, async (a, sp) => await S<ILicenseService>(sp).GetCurrentStatusAsync()),
@@ -39,7 +39,7 @@ public static partial class Commands
         new("licence-clear", "", false, async (a, sp) => await S<ILicenseService>(sp).ClearLicenseAsync()),
     ];
 
-    // Job 2: users and roles
+    // Users and roles
     private static IEnumerable<Command> Users() =>
     [
         new("setup-status", "", false, async (a, sp) => await S<IUserManagementService>(sp).IsInitialSetupRequiredAsync()),
@@ -102,7 +102,7 @@ public static partial class Commands
         }),
     ];
 
-    // Job 3: settings and update check
+    // Settings and update check
     private static IEnumerable<Command> Settings() =>
     [
         new("settings", "", false, async (a, sp) =>
