@@ -13,7 +13,7 @@ using UpdateServer = GSTCompliance.Stubs.UpdateServer.UpdateServerStandIn;
 
 namespace GSTCompliance.Tests;
 
-/// <summary>Jobs 1-3: licence, users and roles, settings and the update check.</summary>
+/// <summary>Licence, users and roles, settings and the update check.</summary>
 public class AccessTests
 {
     [Fact]

@@ -15,7 +15,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace GSTCompliance.Tests;
 
-/// <summary>Jobs 23-27: monthly workspace, exception register, annual compliance, audit/charts/exports, backups.</summary>
+/// <summary>Monthly workspace, exception register, annual compliance, audit/charts/exports, backups.</summary>
 public class ComplianceTests
 {
     private const string Period = "052025";

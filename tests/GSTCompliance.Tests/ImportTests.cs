@@ -8,7 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace GSTCompliance.Tests;
 
-/// <summary>Jobs 4-7: companies and financial years, imports into staging, templates and saved mappings, import history.</summary>
+/// <summary>Companies and financial years, imports into staging, templates and saved mappings, import history.</summary>
 public class ImportTests
 {
     private const string Header = "GSTIN,Supplier Name,Invoice Number,Invoice Date,Taxable Value,IGST,Invoice Value";

@@ -62,7 +62,7 @@ public sealed class PortalFixture : IDisposable
 }
 
 /// <summary>
-/// Job 12 from the start against the stand-in portal: the test plays the user at the visible
+/// The portal download from the start against the stand-in portal: the test plays the user at the visible
 /// browser (reads the captcha off the login page, types it into the window with xdotool) and at
 /// the console (answers the OTP prompt with the SMS the stand-in sent).
 /// </summary>

@@ -10,7 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace GSTCompliance.Tests;
 
-/// <summary>Jobs 8-11: posting imports into the purchase and sales registers and the return tables, and payment evidence.</summary>
+/// <summary>Posting imports into the purchase and sales registers and the return tables, and payment evidence.</summary>
 public class RegisterTests
 {
     private const string PurchaseHeader = "GSTIN,Supplier Name,Invoice Number,Invoice Date,Taxable Value,CGST,SGST,IGST,Invoice Value";
