@@ -9,6 +9,11 @@ using GSTCompliance.Domain.Enums;
 using GSTCompliance.Domain.Interfaces.Repositories;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
+using System.Text.Json;
+using GSTCompliance.Domain.Exceptions;
+using GSTCompliance.Domain.Interfaces;
+using System.Linq.Expressions;
+using System.Collections.Concurrent;
 
 namespace GSTCompliance.Application.Services;
 
@@ -134,7 +139,7 @@ public partial class ItcTrackingService : IItcTrackingService
             }
         }
 
-        RecalculateMonthlySummary(inScopeEntries);
+        LogMonthlySummary(inScopeEntries);
 
         progress?.Report("Saving ITC ledger...");
         // Saved before merging because the merge reloads entries from the repository and must see
@@ -527,7 +532,7 @@ public partial class ItcTrackingService : IItcTrackingService
     /// ITC, remaining balance and stale entries, by tax period (the invoice month when no tax
     /// period is stored).
     /// </summary>
-    private static void RecalculateMonthlySummary(IReadOnlyCollection<ItcLedgerEntry> entries)
+    private static void LogMonthlySummary(IReadOnlyCollection<ItcLedgerEntry> entries)
     {
         var months = entries
             .Where(e => !e.IsDeleted)

@@ -37,14 +37,14 @@ public static class PaymentLedgerEvidenceParser
         int sgstIdx = headers.FindIndex(h => h.Contains("sgst") || h.Contains("state"));
         int igstIdx = headers.FindIndex(h => h.Contains("igst") || h.Contains("integrated"));
         int cessIdx = headers.FindIndex(h => h.Contains("cess"));
-        int intIdx = headers.FindIndex(h => h.Contains("interest"));
+        int interestIdx = headers.FindIndex(h => h.Contains("interest"));
         int feeIdx = headers.FindIndex(h => h.Contains("fee") || h.Contains("late"));
 
         for (int i = 1; i < lines.Length; i++)
         {
-            var parts = lines[i].Trim();
-            if (string.IsNullOrEmpty(parts)) continue;
-            var cols = parts.Split(',');
+            var line = lines[i].Trim();
+            if (string.IsNullOrEmpty(line)) continue;
+            var cols = line.Split(',');
 
             // A missing reference column yields REF plus the zero-based line index, so the first
             // data line becomes REF1.
@@ -63,11 +63,11 @@ public static class PaymentLedgerEvidenceParser
             decimal
  cess = cessIdx >= 0 && cessIdx < cols.Length && decimal.TryParse(cols[cessIdx], out var cs) ? cs : 0m;
             decimal
- intr = intIdx >= 0 && intIdx < cols.Length && decimal.TryParse(cols[intIdx], out var ir) ? ir : 0m;
+ interest = interestIdx >= 0 && interestIdx < cols.Length && decimal.TryParse(cols[interestIdx], out var ir) ? ir : 0m;
             decimal
  fee = feeIdx >= 0 && feeIdx < cols.Length && decimal.TryParse(cols[feeIdx], out var f) ? f : 0m;
 
-            list.Add(new PaymentEvidenceRow(refNo, date, cgst, sgst, igst, cess, intr, fee));
+            list.Add(new PaymentEvidenceRow(refNo, date, cgst, sgst, igst, cess, interest, fee));
         }
 
         return list;
@@ -82,8 +82,8 @@ public static class PaymentLedgerEvidenceParser
 
         var headerRow = sheet.Row(1);
         var headers = new List<string>();
-        // Headers are read from column 1 up to the count of used columns.
-        for (int c = 1; c <= sheet.ColumnsUsed().Count(); c++)
+        // Headers are read from column 1 up to the last used column.
+        for (int c = 1; c <= (sheet.LastColumnUsed()?.ColumnNumber() ?? 0); c++)
         {
             headers.Add(headerRow.Cell(c).Value.ToString().Trim().ToLowerInvariant());
         }
@@ -96,7 +96,7 @@ public static class PaymentLedgerEvidenceParser
         int sgstIdx = headers.FindIndex(h => h.Contains("sgst") || h.Contains("state")) + 1;
         int igstIdx = headers.FindIndex(h => h.Contains("igst") || h.Contains("integrated")) + 1;
         int cessIdx = headers.FindIndex(h => h.Contains("cess")) + 1;
-        int intIdx = headers.FindIndex(h => h.Contains("interest")) + 1;
+        int interestIdx = headers.FindIndex(h => h.Contains("interest")) + 1;
         int feeIdx = headers.FindIndex(h => h.Contains("fee") || h.Contains("late")) + 1;
 
         var lastRow = sheet.LastRowUsed();
@@ -125,11 +125,11 @@ public static class PaymentLedgerEvidenceParser
             decimal
  cess = cessIdx > 0 && r.Cell(cessIdx).TryGetValue<decimal>(out var cs) ? cs : 0m;
             decimal
- intr = intIdx > 0 && r.Cell(intIdx).TryGetValue<decimal>(out var ir) ? ir : 0m;
+ interest = interestIdx > 0 && r.Cell(interestIdx).TryGetValue<decimal>(out var ir) ? ir : 0m;
             decimal
  fee = feeIdx > 0 && r.Cell(feeIdx).TryGetValue<decimal>(out var f) ? f : 0m;
 
-            list.Add(new PaymentEvidenceRow(refNo, date, cgst, sgst, igst, cess, intr, fee));
+            list.Add(new PaymentEvidenceRow(refNo, date, cgst, sgst, igst, cess, interest, fee));
         }
 
         return list;
@@ -185,8 +185,8 @@ public sealed class PaymentLedgerEvidenceService : IPaymentLedgerEvidenceService
         if (rows.Count == 0) throw new InvalidOperationException("Payment evidence contains no rows.");
 
         var bytes = await File.ReadAllBytesAsync(sourceFilePath, cancellationToken);
-        // The hash covers the raw file bytes, so changing a single byte gives a new hash and turns
-        // off repeat skipping for that file.
+        // The hash covers the raw file bytes and is stored with each row as a record of the
+        // source file.
         var hash = Convert.ToHexString(SHA256.HashData(bytes));
         var user = _currentUser.Username ?? "System";
         var now = _dateTime.UtcNow;
@@ -200,12 +200,11 @@ public sealed class PaymentLedgerEvidenceService : IPaymentLedgerEvidenceService
             if (row.CGST < 0 || row.SGST < 0 || row.IGST < 0 || row.Cess < 0 || row.Interest < 0 || row.LateFee < 0) throw new InvalidOperationException($"Payment evidence '{row.ReferenceNumber}' contains a negative amount.");
 
             var reference = row.ReferenceNumber.Trim();
-            // A row counts as a repeat only when the same company already has this reference from
-            // a file with the same content hash. The same reference arriving in a file with
-            // different bytes is imported again.
+            // A row counts as a repeat when the same company already has this reference for the
+            // same evidence type, whichever file it came from.
             var duplicate = _repository.Query().Any(x =>
                 x.CompanyId == companyId &&
-                x.SourceFileHash == hash &&
+                x.EvidenceType == evidenceType &&
                 x.ReferenceNumber == reference);
             if (duplicate) continue;
 

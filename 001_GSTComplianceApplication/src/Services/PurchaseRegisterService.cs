@@ -77,8 +77,7 @@ public class PurchaseRegisterService : ServiceBase, IPurchaseRegisterService
             catch (Exception ex)
             {
                 var snapshot = GetFailureSnapshot(row);
-                var message = $"Row {row.RowNumber}: {ex.Message}";
-                errors.Add(message);
+                errors.Add($"Row {row.RowNumber}: {ex.Message}");
                 run.Errors.Add(new PurchaseProcessingError
                 {
                     ImportStagingRowId = row.Id,
@@ -179,7 +178,7 @@ public class PurchaseRegisterService : ServiceBase, IPurchaseRegisterService
 
     public async Task<PurchaseInvoiceListDto> SaveInvoiceAsync(SavePurchaseInvoiceRequest request, CancellationToken cancellationToken = default)
     {
-        RequirePermission("Purchase:View");
+        RequirePermission("Purchase:Edit");
 
         if (string.IsNullOrWhiteSpace(request.InvoiceNumber))
             throw new InvalidOperationException("Invoice number is required.");
@@ -263,7 +262,7 @@ public class PurchaseRegisterService : ServiceBase, IPurchaseRegisterService
 
     public async Task DeleteInvoiceAsync(Guid invoiceId, CancellationToken cancellationToken = default)
     {
-        RequirePermission("Purchase:View");
+        RequirePermission("Purchase:Delete");
 
         var invoice = await _purchaseRepository.GetInvoiceAsync(invoiceId, cancellationToken)
             ?? throw new InvalidOperationException("Purchase invoice was not found.");

@@ -1,5 +1,6 @@
 using GSTCompliance.Application.Common.Security;
 using GSTCompliance.Application.Features.Reconciliation.DTOs;
+using GSTCompliance.Domain.Constants;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
 
@@ -113,12 +114,12 @@ public partial class GstReconciliationService : IGstReconciliationService
                 // days and a tax gap over 10.00. A 7-day gap with a 3.00 tax gap reports only the
                 // date, and a 2-day gap with a 3.00 tax gap gives PartialMatch. When triggered,
                 // these branches replace the status and text set for a category mismatch above.
-                if (dateDiff > 5 && taxDiff > amountTolerance * 10)
+                if (dateDiff > DomainConstants.DefaultDateToleranceDays && taxDiff > amountTolerance * 10)
                 {
                     matchStatus = "PossibleMatch";
                     explanation = $"Date differs by {dateDiff} days and Tax differs by INR {taxDiff:F2}.";
                 }
-                else if (dateDiff > 5)
+                else if (dateDiff > DomainConstants.DefaultDateToleranceDays)
                 {
                     matchStatus = "PossibleMatch";
                     explanation = $"Invoice date differs by {dateDiff} days: Books = {book.InvoiceDate:dd-MM-yyyy}, Portal = {exactMatch.InvoiceDate:dd-MM-yyyy}.";
@@ -472,7 +473,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                 // Only total tax decides the B2C status. Taxable value and invoice value are
                 // reported but not compared.
                 var status = taxDiff <= amountTolerance ? "Matched" : "PartialMatch";
-                var exp = status == "Matched" ? $"B2C outward supply consolidated state-wise match (POS {key.POS}, Rate {key.Rate}%)." : $"B2C outward supply tax amount differs by INR {taxDiff:F2}: Books = {locTax:F2}, Portal = {gstrTax:F2}.";
+                var explanation = status == "Matched" ? $"B2C outward supply consolidated state-wise match (POS {key.POS}, Rate {key.Rate}%)." : $"B2C outward supply tax amount differs by INR {taxDiff:F2}: Books = {locTax:F2}, Portal = {gstrTax:F2}.";
 
                 // Amounts are group sums. The first portal row only supplies number, date, period,
                 // section and category.
@@ -512,7 +513,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                     GstDocumentCategory = firstGstr.DocumentCategory,
 
                     MatchStatus = status,
-                    Explanation = exp
+                    Explanation = explanation
                 });
             }
             else
@@ -606,7 +607,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                 var gstrTaxable = gstrGroup != null ? gstrGroup.Sum(x => x.TaxableValue) : 0m;
                 var diff = Math.Abs(locTaxable - gstrTaxable);
                 var status = diff <= amountTolerance ? "Matched" : "PartialMatch";
-                var exp = status == "Matched"
+                var explanation = status == "Matched"
                     ? $"NIL/Exempt outward supply consolidated match for {nilKey}."
                     : $"NIL/Exempt outward supply taxable value differs by INR {diff:F2}: Books = {locTaxable:F2}, Portal = {gstrTaxable:F2}.";
 
@@ -637,7 +638,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                         GstDocumentCategory = firstGstr.DocumentCategory,
 
                         MatchStatus = status,
-                        Explanation = exp
+                        Explanation = explanation
                     });
                 }
                 else if (localGroup != null)

@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using GSTCompliance.Application.Common.Exceptions;
 using GSTCompliance.Application.Common.Security;
 using GSTCompliance.Application.Features.Reconciliation.DTOs;
+using GSTCompliance.Domain.Constants;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
 
@@ -126,8 +127,11 @@ public partial class GstReconciliationService : IGstReconciliationService
 
             // Each later branch replaces both status and remarks. For example, a tax-only
             // difference turns a document-type PossibleMatch into PartialMatch.
-            var status = "Matched";
-            var remarks = "Matched using sales reconciliation logic: recipient GSTIN and invoice number. Tax checked on total CGST + SGST/UTGST + IGST + Cess; IRN is not used as a matching key.";
+            var invoiceNumbersMatch = NormalizeInvoiceNumber(match.InvoiceNumber).Equals(bookInvoiceNo, StringComparison.OrdinalIgnoreCase);
+            var status = invoiceNumbersMatch ? "Matched" : "PossibleMatch";
+            var remarks = invoiceNumbersMatch
+                ? "Matched using sales reconciliation logic: recipient GSTIN and invoice number. Tax checked on total CGST + SGST/UTGST + IGST + Cess; IRN is not used as a matching key."
+                : $"Invoice number differs: Books = {book.InvoiceNumber}, E-Invoice = {match.InvoiceNumber}. Paired on recipient GSTIN with a similar invoice number or total tax; verify before filing.";
             if (bookCategory != match.DocumentCategory)
             {
                 status = "PossibleMatch";
@@ -135,12 +139,12 @@ public partial class GstReconciliationService : IGstReconciliationService
             }
 
 
-            if (daysDiff > 5 && taxDiff > amountTolerance)
+            if (daysDiff > DomainConstants.DefaultDateToleranceDays && taxDiff > amountTolerance)
             {
                 status = "PossibleMatch";
                 remarks = $"E-invoice date differs by {daysDiff} days and tax differs by INR {taxDiff:F2}.";
             }
-            else if (daysDiff > 5)
+            else if (daysDiff > DomainConstants.DefaultDateToleranceDays)
             {
                 status = "PossibleMatch";
                 remarks = $"E-invoice date differs by {daysDiff} days.";

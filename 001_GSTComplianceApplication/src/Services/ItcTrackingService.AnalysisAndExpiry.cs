@@ -142,7 +142,7 @@ public partial class ItcTrackingService : IItcTrackingService
         var today = DateTime.UtcNow;
         var thresholdDate = today.AddDays(daysThreshold);
 
-        var alerts = filteredEntries
+        return filteredEntries
             .Where(e => e.ExpiryDate.HasValue && !e.IsExpired &&
                         e.ExpiryDate.Value <= thresholdDate &&
                         (e.Status == ItcStatus.Available || e.Status == ItcStatus.PotentialRisk))
@@ -173,8 +173,6 @@ public partial class ItcTrackingService : IItcTrackingService
                 };
             })
             .ToList();
-
-        return alerts;
     }
 
     // ---------------------------------------------------------------------------
@@ -188,15 +186,18 @@ public partial class ItcTrackingService : IItcTrackingService
         var allEntries = await _itcLedgerRepository.GetByCompanyAsync(companyId, cancellationToken: cancellationToken);
         var today = DateTime.UtcNow;
         int changedCount = 0;
+        bool expiryUpdated = false;
 
         foreach (var entry in allEntries)
         {
             // The expiry is recalculated before the expired flag is evaluated, so the flag follows
             // the current expiry rule rather than a stored date.
             var expectedExpiry = ItcLedgerAccountingPolicy.CalculateExpiryDate(entry);
+            var expiryChanged = false;
             if (entry.ExpiryDate != expectedExpiry)
             {
                 entry.ExpiryDate = expectedExpiry;
+                expiryChanged = true;
             }
 
             // The comparison is strict against the current UTC instant, so an expiry equal to now
@@ -215,11 +216,16 @@ public partial class ItcTrackingService : IItcTrackingService
                 await _itcLedgerRepository.UpdateAsync(entry, cancellationToken);
                 changedCount++;
             }
+            else if (expiryChanged)
+            {
+                await _itcLedgerRepository.UpdateAsync(entry, cancellationToken);
+                expiryUpdated = true;
+            }
         }
 
-        // Changes are saved only when at least one expired flag changed state. The returned count
-        // covers only those transitions.
-        if (changedCount > 0)
+        // Changes are saved only when at least one expired flag or expiry date changed. The
+        // returned count covers only expired flag transitions.
+        if (changedCount > 0 || expiryUpdated)
         {
             await _unitOfWork.SaveChangesAsync(cancellationToken);
         }
@@ -521,11 +527,10 @@ public partial class ItcTrackingService : IItcTrackingService
         var codes = _reasonCodeRepository.Query().ToList();
         // Keys are compared case-insensitively, so two codes that differ only by case make
         // ToDictionary throw.
-        var lookup = codes.ToDictionary(
+        return Task.FromResult(codes.ToDictionary(
             x => x.Code.ToUpperInvariant(),
             x => x.Description,
-            StringComparer.OrdinalIgnoreCase);
-        return Task.FromResult(lookup);
+            StringComparer.OrdinalIgnoreCase));
     }
 
     private static string NormalizePeriod(string? value)

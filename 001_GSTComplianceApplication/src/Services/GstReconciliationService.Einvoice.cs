@@ -125,10 +125,9 @@ public partial class GstReconciliationService : IGstReconciliationService
                     DocumentCategory = category
                 });
             }
-        } catch (Exception) {
-            // A row that fails midway keeps the records already added from it. Later rows are
-            // still read.
-            continue;
+        } catch (Exception ex) {
+            // A row that fails midway stops the load with an error naming the row's period.
+            throw new InvalidOperationException($"Stored e-invoice data for period '{raw.Period}' could not be read.", ex);
         }
     }
 
@@ -293,10 +292,13 @@ public partial class GstReconciliationService : IGstReconciliationService
     try {
         using var doc = JsonDocument.Parse(rawJson);
         var root = doc.RootElement;
-        return root.TryGetProperty("records", out var records) &&
+        return root.ValueKind == JsonValueKind.Object &&
+               root.TryGetProperty("records", out var records) &&
                records.ValueKind == JsonValueKind.Array &&
                records.EnumerateArray().Any(record =>
+                   record.ValueKind == JsonValueKind.Object &&
                    record.TryGetProperty("Gstr1Section", out var section) &&
+                   section.ValueKind == JsonValueKind.String &&
                    string.Equals(section.GetString(), "NIL", StringComparison.OrdinalIgnoreCase));
     } catch (JsonException) {
         return false;

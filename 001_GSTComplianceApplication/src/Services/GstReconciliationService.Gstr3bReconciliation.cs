@@ -59,7 +59,7 @@ public partial class GstReconciliationService : IGstReconciliationService
             .Select(x => x.Id)
             .ToHashSet();
 
-        var orphanedRawData = new List<Gstr3bRawData>();
+        var authoritativeRawData = new List<Gstr3bRawData>();
         var legacyRawData = new List<Gstr3bRawData>();
 
         foreach (var raw in rawData)
@@ -87,7 +87,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                 // Gstr3b2b version; rows from any other import are dropped here and never reach
                 // the legacy list.
                 if (authoritativeImportVersionIds.Contains(sourceImportHistoryId.Value))
-                    orphanedRawData.Add(raw);
+                    authoritativeRawData.Add(raw);
             }
             else
             {
@@ -102,7 +102,7 @@ public partial class GstReconciliationService : IGstReconciliationService
             .Select(g => g.OrderByDescending(x => x.DownloadedAt).First())
             .ToList();
 
-        var allSettledRawData = orphanedRawData.Concat(deduplicatedLegacyRawData)
+        var allSettledRawData = authoritativeRawData.Concat(deduplicatedLegacyRawData)
             .Where(raw => {
                 // A row whose period cannot be parsed is excluded. Otherwise the parsed period
                 // must lie within both scope bounds, inclusive.
@@ -169,7 +169,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                     var movementType = root.TryGetProperty("movement_type", out var mtEl) ? mtEl.GetString() : null;
                     // Reversal and PermanentReversal movements negate ITC only; outward tax from
                     // the same row is still added. The match ignores case.
-                    decimal fraction = string.Equals(movementType, "Reversal", StringComparison.OrdinalIgnoreCase)
+                    decimal itcSign = string.Equals(movementType, "Reversal", StringComparison.OrdinalIgnoreCase)
                                     || string.Equals(movementType, "PermanentReversal", StringComparison.OrdinalIgnoreCase)
                                     ? -1.0m
                                     : 1.0m;
@@ -180,10 +180,10 @@ public partial class GstReconciliationService : IGstReconciliationService
                     gstr3bOutputCess += ReadGstr3bDecimal(root, "outward_cess", "OutwardCess");
 
                     // Subtract reversals from ITC if applicable
-                    gstr3bItcCgst += ReadGstr3bDecimal(root, "itc_cgst", "ItcCgst") * fraction;
-                    gstr3bItcSgst += ReadGstr3bDecimal(root, "itc_sgst", "ItcSgst") * fraction;
-                    gstr3bItcIgst += ReadGstr3bDecimal(root, "itc_igst", "ItcIgst") * fraction;
-                    gstr3bItcCess += ReadGstr3bDecimal(root, "itc_cess", "ItcCess") * fraction;
+                    gstr3bItcCgst += ReadGstr3bDecimal(root, "itc_cgst", "ItcCgst") * itcSign;
+                    gstr3bItcSgst += ReadGstr3bDecimal(root, "itc_sgst", "ItcSgst") * itcSign;
+                    gstr3bItcIgst += ReadGstr3bDecimal(root, "itc_igst", "ItcIgst") * itcSign;
+                    gstr3bItcCess += ReadGstr3bDecimal(root, "itc_cess", "ItcCess") * itcSign;
                 }
                 catch (System.Exception)
                 {
@@ -196,10 +196,10 @@ public partial class GstReconciliationService : IGstReconciliationService
         var gstr3bTotalOutput = gstr3bOutputCgst + gstr3bOutputSgst + gstr3bOutputIgst + gstr3bOutputCess;
         var gstr3bTotalItc = gstr3bItcCgst + gstr3bItcSgst + gstr3bItcIgst + gstr3bItcCess;
         var differenceOutput = booksTotalOutput - gstr3bTotalOutput;
-        // The percentage is taken against the filed total, and is 0 when the filed total is zero
-        // or negative. Example: books 105, filed 100 gives 5%, which is Medium because High needs
-        // more than 5.
-        var outputPercentage = gstr3bTotalOutput > 0 ? (System.Math.Abs(differenceOutput) / gstr3bTotalOutput) * 100 : 0m;
+        // The percentage is taken against the filed total; when the filed total is zero or negative
+        // it is 100 if the books differ, else 0. Example: books 105, filed 100 gives 5%, which is
+        // Medium because High needs more than 5.
+        var outputPercentage = gstr3bTotalOutput > 0 ? (System.Math.Abs(differenceOutput) / gstr3bTotalOutput) * 100 : (differenceOutput != 0 ? 100m : 0m);
 
         // Summary rows count as a filed return even when all their amounts are zero. Raw rows
         // count only when they yield a non-zero output or ITC total.

@@ -229,8 +229,8 @@ public partial class GstReconciliationService : IGstReconciliationService
             }
             // Without the sheet suffix, imports of different sheets for the same month would share
             // one Period value, e.g. "042024|B2B".
-            var sectionSuffix = !string.IsNullOrEmpty(history.WorksheetName) ? $"|{history.WorksheetName}" : "";
-            var uniquePeriod = targetPeriod + sectionSuffix;
+            var sheetSuffix = !string.IsNullOrEmpty(history.WorksheetName) ? $"|{history.WorksheetName}" : "";
+            var uniquePeriod = targetPeriod + sheetSuffix;
 
             var rawData1 = new Gstr1RawData
             {
@@ -296,12 +296,15 @@ public partial class GstReconciliationService : IGstReconciliationService
             var uniquePeriod = $"{targetPeriod}{sectionSuffix}{sheetSuffix}|v{history.SectionVersion}";
             decimal outwardCgst = 0, outwardSgst = 0, outwardIgst = 0, outwardCess = 0;
             decimal itcCgst = 0, itcSgst = 0, itcIgst = 0, itcCess = 0;
+            bool hasOutward = false, hasItc = false;
 
             // All rows are summed into one set of totals per import. Fields missing from a row add
             // whatever ParseDecimal returns for null.
             foreach (var row in rows)
             {
                 var values = ReadMappedValues(row.MappedDataJson);
+                hasOutward |= new[] { "OutwardCGST", "OutwardSGST", "OutwardIGST", "OutwardCess" }.Any(k => !string.IsNullOrWhiteSpace(values.GetValueOrDefault(k)));
+                hasItc |= new[] { "ItcCGST", "ItcSGST", "ItcIGST", "ItcCess" }.Any(k => !string.IsNullOrWhiteSpace(values.GetValueOrDefault(k)));
                 outwardCgst += ParseDecimal(values.GetValueOrDefault("OutwardCGST"));
                 outwardSgst += ParseDecimal(values.GetValueOrDefault("OutwardSGST"));
                 outwardIgst += ParseDecimal(values.GetValueOrDefault("OutwardIGST"));
@@ -348,6 +351,23 @@ public partial class GstReconciliationService : IGstReconciliationService
                 x.FinancialYearId == history.FinancialYearId &&
                 x.TaxPeriod == targetPeriod).ToList();
             
+            // Columns this import does not carry keep the figures of the current summary.
+            var priorSummary = existingSummaries.FirstOrDefault(x => x.IsCurrentVersion);
+            if (priorSummary != null && !hasOutward)
+            {
+                outwardCgst = priorSummary.OutputCGST;
+                outwardSgst = priorSummary.OutputSGST;
+                outwardIgst = priorSummary.OutputIGST;
+                outwardCess = priorSummary.OutputCESS;
+            }
+            if (priorSummary != null && !hasItc)
+            {
+                itcCgst = priorSummary.ClaimedCGST;
+                itcSgst = priorSummary.ClaimedSGST;
+                itcIgst = priorSummary.ClaimedIGST;
+                itcCess = priorSummary.ClaimedCESS;
+            }
+
             foreach (var mSummary in existingSummaries)
             {
                 mSummary.IsCurrentVersion = false;
@@ -412,8 +432,7 @@ public partial class GstReconciliationService : IGstReconciliationService
             else // InvoiceDateWithinFinancialYear
             {
                 // In financial-year mode, invoices dated after EndDate are always excluded.
-                // Earlier-dated ones get through only when the cross-year flag is set and the
-                // resolved date is still in range.
+                // Earlier-dated ones get through only when the cross-year flag is set.
                 var isWithinFy = inv.InvoiceDate >= scope.StartDate && inv.InvoiceDate <= scope.EndDate;
                 var isAfterFy = inv.InvoiceDate > scope.EndDate;
 
@@ -422,7 +441,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                     if (isWithinFy || scope.IncludeCrossFinancialYearTransactions)
                     {
                         // Apply cross-year period bucket filtering condition if specified, otherwise just bounds guard
-                        if (resolvedDate >= scope.StartDate && resolvedDate <= scope.EndDate)
+                        if (resolvedDate <= scope.EndDate)
                         {
                             filtered.Add(inv);
                         }
@@ -459,7 +478,7 @@ public partial class GstReconciliationService : IGstReconciliationService
                     if (isWithinFy || scope.IncludeCrossFinancialYearTransactions)
                     {
                         // Apply cross-year period bucket filtering condition if specified, otherwise just bounds guard
-                        if (resolvedDate >= scope.StartDate && resolvedDate <= scope.EndDate)
+                        if (resolvedDate <= scope.EndDate)
                         {
                             filtered.Add(inv);
                         }

@@ -29,14 +29,13 @@ public partial class ItcTrackingService : IItcTrackingService
         {
             // TimeSpan.Days truncates, so 1 day 20 hours left shows as 1. A past expiry date on an
             // entry not yet flagged expired gives a negative difference, which is clamped to 0.
-            var diff = (entry.ExpiryDate.Value - DateTime.UtcNow).Days;
-            daysToExpiry = Math.Max(0, diff);
+            daysToExpiry = Math.Max(0, (entry.ExpiryDate.Value - DateTime.UtcNow).Days);
         }
 
-        var invoiceKey = (NormalizeGstin(entry.SupplierGSTIN), NormalizePeriod(entry.Gstr2bReturnPeriod));
+        var complianceKey = (NormalizeGstin(entry.SupplierGSTIN), NormalizePeriod(entry.Gstr2bReturnPeriod));
         // Both key parts are normalized, so the lookup must be built with the same normalization.
         // A supplier and period missing from it is reported as "Filed".
-        var vendorFilingStatus = complianceLookup.TryGetValue(invoiceKey, out var filingStatus)
+        var vendorFilingStatus = complianceLookup.TryGetValue(complianceKey, out var filingStatus)
             ? filingStatus
             : "Filed";
 
