@@ -119,9 +119,10 @@ namespace GSTCompliance.Application.Services
 
             // Partially claimed entries count as available here. The same figures are reused as
             // the current-year values in the result.
-            var availableCount = availableEntries.Concat(partiallyClaimedEntries).DistinctBy(e => e.Id).Count();
+            var availableRows = availableEntries.Concat(partiallyClaimedEntries).DistinctBy(e => e.Id).ToList();
+            var availableCount = availableRows.Count;
             var totalBalanceAmount = currentScopeEntries.Sum(ItcLedgerAccountingPolicy.CalculateBalance);
-            var availableAmount = availableEntries.Concat(partiallyClaimedEntries).DistinctBy(e => e.Id).Sum(ItcLedgerAccountingPolicy.CalculateBalance);
+            var availableAmount = availableRows.Sum(ItcLedgerAccountingPolicy.CalculateBalance);
 
             // PartiallyClaimedAmount reports the amount already claimed, not what is left.
             // TotalAvailable adds the carried-forward balance to the period's available balance.
