@@ -195,7 +195,7 @@ public class Gstr3bReconciliationService : IGstr3bReconciliationService
         var periods = sales.Select(x => ToPeriod(x.InvoiceDate))
             .Concat(summaries.Select(x => x.TaxPeriod))
             .Distinct()
-            .OrderBy(x => x.Length == 6 ? x[2..] + x[..2] : x)
+            .OrderBy(ChronologicalKey)
             .ToList();
         return periods.Select(period =>
         {
@@ -219,7 +219,7 @@ public class Gstr3bReconciliationService : IGstr3bReconciliationService
             .Concat(summaries.Select(x => x.TaxPeriod))
             .Where(x => !string.IsNullOrWhiteSpace(x))
             .Distinct()
-            .OrderBy(x => x.Length == 6 ? x[2..] + x[..2] : x)
+            .OrderBy(ChronologicalKey)
             .ToList();
         return periods.Select(period =>
         {
@@ -408,6 +408,12 @@ public class Gstr3bReconciliationService : IGstr3bReconciliationService
     /// the digits stable under any UI culture.
     /// </summary>
     private static string ToPeriod(DateTime date) => date.ToString("MMyyyy", CultureInfo.InvariantCulture);
+
+    /// <summary>
+    /// "MMyyyy" as "yyyyMM", so that April to March of a financial year sort in order; other
+    /// values sort as they are.
+    /// </summary>
+    private static string ChronologicalKey(string period) => period.Length == 6 ? period[2..] + period[..2] : period;
 
     private static string GetRemarks(Gstr3bMatchStatus status, ItcLedgerEntry ledger) => status switch
     {
