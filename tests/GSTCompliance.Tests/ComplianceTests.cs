@@ -108,6 +108,7 @@ public class ComplianceTests
 
         Assert.Equal((TestHost.AdminName, TestHost.AdminName, "Filed"), (filed.PreparedBy, filed.ApprovedBy, filed.Status));
         Assert.Equal((8260m, 7000m, 5900m), (annual.GrossTurnover, annual.TaxableTurnover, annual.Exports));
+        Assert.Equal((1260m, 0m), (annual.CashPaid, annual.CreditUtilized)); // no GSTR-3B ITC claimed to offset the tax
         var b2b = annual.Gstr9Working.Single(x => x.SectionName == "Table 4A - B2B Supplies");
         Assert.Equal((360m, 360m, 40m, 400m), (b2b.Books, b2b.Portal, b2b.ManualAdjustment, b2b.FinalReturn));
         var zeroRated = annual.Gstr9Working.Single(x => x.SectionName == "Table 4C - Zero Rated (Exports)");
@@ -121,6 +122,7 @@ public class ComplianceTests
         Assert.Contains("400.00", pdf);
         using var workbook = new XLWorkbook(await TestHost.Run<string>("annual-export", [.. scope, "--format", "excel"]));
         Assert.Equal(8260d, workbook.Worksheet("Executive Dashboard").Cell(6, 2).GetDouble());
+        Assert.Equal([1260d, 1260d, 1300d], new[] { "GSTR-1", "GSTR-3B", "GSTR-9" }.Select(x => workbook.Worksheet("Books vs " + x).Cell(6, 3).GetDouble()));
 
         // Month rows come from each month's own books and returns: May as above, June only books.
         await TestData.Post(scope, "SalesRegister", "sales-post", ["GSTIN,Customer Name,Invoice Number,Invoice Date,Taxable Value,CGST,SGST,IGST,Invoice Value",

@@ -5,6 +5,8 @@ using GSTCompliance.Application.Features.Gstr3b.DTOs;
 using GSTCompliance.Application.Features.GstSync.DTOs;
 using GSTCompliance.Domain.Entities;
 using GSTCompliance.Domain.Enums;
+using GSTCompliance.Persistence.Context;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace GSTCompliance.Tests;
 
@@ -44,7 +46,21 @@ public class Gstr3bTests
     [Fact]
     public async Task Filing_centre_takes_notes_and_partner_approval_then_marks_filed_with_excel_and_pdf()
     {
-        var (_, _, ids) = await MayBooksAndReturns();
+        var (c, _, ids) = await MayBooksAndReturns();
+        // INV-1's credit as it stood while still open; a remark is read for place-of-supply
+        // restrictions, not for any word holding "pos", so this one leaves 4D(2) as it was.
+        async Task<decimal> Table4D2(string remarks)
+        {
+            using (var services = TestHost.Services.CreateScope())
+            {
+                var db = services.ServiceProvider.GetRequiredService<GSTComplianceDbContext>();
+                var entry = db.ItcLedgerEntries.Single(x => x.CompanyId == c && x.InvoiceNumber == "INV-1");
+                (entry.IsExpired, entry.Status, entry.Remarks) = (false, ItcStatus.Available, remarks);
+                db.SaveChanges();
+            }
+            return (await Filing(ids)).AutoPopulationRows.Single(x => x.Code == "4D-2").BooksIGST;
+        }
+        Assert.Equal(await Table4D2(""), await Table4D2("Payment posted to supplier"));
         await TestHost.Run("gstr3b-note", [.. ids, "--period", May, "--type", "Review", "--remarks", "Outward tax agrees with GSTR-1"]);
         var pending = await Filing(ids);
         Assert.False(pending.Checklist.Single(x => x.TaskName == "Reviewer Approved").IsCompleted);

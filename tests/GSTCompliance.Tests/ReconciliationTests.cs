@@ -140,6 +140,16 @@ public class ReconciliationTests
         await TestHost.Run("itc-export", CurrentScope(c, fy, "--file", file));
         using var book = new XLWorkbook(file);
         Assert.Contains(book.Worksheet("ITC Register").CellsUsed(), x => x.GetString() == "INV-2");
+
+        // Bravo's INV-1 of a year before, in the previous financial year: its run makes its own
+        // entry and leaves this year's INV-1 as it was.
+        var lastYear = Day.AddYears(-1);
+        await Purchases(c, fy, $"{Bravo},Bravo Ltd,INV-1,{lastYear:dd-MM-yyyy},500,0,0,90,590");
+        string[] lastYearScope = ["--company", c.ToString(), "--fy", fy.ToString(), "--from", $"{lastYear:yyyy-MM-dd}", "--to", $"{lastYear:yyyy-MM-dd}"];
+        await TestHost.Run("itc-generate", lastYearScope);
+        Assert.Equal(90m, (await TestHost.Run<IReadOnlyList<ItcLedgerDto>>("itc-ledger", lastYearScope)).Single(x => x.InvoiceNumber == "INV-1").TotalItc);
+        var inv1 = await Entry(c, fy, "INV-1");
+        Assert.Equal((180m, Day), (inv1.TotalItc, inv1.InvoiceDate));
     }
 
     [Fact]

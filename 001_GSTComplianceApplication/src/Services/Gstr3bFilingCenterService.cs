@@ -710,7 +710,7 @@ namespace GSTCompliance.Application.Services
 
         private static bool IsTable4D2(ItcLedgerEntry entry)
         {
-            return entry.IsExpired || entry.Status == ItcStatus.Expired || ContainsAny(entry.ReasonCode ?? string.Empty, "16(4)", "POS") || ContainsAny(entry.Remarks ?? string.Empty, "16(4)", "POS");
+            return entry.IsExpired || entry.Status == ItcStatus.Expired || ContainsAny(entry.ReasonCode ?? string.Empty, "16(4)", "POS") || ContainsAny(entry.Remarks ?? string.Empty, "16(4)", "PLACE OF SUPPLY", "POS RESTRICTION");
         }
         private async Task<IReadOnlyList<Gstr3bFigureReferenceDto>> BuildFigureReferencesAsync(
             Gstr3bWorkingRequest request,

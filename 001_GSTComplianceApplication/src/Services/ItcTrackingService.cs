@@ -14,6 +14,7 @@ using GSTCompliance.Domain.Exceptions;
 using GSTCompliance.Domain.Interfaces;
 using System.Linq.Expressions;
 using System.Collections.Concurrent;
+using GSTCompliance.Shared.Extensions;
 
 namespace GSTCompliance.Application.Services;
 
@@ -355,11 +356,12 @@ public partial class ItcTrackingService : IItcTrackingService
             return $"IMP|{normalizedInvoice}|{normalizedDateKey}|{normalizedAmount}";
         }
 
-        // Domestic keys ignore date and amount, so the same supplier and normalized invoice number
-        // always collapse into one key, even with different dates or totals.
+        // Domestic keys ignore the day and amount, so the same supplier and normalized invoice
+        // number collapse into one key, even with different dates or totals, within a financial
+        // year: a supplier may reuse an invoice number in a later financial year.
         var normalizedGstin = NormalizeGstin(supplierGstin);
         if (!string.IsNullOrWhiteSpace(normalizedGstin))
-            return $"GST|{normalizedGstin}|{normalizedInvoice}";
+            return $"GST|{normalizedGstin}|{invoiceDate.GetFinancialYear()}|{normalizedInvoice}";
 
         // Used only when there is no usable GSTIN. Date and absolute tax are added so unrelated
         // documents with the same number stay apart.

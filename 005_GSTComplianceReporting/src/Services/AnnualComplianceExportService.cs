@@ -36,8 +36,8 @@ public sealed class AnnualComplianceExportService : IAnnualComplianceExportServi
         AddSummarySheet(workbook, data);
         AddGstr9WorkingSheet(workbook, data);
         // The comparison sheets take their portal column from the sheet name inside
-        // AddComparisonSheet, so these names must keep the "GSTR-1" text for that sheet to show
-        // GSTR-1 figures.
+        // AddComparisonSheet, so these names must keep the "GSTR-1" and "GSTR-9" texts for those
+        // sheets to show GSTR-1 and GSTR-9 figures.
         AddComparisonSheet(workbook, "Books vs GSTR-1", data, x => x.Portal);
         AddComparisonSheet(workbook, "Books vs GSTR-3B", data, x => x.Portal);
         AddComparisonSheet(workbook, "Books vs GSTR-9", data, x => x.FinalReturn);
@@ -415,12 +415,13 @@ public sealed class AnnualComplianceExportService : IAnnualComplianceExportServi
         {
             sheet.Cell(row, 1).Value = item.Metric;
             sheet.Cell(row, 2).Value = item.Books;
-            // A sheet name containing "GSTR-1" shows the GSTR-1 figure; every other name shows the
-            // GSTR-3B figure.
-            sheet.Cell(row, 3).Value = sheetName.Contains("GSTR-1") ? item.Gstr1 : item.Gstr3b;
+            // A sheet name containing "GSTR-1" shows the GSTR-1 figure, one containing "GSTR-9" the
+            // GSTR-9 final return figure; every other name shows the GSTR-3B figure.
+            var portal = sheetName.Contains("GSTR-1") ? item.Gstr1 : sheetName.Contains("GSTR-9") ? item.Gstr9 : item.Gstr3b;
+            sheet.Cell(row, 3).Value = portal;
             // Variance is the absolute difference, so it never shows which side is higher; books
             // 1,000 against portal 1,200 shows 200, the same as books 1,200 against portal 1,000.
-            sheet.Cell(row, 4).Value = Math.Abs(item.Books - (sheetName.Contains("GSTR-1") ? item.Gstr1 : item.Gstr3b));
+            sheet.Cell(row, 4).Value = Math.Abs(item.Books - portal);
             sheet.Cell(row, 5).Value = item.Status;
             sheet.Cell(row, 6).Value = item.Remarks;
 
